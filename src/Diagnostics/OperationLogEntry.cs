@@ -54,7 +54,7 @@ public sealed record OperationLogEntry
             writer.WriteStartObject();
             // The timestamp is converted to UTC, so every entry ends in Z whatever offset
             // Timestamp carries.
-            writer.WriteString("ts", Timestamp.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+            writer.WriteString("ts", Timestamp.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
             writer.WriteString("tool", Tool);
             writer.WriteNumber("ms", (long)Math.Round(Duration.TotalMilliseconds));
             writer.WriteBoolean("ok", Ok);

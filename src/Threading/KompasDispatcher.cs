@@ -22,7 +22,7 @@ public sealed class KompasDispatcher : IDisposable
             IsBackground = true,
             Name = "KompasSTA",
         };
-        _thread.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows()) _thread.SetApartmentState(ApartmentState.STA);
         _thread.Start();
         // The constructor waits until the thread has started its loop.
         _ready.Wait();
