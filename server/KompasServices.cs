@@ -1,6 +1,7 @@
 using Kompas.Mcp.Core;
 using Kompas.Mcp.Core.Diagnostics;
 using Kompas.Mcp.Core.Documents;
+using Kompas.Mcp.Core.Help;
 using Kompas.Mcp.Core.Threading;
 
 namespace Kompas.Mcp.Server;
@@ -15,6 +16,7 @@ public sealed class KompasServices : IDisposable
         Session = new KompasSession(options.Mode, options.AttachPid);
         Documents = new DocumentService(Session, Dispatcher);
         OperationLog = new OperationLog();
+        Help = new HelpLibrary();
     }
 
     /// <summary>Собрать службы (без подключения к КОМПАС: оно — при первом вызове или kompas_connect).</summary>
@@ -25,6 +27,7 @@ public sealed class KompasServices : IDisposable
     public KompasSession Session { get; }
     public DocumentService Documents { get; }
     public OperationLog OperationLog { get; }
+    public HelpLibrary Help { get; }
 
     /// <summary>Сброс состояния, привязанного к активному документу (afterSwitch); вызывается в потоке диспетчера.</summary>
     public Action? AfterSwitch => null;

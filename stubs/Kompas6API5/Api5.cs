@@ -3,7 +3,7 @@
 namespace Kompas6API5;
 
 /// <summary>Объект приложения API5.</summary>
-public interface KompasObject
+public partial interface KompasObject
 {
     /// <summary>Активный 3D-документ (ksDocument3D) или null.</summary>
     object? ActiveDocument3D();
@@ -16,14 +16,14 @@ public interface KompasObject
 }
 
 /// <summary>3D-документ API5.</summary>
-public interface ksDocument3D
+public partial interface ksDocument3D
 {
     /// <summary>Компонент по номеру; −1 — вершинный компонент.</summary>
     object? GetPart(int type);
 }
 
 /// <summary>Компонент (деталь) API5.</summary>
-public interface ksPart
+public partial interface ksPart
 {
     bool SetMaterial(string name, double density);
     bool Update();

@@ -5,14 +5,14 @@ using Kompas6Constants;
 namespace KompasAPI7;
 
 /// <summary>Приложение API7.</summary>
-public interface IApplication
+public partial interface IApplication
 {
     IDocuments Documents { get; }
     IKompasDocument? ActiveDocument { get; }
 }
 
 /// <summary>Открытые документы.</summary>
-public interface IDocuments
+public partial interface IDocuments
 {
     IKompasDocument? Add(DocumentTypeEnum type, bool visible);
     IKompasDocument? Open(string path, bool visible, bool readOnly);
@@ -21,7 +21,7 @@ public interface IDocuments
 }
 
 /// <summary>Документ.</summary>
-public interface IKompasDocument
+public partial interface IKompasDocument
 {
     string Name { get; }
     string PathName { get; }
@@ -35,13 +35,13 @@ public interface IKompasDocument
 }
 
 /// <summary>3D-документ (деталь или сборка).</summary>
-public interface IKompasDocument3D : IKompasDocument
+public partial interface IKompasDocument3D : IKompasDocument
 {
     IPart7? TopPart { get; }
 }
 
 /// <summary>Компонент (деталь или сборка) API7.</summary>
-public interface IPart7
+public partial interface IPart7
 {
     string Name { get; set; }
     string Marking { get; set; }
@@ -52,6 +52,6 @@ public interface IPart7
 }
 
 /// <summary>Грань тела.</summary>
-public interface IFace
+public partial interface IFace
 {
 }

@@ -9,7 +9,7 @@ namespace KompasStandIn;
 
 /// <summary>Подставное приложение: один объект отвечает за API7 (<see cref="IApplication"/>) и API5 (<see cref="KompasObject"/>).</summary>
 [ProgId("KOMPAS.Application.7")]
-public sealed class StandInApplication : IApplication, KompasObject
+public sealed partial class StandInApplication : IApplication, KompasObject
 {
     /// <summary>Версия, которой отвечает подставной экземпляр.</summary>
     public const int Major = 25, Minor = 0, Release = 0, Build = 1;

@@ -7,7 +7,7 @@ using KompasAPI7;
 namespace KompasStandIn;
 
 /// <summary>Документ подставного приложения.</summary>
-internal class StandInDocument(StandInApplication app, DocumentTypeEnum type) : IKompasDocument
+internal partial class StandInDocument(StandInApplication app, DocumentTypeEnum type) : IKompasDocument
 {
     protected StandInApplication App { get; } = app;
 
@@ -70,7 +70,7 @@ internal class StandInDocument(StandInApplication app, DocumentTypeEnum type) : 
 }
 
 /// <summary>Деталь или сборка: вершинный компонент отвечает и за IPart7, и за ksPart.</summary>
-internal sealed class StandInDocument3D : StandInDocument, IKompasDocument3D, ksDocument3D
+internal sealed partial class StandInDocument3D : StandInDocument, IKompasDocument3D, ksDocument3D
 {
     private readonly StandInPart _top;
 
@@ -89,7 +89,7 @@ internal sealed class StandInDocument3D : StandInDocument, IKompasDocument3D, ks
 }
 
 /// <summary>Компонент: наименование, обозначение, материал и плотность.</summary>
-internal sealed class StandInPart(StandInDocument owner) : IPart7, ksPart
+internal sealed partial class StandInPart(StandInDocument owner) : IPart7, ksPart
 {
     private string _name = "", _marking = "";
 

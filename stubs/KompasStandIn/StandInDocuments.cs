@@ -7,7 +7,7 @@ using KompasAPI7;
 namespace KompasStandIn;
 
 /// <summary>Открытые документы подставного приложения.</summary>
-internal sealed class StandInDocuments(StandInApplication app) : IDocuments
+internal sealed partial class StandInDocuments(StandInApplication app) : IDocuments
 {
     /// <summary>Расширение файла каждого типа документа.</summary>
     internal static readonly IReadOnlyDictionary<DocumentTypeEnum, string> Extensions = new Dictionary<DocumentTypeEnum, string>
