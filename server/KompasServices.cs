@@ -1,8 +1,10 @@
 using Kompas.Mcp.Core;
 using Kompas.Mcp.Core.Diagnostics;
 using Kompas.Mcp.Core.Documents;
+using Kompas.Mcp.Core.Drawings;
 using Kompas.Mcp.Core.Help;
 using Kompas.Mcp.Core.Threading;
+using Kompas.Mcp.Core.Vision;
 
 namespace Kompas.Mcp.Server;
 
@@ -15,6 +17,8 @@ public sealed class KompasServices : IDisposable
         Dispatcher = new KompasDispatcher();
         Session = new KompasSession(options.Mode, options.AttachPid);
         Documents = new DocumentService(Session, Dispatcher);
+        Drawings = new DrawingService(Session, Dispatcher);
+        Snapshots = new SnapshotService(Session, Dispatcher);
         OperationLog = new OperationLog();
         Help = new HelpLibrary();
     }
@@ -26,6 +30,8 @@ public sealed class KompasServices : IDisposable
     public KompasDispatcher Dispatcher { get; }
     public KompasSession Session { get; }
     public DocumentService Documents { get; }
+    public DrawingService Drawings { get; }
+    public SnapshotService Snapshots { get; }
     public OperationLog OperationLog { get; }
     public HelpLibrary Help { get; }
 

@@ -991,7 +991,7 @@ public sealed class DrawingService
 	/// <param name="textY">Точка полки, координата Y, мм (СК вида).</param>
 	/// <param name="text">Текст полки выноски (обязательный, не пустой).</param>
 	/// <param name="shelfDirection">
-	/// Направление полки; <see cref="ShelfDirection.Default" /> — не задаётся.
+	/// Направление полки; <see cref="ShelfDirection.Auto" /> — не задаётся.
 	/// </param>
 	/// <param name="ct">Токен отмены.</param>
 	/// <returns>Выноска с текстом (<see cref="DrawingAnnotationResult" />).</returns>
@@ -1047,7 +1047,7 @@ public sealed class DrawingService
 			                  ?? throw new InvalidOperationException("Текст полки выноски недоступен (TextOnShelf == null)."));
 			shelfText.Str = text;
 			// Направление полки задаётся только явно.
-			if (shelfDirection != ShelfDirection.Default)
+			if (shelfDirection != ShelfDirection.Auto)
 				leader.ShelfDirection = ShelfDirections.ToKompas(shelfDirection);
 
 			if (!dim.Update())
@@ -1675,7 +1675,7 @@ public sealed class DrawingService
 			return new DrawingViewsResult
 			{
 				Created = created.Count,
-				Total = views.Count,
+				Total = projections.Count,
 				ViewNumbers = created.Select(v => v.Number).ToArray(),
 				HiddenLinesRequested = hiddenLines,
 				HiddenLinesApplied = hiddenApplied
@@ -2293,7 +2293,7 @@ public sealed class DrawingService
 		DrawingValidation.RequireFiniteCoords(x1, y1, angleDeg);
 		// The second point matters only for an axis line. Centre marks use only x1, y1 and the
 		// angle.
-		if (kind == AxisKind.Line)
+		if (kind == AxisKind.Axis)
 		{
 			DrawingValidation.RequireFiniteCoords(x2, y2);
 			DrawingValidation.RequireDistinctPoints(x1, y1, x2, y2);
@@ -2305,7 +2305,7 @@ public sealed class DrawingService
 			throw new ArgumentOutOfRangeException(nameof(size), "Размер должен быть конечным и >= 0 (0 = авто).");
 
 		(IView view, ISymbols2DContainer symbols) = RequireSymbols2DContainer(viewNumber);
-		if (kind != AxisKind.Line)
+		if (kind != AxisKind.Axis)
 			return AddCentreMarker(view, symbols, x1, y1, angleDeg, size);
 
 		return AddAxisLine(view, symbols, x1, y1, x2, y2);

@@ -7,7 +7,6 @@ using Kompas.Mcp.Core;
 using Kompas.Mcp.Core.Documents;
 using Kompas.Mcp.Core.Interop;
 using Kompas.Mcp.Core.Threading;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Kompas.Mcp.Core.Vision;
 

@@ -14,6 +14,8 @@ internal partial class StandInDocument(StandInApplication app, DocumentTypeEnum 
     public static StandInDocument Create(StandInApplication app, DocumentTypeEnum type) => type switch
     {
         DocumentTypeEnum.ksDocumentPart or DocumentTypeEnum.ksDocumentAssembly => new StandInDocument3D(app, type),
+        DocumentTypeEnum.ksDocumentDrawing => new StandInDrawing(app),
+        DocumentTypeEnum.ksDocumentFragment => new StandInDocument2D(app, type),
         _ => new StandInDocument(app, type),
     };
 
