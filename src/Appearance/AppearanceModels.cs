@@ -1,5 +1,3 @@
-using Kompas.Mcp.Core.Graphics;
-
 namespace Kompas.Mcp.Core.Appearance;
 
 /// <param name="Color">Цвет объекта (COLORREF).</param>

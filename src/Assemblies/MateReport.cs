@@ -76,6 +76,12 @@ public sealed record MateSide
     /// <summary>Именованная плоскость/ось, иначе <c>null</c>.</summary>
     public MateDatum? Datum { get; init; }
 
+    /// <summary>Сторона задана именованной плоскостью/осью (<see cref="Datum"/>).</summary>
+    public bool ByDatum => Datum is not null;
+
+    /// <summary>Сторона задана индексом грани компонента (<see cref="FaceIndex"/>).</summary>
+    public bool ByFaceIndex => FaceIndex is not null;
+
     /// <summary>
     /// A point side leaves FaceIndex, ComponentIndex and Datum null.
     /// </summary>

@@ -124,7 +124,7 @@ public sealed class EmbodimentService
 
             if (!ok)
                 throw new InvalidOperationException(
-                    $"КОМПАС отказался создать {KindText(kind)} «{number}» на основе {EmbodimentTarget.Label(baseOf)}. " +
+                    $"КОМПАС отказался создать {KindText(kind)} «{number}» на основе {(baseOf is null ? "базовое" : EmbodimentTarget.Label(baseOf))}. " +
                     "Обычная причина — такое обозначение уже занято.");
 
             try

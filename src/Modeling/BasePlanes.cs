@@ -1,3 +1,4 @@
+using Kompas6API5;
 using Kompas6Constants3D;
 
 namespace Kompas.Mcp.Core.Modeling;
@@ -16,6 +17,11 @@ public static class BasePlanes
         BasePlane.YOZ => Obj3dType.o3d_planeYOZ,
         _ => throw new ArgumentOutOfRangeException(nameof(plane), plane, "Неизвестная плоскость.")
     };
+
+    /// <summary>Объект базовой плоскости детали (<c>ksPart.GetDefaultEntity</c>) — опора операции.</summary>
+    public static object Select(this BasePlane plane, ksPart part) =>
+        part.GetDefaultEntity((short)ToObj3dType(plane))
+        ?? throw new InvalidOperationException($"Не удалось получить базовую плоскость {plane}.");
 
     /// <summary>Ось нормали: у XOY — Z, у XOZ — Y, у YOZ — X.</summary>
     public static CoordinateAxis ToNormalAxis(BasePlane plane) => plane switch

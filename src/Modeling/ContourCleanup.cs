@@ -1,5 +1,3 @@
-using Kompas.Mcp.Core.Primitives;
-
 namespace Kompas.Mcp.Core.Modeling;
 
 /// <summary>

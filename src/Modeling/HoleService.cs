@@ -240,13 +240,13 @@ public sealed class HoleService
                 var resolved = first;
                 // The struct is copied, changed and written back because ParameterInput is used as
                 // a value; the expression stays in it for later binding.
-                resolved.Value = FeatureParameterBinder.Resolve(part, first, firstName);
+                resolved = resolved with { Value = FeatureParameterBinder.Resolve(part, first, firstName) };
                 first = resolved;
             }
             if (second.IsExpression)
             {
                 var resolved = second;
-                resolved.Value = FeatureParameterBinder.Resolve(part, second, secondName);
+                resolved = resolved with { Value = FeatureParameterBinder.Resolve(part, second, secondName) };
                 second = resolved;
             }
             return (first, second);

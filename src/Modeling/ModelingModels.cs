@@ -171,6 +171,8 @@ public enum SketchConstraintState
     Redundant = 2
 }
 
+// Второй экземпляр PatternKind: в сборку входит копия из PatternModeling.cs.
+#if PATTERNKIND_SECOND_COPY
 /// <summary>
 /// Geometric kind of a pattern.
 /// </summary>
@@ -185,6 +187,7 @@ public enum PatternKind
     /// <summary>One mirror copy across a plane.</summary>
     Mirror = 2
 }
+#endif
 
 /// <summary>
 /// Which side of a thin feature's contour the offset applies to.

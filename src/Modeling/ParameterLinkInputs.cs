@@ -1,5 +1,3 @@
-using Kompas.Mcp.Core.Infrastructure;
-
 namespace Kompas.Mcp.Core.Modeling;
 
 /// <summary>Ввод связей (no-COM), вынесенный в Core, чтобы тестировался без КОМПАС.</summary>

@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
-using Kompas.Mcp.Core.Compute.Csharp;
 using Kompas.Mcp.Core.Interop;
-using Kompas.Mcp.Core.Kompas;
 using Kompas.Mcp.Core.Threading;
 using Kompas6API5;
 using Kompas6Constants;
@@ -75,7 +73,7 @@ public sealed partial class PartModeler : IDisposable
     public Task<string> RevolveAsync(string sketchId, ParameterInput? angle = null, bool cut = false,
                                      bool forward = true, string? name = null,
                                      CancellationToken ct = default, FeatureLinkReport? report = null) =>
-        _dispatcher.InvokeAsync(() => RevolveCore(sketchId, angle, cut, forward, name, report), ct);
+        _dispatcher.InvokeAsync(() => Revolve(sketchId, angle, cut, forward, name, report), ct);
 
     // --- Скругление и фаска по рёбрам: по индексам или по точкам на рёбрах ---
     public Task<string> FilletEdgeAsync(double x, double y, double z, ParameterInput radius, string? name = null,
@@ -299,7 +297,7 @@ public sealed partial class PartModeler : IDisposable
             // With outward false the thickness goes to side 2. With outward true it goes to side
             // 1. When the thickness is not positive, the direction flag is still set but its value
             // is 0.
-            switch (outward, HasPositive(thickness))
+            switch (outward, hasThickness: HasPositive(thickness))
             {
                 case (outward: false, hasThickness: false):
                     shell.SetSideParam(true, thin1: false, thin2: false, value1: 0, value2: 0);

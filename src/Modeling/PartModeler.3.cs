@@ -34,7 +34,7 @@ public sealed partial class PartModeler : IDisposable {
 
 			using ComScope scope = new();
 			ksDocument3D the3d = scope.Own<ksDocument3D>(ActiveDoc3D());
-			ksPart part = scope.Own<object>(the3d.GetPart((int)Kompas6Cnst.Part_Type.pTop_Part)) as ksPart
+			ksPart part = scope.Own<object>(the3d.GetPart((int)Kompas6Constants3D.Part_Type.pTop_Part)) as ksPart
 				?? throw new InvalidOperationException("Не удалось получить вершинный компонент.");
 			ksFeature? tree = scope.Own<object>(part.GetFeature()) as ksFeature;
 			ksFeatureCollection subfeatures = scope.Own<object>(tree?.SubFeatureCollection(true, false)) as ksFeatureCollection
@@ -109,7 +109,7 @@ public sealed partial class PartModeler : IDisposable {
 		ksDocument3D? the3d = null;
 		try {
 			the3d = ActiveDoc3D();
-			part = the3d.GetPart((int)Kompas6Cnst.Part_Type.pTop_Part) as ksPart;
+			part = the3d.GetPart((int)Kompas6Constants3D.Part_Type.pTop_Part) as ksPart;
 			if (part is null) {
 				return null;
 			}
@@ -213,7 +213,7 @@ public sealed partial class PartModeler : IDisposable {
 	private string DeleteCore(string id) {
 		bool is_sketch = _sketches.TryGetValue(id, out SketchEntry? sketch);
 		if (!is_sketch && !_features.ContainsKey(id)) {
-			throw Unknown(id);
+			throw Unknown(id, null);
 		}
 
 		FeatureEntry? feature = is_sketch ? null : _features[id];
@@ -294,7 +294,7 @@ public sealed partial class PartModeler : IDisposable {
 				_features.TryGetValue(id, out feature);
 			}
 			if (!was_sketch && feature is null) {
-				throw Unknown(id);
+				throw Unknown(id, null);
 			}
 			ksEntity entity = was_sketch ? sketch!.Entity : feature!.Entity;
 			string kind = was_sketch ? "Эскиз" : "Операция";
@@ -326,7 +326,7 @@ public sealed partial class PartModeler : IDisposable {
 			object? tree = null;
 			ksFeatureCollection? subfeatures = null;
 			try {
-				part = the3d.GetPart((int)Kompas6Cnst.Part_Type.pTop_Part) as ksPart
+				part = the3d.GetPart((int)Kompas6Constants3D.Part_Type.pTop_Part) as ksPart
 					?? throw new InvalidOperationException("Не удалось получить вершинный компонент (ksPart).");
 				tree = part.GetFeature();
 				// Same fallback as in TreeNodeNames: the part itself is tried when GetFeature
@@ -822,7 +822,7 @@ public sealed partial class PartModeler : IDisposable {
 				}
 			}
 
-			Drawing2dContent content = Drawing2dService.Describe(doc2d, null);
+			Drawing2dContent content = Drawing2dService.Describe(doc2d, null, null, 50);
 			keep = true;
 			return content;
 		} catch (Exception e) {

@@ -43,7 +43,7 @@ public sealed partial class PartModeler : IDisposable
         TextMetrics moved = metrics;
         // The curves were moved by (dx, dy), so the box is shifted by the same amount. A box of
         // (0,0,10,5) moved by (-5,0) becomes (-5,0,5,5).
-        moved.Box = (box.Item1 + dx, box.Item2 + dy, box.Item3 + dx, box.Item4 + dy);
+        moved = moved with { Box = (box.Item1 + dx, box.Item2 + dy, box.Item3 + dx, box.Item4 + dy) };
         return moved;
     }
 
@@ -140,7 +140,7 @@ public sealed partial class PartModeler : IDisposable
             }
 
             // The bounding box comes from the curves that the conversion produced.
-            return (new TextMetrics(length, GabaritOf(editor, curves)), textRef);
+            return (new TextMetrics(length, GabaritOf(editor, curves)), curves);
         }
         finally
         {
@@ -178,7 +178,7 @@ public sealed partial class PartModeler : IDisposable
                 {
                     // Every value is resolved, constraints included, so an expression that fails
                     // is reported with its index.
-                    values[i] = Resolve(part, dims[i].Value, $"dimensions[{i}]");
+                    values[i] = FeatureParameterBinder.Resolve(part, dims[i].Value, $"dimensions[{i}]");
                     // Constraint entries skip the range checks below.
                     if (dims[i].IsConstraint)
                     {
@@ -218,7 +218,7 @@ public sealed partial class PartModeler : IDisposable
         string sketchId, IReadOnlyList<SketchEntity> entities, IReadOnlyList<SketchDimension> dims, CancellationToken ct = default)
     {
         return _dispatcher.InvokeAsync<(IReadOnlyList<string>, IReadOnlyList<(string, double?)>, SketchConstraintState?)>(
-            () => AddDimensionedEntitiesCore(sketchId, entities, dims), ct);
+            () => SketchAddConstrained(sketchId, entities, dims), ct);
     }
 
     /// <summary>Удаляет недостроенный эскиз из дерева; возвращает текст для ответа.</summary>
@@ -420,7 +420,7 @@ public sealed partial class PartModeler : IDisposable
                     }
                 }
 
-                foreach (int neighbour in FilletNeighbours(entities, groups, fix.Group).Where(n => IsBetweenFillets(entities, joints, n)))
+                foreach (int neighbour in FilletNeighbours(entities, groups, fix.Group).Where(n => BothEndsFilleted(entities, joints, n)))
                 {
                     (entities[neighbour].Kind == SketchEntityKind.Line ? midLines : midArcs).Add(neighbour);
                 }
@@ -612,7 +612,7 @@ public sealed partial class PartModeler : IDisposable
                 var circle = (KompasAPI7.ICircle)obj;
                 return (circle.Xc, circle.Yc);
             case SketchEntityKind.Arc:
-            case SketchEntityKind.Fillet:
+            case SketchEntityKind.Arc3Points:
                 var arc = (KompasAPI7.IArc)obj;
                 // On an arc, any point kind other than Start or End resolves to the centre.
                 return anchor.Point switch

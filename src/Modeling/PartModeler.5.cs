@@ -25,7 +25,7 @@ namespace Kompas.Mcp.Core.Modeling
             // as 0 and End as 1.
             return a.Point is not { } p || p == SketchPointKind.Curve
                 || kind == SketchEntityKind.Circle || kind == SketchEntityKind.Point ? 0
-                : kind is SketchEntityKind.Arc or SketchEntityKind.Spline
+                : kind is SketchEntityKind.Arc or SketchEntityKind.Arc3Points or SketchEntityKind.Spline
                     ? (p == SketchPointKind.Start ? 1 : p == SketchPointKind.End ? 2 : 0)
                 : p == SketchPointKind.End ? 1 : 0;
         }
@@ -91,7 +91,7 @@ namespace Kompas.Mcp.Core.Modeling
                         ends.Add((s.X1, s.Y1, obj, 0, i));
                         ends.Add((s.X2, s.Y2, obj, 1, i));
                     }
-                    else if (entities[i].Kind is SketchEntityKind.Arc or SketchEntityKind.Spline)
+                    else if (entities[i].Kind is SketchEntityKind.Arc or SketchEntityKind.Arc3Points or SketchEntityKind.Spline)
                     {
                         var a = (IArc)obj;
                         ends.Add((a.X1, a.Y1, obj, 1, i));

@@ -98,7 +98,7 @@ public sealed partial class PartModeler : IDisposable
         ksPart part = g.Own<ksPart>(GetTopPart());
         // The expression is resolved into a number before validation, so the check sees the value
         // that will actually be used.
-        offset = offset with { Value = Resolve(part, offset, "offset") };
+        offset = offset with { Value = FeatureParameterBinder.Resolve(part, offset, "offset") };
         SketchOffsetPlane.Validate(offset);
         ksEntity obj = NewEntity(part, Obj3dType.o3d_planeOffset, null);
         // Until CreateSketchOn takes over the plane as the sketch owner, a failure anywhere
@@ -162,7 +162,7 @@ public sealed partial class PartModeler : IDisposable
         string validated = FeatureName.Normalize(name, nameof(name));
         using ComScope g = new();
         ksPart part = g.Own<ksPart>(GetTopPart());
-        angle = angle with { Value = Resolve(part, angle, "planeAngle") };
+        angle = angle with { Value = FeatureParameterBinder.Resolve(part, angle, "planeAngle") };
         SketchAuxPlane.ValidateAngle(angle);
         // The axis entity is obtained before obj exists, so it is released in the outer finally
         // block no matter whether the plane gets built.
@@ -325,9 +325,9 @@ public sealed partial class PartModeler : IDisposable
             IReadOnlyList<(string Id, double? Value)> variables = BindSketchVariables(sketch.Entity, dims!, constraints);
             SketchConstraintState? constraintsState = ReadConstraintsState(sketch);
             SketchUpdateResult withVariables = result with { Dimensions = variables, ConstraintsState = constraintsState };
-            withVariables.Notes = constraintsState is SketchConstraintState.Under
+            withVariables = withVariables with { Notes = constraintsState is SketchConstraintState.Under
                 ? [.. result.Notes, .. notes]
-                : result.Notes;
+                : result.Notes };
             result = withVariables;
         }
 
@@ -413,12 +413,12 @@ public sealed partial class PartModeler : IDisposable
         bool toObject = throughAll || untilFace.HasValue;
         if (!toObject)
         {
-            depth = depth with { Value = Resolve(part, depth, "depth") };
+            depth = depth with { Value = FeatureParameterBinder.Resolve(part, depth, "depth") };
         }
 
         // The wall thickness is always resolved. A value of 0 means no thin wall, and a negative
         // value is rejected.
-        thinThickness = thinThickness with { Value = Resolve(part, thinThickness, "thinThickness") };
+        thinThickness = thinThickness with { Value = FeatureParameterBinder.Resolve(part, thinThickness, "thinThickness") };
         if (!toObject)
         {
             report?.SetResolvedDepth(depth.Value);
@@ -524,7 +524,7 @@ public sealed partial class PartModeler : IDisposable
         CloseSketchCore(sketchId, sketch);
         using ComScope g = new();
         ksPart part = g.Own<ksPart>(GetTopPart());
-        resolved = resolved with { Value = Resolve(part, resolved, "angle") };
+        resolved = resolved with { Value = FeatureParameterBinder.Resolve(part, resolved, "angle") };
         if (resolved.Value <= 0d || resolved.Value > 360d)
         {
             throw new ArgumentOutOfRangeException(nameof(angle), $"Угол вращения должен быть в (0; 360], а {resolved} дало {resolved.Value:G6}.");
@@ -536,7 +536,7 @@ public sealed partial class PartModeler : IDisposable
         {
             ksCutRotatedDefinition definition = g.Own<object>(entity.GetDefinition()) as ksCutRotatedDefinition
                 ?? throw new InvalidOperationException("GetDefinition() выреза вращением вернул не ksCutRotatedDefinition.");
-            definition.directionType = (short)Direction_Type.dtNormal;
+            definition.directionType = (short)Direction(forward);
             // The thin wall is always turned off for revolution, whether it is a boss or a cut.
             definition.SetThinParam(false, (short)Direction_Type.dtNormal, 0d, 0d);
             definition.SetSideParam(forward, resolved.Value);
@@ -546,7 +546,7 @@ public sealed partial class PartModeler : IDisposable
         {
             ksBossRotatedDefinition definition = g.Own<object>(entity.GetDefinition()) as ksBossRotatedDefinition
                 ?? throw new InvalidOperationException("GetDefinition() вращения вернул не ksBossRotatedDefinition.");
-            definition.directionType = (short)Direction_Type.dtNormal;
+            definition.directionType = (short)Direction(forward);
             // For a boss, the toroid shape flag is set to false.
             definition.toroidShapeType = false;
             definition.SetThinParam(false, (short)Direction_Type.dtNormal, 0d, 0d);
@@ -559,7 +559,7 @@ public sealed partial class PartModeler : IDisposable
             throw new InvalidOperationException("Create() операции вращения вернул FALSE." + SketchContourCheck.DiagnoseRevolve(sketchId, TryScanContour(sketch), cut));
         }
 
-        LinkCreatedFeature(part, entity, [("Угол 1", resolved)], report);
+        LinkCreatedFeature(part, entity, [(forward ? "Угол 1" : "Угол 2", resolved)], report);
         return RegisterOwned(entity, g);
     }
 }

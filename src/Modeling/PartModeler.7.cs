@@ -26,7 +26,7 @@ public sealed partial class PartModeler
             ksPart part = com.Own(GetTopPart());
             // The parameter is resolved against the part before the edges are picked, so a bad
             // expression fails before any selection work is done.
-            distance = distance with { Value = Resolve(part, distance, nameof(distance)) };
+            distance = distance with { Value = FeatureParameterBinder.Resolve(part, distance, nameof(distance)) };
             List<PickedEdge> picked = RequireEdges(part, edgeIndices, com);
             return CreateChamfer(part, picked, distance, name, report);
         });
@@ -44,7 +44,7 @@ public sealed partial class PartModeler
             ksPart part = com.Own(GetTopPart());
             // Same order as the index overload: resolve the distance first, then find the edges at
             // the given points.
-            distance = distance with { Value = Resolve(part, distance, nameof(distance)) };
+            distance = distance with { Value = FeatureParameterBinder.Resolve(part, distance, nameof(distance)) };
             List<PickedEdge> picked = RequireEdgesAt(part, points, com);
             return CreateChamfer(part, picked, distance, name, report);
         });
@@ -62,7 +62,7 @@ public sealed partial class PartModeler
             ksPart part = com.Own(GetTopPart());
             // Only Value is replaced; the rest of the input is kept so the general path can still
             // link the fillet to the named parameter.
-            radius = radius with { Value = Resolve(part, radius, nameof(radius)) };
+            radius = radius with { Value = FeatureParameterBinder.Resolve(part, radius, nameof(radius)) };
             List<PickedEdge> picked = RequireEdges(part, edgeIndices, com);
             return CreateFillet(part, picked, radius, name, report);
         });
@@ -78,7 +78,7 @@ public sealed partial class PartModeler
         {
             using var com = new ComScope();
             ksPart part = com.Own(GetTopPart());
-            radius = radius with { Value = Resolve(part, radius, nameof(radius)) };
+            radius = radius with { Value = FeatureParameterBinder.Resolve(part, radius, nameof(radius)) };
             List<PickedEdge> picked = RequireEdgesAt(part, points, com);
             return CreateFillet(part, picked, radius, name, report);
         });
@@ -104,7 +104,7 @@ public sealed partial class PartModeler
             ksPart part = com.Own(GetTopPart());
             // The thickness is checked only after resolving, because an expression or parameter
             // can evaluate to zero, a negative number or NaN.
-            thickness = thickness with { Value = Resolve(part, thickness, nameof(thickness)) };  // толщина может быть параметром
+            thickness = thickness with { Value = FeatureParameterBinder.Resolve(part, thickness, nameof(thickness)) };  // толщина может быть параметром
             // A NaN thickness also fails here, because NaN <= 0 is false; it is then passed on to
             // the shell definition.
             if (thickness.Value <= 0)
@@ -160,8 +160,8 @@ public sealed partial class PartModeler
             ksPart part = com.Own(GetTopPart());
             // The part and its parameters are taken only after the sketch is closed, since Resolve
             // works on the part document.
-            thickness = thickness with { Value = Resolve(part, thickness, nameof(thickness)) };  // только после закрытия эскиза
-            angle = angle with { Value = Resolve(part, angle, nameof(angle)) };
+            thickness = thickness with { Value = FeatureParameterBinder.Resolve(part, thickness, nameof(thickness)) };  // только после закрытия эскиза
+            angle = angle with { Value = FeatureParameterBinder.Resolve(part, angle, nameof(angle)) };
             SketchGeometry.RequirePositive(thickness.Value, nameof(thickness));
             // The angle may be zero or negative; only NaN and infinity are rejected.
             if (!double.IsFinite(angle.Value))
@@ -217,11 +217,11 @@ public sealed partial class PartModeler
             List<ksEntity> refs = picked.Select(RequireFeature).ToList();
             using var com = new ComScope();
             ksPart part = com.Own(GetTopPart());
-            count = count with { Value = Resolve(part, count, nameof(count)) };  // count/step могут быть параметрами
+            count = count with { Value = FeatureParameterBinder.Resolve(part, count, nameof(count)) };  // count/step могут быть параметрами
             // The count is turned into an int only after resolving; PatternCount applies its own
             // range rules to the resolved value.
             int total = PatternCount(count);
-            step = step with { Value = Resolve(part, step, nameof(step)) };
+            step = step with { Value = FeatureParameterBinder.Resolve(part, step, nameof(step)) };
             // The step must be positive; the direction comes only from the chosen axis.
             SketchGeometry.RequirePositive(step.Value, nameof(step));
             ksEntity axisEntity = com.Own(part.GetDefaultEntity((short)CoordinateAxes.ToObj3dType(axis))) as ksEntity
@@ -269,9 +269,9 @@ public sealed partial class PartModeler
             List<ksEntity> refs = picked.Select(RequireFeature).ToList();
             using var com = new ComScope();
             ksPart part = com.Own(GetTopPart());
-            count = count with { Value = Resolve(part, count, nameof(count)) };  // count/step могут быть параметрами
+            count = count with { Value = FeatureParameterBinder.Resolve(part, count, nameof(count)) };  // count/step могут быть параметрами
             int total = PatternCount(count);
-            step = step with { Value = Resolve(part, step, nameof(step)) };
+            step = step with { Value = FeatureParameterBinder.Resolve(part, step, nameof(step)) };
             SketchGeometry.RequirePositive(step.Value, nameof(step));
             ksEntity axisEntity = com.Own(part.GetDefaultEntity((short)CoordinateAxes.ToObj3dType(axis))) as ksEntity
                                   ?? throw new InvalidOperationException("Не удалось получить координатную ось.");
@@ -385,7 +385,7 @@ public sealed partial class PartModeler
             }
             using var com = new ComScope();
             ksPart part = com.Own(GetTopPart());
-            angle = angle with { Value = Resolve(part, angle, nameof(angle)) };  // угол может быть параметром
+            angle = angle with { Value = FeatureParameterBinder.Resolve(part, angle, nameof(angle)) };  // угол может быть параметром
             // RequireDraftAngle checks the resolved value, since the angle can come from a
             // parameter.
             SketchGeometry.RequireDraftAngle(angle.Value, nameof(angle));

@@ -15,7 +15,7 @@ public sealed partial class PartModeler
         BasePlane basePlane, ParameterInput angle, AuxPlaneAxis axis, string? name = null,
         CancellationToken ct = default, FeatureLinkReport? report = null) =>
         _dispatcher.InvokeAsync(
-            () => OpenAnglePlaneSketchOnSta(basePlane, angle, axis, name, report), ct);
+            () => CreateSketchOnAngledPlane(axis, basePlane, angle, name, report), ct);
 
     /// <summary>Ось плоскости под углом: базовая ось детали или прямолинейное ребро по индексу.</summary>
     private static ksEntity AxisEntity(ksPart part, AuxPlaneAxis axis)

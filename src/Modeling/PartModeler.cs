@@ -61,6 +61,7 @@ public sealed partial class PartModeler : IDisposable
     {
         _session = session ?? throw new ArgumentNullException(nameof(session));
         _dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
+        _guard = new ExclusiveGuard(_dispatcher);
     }
 
     /// <summary>Освободить все «живые» объекты построения и начать новую инкарнацию сессии (§190).</summary>
@@ -476,8 +477,8 @@ public sealed partial class PartModeler : IDisposable
         string? name = null, CancellationToken ct = default, FeatureLinkReport? report = null,
         int? untilFace = null) =>
         _dispatcher.InvokeAsync(
-            () => ExtrudeOnSta(sketchId, depth, cut, forward, draftAngle, throughAll, thinThickness, thinSide,
-                name, report, untilFace), ct);
+            () => Extrude(sketchId, depth, cut, forward, draftAngle, thinThickness, thinSide,
+                untilFace, throughAll, name, report), ct);
 
     /// <summary>Глубина «до поверхности» в направлении <paramref name="forward"/>: грань задаётся объектом глубины.</summary>
     private static void SetUntilFace(

@@ -269,7 +269,7 @@ public sealed class PrimitiveService
     private static ParameterInput Resolve(ksPart part, ParameterInput input, string parameter)
     {
         var resolved = input;
-        resolved.Value = FeatureParameterBinder.Resolve(part, input, parameter);
+        resolved = resolved with { Value = FeatureParameterBinder.Resolve(part, input, parameter) };
         return resolved;
     }
 

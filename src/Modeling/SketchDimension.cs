@@ -58,7 +58,7 @@ public sealed record SketchDimension(
             : Kind switch
             {
                 SketchDimensionKind.Coincident =>
-                    $"{Target} {(To.Ref is SketchRef.Endpoint or SketchRef.Origin || To.Point is SketchPointKind.Curve ? "на" : "совпадает с")} {To}",
+                    $"{Target} {(To.Ref is SketchRef.XAxis or SketchRef.YAxis || To.Point is SketchPointKind.Curve ? "на" : "совпадает с")} {To}",
                 SketchDimensionKind.Tangent => $"{Target} касается {To}",
                 SketchDimensionKind.Symmetric =>
                     $"{Target} и {To} симметричны относительно оси {(Axis == SketchRef.XAxis ? "X" : "Y")}",

@@ -247,7 +247,7 @@ public static class SketchDimensions
             var axis = ParseRef(d.To.Ref, where, "to.ref", origin: false);
             if (first.Kind == SketchEntityKind.Rectangle)
                 throw new ArgumentException($"{where}: angle на стороне прямоугольника не задаётся — его стороны параллельны осям. Наклонная сторона — ломаная (polyline) или отрезок.", "dimensions");
-            var side = new SketchAnchor(d.Entity, ResolveSegment(first, SketchDimensionKind.Angle, d.Segment, where, d.Entity));
+            var side = new SketchAnchor(d.Entity, ResolveSegment(first, SketchDimensionKind.Angle, d.Segment, where, d.Entity), null);
             return new SketchDimension(SketchDimensionKind.Angle, side, SketchAnchor.Of(axis), value);
         }
         if (d.To.Entity is not { } secondIndex)
@@ -255,8 +255,8 @@ public static class SketchDimensions
         var second = Entity(entities, secondIndex, where + ".to");
         if (first.Kind == SketchEntityKind.Rectangle || second.Kind == SketchEntityKind.Rectangle)
             throw new ArgumentException($"{where}: angle на стороне прямоугольника не задаётся — его углы прямые. Нужна наклонная сторона — нарисуйте контур ломаной (polyline) или отрезками.", "dimensions");
-        var a = new SketchAnchor(d.Entity, ResolveSegment(first, SketchDimensionKind.Angle, d.Segment, where, d.Entity));
-        var b = new SketchAnchor(secondIndex, ResolveSegment(second, SketchDimensionKind.Angle, d.To.Segment, where + ".to", secondIndex));
+        var a = new SketchAnchor(d.Entity, ResolveSegment(first, SketchDimensionKind.Angle, d.Segment, where, d.Entity), null);
+        var b = new SketchAnchor(secondIndex, ResolveSegment(second, SketchDimensionKind.Angle, d.To.Segment, where + ".to", secondIndex), null);
         if (a == b)
             throw new ArgumentException($"{where}: угол отрезка {a} с самим собой.", "dimensions");
         return new SketchDimension(SketchDimensionKind.Angle, a, b, value);

@@ -23,6 +23,9 @@ public static class SketchGeometry
             $"Неизвестное направление ребра: '{side}'. Ожидается left|right|up|down.", nameof(side)),
     };
 
+    /// <summary>Проверка стороны ребра: принимает то же, что <see cref="RibSide"/>, иначе — ArgumentException.</summary>
+    public static void RequireSide(string? side) => _ = RibSide(side);
+
     public static void RequirePositive(double value, string paramName)
     {
         // Written as !(value > 0) so that NaN is rejected too.

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Kompas.Mcp.Core.Json;
-using Kompas.Mcp.Core.Kompas;
 
 namespace Kompas.Mcp.Core.Modeling;
 

@@ -94,7 +94,7 @@ public sealed record Drawing2dContent(
 
         // Text or anchor takes precedence; the geometry box is shown only when neither is set.
         if (parts.Count > 0) return string.Join(" ", parts);
-        return d.Gabarit is not { } box ? "габарит не снят" : $"X {F(box.Left)}…{F(box.Right)}, Y {F(box.Top)}…{F(box.Bottom)}";
+        return d.Gabarit is not { } box ? "габарит не снят" : $"X {F(box.X0)}…{F(box.X1)}, Y {F(box.Y0)}…{F(box.Y1)}";
     }
 
     // Число под произнесение.

@@ -45,10 +45,10 @@ public static class InspectionJson
                 ["type"] = f.Type,
                 ["area"] = Round(f.Area, 2),
             };
-            if (f.Normal is { } normal) node["normal"] = Vector(normal.nx, normal.ny, normal.nz);
-            if (f.Center is { } center) node["center"] = Vector(center.x, center.y, center.z);
+            if (f.Normal is { } normal) node["normal"] = Vector(normal.X, normal.Y, normal.Z);
+            if (f.Center is { } center) node["center"] = Vector(center.X, center.Y, center.Z);
             if (f.PointOnFace is { } point)
-                node["pointOnFace"] = Vector(point.x, point.y, point.z);
+                node["pointOnFace"] = Vector(point.X, point.Y, point.Z);
             if (f.Radius is { } r) node["radius"] = Round(r, 2);
             if (f.Axis is { } axis) node["axis"] = Axis(axis);
             list.Add(node);
@@ -80,9 +80,9 @@ public static class InspectionJson
         if (unavailable.Count > 0) node["unavailable"] = unavailable;
         if (f.Radius is { } r) node["radius"] = Round(r, 2);
 
-        if (f.Normal is { } normal) node["normal"] = Vector(normal.nx, normal.ny, normal.nz);
-        if (f.Center is { } center) node["center"] = Vector(center.x, center.y, center.z);
-        if (f.PointOnFace is { } point) node["pointOnFace"] = Vector(point.x, point.y, point.z);
+        if (f.Normal is { } normal) node["normal"] = Vector(normal.X, normal.Y, normal.Z);
+        if (f.Center is { } center) node["center"] = Vector(center.X, center.Y, center.Z);
+        if (f.PointOnFace is { } point) node["pointOnFace"] = Vector(point.X, point.Y, point.Z);
         if (f.Axis is { } axis) node["axis"] = Axis(axis);
         return node;
     }
@@ -90,8 +90,8 @@ public static class InspectionJson
     private static JsonObject Axis(FaceAxis a) =>
         new()
         {
-            ["point"] = Vector(a.Point.x, a.Point.y, a.Point.z),
-            ["direction"] = Vector(a.Direction.x, a.Direction.y, a.Direction.z),
+            ["point"] = Vector(a.Point.X, a.Point.Y, a.Point.Z),
+            ["direction"] = Vector(a.Direction.X, a.Direction.Y, a.Direction.Z),
         };
 
     /// <summary>
@@ -125,8 +125,8 @@ public static class InspectionJson
                 ["type"] = e.Type,
                 ["length"] = Round(e.Length, 2),
             };
-            if (e.Start is { } s) node["start"] = Vector(s.x, s.y, s.z);
-            if (e.End is { } end) node["end"] = Vector(end.x, end.y, end.z);
+            if (e.Start is { } s) node["start"] = Vector(s.X, s.Y, s.Z);
+            if (e.End is { } end) node["end"] = Vector(end.X, end.Y, end.Z);
             if (e.Convexity is { } convexity) node["convexity"] = convexity;
             if (e.FacesAngle is { } angle) node["facesAngle"] = Round(angle, 2);
             list.Add(node);
@@ -152,13 +152,13 @@ public static class InspectionJson
 
         if (e.AdjacentFace1 is { } f1) node["adjacentFace1"] = f1;
         if (e.AdjacentFace2 is { } f2) node["adjacentFace2"] = f2;
-        if (e.Start is { } s) node["start"] = Vector(s.x, s.y, s.z);
-        if (e.End is { } end) node["end"] = Vector(end.x, end.y, end.z);
+        if (e.Start is { } s) node["start"] = Vector(s.X, s.Y, s.Z);
+        if (e.End is { } end) node["end"] = Vector(end.X, end.Y, end.Z);
         if (e.Radius is { } r) node["radius"] = Round(r, 3);
-        if (e.Center is { } c) node["center"] = Vector(c.x, c.y, c.z);
+        if (e.Center is { } c) node["center"] = Vector(c.X, c.Y, c.Z);
         // Direction components keep six digits. At the default three, a component such as 0.0004
         // would print as 0.
-        if (e.Axis is { } axis) node["axis"] = Vector(axis.ax, axis.ay, axis.az, digits: 6);
+        if (e.Axis is { } axis) node["axis"] = Vector(axis.X, axis.Y, axis.Z, digits: 6);
         return node;
     }
 
@@ -180,11 +180,11 @@ public static class InspectionJson
 
         if (MeasureRelations.Describe(m.Relation) is { } relation) node["relation"] = relation;
 
-        if (m.MinPoint1 is { } p1) node["minPoint1"] = Vector(p1.x, p1.y, p1.z);
-        if (m.MinPoint2 is { } p2) node["minPoint2"] = Vector(p2.x, p2.y, p2.z);
+        if (m.MinPoint1 is { } p1) node["minPoint1"] = Vector(p1.X, p1.Y, p1.Z);
+        if (m.MinPoint2 is { } p2) node["minPoint2"] = Vector(p2.X, p2.Y, p2.Z);
 
         if (MeasureContact.Point(m) is { } contact)
-            node["contactPoint"] = Vector(contact.x, contact.y, contact.z);
+            node["contactPoint"] = Vector(contact.X, contact.Y, contact.Z);
 
         var notes = MeasureText.Notes(m);
         if (notes.Count > 0)
@@ -199,15 +199,15 @@ public static class InspectionJson
         if (m.MaxDistance is { } max)
         {
             node["maxDistance"] = Round(max, digits: 3);
-            if (m.MaxPoint1 is { } q1) node["maxPoint1"] = Vector(q1.x, q1.y, q1.z);
-            if (m.MaxPoint2 is { } q2) node["maxPoint2"] = Vector(q2.x, q2.y, q2.z);
+            if (m.MaxPoint1 is { } q1) node["maxPoint1"] = Vector(q1.X, q1.Y, q1.Z);
+            if (m.MaxPoint2 is { } q2) node["maxPoint2"] = Vector(q2.X, q2.Y, q2.Z);
         }
 
         if (m.NormalDistance is { } normal)
         {
             node["normalDistance"] = Round(normal, digits: 3);
-            if (m.NormalPoint1 is { } n1) node["normalPoint1"] = Vector(n1.x, n1.y, n1.z);
-            if (m.NormalPoint2 is { } n2) node["normalPoint2"] = Vector(n2.x, n2.y, n2.z);
+            if (m.NormalPoint1 is { } n1) node["normalPoint1"] = Vector(n1.X, n1.Y, n1.Z);
+            if (m.NormalPoint2 is { } n2) node["normalPoint2"] = Vector(n2.X, n2.Y, n2.Z);
         }
 
         // The angle is written only when AngleValid is set, so a default 0 is never reported as a
@@ -314,9 +314,9 @@ public static class InspectionJson
                 if (b.Box is { } bb)
                     node["box"] = new JsonObject
                     {
-                        ["minX"] = Round(bb.minX, 2), ["minY"] = Round(bb.minY, 2),
-                        ["minZ"] = Round(bb.minZ, 2), ["maxX"] = Round(bb.maxX, 2),
-                        ["maxY"] = Round(bb.maxY, 2), ["maxZ"] = Round(bb.maxZ, 2),
+                        ["minX"] = Round(bb.X1, 2), ["minY"] = Round(bb.Y1, 2),
+                        ["minZ"] = Round(bb.Z1, 2), ["maxX"] = Round(bb.X2, 2),
+                        ["maxY"] = Round(bb.Y2, 2), ["maxZ"] = Round(bb.Z2, 2),
                     };
                 bodies.Add(node);
             }
@@ -607,24 +607,24 @@ public static class InspectionJson
         var node = new JsonObject
         {
             ["units"] = "kg*mm^2",
-            ["centralJx"] = Round(i.Central.jx, 4),
-            ["centralJy"] = Round(i.Central.jy, 4),
-            ["centralJz"] = Round(i.Central.jz, 4),
-            ["centralJxy"] = Round(i.CentralProducts.jxy, 4),
-            ["centralJxz"] = Round(i.CentralProducts.jxz, 4),
-            ["centralJyz"] = Round(i.CentralProducts.jyz, 4),
-            ["aboutOriginJx"] = Round(i.AboutOrigin.jx, 4),
-            ["aboutOriginJy"] = Round(i.AboutOrigin.jy, 4),
-            ["aboutOriginJz"] = Round(i.AboutOrigin.jz, 4),
-            ["principalJ1"] = Round(i.Principal.j1, 4),
-            ["principalJ2"] = Round(i.Principal.j2, 4),
-            ["principalJ3"] = Round(i.Principal.j3, 4),
+            ["centralJx"] = Round(i.Central.Item1, 4),
+            ["centralJy"] = Round(i.Central.Item2, 4),
+            ["centralJz"] = Round(i.Central.Item3, 4),
+            ["centralJxy"] = Round(i.CentralProducts.Item1, 4),
+            ["centralJxz"] = Round(i.CentralProducts.Item2, 4),
+            ["centralJyz"] = Round(i.CentralProducts.Item3, 4),
+            ["aboutOriginJx"] = Round(i.AboutOrigin.Item1, 4),
+            ["aboutOriginJy"] = Round(i.AboutOrigin.Item2, 4),
+            ["aboutOriginJz"] = Round(i.AboutOrigin.Item3, 4),
+            ["principalJ1"] = Round(i.Principal.Item1, 4),
+            ["principalJ2"] = Round(i.Principal.Item2, 4),
+            ["principalJ3"] = Round(i.Principal.Item3, 4),
             ["gyrationRadiusMm"] = Round(i.GyrationRadius, 4),
         };
         // Principal axis directions use six digits for the same reason as edge axes.
-        if (i.Axis1 is { } p1) node["principalAxis1"] = Vector(p1.ax, p1.ay, p1.az, 6);
-        if (i.Axis2 is { } p2) node["principalAxis2"] = Vector(p2.ax, p2.ay, p2.az, 6);
-        if (i.Axis3 is { } p3) node["principalAxis3"] = Vector(p3.ax, p3.ay, p3.az, 6);
+        if (i.Axis1 is { } p1) node["principalAxis1"] = Vector(p1.Item1, p1.Item2, p1.Item3, 6);
+        if (i.Axis2 is { } p2) node["principalAxis2"] = Vector(p2.Item1, p2.Item2, p2.Item3, 6);
+        if (i.Axis3 is { } p3) node["principalAxis3"] = Vector(p3.Item1, p3.Item2, p3.Item3, 6);
         return node;
     }
 

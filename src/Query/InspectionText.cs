@@ -464,35 +464,35 @@ public static partial class InspectionText
         if ((sections & ModelSections.Box) != 0 && d.Box is { } b)
         {
             sb.AppendLine(FormattableString.Invariant(
-                $"Габарит (Д×Ш×В): {b.SizeX:F2} × {b.SizeY:F2} × {b.SizeZ:F2} мм "
-                + $"[X {b.MinX:F2}…{b.MaxX:F2}; Y {b.MinY:F2}…{b.MaxY:F2}; Z {b.MinZ:F2}…{b.MaxZ:F2}]"));
+                $"Габарит (Д×Ш×В): {b.SizeX:F2} × {b.SizeY:F2} × {b.SizeZ:F2} мм ")
+                + FormattableString.Invariant($"[X {b.MinX:F2}…{b.MaxX:F2}; Y {b.MinY:F2}…{b.MaxY:F2}; Z {b.MinZ:F2}…{b.MaxZ:F2}]"));
         }
         if ((sections & ModelSections.Mass) != 0 && d.Mass is { } m)
         {
             sb.AppendLine(FormattableString.Invariant(
-                $"МЦХ: объём {m.Volume:F1} мм³, масса {m.Mass * 1000:F2} г, площадь {m.Area:F1} мм², "
-                + $"центр масс ({m.CenterX:F2}, {m.CenterY:F2}, {m.CenterZ:F2})"));
+                $"МЦХ: объём {m.Volume:F1} мм³, масса {m.Mass * 1000:F2} г, площадь {m.Area:F1} мм², ")
+                + FormattableString.Invariant($"центр масс ({m.CenterX:F2}, {m.CenterY:F2}, {m.CenterZ:F2})"));
             if (m.Inertia is { } i)
             {
                 sb.AppendLine(FormattableString.Invariant(
-                    $"  моменты инерции, кг·мм²: центральные (оси через центр масс ∥ мировым) "
-                    + $"Jx {i.Central.Jx:F3}, Jy {i.Central.Jy:F3}, Jz {i.Central.Jz:F3}; "
-                    + $"центробежные Jxy {i.CentralProducts.Jxy:F3}, Jxz {i.CentralProducts.Jxz:F3}, "
-                    + $"Jyz {i.CentralProducts.Jyz:F3}"));
+                    $"  моменты инерции, кг·мм²: центральные (оси через центр масс ∥ мировым) ")
+                    + FormattableString.Invariant($"Jx {i.Central.Item1:F3}, Jy {i.Central.Item2:F3}, Jz {i.Central.Item3:F3}; ")
+                    + FormattableString.Invariant($"центробежные Jxy {i.CentralProducts.Item1:F3}, Jxz {i.CentralProducts.Item2:F3}, ")
+                    + FormattableString.Invariant($"Jyz {i.CentralProducts.Item3:F3}"));
                 sb.AppendLine(FormattableString.Invariant(
-                    $"  относительно мировых осей через начало координат: "
-                    + $"Jx {i.AboutOrigin.Jx:F3}, Jy {i.AboutOrigin.Jy:F3}, Jz {i.AboutOrigin.Jz:F3}"));
+                    $"  относительно мировых осей через начало координат: ")
+                    + FormattableString.Invariant($"Jx {i.AboutOrigin.Item1:F3}, Jy {i.AboutOrigin.Item2:F3}, Jz {i.AboutOrigin.Item3:F3}"));
                 // Append, not AppendLine, keeps the principal moments and the optional axes on one
                 // line; the AppendLine below closes it.
                 sb.Append(FormattableString.Invariant(
-                    $"  главные центральные: J1 {i.Principal.J1:F3}, J2 {i.Principal.J2:F3}, J3 {i.Principal.J3:F3}"));
+                    $"  главные центральные: J1 {i.Principal.Item1:F3}, J2 {i.Principal.Item2:F3}, J3 {i.Principal.Item3:F3}"));
                 // Principal axes are printed only when all three were read; a partial set is left
                 // out rather than shown incomplete.
                 if (i.Axis1 is { } a1 && i.Axis2 is { } a2 && i.Axis3 is { } a3)
                 {
                     sb.Append(FormattableString.Invariant(
-                        $"; оси ({a1.X:F4}, {a1.Y:F4}, {a1.Z:F4}), ({a2.X:F4}, {a2.Y:F4}, {a2.Z:F4}), "
-                        + $"({a3.X:F4}, {a3.Y:F4}, {a3.Z:F4})"));
+                        $"; оси ({a1.Item1:F4}, {a1.Item2:F4}, {a1.Item3:F4}), ({a2.Item1:F4}, {a2.Item2:F4}, {a2.Item3:F4}), ")
+                        + FormattableString.Invariant($"({a3.Item1:F4}, {a3.Item2:F4}, {a3.Item3:F4})"));
                 }
                 sb.AppendLine();
             }
@@ -602,8 +602,8 @@ public static partial class InspectionText
             if (b.Box is { } box)
             {
                 return head + FormattableString.Invariant(
-                    $", габарит X {box.MinX:F2}…{box.MaxX:F2}, Y {box.MinY:F2}…{box.MaxY:F2}, "
-                    + $"Z {box.MinZ:F2}…{box.MaxZ:F2}");
+                    $", габарит X {box.X1:F2}…{box.X2:F2}, Y {box.Y1:F2}…{box.Y2:F2}, ")
+                    + FormattableString.Invariant($"Z {box.Z1:F2}…{box.Z2:F2}");
             }
             return head;
         });

@@ -1,5 +1,3 @@
-using Kompas.Mcp.Core.Measure;
-
 namespace Kompas.Mcp.Core.Query;
 
 /// <summary>

@@ -26,8 +26,8 @@ public static class MeasureText
         {
             sb.Append(Inv($"  максимальное расстояние: {max:F3} мм"));
             if (m.MaxPoint1 is { } c1 && m.MaxPoint2 is { } c2)
-                sb.Append(Inv($", между точками ({c1.X:F3}, {c1.Y:F3}, {c1.Z:F3}) и " +
-                              $"({c2.X:F3}, {c2.Y:F3}, {c2.Z:F3})"));
+                sb.Append(Inv($", между точками ({c1.X:F3}, {c1.Y:F3}, {c1.Z:F3}) и ") +
+                          Inv($"({c2.X:F3}, {c2.Y:F3}, {c2.Z:F3})"));
             sb.AppendLine();
         }
         if (m.NormalDistance is { } norm)

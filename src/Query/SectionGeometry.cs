@@ -156,6 +156,47 @@ public static class SectionGeometry
         return missed + Refine(curve, p1, onCurve, depth - 1, tolerance, interior);
     }
 
+    /// <summary>Отрезок, по которому плоскость режет треугольник p0-p1-p2; false — треугольник плоскость не пересекает.</summary>
+    /// <remarks>Отрезок a→b направлен по обходу треугольника (вдоль нормаль треугольника × нормаль плоскости), поэтому
+    /// контур одного замкнутого тела собирается с одним знаком площади, а контур полости — с обратным.</remarks>
+    public static bool TrySlice(SectionPlane plane, Point3d p0, Point3d p1, Point3d p2, double eps, out Point3d a, out Point3d b)
+    {
+        a = default;
+        b = default;
+        // Distances closer than eps are snapped to zero, so a mesh vertex lying on the plane counts
+        // as on the non-positive side and is crossed by exactly one of its edges.
+        double s0 = Snap(plane.Side(p0), eps), s1 = Snap(plane.Side(p1), eps), s2 = Snap(plane.Side(p2), eps);
+        Span<Point3d> hits = stackalloc Point3d[2];
+        int n = 0;
+        Cross(p0, p1, s0, s1, plane, hits, ref n);
+        Cross(p1, p2, s1, s2, plane, hits, ref n);
+        Cross(p2, p0, s2, s0, plane, hits, ref n);
+        if (n < 2)
+            return false;
+
+        // A triangle that only touches the plane at one vertex gives two equal hits, which is no
+        // segment at all.
+        var d = Sub(hits[1], hits[0]);
+        if (Length(d) <= 0)
+            return false;
+
+        // The segment is oriented along (triangle normal) × (plane normal): for a closed surface
+        // with consistent winding this makes every outline of one body run the same way round.
+        var u = Sub(p1, p0);
+        var v = Sub(p2, p0);
+        var normal = new Point3d(u.Y * v.Z - u.Z * v.Y, u.Z * v.X - u.X * v.Z, u.X * v.Y - u.Y * v.X);
+        // Cross with the unit axis e_k of the plane normal: (N × e_k) keeps the two other components.
+        var along = plane.NormalIndex switch
+        {
+            0 => new Point3d(0, normal.Z, -normal.Y),
+            1 => new Point3d(-normal.Z, 0, normal.X),
+            _ => new Point3d(normal.Y, -normal.X, 0)
+        };
+        var forward = d.X * along.X + d.Y * along.Y + d.Z * along.Z >= 0;
+        (a, b) = forward ? (hits[0], hits[1]) : (hits[1], hits[0]);
+        return true;
+    }
+
     private static double Snap(double s, double eps) => Math.Abs(s) < eps ? 0 : s;
 
     /// <summary>Точка пересечения отрезка p→q с плоскостью через знаковые расстояния; в hits попадает не больше двух точек.</summary>

@@ -57,7 +57,7 @@ public static class SectionText
         // section.
         if (r.Bodies.Count > 1)
         {
-            sb.AppendLine("  по телам: " + string.Join(", ", r.Bodies.Select(x => Inv($"[{x.index}] {x.area:F3} мм²"))));
+            sb.AppendLine("  по телам: " + string.Join(", ", r.Bodies.Select(x => Inv($"[{x.Index}] {x.Area:F3} мм²"))));
         }
         foreach (var note in Notes(r))
         {

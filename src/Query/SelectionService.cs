@@ -73,12 +73,12 @@ public sealed class SelectionService
             }
             finally
             {
-                Marshal.ReleaseComObject(manager);
+                Interop.ComHelper.Release(manager);
             }
         }
         finally
         {
-            Marshal.ReleaseComObject(document);
+            Interop.ComHelper.Release(document);
         }
     }
 

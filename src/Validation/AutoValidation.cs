@@ -61,7 +61,7 @@ public sealed class AutoValidation
 		{
 			// ensureBox — коробка только если операция её запросит.
 			return await _validation.ReadStateAsync(
-				expectation.NeedsBox, ct, needFaces: expectation.NeedsFaces).ConfigureAwait(false);
+				expectation.NeedsBox, ct, withFaces: expectation.NeedsFaces).ConfigureAwait(false);
 		}
 		catch
 		{
@@ -98,7 +98,7 @@ public sealed class AutoValidation
 		{
 			// ensureBox — коробка нужна только если операция её запросит.
 			(errors, after) = await _validation.ValidatePartWithStateAsync(
-				expectation?.NeedsBox ?? false, ct, needFaces: expectation?.NeedsFaces ?? false)
+				expectation?.NeedsBox ?? false, ct, withFaces: expectation?.NeedsFaces ?? false)
 				.ConfigureAwait(false);
 		}
 		catch (Exception ex)

@@ -17,7 +17,7 @@ public partial interface IDocuments
     IKompasDocument? Add(DocumentTypeEnum type, bool visible);
     IKompasDocument? Open(string path, bool visible, bool readOnly);
     int Count { get; }
-    object? this[object index] { get; }
+    IKompasDocument? this[object index] { get; }
 }
 
 /// <summary>Документ.</summary>

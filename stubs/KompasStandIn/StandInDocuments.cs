@@ -24,7 +24,7 @@ internal sealed partial class StandInDocuments(StandInApplication app) : IDocume
 
     public int Count => app.Open.Count;
 
-    public object? this[object index] => app.Open[Convert.ToInt32(index)];
+    public IKompasDocument? this[object index] => app.Open[Convert.ToInt32(index)];
 
     public IKompasDocument? Add(DocumentTypeEnum type, bool visible)
     {

@@ -377,7 +377,7 @@ internal sealed class StandInRadialDimension(StandInView view) : StandInCircular
 }
 
 /// <summary>Угловой размер: вершина, точки на сторонах, положение дуги.</summary>
-internal sealed class StandInAngleDimension(StandInView view) : StandInDimension(view, 4), IAngleDimension
+internal sealed partial class StandInAngleDimension(StandInView view) : StandInDimension(view, 4), IAngleDimension
 {
     public double Xc { get => P[0]; set => P[0] = value; }
     public double Yc { get => P[1]; set => P[1] = value; }

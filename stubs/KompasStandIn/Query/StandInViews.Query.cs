@@ -1,0 +1,16 @@
+// Подставной КОМПАС-3D: простая модель в процессе сервера, а не САПР. Часть осмотра чертежа: вид по
+// порядковому номеру — в том же порядке (по возрастанию номера), в каком виды перечисляются.
+using KompasAPI7;
+
+namespace KompasStandIn;
+
+internal sealed partial class StandInViews
+{
+    public ViewsViewIndexer View => new(this);
+
+    public IView? get_View(int index)
+    {
+        var ordered = Items.OrderBy(v => v.Number).ToList();
+        return index >= 0 && index < ordered.Count ? ordered[index] : null;
+    }
+}
