@@ -86,6 +86,17 @@ public sealed class KompasServices : IDisposable
     /// <summary>Сброс хендлов построения при смене документа (afterSwitch); вызывается в потоке диспетчера.</summary>
     public Action AfterSwitch => Modeler.ResetOnSta;
 
+    /// <summary>
+    /// Правка детали под авто-проверкой: снимок до (если есть ожидание), правка, затем сводка построения и вердикт
+    /// ожидания дописываются к её ответу.
+    /// </summary>
+    public async Task<string> EditAsync(BuildExpectation? expectation, Func<Task<string>> edit, CancellationToken ct)
+    {
+        var before = await AutoValidation.CaptureAsync(expectation, ct);
+        var message = await edit();
+        return await AutoValidation.AnnotateAsync(message, expectation, before, ct);
+    }
+
     public void Dispose()
     {
         try { Dispatcher.InvokeAsync(Session.Dispose).Wait(TimeSpan.FromSeconds(30)); }
