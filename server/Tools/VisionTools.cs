@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Kompas.Mcp.Core.Appearance;
 using Kompas.Mcp.Core.Vision;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
@@ -23,9 +24,11 @@ public sealed class VisionTools(KompasServices services)
         var raster = RasterImageFormats.Parse(format);
         var snapshot = await services.Snapshots.CaptureActiveModelAsync(raster, resolution, greyScale, saveToFile,
             SnapshotViews.Parse(view), SnapshotUps.Parse(up), hideAuxiliary, ct);
+        // Прозрачность снимок не рисует: полупрозрачное той же модели — сноской к нему.
+        var note = AppearanceText.TranslucentNote(await services.Appearance.TranslucentAsync(ct), snapshot.DocumentRef);
         return
         [
-            new TextContentBlock { Text = SnapshotText.Describe(snapshot) },
+            new TextContentBlock { Text = SnapshotText.Describe(snapshot) + (note is null ? "" : "\n" + note) },
             ImageContentBlock.FromBytes(snapshot.Bytes, RasterImageFormats.MimeType(snapshot.Format)),
         ];
     }

@@ -189,16 +189,16 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
             if (placement is not IPlacement3D placement3D)
                 throw new InvalidOperationException("Placement компонента не приводится к IPlacement3D.");
 
-            // The origin is set first, then rotations are applied about the assembly axes through
-            // the world origin in the order X, Y, Z; changing that order changes the final
-            // orientation.
-            if (!placement3D.SetOrigin(x, y, z))
-                throw new InvalidOperationException(
-                    "SetOrigin вернул FALSE — не удалось задать положение компонента.");
-
+            // Rotations are applied first, about the assembly axes through the world origin in the
+            // order X, Y, Z (changing that order changes the final orientation); the origin is set
+            // after them, so a rotation does not carry the component away from (x, y, z).
             RotateAbout(placement3D, 1, 0, 0, rx, "rx");
             RotateAbout(placement3D, 0, 1, 0, ry, "ry");
             RotateAbout(placement3D, 0, 0, 1, rz, "rz");
+
+            if (!placement3D.SetOrigin(x, y, z))
+                throw new InvalidOperationException(
+                    "SetOrigin вернул FALSE — не удалось задать положение компонента.");
         }
         finally
         {

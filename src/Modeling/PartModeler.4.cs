@@ -309,7 +309,7 @@ public sealed partial class PartModeler : IDisposable
             KompasAPI7.IDrawingObject Api7(int reference) => DrawingObjectOf(docRef, reference);
             KompasAPI7.IDrawingObject ObjectOf(SketchAnchor anchor) =>
                 anchor.IsRef ? anchors.Get(anchor.Ref) : objs[anchor.Entity][anchor.Segment];
-            int IndexOf(SketchAnchor anchor) => PointIndex(entities, anchor);
+            int IndexOf(SketchAnchor anchor) => anchor.IsRef ? 0 : PointIndex(entities, anchor);
 
             for (int i = 0; i < entities.Count; i++)
             {

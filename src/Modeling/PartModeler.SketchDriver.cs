@@ -83,7 +83,9 @@ public sealed partial class PartModeler
             case SketchEntityKind.Polyline:
                 SketchGeometry.RequirePoints(e.Points, 2, "points");
                 var lineStyle = e.Kind == SketchEntityKind.Axis ? AxisLineStyle : style;
-                foreach (var (from, to) in SketchDimensions.SegmentPoints(e))
+                // An axis has no sides of its own in SegmentPoints (no dimension vertices), so it is drawn
+                // from its two points.
+                foreach (var (from, to) in e.Kind == SketchEntityKind.Axis ? [(e.Points[0], e.Points[1])] : SketchDimensions.SegmentPoints(e))
                     created.Add(LineCore(editor, from, to, lineStyle));
                 break;
             case SketchEntityKind.Circle:

@@ -232,7 +232,7 @@ public sealed class ValidationService
                         object? faces = null;
                         try
                         {
-                            faces = part.EntityCollection((short)6);   //o3d_face
+                            faces = part.EntityCollection((short)Obj3dType.o3d_face);
                             // A collection of an unexpected type leaves faceCount null, just as a
                             // COM error does.
                             if (faces is ksEntityCollection fc) faceCount = fc.GetCount();

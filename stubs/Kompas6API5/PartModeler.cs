@@ -328,8 +328,8 @@ public partial interface ksMeshCopyDefinition
 {
     bool SetAxis1(object axis);
 
-    /// <summary>Первое направление: обратное, угол, число копий, шаг, шаг — на всю длину.</summary>
-    bool SetCopyParamAlongAxis(bool reverse, double angle, int count, double step, bool factor);
+    /// <summary>Первое направление: вдоль оси (true) или против неё, угол, число копий, шаг, шаг — на всю длину.</summary>
+    bool SetCopyParamAlongAxis(bool along, double angle, int count, double step, bool factor);
     int count2 { get; set; }
 
     /// <summary>Геометрический массив (копируется геометрия, а не операции).</summary>

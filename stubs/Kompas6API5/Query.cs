@@ -72,8 +72,8 @@ public partial interface ksEntity
 
 public partial interface ksFeature
 {
-    /// <summary>Элемент исключён из расчёта.</summary>
-    bool excluded { get; }
+    /// <summary>Элемент исключён из расчёта; запись исключает его (true) или возвращает в расчёт.</summary>
+    bool excluded { get; set; }
 }
 
 /// <summary>Грань.</summary>

@@ -41,4 +41,5 @@ public enum Obj3dType
     o3d_primitiveCylinder = 302,
     o3d_primitiveSphere = 303,
     o3d_primitiveCone = 304,
+    o3d_importedBody = 900,
 }

@@ -82,12 +82,50 @@ internal sealed partial class StandInDocument3D : StandInDocument, IKompasDocume
 
     public object? GetPart(int type) => type == -1 ? _top : null;
 
-    protected override void Store(JsonObject data) => data["top"] = _top.Store();
+    protected override void Store(JsonObject data)
+    {
+        data["top"] = _top.Store();
+        StoreEmbodiments(data);
+        StoreVariables(data);
+        StoreTree(data);
+        StoreAssembly(data);
+        StoreAppearance(data);
+    }
 
     public override void Load(JsonObject data)
     {
         if (data["top"] is JsonObject top) _top.Load(top);
+        LoadEmbodiments(data);
+        LoadVariables(data);
+        LoadTree(data);
+        LoadAssembly(data);
+        LoadAppearance(data);
     }
+
+    /// <summary>Исполнения вершинной детали (Embodiments/).</summary>
+    partial void StoreEmbodiments(JsonObject data);
+
+    partial void LoadEmbodiments(JsonObject data);
+
+    /// <summary>Переменные детали (ModelingServices/).</summary>
+    partial void StoreVariables(JsonObject data);
+
+    partial void LoadVariables(JsonObject data);
+
+    /// <summary>Дерево построения и тела детали (Features/): после переменных — параметры узлов ссылаются на них.</summary>
+    partial void StoreTree(JsonObject data);
+
+    partial void LoadTree(JsonObject data);
+
+    /// <summary>Компоненты и сопряжения сборки (Assemblies/); читаются до вида — вид компонентов ссылается на них.</summary>
+    partial void StoreAssembly(JsonObject data);
+
+    partial void LoadAssembly(JsonObject data);
+
+    /// <summary>Вид детали, её тел, граней и операций (Appearance/); читается последним — после дерева.</summary>
+    partial void StoreAppearance(JsonObject data);
+
+    partial void LoadAppearance(JsonObject data);
 }
 
 /// <summary>Компонент: наименование, обозначение, материал и плотность.</summary>
@@ -112,7 +150,6 @@ internal sealed partial class StandInPart(StandInDocument owner) : IPart7, ksPar
         return true;
     }
 
-    public object? FindObjectsByPoint(double x, double y, double z, bool all) => null;
 
     public JsonObject Store() => new()
     {

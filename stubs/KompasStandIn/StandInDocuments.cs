@@ -43,6 +43,15 @@ internal sealed partial class StandInDocuments(StandInApplication app) : IDocume
             app.Active = open;
             return open;
         }
+        var document = Read(app, full);
+        if (document is null) return null;
+        document.ReadOnly = readOnly;
+        return Attach(document);
+    }
+
+    /// <summary>Документ из файла, ещё не открытый (так читается и файл компонента сборки); null — файла нет или он не читается.</summary>
+    internal static StandInDocument? Read(StandInApplication app, string full)
+    {
         var type = Extensions.FirstOrDefault(e => string.Equals(e.Value, Path.GetExtension(full), StringComparison.OrdinalIgnoreCase)).Key;
         if (type == DocumentTypeEnum.ksDocumentUnknown || !File.Exists(full)) return null;
         JsonObject data;
@@ -52,9 +61,8 @@ internal sealed partial class StandInDocuments(StandInApplication app) : IDocume
         document.Load(data);
         document.PathName = full;
         document.Name = Path.GetFileName(full);
-        document.ReadOnly = readOnly;
         document.Changed = false;
-        return Attach(document);
+        return document;
     }
 
     private StandInDocument Attach(StandInDocument document)

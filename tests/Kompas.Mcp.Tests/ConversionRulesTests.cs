@@ -1,9 +1,11 @@
 using System.Text;
+using Kompas.Mcp.Core.Appearance;
 using Kompas.Mcp.Core.Conversion;
 
 namespace Kompas.Mcp.Tests;
 
-/// <summary>Правила обмена без КОМПАС: разбор VRML превью, сводки STL- и STEP-файлов.</summary>
+/// <summary>Правила обмена без КОМПАС: разбор форматов экспорта и чертежа, VRML превью, сводки STL- и STEP-файлов,
+/// оговорки ответов обмена.</summary>
 public sealed class ConversionRulesTests
 {
     private const string Vrml = "#VRML V2.0 utf8\n";
@@ -11,6 +13,115 @@ public sealed class ConversionRulesTests
     private static string Quad(string extra = "") =>
         "Shape { geometry IndexedFaceSet { " + extra +
         " coord Coordinate { point [ 0 0 0, 1 0 0, 1 1 0, 0 1 0 ] } coordIndex [ 0, 1, 2, 3, -1 ] } }";
+
+    [Theory]
+    [InlineData(null, "a.STEP", ModelExportFormat.Step)]
+    [InlineData(" Auto ", "a.stp", ModelExportFormat.Step)]
+    [InlineData("", "mesh.stl", ModelExportFormat.Stl)]
+    [InlineData("AP214", "a.stl", ModelExportFormat.Ap214)]
+    [InlineData("242", null, ModelExportFormat.Ap242)]
+    public void ExportFormatComesFromNameOrExtension(string? format, string? path, ModelExportFormat expected) =>
+        Assert.Equal(expected, ModelExportFormats.Parse(format, path));
+
+    [Theory]
+    [InlineData("iges", "a.step", "Неизвестный формат экспорта 'iges'. Допустимо: auto, 203, 214, 242, ap203, ap214, ap242, step, stl, stp.")]
+    [InlineData("auto", "model", "У файла «model» нет расширения — формат не определить.")]
+    [InlineData(null, "a.obj", "Расширение .obj не сопоставлено ни одному формату экспорта")]
+    [InlineData("{\"format\":\"stl\"}", "a.stl", "в format пришёл JSON с аргументами")]
+    public void UnknownExportFormatIsRefused(string? format, string? path, string message) =>
+        Assert.Contains(message, Assert.ThrowsAny<ArgumentException>(() => ModelExportFormats.Parse(format, path)).Message);
+
+    [Theory]
+    [InlineData("auto", "PLAN.DWG", DrawingExchangeFormat.Dwg, 7)]
+    [InlineData(null, "plan.dxf", DrawingExchangeFormat.Dxf, 3)]
+    [InlineData("DXF", "plan.dwg", DrawingExchangeFormat.Dxf, 3)]
+    public void DrawingFormatComesFromNameOrExtension(string? format, string path, DrawingExchangeFormat expected, int command)
+    {
+        Assert.Equal(expected, DrawingExchangeFormats.Parse(format, path));
+        Assert.Equal(command, DrawingExchangeFormats.ImportCommand(expected));
+    }
+
+    [Theory]
+    [InlineData("svg", "plan.dxf", "Неизвестный формат чертежа 'svg'. Допустимо: auto, dxf, dwg.")]
+    [InlineData("auto", "part.step", "Расширение «.step» не читается как чертёж: import_drawing принимает .dxf и .dwg. Для 3D-моделей (.step, .iges, …) — import_model.")]
+    public void UnknownDrawingFormatIsRefused(string format, string path, string message) =>
+        Assert.Contains(message, Assert.Throws<ArgumentException>(() => DrawingExchangeFormats.Parse(format, path)).Message);
+
+    [Fact]
+    public void MeshFactsAndMeshImportNoteSpeakOnlyForTheirFormats()
+    {
+        string dir = Directory.CreateTempSubdirectory("exchange-rules").FullName;
+        try
+        {
+            string stl = Path.Combine(dir, "m.stl");
+            File.WriteAllText(stl, "solid m\nendsolid m\n");
+            Assert.Equal(" (текстовый STL, 0 треугольник(ов))", ModelExchangeText.MeshFacts(stl, ModelExportFormat.Stl));
+            Assert.Equal(" (содержимое не похоже на STEP: нет заголовка ISO-10303-21)", ModelExchangeText.MeshFacts(stl, ModelExportFormat.Ap203));
+            Assert.Equal("", ModelExchangeText.MeshFacts("", ModelExportFormat.Step));
+            Assert.EndsWith("норма для STL, а не провал импорта; габарит при этом настоящий. В исходном файле: текстовый STL, 0 треугольник(ов).",
+                ModelExchangeText.MeshImportNote(ModelImportFormat.Stl, stl));
+            Assert.EndsWith("норма для OBJ, а не провал импорта; габарит при этом настоящий.", ModelExchangeText.MeshImportNote(ModelImportFormat.Obj, stl));
+            Assert.Equal("", ModelExchangeText.MeshImportNote(ModelImportFormat.Step, stl));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    private static AppearanceState Look(int color = 9474192, double opacity = 1, string? texture = null, string? cutout = null) =>
+        new(color, opacity, new AppearanceOptics(0.5, 0.6, 0.8, 0.8, 0.5), 0)
+        {
+            Texture = texture is null && cutout is null ? null! : new TextureState(texture ?? "", 100, 100, null) { CutoutFile = cutout },
+        };
+
+    [Theory]
+    [InlineData(ModelExportFormat.Stl, 9474192, 1, null, "")]
+    [InlineData(ModelExportFormat.Stl, 255, 1, null, "⚠ В STL не попало оформление: цвета и прозрачность — сетка несёт только геометрию, вид остаётся в модели КОМПАС.")]
+    [InlineData(ModelExportFormat.Step, 255, 0.5, null, "")]
+    [InlineData(ModelExportFormat.Step, 9474192, 1, "/t/oak.png", "⚠ В STEP не попали текстуры (oak) — их несёт только модель КОМПАС; другая САПР получит цвета и прозрачность.")]
+    [InlineData(ModelExportFormat.Ap203, 9474192, 1, "/t/oak.png", "⚠ В STEP не попали текстуры (oak) — их несёт только модель КОМПАС.")]
+    public void AppearanceLossNamesWhatTheFormatDropped(ModelExportFormat format, int color, double opacity, string? texture, string expected) =>
+        Assert.Equal(expected, ModelExchangeText.AppearanceLoss(new ModelAppearance
+        {
+            IsAssembly = false,
+            Part = Look(),
+            Bodies = [new AppearanceItem(0, "Тело1", Look(color, opacity, texture))],
+        }, format));
+
+    [Fact]
+    public void AppearanceLossOfAssemblyCarriesItsCaveat()
+    {
+        var assembly = new ModelAppearance { IsAssembly = true, Components = [new AppearanceItem(0, "Плита", Look(cutout: "/c/mesh_cutout.png"))] };
+        Assert.Equal("⚠ В STEP не попали вырезы (mesh_cutout) — их несёт только модель КОМПАС; другая САПР получит цвета и прозрачность. " +
+                     "Оговорка: оформление ВНУТРИ деталей компонентов (грани, операции) не проверялось — только цвет и текстура компонентов целиком.",
+            ModelExchangeText.AppearanceLoss(assembly, ModelExportFormat.Step));
+        Assert.Equal("", ModelExchangeText.AppearanceLoss(null, ModelExportFormat.Stl));
+    }
+
+    [Theory]
+    [InlineData(true, true, "", 0, "")]
+    [InlineData(false, true, "", 0, "(файлов компонентов может не быть).")]
+    [InlineData(false, false, "нет доступа", 0, "проверить каталог не удалось.")]
+    [InlineData(false, false, "", 0, "файлов моделей КОМПАС (.m3d/.a3d) в нём не прибавилось.")]
+    [InlineData(false, false, "", 2, "которых вы не просили — перечень ниже.")]
+    public void ComponentSwitchNoteFollowsTheReport(bool applied, bool requested, string failure, int files, string expected)
+    {
+        var note = ModelExchangeText.ComponentSwitchNote(applied, requested, new SideFileReport([.. Enumerable.Repeat("a_1.m3d", files)], failure));
+        if (expected.Length == 0) Assert.Equal("", note);
+        else Assert.EndsWith(expected, note);
+    }
+
+    [Theory]
+    [InlineData(false, "", null, 0, false)]
+    [InlineData(true, "нет доступа", null, 0, false)]
+    [InlineData(true, "", 0, 0, false)]
+    [InlineData(true, "", null, 1, false)]
+    [InlineData(true, "", null, 0, true)]
+    [InlineData(true, "", 3, 0, true)]
+    public void MissingComponentFilesSpeaksOnlyWhenFilesWereDueAndAbsent(bool requested, string failure, int? components, int files, bool speaks) =>
+        Assert.Equal(speaks ? "Файлов компонентов (.m3d/.a3d) рядом с исходником не появилось, хотя их просили (createComponentFiles=true)." : "",
+            ModelExchangeText.MissingComponentFiles(requested, new SideFileReport([.. Enumerable.Repeat("a_1.m3d", files)], failure), components));
 
     [Fact]
     public void VrmlPolygonIsFannedAndMaterialRead()

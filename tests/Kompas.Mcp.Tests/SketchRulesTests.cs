@@ -158,4 +158,171 @@ public sealed class SketchRulesTests : IDisposable
     [Fact]
     public void RibSideCheckRejectsOtherSides() =>
         Assert.Throws<ArgumentException>(() => SketchGeometry.RequireSide("sideways"));
+
+    // ——— issue 6: правила работ эскиза ———
+
+    private static IReadOnlyList<SketchEntity> Entities(string json) =>
+        SketchEntityInputs.Parse(JsonSerializer.Deserialize<SketchEntityInput[]>(json, Web)!);
+
+    private static SketchEntity Line(double x1, double y1, double x2, double y2) =>
+        new() { Kind = SketchEntityKind.Line, Points = [(x1, y1), (x2, y2)] };
+
+    [Theory]
+    [InlineData("""{"type":"blob"}""", "неизвестный тип примитива 'blob'")]
+    [InlineData("""{"type":"line","points":[{"x":1,"y":1},{"x":1,"y":1}]}""", "начало и конец совпадают")]
+    [InlineData("""{"type":"rectangle","points":[{"x":0,"y":0},{"x":0,"y":5}]}""", "углы совпадают по X или по Y")]
+    [InlineData("""{"type":"polyline","closed":true,"points":[{"x":0,"y":0},{"x":5,"y":0},{"x":5,"y":5},{"x":0,"y":0}]}""", "замыкается сам")]
+    [InlineData("""{"type":"text","points":[{"x":0,"y":0}],"height":5}""", "требует параметр text")]
+    [InlineData("""{"type":"point","construction":true,"points":[{"x":0,"y":0}]}""", "construction=true — только у")]
+    [InlineData("""{"type":"fillet","between":[0],"radius":1}""", "ровно два номера")]
+    [InlineData("""{"type":"line","points":[{"x":"W","y":0},{"x":1,"y":1}]}""", "выражение «W» здесь не вычисляется")]
+    public void EntityInputIsRejectedWithItsPlaceAndCause(string entity, string cause)
+    {
+        var error = Assert.Throws<ArgumentException>(() => Entities($"[{entity}]"));
+        Assert.StartsWith("entities[0]: ", error.Message);
+        Assert.Contains(cause, error.Message);
+    }
+
+    [Fact]
+    public void FilletTrimsBothNeighboursToTheTangentPointsAndOwesItsDimensions()
+    {
+        var entities = Entities("""
+            [{"type":"line","points":[{"x":0,"y":0},{"x":10,"y":0}]},
+             {"type":"line","points":[{"x":10,"y":0},{"x":10,"y":10}]},
+             {"type":"fillet","between":[0,1],"radius":2}]
+            """);
+
+        Assert.Equal(8, entities[0].Points[1].X, 9);
+        Assert.Equal(2, entities[1].Points[0].Y, 9);
+        var arc = entities[2];
+        Assert.Equal(SketchEntityKind.Arc3Points, arc.Kind);
+        Assert.Equal(10 - 2 + Math.Sqrt(2), arc.Points[1].X, 9);
+        var owed = SketchFillets.WithDimensions(entities, []);
+        Assert.Equal(["tangent", "tangent", "radius"], owed.Select(d => d.Kind));
+    }
+
+    [Theory]
+    [InlineData("""{"entity":0,"kind":"length","value":0}""", "размер должен быть > 0")]
+    [InlineData("""{"entity":0,"kind":"angle","value":190,"to":{"ref":"xAxis"}}""", "меньше 180°")]
+    [InlineData("""{"entity":0,"kind":"length"}""", "не задан value")]
+    [InlineData("""{"entity":0,"kind":"length","value":5,"axis":"x"}""", "axis задаётся только у symmetric")]
+    [InlineData("""{"entity":0,"kind":"bulge","value":5}""", "bulge")]
+    public void DimensionInputIsCheckedAgainstTheEntities(string dimension, string cause)
+    {
+        var entities = new[] { Line(0, 0, 10, 0) };
+        var inputs = JsonSerializer.Deserialize<SketchDimensionInput[]>($"[{dimension}]", Web)!;
+
+        var error = Assert.Throws<ArgumentException>(() => SketchDimensions.Parse(inputs, entities));
+        Assert.Contains("dimensions[0]", error.Message);
+        Assert.Contains(cause, error.Message);
+    }
+
+    [Fact]
+    public void SecondDrivingDimensionOnTheSameObjectIsRejected()
+    {
+        var inputs = JsonSerializer.Deserialize<SketchDimensionInput[]>(
+            """[{"entity":0,"kind":"length","value":5},{"entity":0,"kind":"length","value":"W"}]""", Web)!;
+        var error = Assert.Throws<ArgumentException>(() => SketchDimensions.Parse(inputs, [Line(0, 0, 10, 0)]));
+        Assert.Contains("dimensions[1]: этот размер уже задан выше", error.Message);
+    }
+
+    [Fact]
+    public void CleanupDropsAShortPieceAndExtendsItsNeighboursToMeet()
+    {
+        var construction = Line(0, 0, 5, 5) with { Construction = true };
+        var result = ContourCleanup.Apply([Line(0, 0, 10, 0), construction, Line(10, 0, 10.05, 0.05), Line(10.05, 0.05, 10.05, 10)], 0.1);
+
+        Assert.Equal((4, 3), (result.Before, result.After));
+        Assert.Equal((10.05, 0d), result.Entities[0].Points[1]);
+        Assert.Equal((10.05, 0d), result.Entities[1].Points[0]);
+        Assert.Same(construction, result.Entities[^1]);
+        Assert.StartsWith("Чистка контура (minSegment=0.1 мм): примитивов 4 → 3", result.Describe());
+    }
+
+    [Fact]
+    public void OutlinesCloseLoopsAndTheCrossingOfABowTieIsFound()
+    {
+        var square = ContourGeometry.Outlines(ContourGeometry.Read(
+            [Line(0, 0, 10, 0), Line(10, 0, 10, 10), Line(10, 10, 0, 10), Line(0, 10, 0, 0)]), 0.01);
+        Assert.Single(square.Loops);
+        Assert.Empty(square.Open);
+        Assert.Null(ContourGeometry.FindCrossing(square.Loops));
+
+        var bowTie = ContourGeometry.Outlines(ContourGeometry.Read(
+            [Line(0, 0, 10, 10), Line(10, 10, 10, 0), Line(10, 0, 0, 10), Line(0, 10, 0, 0)]), 0.01);
+        var crossing = ContourGeometry.FindCrossing(bowTie.Loops);
+        Assert.Equal((5d, 5d), (Math.Round(crossing!.Value.X, 6), Math.Round(crossing.Value.Y, 6)));
+
+        var open = ContourGeometry.Outlines(ContourGeometry.Read([Line(0, 0, 10, 0), Line(10, 0, 10, 10)]), 0.01);
+        Assert.StartsWith("примитивы [0, 1]: конец (10, 10) не сходится", Assert.Single(open.Open));
+    }
+
+    [Fact]
+    public void SilhouetteRefusesTextAndMeasuresAHoleAsPartOfTheArea()
+    {
+        var text = TextMeasureInput.For("A", 5);
+        Assert.Contains("measure_text", Assert.Throws<ArgumentException>(() => SilhouetteMeasure.Measure([text])).Message);
+
+        var plate = SilhouetteMeasure.Measure(
+            [new SketchEntity { Kind = SketchEntityKind.Rectangle, Points = [(0, 0), (40, 20)] },
+             new SketchEntity { Kind = SketchEntityKind.Circle, CenterX = 20, CenterY = 10, Radius = 5 }], resolution: 0.05);
+        Assert.Equal(800 - Math.PI * 25, plate.Area, tolerance: 1);
+        Assert.Equal(2, plate.Loops);
+    }
+
+    public static TheoryData<Action, string> AuxPlaneChecks => new()
+    {
+        { () => SketchAuxPlane.ParseAxis("W"), "Неизвестная ось «W»" },
+        { () => SketchAuxPlane.ParseAxis("edge:-1"), "не может быть отрицательным" },
+        { () => SketchAuxPlane.ValidateAxis(BasePlane.XOY, new AuxPlaneAxis(AuxAxisKind.Z)), "перпендикулярна плоскости XOY" },
+        { () => SketchAuxPlane.ValidateAngle(new ParameterInput(-180, null)), "даёт саму базовую плоскость" },
+        { () => SketchAuxPlane.ValidatePoints([new(0, 0, 0), new(5, 0, 0), new(10, 0, 0)]), "лежат на одной прямой" },
+        { () => SketchAuxPlane.ValidatePoints([new(0, 0, 0), new(0, 0, 0.001), new(10, 0, 0)]), "точки [0] и [1] совпадают" },
+        { () => SketchAuxPlane.CheckAngleInputs(false, true, true, false), "задайте plane" },
+        { () => SketchAuxPlane.CheckAngleInputs(true, true, true, true), "offset и planeAngle вместе не работают" },
+        { () => SketchAuxPlane.CheckOffsetBase(true, false, true), "offset задан вместе с planePoints" },
+        { () => SketchOffsetPlane.Validate(new ParameterInput(0, null)), "Смещение 0" },
+    };
+
+    [Theory]
+    [MemberData(nameof(AuxPlaneChecks))]
+    public void AuxPlaneInputsAreCheckedBeforeKompasIsAsked(Action check, string cause) =>
+        Assert.Contains(cause, Assert.Throws<ArgumentException>(check).Message);
+
+    [Fact]
+    public void AuxPlaneAcceptsEdgeAxesAndGivesTheNormalOfThreePoints()
+    {
+        Assert.Equal(new AuxPlaneAxis(AuxAxisKind.Edge, 5), SketchAuxPlane.ParseAxis(" edge: 5 "));
+        Assert.Equal(new Point3d(0, 0, 1), SketchAuxPlane.NormalOf(new(0, 0, 0), new(4, 0, 0), new(0, 3, 0)));
+    }
+
+    [Fact]
+    public void PointListsKeepOrderAndRejectEmptyOrInfinitePoints()
+    {
+        Assert.Empty(Point3dInputs.Parse(null));
+        Assert.Equal([new Point3d(1, 2, 3)], Point3dInputs.Parse([new Point3dInput { X = 1, Y = 2, Z = 3 }]));
+        Assert.Contains("Точка [1] пустая", Assert.Throws<ArgumentException>(() => Point3dInputs.Parse([new(), null!], "planePoints")).Message);
+        Assert.Contains("Точка [0]: координаты должны быть конечными",
+            Assert.Throws<ArgumentException>(() => Point3dInputs.Parse([new() { X = double.NaN }])).Message);
+    }
+
+    [Theory]
+    [InlineData("42", "Адресация по числовым id заменена хендлами: sketchId=42")]
+    [InlineData("\"42\"", "Адресация по числовым id заменена хендлами")]
+    [InlineData("""["sk_7c1e5aa3f1_1_2"]""", "sk_7c1e5aa3f1_1_2")]
+    [InlineData("""{"id":"sk_7c1e5aa3f1_1_2"}""", "sk_7c1e5aa3f1_1_2")]
+    [InlineData("null", "Параметр sketchId не задан")]
+    public void HandleInputTakesOneStringAndExplainsEverythingElse(string json, string cause)
+    {
+        using var doc = JsonDocument.Parse(json);
+        Assert.Contains(cause, Assert.ThrowsAny<ArgumentException>(() => BuildHandleInputs.Parse(doc.RootElement.Clone(), "sketchId")).Message);
+    }
+
+    [Theory]
+    [InlineData("sk_7c1e5aa3f1_1_2", true)]
+    [InlineData(" op_ab_3_14 ", true)]
+    [InlineData("sk_7c1e5aa3f1_1", false)]
+    [InlineData("sk_7c1e5aa3f1_1_+2", false)]
+    [InlineData("xx_7c1e5aa3f1_1_2", false)]
+    public void HandleGrammarIsStrict(string text, bool valid) => Assert.Equal(valid, BuildHandles.TryParse(text, out _));
 }

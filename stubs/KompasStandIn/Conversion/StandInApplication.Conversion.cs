@@ -1,6 +1,8 @@
-// Подставной КОМПАС-3D: простая модель в процессе сервера, а не САПР. Часть обмена форматами:
-// конвертеров у подставного приложения пока нет — запрос конвертера отвечает COMException («недоступно»).
+// Подставной КОМПАС-3D: простая модель в процессе сервера, а не САПР. Часть обмена форматами: конвертеры
+// обменных 3D-форматов, которые подставное приложение пишет и читает само (STEP и его редакции, STL, VRML —
+// экспорт; STEP и STL — импорт). Прочих конвертеров и библиотек конвертации (DXF/DWG) у него нет — COMException.
 using System.Runtime.InteropServices;
+using Kompas6Constants;
 using KompasAPI7;
 
 namespace KompasStandIn;
@@ -9,6 +11,46 @@ public sealed partial class StandInApplication
 {
     public ApplicationConverterIndexer Converter => new(this);
 
-    public KompasAPI7.Converter get_Converter(object format)
-        => throw new COMException($"Подставной КОМПАС: конвертера «{format}» нет.");
+    /// <summary>Конвертер по коду формата (экспорт — положительный, импорт — отрицательный).</summary>
+    public KompasAPI7.Converter get_Converter(object format) =>
+        format is int code && StandInConverter.Codes.Contains(code)
+            ? new StandInConverter(code)
+            : throw new COMException($"Подставной КОМПАС: конвертера «{format}» нет.");
+}
+
+/// <summary>Конвертер обменного 3D-формата: ключ параметров — сам код формата.</summary>
+internal sealed class StandInConverter(int code) : KompasAPI7.Converter
+{
+    /// <summary>Экспорт: 3 — STEP, 203/214/242 — его редакции, 5 — VRML, 6 — STL; импорт: −3 — STEP, −6 — STL.</summary>
+    internal static readonly int[] Codes = [3, 5, 6, 203, 214, 242, -3, -6];
+
+    public int GetFilter(int documentType, bool save, out int parametersType)
+    {
+        parametersType = code;
+        return 1;
+    }
+
+    public object? ConverterParameters(int parametersType) => new StandInConvertParameters(parametersType);
+
+    public int Convert(string source, string destination, int command, bool showDialog) =>
+        throw new COMException("Подставной КОМПАС: конвертация файла в файл у конвертера 3D-форматов не поддерживается.");
+}
+
+/// <summary>Параметры конвертации: формат, файлы компонентов, двоичность (только у STL).</summary>
+internal sealed class StandInConvertParameters(int code) : AdditionConvertParameters
+{
+    private bool _binary;
+
+    public ksKOMPASConverterEnum Format { get; set; } = (ksKOMPASConverterEnum)code;
+
+    public bool NeedCreateComponentsFiles { get; set; }
+
+    /// <summary>Признак формата STL; у прочих форматов его нет.</summary>
+    public bool FormatBinary
+    {
+        get => Math.Abs(code) == 6 ? _binary : throw NoBinary();
+        set => _binary = Math.Abs(code) == 6 ? value : throw NoBinary();
+    }
+
+    private static COMException NoBinary() => new("Подставной КОМПАС: у конвертера этого формата нет свойства FormatBinary.");
 }

@@ -69,6 +69,9 @@ internal class StandInObjects(StandInView view, string kind) : IDrawingObjects, 
         "axis" => new StandInAxisLine(View),
         "centreMarker" => new StandInCentreMarker(View),
         "cutLine" => new StandInCutLine(View),
+        "circle" or "arc" => StandInArcObject.Arc(View, 0, 0, 1, 0, 360),
+        "insertion" => new StandInInsertion(View),
+        "point" or "ellipse" or "polygon" or "nurbs" => new StandInShape(View, []),
         _ => new StandInPlainObject(View),
     };
 }

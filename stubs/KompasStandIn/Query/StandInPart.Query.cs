@@ -1,8 +1,10 @@
 // Подставной КОМПАС-3D: простая модель в процессе сервера, а не САПР. Часть осмотра модели: обозначение, файл
-// и вид компонента подставная деталь знает; переменных API5, объектов по умолчанию и измерителя у неё пока
-// нет — эти вызовы отвечают COMException («недоступно»).
+// и вид компонента, переменные детали через API5, измерители API5 и API7 (считают по геометрии ядра), выделение.
+// Выделять в подставном КОМПАС некому — окна модели нет, человек ничего не щёлкает: выделение пусто.
+// Окон документа у подставного КОМПАС нет — их запрос отвечает COMException («недоступно»).
 using System.Runtime.InteropServices;
 using Kompas6Constants;
+using KompasAPI7;
 
 namespace KompasStandIn;
 
@@ -14,13 +16,14 @@ internal sealed partial class StandInPart
 
     public bool Detail => owner.DocumentType == DocumentTypeEnum.ksDocumentPart;
 
-    public object? VariableCollection() => throw NoQuery("ksPart.VariableCollection");
+    /// <summary>Переменные детали — пользовательские переменные корня (те же, что у узла детали).</summary>
+    public object? VariableCollection() => Variables;
 
-    public object? GetDefaultEntity(short objType) => throw NoQuery($"ksPart.GetDefaultEntity({objType})");
+    /// <summary>Измеритель API5: расстояние между гранями, рёбрами, вершинами и вспомогательными объектами.</summary>
+    public object? GetMeasurer() => new StandInMeasurer(this);
 
-    public object? GetMeasurer() => throw NoQuery("ksPart.GetMeasurer");
-
-    private static COMException NoQuery(string member) => new($"Подставной КОМПАС: {member} не поддерживается.");
+    /// <summary>Измеритель API7: то же и тела, с максимальным и нормальным расстояниями и углом.</summary>
+    public object? Measurer => new StandInMeasurer(this);
 }
 
 internal partial class StandInDocument
@@ -31,6 +34,22 @@ internal partial class StandInDocument
 
 internal sealed partial class StandInDocument3D
 {
-    /// <summary>Выделять в подставном КОМПАС некому: окна модели нет.</summary>
-    public object? SelectionManager => throw new COMException("Подставной КОМПАС: выделения (SelectionManager) нет.");
+    private StandInSelection? _selection;
+
+    /// <summary>Выделенное в окне модели.</summary>
+    public object? SelectionManager => _selection ??= new StandInSelection();
+}
+
+/// <summary>Выделенное в окне модели: null — ничего, один объект — сам объект, несколько — массив.</summary>
+internal sealed class StandInSelection : ISelectionManager
+{
+    /// <summary>Выделенные объекты; щёлкать в подставном КОМПАС некому, поэтому список пуст.</summary>
+    internal List<object> Items { get; } = [];
+
+    public object? SelectedObjects => Items.Count switch
+    {
+        0 => null,
+        1 => Items[0],
+        _ => Items.ToArray(),
+    };
 }

@@ -1,0 +1,144 @@
+using System.Text.RegularExpressions;
+
+namespace Kompas.Mcp.Tests;
+
+/// <summary>Работы эскиза через сервер: создание на плоскостях, наполнение с размерами и чисткой, описание,
+/// вспомогательная плоскость, замеры, хендлы сессии построения.</summary>
+public sealed class SketchJobsTests
+{
+    private static object Point(double x, double y) => new { x, y };
+
+    private static object Rectangle(double x1, double y1, double x2, double y2) =>
+        new { type = "rectangle", points = new[] { Point(x1, y1), Point(x2, y2) } };
+
+    private static object Line(double x1, double y1, double x2, double y2) =>
+        new { type = "line", points = new[] { Point(x1, y1), Point(x2, y2) } };
+
+    private static string Handle(string text) => Regex.Match(text, @"sk_[0-9a-f]+_\d+_\d+").Value;
+
+    private static async Task<ServerHarness> PartAsync()
+    {
+        var server = await ServerHarness.StartAsync();
+        await server.OkAsync("document_create", new { type = "part", name = "Плита" });
+        return server;
+    }
+
+    [Fact]
+    public async Task SketchesStandOnBaseOffsetAndAngledPlanes()
+    {
+        await using var server = await PartAsync();
+        var onBase = await server.OkAsync("sketch_create", new
+        {
+            plane = "XOY",
+            entities = new object[] { Rectangle(0, 0, 80, 40), new { type = "circle", centerX = 20, centerY = "10+10", radius = 5 } },
+        });
+        Assert.Matches(@"^Эскиз sk_\w+ на плоскости XOY\. Примитивы \(2\): rectangle #1, #2, #3, #4; circle #5\.$", onBase);
+
+        var offset = await server.OkAsync("sketch_create", new
+        {
+            plane = "XOZ", offset = 10,
+            entities = new object[] { Line(0, 0, 50, 0), Line(50, 0, 50, 30), new { type = "fillet", between = new[] { 0, 1 }, radius = 5 } },
+        });
+        Assert.Contains("на плоскости XOZ, смещение 10 мм.", offset);
+        Assert.Contains("arc3points #3", offset);
+
+        var angled = await server.OkAsync("sketch_create", new
+        {
+            plane = "XOY", planeAngle = 30, planeAxis = "X",
+            entities = new object[] { new { type = "arc", centerX = 0, centerY = 0, radius = 10, startAngle = 0, endAngle = 90 } },
+        });
+        Assert.Contains("под углом 30° к XOY вокруг оси X. Нормаль эскиза (0; -0.5; 0.866)", angled);
+    }
+
+    [Fact]
+    public async Task SketchUpdateDrivesADimensionByAVariableAndCleansShortPieces()
+    {
+        await using var server = await PartAsync();
+        await server.OkAsync("set_variable", new { variables = new[] { new { name = "W", expression = "60" } } });
+        var id = Handle(await server.OkAsync("sketch_create", new { plane = "XOY" }));
+
+        var dimensioned = await server.OkAsync("sketch_update", new
+        {
+            sketchId = id, entities = new[] { Rectangle(0, 0, 50, 30) },
+            dimensions = new object[] { new { entity = 0, kind = "horizontal", value = "W" }, new { entity = 0, kind = "vertical", value = 20 } },
+        });
+        Assert.Contains("удалено 0, добавлено 1", dimensioned);
+        Assert.Contains("horizontal прим.0: v1 ← W = 60", dimensioned);
+        Assert.Contains("Эскиз полностью определён", dimensioned);
+        // Стоит конец первой стороны (50; 0) — размер двигает её начало.
+        Assert.Contains("\"geometry\": \"(-10; 0) – (50; 0)\"", await server.OkAsync("sketch_describe", new { sketchId = id }));
+
+        var cleaned = await server.OkAsync("sketch_update", new
+        {
+            sketchId = id, minSegment = 0.1,
+            entities = new[] { Line(0, 0, 10, 0), Line(10, 0, 10.05, 0.05), Line(10.05, 0.05, 10.05, 10), Line(10.05, 10, 0, 0) },
+        });
+        // Прежние 4 стороны и 2 размера удалены, после чистки добавлено 3 отрезка.
+        Assert.Contains("удалено 6, добавлено 3", cleaned);
+        Assert.Contains("Чистка контура (minSegment=0.1 мм): примитивов 4 → 3", cleaned);
+    }
+
+    [Fact]
+    public async Task SketchDescribeListsPrimitivesBoxContourAndState()
+    {
+        await using var server = await PartAsync();
+        var id = Handle(await server.OkAsync("sketch_create", new
+        {
+            plane = "YOZ", entities = new object[] { Rectangle(0, 0, 80, 40), Line(0, 50, 10, 50) },
+        }));
+
+        var described = await server.OkAsync("sketch_describe", new { sketchId = id });
+
+        Assert.Contains("\"total\": 5", described);
+        Assert.Contains("\"geometry\": \"(80; 0) – (80; 40)\"", described);
+        Assert.Contains("\"maxY\": 50", described);
+        Assert.Contains("\"openEnds\": 2", described);
+        Assert.Contains("\"wasClosed\": true", described);
+        Assert.Contains("НЕДООПРЕДЕЛЁН", described);
+    }
+
+    [Fact]
+    public async Task AuxPlaneSketchAnswersWithItsNormalAndChecksItsInputs()
+    {
+        await using var server = await PartAsync();
+        var created = await server.OkAsync("sketch_aux_plane", new { plane = "XOY", planeAngle = 90, planeAxis = "Y" });
+        Assert.Matches(@"^Эскиз sk_\w+ на плоскости под углом 90° к XOY вокруг оси Y\. Нормаль эскиза \(1; 0; 0\)", created);
+        Assert.Contains("planeAngle задан без planeAxis", await server.FailAsync("sketch_aux_plane", new { plane = "XOY", planeAngle = 45 }));
+    }
+
+    [Fact]
+    public async Task MeasureTextGivesTheGlyphBoxAndMeasuresASilhouette()
+    {
+        await using var server = await PartAsync();
+        Assert.Equal("надпись «AB» — глифы X 0.00…14.00, Y 0.00…10.00 (14.00 × 10.00 мм), ширина ячейки 14.00 мм",
+            await server.OkAsync("measure_text", new { text = "AB", height = 10 }));
+        var silhouette = await server.OkAsync("measure_text", new
+        {
+            entities = new object[] { Rectangle(0, 0, 80, 40), new { type = "circle", centerX = 20, centerY = 20, radius = 5 } },
+        });
+        Assert.Contains("замкнутых контуров 2, несвязанных областей 1", silhouette);
+    }
+
+    [Fact]
+    public async Task BuildHandlesAreListedAndDroppedWhenTheDocumentSwitches()
+    {
+        await using var server = await PartAsync();
+        var id = Handle(await server.OkAsync("sketch_create", new { plane = "XOY", entities = new[] { Rectangle(0, 0, 5, 5) } }));
+        Assert.Equal($"Живые хендлы сессии: {id}.", await server.OkAsync("build_handles"));
+
+        await server.OkAsync("document_create", new { type = "part", name = "Плита" });
+
+        Assert.Equal("Живых объектов в сессии построения сейчас нет.", await server.OkAsync("build_handles"));
+        Assert.Contains($"Хендл «{id}» здесь не действует", await server.FailAsync("sketch_describe", new { sketchId = id }));
+    }
+
+    [Fact]
+    public async Task OpenContourAndUnknownEntityTypeComeBackAsTheCodeOwnErrors()
+    {
+        await using var server = await PartAsync();
+        Assert.Contains("Контур не замкнут, а силуэт есть только у замкнутого",
+            await server.FailAsync("measure_text", new { entities = new[] { Line(0, 0, 10, 0), Line(10, 0, 10, 10) } }));
+        Assert.Contains("неизвестный тип примитива 'blob'",
+            await server.FailAsync("sketch_create", new { plane = "XOY", entities = new[] { new { type = "blob" } } }));
+    }
+}
