@@ -356,8 +356,8 @@ internal static class StandInFeatureKinds
     internal static void Register()
     {
         var f = StandInPart.FeatureFactories;
-        f[Obj3dType.o3d_bossExtrusion] = p => new StandInExtrusion(p, cut: false);
-        f[Obj3dType.o3d_cutExtrusion] = p => new StandInExtrusion(p, cut: true);
+        f[Obj3dType.o3d_bossExtrusion] = p => new StandInBossExtrusion(p);
+        f[Obj3dType.o3d_cutExtrusion] = p => new StandInCutExtrusion(p);
         f[Obj3dType.o3d_bossRotated] = p => new StandInRotation(p, cut: false);
         f[Obj3dType.o3d_cutRotated] = p => new StandInRotation(p, cut: true);
         f[Obj3dType.o3d_bossEvolution] = p => new StandInEvolution(p, cutKind: false);

@@ -11,9 +11,8 @@ using KompasStandIn.Model;
 namespace KompasStandIn;
 
 /// <summary>Выдавливание или вырез выдавливанием.</summary>
-internal sealed class StandInExtrusion(StandInPart part, bool cut)
-    : StandInOperation(part, cut ? Obj3dType.o3d_cutExtrusion : Obj3dType.o3d_bossExtrusion),
-      ksBossExtrusionDefinition, ksCutExtrusionDefinition
+internal class StandInExtrusion(StandInPart part, bool cut)
+    : StandInOperation(part, cut ? Obj3dType.o3d_cutExtrusion : Obj3dType.o3d_bossExtrusion)
 {
     /// <summary>Сторона выдавливания: способ конца, глубина, уклон и грань «до поверхности».</summary>
     private sealed class Side
@@ -421,3 +420,9 @@ internal sealed class StandInLoft(StandInPart part, bool cutKind)
         return _sections.GetCount() >= 2;
     }
 }
+
+/// <summary>Выдавливание: отвечает только за определение приклеивания.</summary>
+internal sealed class StandInBossExtrusion(StandInPart part) : StandInExtrusion(part, cut: false), ksBossExtrusionDefinition;
+
+/// <summary>Вырезание выдавливанием: отвечает только за определение выреза.</summary>
+internal sealed class StandInCutExtrusion(StandInPart part) : StandInExtrusion(part, cut: true), ksCutExtrusionDefinition;
