@@ -11,11 +11,14 @@ public sealed class DrawingJobsTests : IDisposable
 
     private string Part => Path.Combine(_dir, "val.m3d");
 
-    /// <summary>Сервер с сохранённой деталью и чертежом с её стандартными видами 1 (спереди), 2 (сверху), 3 (слева).</summary>
+    /// <summary>Сервер с сохранённой деталью (куб 50 мм) и чертежом с её стандартными видами 1 (спереди), 2 (сверху), 3 (слева).</summary>
     private async Task<ServerHarness> DrawingAsync()
     {
         var server = await ServerHarness.StartAsync();
         await server.OkAsync("document_create", new { type = "part", name = "Вал" });
+        var sketch = FeatureJobsTests.Sketch(await server.OkAsync("sketch_create",
+            new { plane = "XOY", entities = new[] { FeatureJobsTests.Rectangle(0, 0, 50, 50) } }));
+        await server.OkAsync("extrude", new { sketchId = sketch, depth = 50 });
         await server.OkAsync("document_save", new { path = Part });
         await server.OkAsync("document_create", new { type = "drawing" });
         await server.OkAsync("drawing_create_standard_views", new { path = Part, x = 60, y = 200 });
