@@ -1,3 +1,4 @@
+using Kompas.Mcp.Core;
 using System.ComponentModel;
 using Kompas.Mcp.Core.Conversion;
 using Kompas.Mcp.Core.Documents;
@@ -34,7 +35,12 @@ public sealed class ConversionTools(KompasServices services)
         [Description("Записать файлы компонентов рядом с исходником (для сборки).")] bool createComponentFiles = false,
         CancellationToken ct = default)
     {
-        var importFormat = Enum.Parse<ModelImportFormat>(format, ignoreCase: true);
+        var importFormat = Enum.TryParse<ModelImportFormat>(EnumInput.Key(format, nameof(format)), ignoreCase: true, out var parsed)
+            && Enum.IsDefined(parsed)
+            ? parsed
+            : throw new ArgumentException(
+                $"Неизвестный формат импорта '{format}'. Допустимо: {string.Join(", ", Enum.GetNames<ModelImportFormat>().Select(n => n.ToLowerInvariant()))}.",
+                nameof(format));
         var docType = DocumentTypes.Parse(type);
         var directory = Path.GetDirectoryName(Path.GetFullPath(path)) ?? "";
         var before = KompasModels(directory, out var failure);
