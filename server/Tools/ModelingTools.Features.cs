@@ -104,15 +104,9 @@ public sealed partial class ModelingTools
         CancellationToken ct = default)
     {
         var size = ParameterInputs.Parse(radius, "radius");
-        var edges = EdgeWays(edgeIndex, edgeIndices, x, y, z, points);
-        return services.EditAsync(null, () =>
-        {
-            var report = new FeatureLinkReport();
-            var handle = edges.Indices is { } indices
-                ? Modeler.CreateFillet(indices, size, name, report)
-                : Modeler.CreateFillet(edges.Points!, size, name, report);
-            return Task.FromResult(Built(handle, report));
-        }, ct);
+        return EdgeFeatureAsync(EdgeWays(edgeIndex, edgeIndices, x, y, z, points),
+            (indices, report) => Modeler.CreateFillet(indices, size, name, report),
+            (picked, report) => Modeler.CreateFillet(picked, size, name, report), ct);
     }
 
     [McpServerTool(Name = "chamfer_edge"), Description("Фаска рёбер с равными катетами distance. Рёбра — ровно одним способом: edgeIndex, edgeIndices (из list_edges), точкой на ребре (x, y, z) или точками (points). При отказе — разбор длин рёбер (EdgeSizeCheck).")]
@@ -128,16 +122,23 @@ public sealed partial class ModelingTools
         CancellationToken ct = default)
     {
         var size = ParameterInputs.Parse(distance, "distance");
-        var edges = EdgeWays(edgeIndex, edgeIndices, x, y, z, points);
-        return services.EditAsync(null, () =>
+        return EdgeFeatureAsync(EdgeWays(edgeIndex, edgeIndices, x, y, z, points),
+            (indices, report) => Modeler.CreateChamfer(indices, size, name, report),
+            (picked, report) => Modeler.CreateChamfer(picked, size, name, report), ct);
+    }
+
+    /// <summary>Скругление или фаска под авто-проверкой: рёбра индексами или точками, ответ — хендл и отчёт привязок.</summary>
+    private Task<string> EdgeFeatureAsync(
+        (IReadOnlyList<int>? Indices, IReadOnlyList<Point3d>? Points) edges,
+        Func<IReadOnlyList<int>, FeatureLinkReport, string> byIndices,
+        Func<IReadOnlyList<Point3d>, FeatureLinkReport, string> byPoints,
+        CancellationToken ct) =>
+        services.EditAsync(null, () =>
         {
             var report = new FeatureLinkReport();
-            var handle = edges.Indices is { } indices
-                ? Modeler.CreateChamfer(indices, size, name, report)
-                : Modeler.CreateChamfer(edges.Points!, size, name, report);
+            var handle = edges.Indices is { } indices ? byIndices(indices, report) : byPoints(edges.Points!, report);
             return Task.FromResult(Built(handle, report));
         }, ct);
-    }
 
     [McpServerTool(Name = "shell"), Description("Оболочка: убрать грани faceIndices (из list_faces) и оставить стенку толщиной thickness внутрь (outward=false) или наружу.")]
     public Task<string> Shell(
