@@ -410,16 +410,17 @@ public sealed class DrawingImportService
     }
 
     /// <summary>
-    /// Библиотека конвертации DWG/DXF: <c>Libs\ImpExp\dwgdxfImp.rtw</c> в каталоге установки КОМПАС.
+    /// Библиотека конвертации DWG/DXF: <c>Libs\ImpExp\dwgdxfImp.rtw</c> в каталоге установки КОМПАС; где COM нет,
+    /// приложение берётся из сборки рядом с сервером — там и его установка.
     /// </summary>
     private static string ResolveLibrary()
     {
         // Without an install directory there is no way to locate the library, so the import stops
         // before touching any file.
-        string root = (OperatingSystem.IsWindows() ? KompasInstallLocator.TryFindInstallDirectory() : null)
+        string root = (OperatingSystem.IsWindows() ? KompasInstallLocator.TryFindInstallDirectory() : AppContext.BaseDirectory)
             ?? throw new InvalidOperationException(
                 "Каталог установки КОМПАС не определён — путь к библиотеке импорта DWG/DXF собрать не из чего.");
-        string library = Path.Combine(root, @"Libs\ImpExp\dwgdxfImp.rtw");
+        string library = Path.Combine(root, "Libs", "ImpExp", "dwgdxfImp.rtw");
         if (!File.Exists(library))
             throw new InvalidOperationException(
                 $"Библиотека импорта не найдена: {library}. В этой редакции КОМПАС импорт DWG/DXF недоступен.");

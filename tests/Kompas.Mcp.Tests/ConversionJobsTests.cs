@@ -93,15 +93,22 @@ public sealed class ConversionJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task DrawingImportStopsWithoutKompasInstallation()
+    public async Task DxfIsImportedBesideItsSource()
     {
         await using var server = await ServerHarness.StartAsync();
-        File.WriteAllText(At("plan.dxf"), "0\nSECTION\n2\nENTITIES\n0\nENDSEC\n0\nEOF\n");
-        Assert.Contains("Каталог установки КОМПАС не определён — путь к библиотеке импорта DWG/DXF собрать не из чего.",
-            await server.FailAsync("import_drawing", new { path = At("plan.dxf") }));
-        Assert.Contains("Файл DWG не найден", await server.FailAsync("import_drawing", new { path = At("plan.dwg") }));
+        const string Entities = "0\nLINE\n10\n0\n20\n0\n11\n100\n21\n0\n0\nCIRCLE\n10\n50\n20\n25\n40\n10\n0\nARC\n10\n0\n20\n0\n40\n5\n50\n0\n51\n90\n";
+        File.WriteAllText(At("plan.dxf"), $"0\nSECTION\n2\nENTITIES\n{Entities}0\nENDSEC\n0\nEOF\n");
+        Assert.Contains("\"total\": 3", await server.OkAsync("import_drawing", new { path = At("plan.dxf") }));
+        await server.OkAsync("document_open", new { path = At("plan.frw") });
+        Assert.Contains("\"total\": 3", await server.OkAsync("describe_drawing_2d"));
+        Assert.Contains(At("plan.cdw"), await server.OkAsync("import_drawing", new { path = At("plan.dxf"), target = "drawing" }));
+        File.WriteAllText(At("empty.dxf"), "0\nSECTION\n2\nENTITIES\n0\nENDSEC\n0\nEOF\n");
+        Assert.Contains("в документ не попало ни одного объекта", await server.FailAsync("import_drawing", new { path = At("empty.dxf") }));
+        File.WriteAllBytes(At("plan.dwg"), [0x41, 0x43, 0x31, 0]);
+        Assert.Contains("только DXF (3)", await server.FailAsync("import_drawing", new { path = At("plan.dwg") }));
+        Assert.Contains("Файл DWG не найден", await server.FailAsync("import_drawing", new { path = At("none.dwg") }));
         Assert.Contains("Для 3D-моделей (.step, .iges, …) — import_model",
             await server.FailAsync("import_drawing", new { path = At("plate.step") }));
-        Assert.False(File.Exists(At("plan.frw")));
+        Assert.Equal(["empty.dxf", "plan.cdw", "plan.dwg", "plan.dxf", "plan.frw"], Directory.GetFiles(_dir).Select(Path.GetFileName).Order());
     }
 }

@@ -1,6 +1,7 @@
 // Подставной КОМПАС-3D: простая модель в процессе сервера, а не САПР. Часть обмена форматами: конвертеры
 // обменных 3D-форматов, которые подставное приложение пишет и читает само (STEP и его редакции, STL, VRML —
-// экспорт; STEP и STL — импорт). Прочих конвертеров и библиотек конвертации (DXF/DWG) у него нет — COMException.
+// экспорт; STEP и STL — импорт) и библиотека импорта чертежей из его «установки» рядом с сервером
+// (Libs/ImpExp/dwgdxfImp.rtw — читает DXF, см. StandInDxf.cs). Прочих конвертеров у него нет — COMException.
 using System.Runtime.InteropServices;
 using Kompas6Constants;
 using KompasAPI7;
@@ -11,11 +12,13 @@ public sealed partial class StandInApplication
 {
     public ApplicationConverterIndexer Converter => new(this);
 
-    /// <summary>Конвертер по коду формата (экспорт — положительный, импорт — отрицательный).</summary>
-    public KompasAPI7.Converter get_Converter(object format) =>
-        format is int code && StandInConverter.Codes.Contains(code)
-            ? new StandInConverter(code)
-            : throw new COMException($"Подставной КОМПАС: конвертера «{format}» нет.");
+    /// <summary>Конвертер по коду формата (экспорт — положительный, импорт — отрицательный) или по пути библиотеки.</summary>
+    public KompasAPI7.Converter get_Converter(object format) => format switch
+    {
+        int code when StandInConverter.Codes.Contains(code) => new StandInConverter(code),
+        string library when Path.GetFileName(library) == StandInDxfConverter.Library && File.Exists(library) => new StandInDxfConverter(this),
+        _ => throw new COMException($"Подставной КОМПАС: конвертера «{format}» нет."),
+    };
 }
 
 /// <summary>Конвертер обменного 3D-формата: ключ параметров — сам код формата.</summary>
