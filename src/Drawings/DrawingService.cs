@@ -151,9 +151,10 @@ public sealed class DrawingService
 	/// Лист оформления активного чертежа по номеру (<c>ILayoutSheets.get_ItemByNumber</c>).
 	/// </summary>
 	/// <param name="sheetNumber">Номер листа оформления (1-базовый).</param>
+	/// <param name="sheetCount">Число листов оформления чертежа.</param>
 	/// <exception cref="InvalidOperationException">Нет листа с таким номером либо чертёж недоступен.</exception>
 	/// <returns>Лист оформления; освобождает вызывающий.</returns>
-	private ILayoutSheet RequireLayoutSheet(int sheetNumber)
+	private ILayoutSheet RequireLayoutSheet(int sheetNumber, out int sheetCount)
 	{
 		DrawingValidation.RequireSheetNumber(sheetNumber);
 		object? doc = null;
@@ -165,6 +166,7 @@ public sealed class DrawingService
 			sheets = drawing.LayoutSheets ?? throw new InvalidOperationException("Не удалось получить листы оформления чертежа.");
 
 			ILayoutSheets typed = (ILayoutSheets)sheets;
+			sheetCount = typed.Count;
 			// get_ItemByNumber takes the sheet number as given, counting from 1, and returns null
 			// when there is no such sheet.
 			ILayoutSheet? sheet = typed.get_ItemByNumber(sheetNumber)
@@ -213,10 +215,10 @@ public sealed class DrawingService
 		int sheetNumber)
 	{
 		DrawingValidation.ValidateFormatDimensions(format, width, height);
-		ILayoutSheet sheet = RequireLayoutSheet(sheetNumber);
+		ILayoutSheet sheet = RequireLayoutSheet(sheetNumber, out int sheetCount);
 		try
 		{
-			return ApplyFormat(sheet, format, landscape, width, height) with { SheetNumber = sheetNumber };
+			return ApplyFormat(sheet, format, landscape, width, height) with { SheetNumber = sheetNumber, SheetCount = sheetCount };
 		}
 		finally
 		{
@@ -1495,11 +1497,12 @@ public sealed class DrawingService
 			(double X, double Y)? after = ObjectGabarit(item);
 			// The move is checked only when both extents were read. If either one is null, the
 			// move is reported as done without a measured check, and the summary says so.
+			// The extent is on the sheet, the move in the view: on the sheet it is scaled by the view.
 			if (before is { } b && after is { } a)
 			{
 				string mismatch = DrawingValidation.DescribePlacementMismatch(
 					$"Объект [{index}] типа {spec.Name}",
-					b.X + dx, b.Y + dy,
+					b.X + dx * view.Scale, b.Y + dy * view.Scale,
 					a.X, a.Y);
 				if (mismatch.Length > 0)
 					throw new InvalidOperationException(mismatch + " Сдвиг не применился." + MoveHint(spec.Name));
@@ -2238,7 +2241,7 @@ public sealed class DrawingService
 	/// <exception cref="InvalidOperationException">У листа нет основной надписи.</exception>
 	private IStamp RequireStamp(int sheetNumber)
 	{
-		ILayoutSheet sheet = RequireLayoutSheet(sheetNumber);
+		ILayoutSheet sheet = RequireLayoutSheet(sheetNumber, out _);
 		try
 		{
 			// The stamp is returned to the caller, and the sheet is released here.
@@ -2330,7 +2333,8 @@ public sealed class DrawingService
 			return new DrawingAnnotationResult
 			{
 				Value = $"осевая ({x1:0.###},{y1:0.###})–({x2:0.###},{y2:0.###}), длина {line.Length:0.###} мм",
-				ViewNumber = view.Number
+				ViewNumber = view.Number,
+				Placement = (x1, y1)
 			};
 		}
 		catch
@@ -2371,7 +2375,8 @@ public sealed class DrawingService
 			return new DrawingAnnotationResult
 			{
 				Value = $"центровая в ({x:0.###},{y:0.###})",
-				ViewNumber = view.Number
+				ViewNumber = view.Number,
+				Placement = (x, y)
 			};
 		}
 		catch

@@ -82,6 +82,9 @@ public sealed class DrawingJobsTests : IDisposable
         var deleted = await server.OkAsync("drawing_delete", new { target = "view", viewNumber = 4 });
         Assert.Contains("Линия разреза «А-А» на базовом виде удалена", deleted);
         Assert.Contains("Остались виды: 1, 2, 3.", deleted);
+        Assert.Contains("Вид 4", await server.OkAsync("drawing_add_view", new { path = Part, orientation = "iso", x = 300, y = 100, scale = 0.5 }));
+        await server.OkAsync("drawing_add_text", new { viewNumber = 4, x = 0, y = 0, text = "Изо" });
+        Assert.Contains("сдвинут на (4, 2) мм", await server.OkAsync("drawing_move_object", new { viewNumber = 4, kind = "text", index = 0, dx = 4, dy = 2 }));
         Assert.Equal(2, server.Asked.Count);
     }
 
@@ -92,6 +95,7 @@ public sealed class DrawingJobsTests : IDisposable
         var a3 = await server.OkAsync("drawing_sheet_format", new { format = "A3", landscape = true });
         Assert.Contains("\"width\": 420", a3);
         Assert.Contains("\"landscape\": true", a3);
+        Assert.Contains("\"sheetCount\": 1", a3);
         var added = await server.OkAsync("drawing_add_sheet", new { format = "user", width = 500, height = 300 });
         Assert.Contains("\"sheetNumber\": 2", added);
         Assert.Contains("Для format=user ширина", await server.FailAsync("drawing_add_sheet", new { format = "custom" }));
@@ -135,8 +139,12 @@ public sealed class DrawingJobsTests : IDisposable
         await server.OkAsync("drawing_add_text", new { x = 0, y = 60, text = "Надпись" });
         Assert.Contains("Текст не должен быть пустым", await server.FailAsync("drawing_add_text", new { x = 0, y = 60, text = " " }));
         Assert.Contains("\"x\": 70", await server.OkAsync("drawing_add_leader", new { x = 50, y = 25, textX = 70, textY = 40, text = "2 отв.", shelfDirection = "right" }));
-        Assert.Contains("длина 60 мм", await server.OkAsync("drawing_add_axis", new { x1 = 25, y1 = -5, x2 = 25, y2 = 55 }));
-        Assert.Contains("центровая в (25,25)", await server.OkAsync("drawing_add_axis", new { kind = "center", x1 = 25, y1 = 25, size = 8 }));
+        var axis = await server.OkAsync("drawing_add_axis", new { x1 = 25, y1 = -5, x2 = 25, y2 = 55 });
+        Assert.Contains("длина 60 мм", axis);
+        Assert.Contains("\"y\": -5", axis);
+        var centre = await server.OkAsync("drawing_add_axis", new { kind = "center", x1 = 25, y1 = 25, size = 8 });
+        Assert.Contains("центровая в (25,25)", centre);
+        Assert.Contains("\"x\": 25", centre);
         Assert.Contains("IsCreated=True", await server.OkAsync("drawing_unspecified_rough", new { value = "Ra 6.3" }));
         var counts = await server.OkAsync("read_drawing", new { sections = "objects" });
         Assert.Contains("\"roughs\": 1", counts);
