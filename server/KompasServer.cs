@@ -48,8 +48,8 @@ public static class KompasServer
     }
 
     /// <summary>
-    /// Те же инструменты поверх потокового HTTP MCP на loopback-адресе <paramref name="url"/>: каждый запрос
-    /// проходит <see cref="LocalHttpAccess.IsAllowed"/>, иначе — 403.
+    /// Те же инструменты поверх потокового HTTP MCP с сессиями (подтверждение элицитацией — как по stdio) на
+    /// loopback-адресе <paramref name="url"/>: каждый запрос проходит <see cref="LocalHttpAccess.IsAllowed"/>, иначе — 403.
     /// </summary>
     public static WebApplication BuildHttp(KompasServices services, string url)
     {
@@ -57,7 +57,7 @@ public static class KompasServer
         builder.Logging.ClearProviders();
         builder.Logging.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace);
         builder.WebHost.UseUrls(url);
-        AddKompasMcp(builder.Services, services).WithHttpTransport();
+        AddKompasMcp(builder.Services, services).WithHttpTransport(o => o.Stateless = false);
         var app = builder.Build();
         app.Use(async (context, next) =>
         {

@@ -24,6 +24,9 @@ public sealed class KompasSession : IDisposable
     private KompasObject? _kompas;
     private KompasProcessIdentity? _launched;
 
+    /// <summary>Там, где нет COM, — замена таблицы запущенных объектов: экземпляр, запущенный не в режиме Private.</summary>
+    private static Tuple<object, string>? _running;
+
     /// <summary>Сессия без подключения.</summary>
     /// <param name="defaultMode">Режим, в котором подключается инструмент, когда kompas_connect ещё не вызывали.</param>
     /// <param name="attachPid">PID экземпляра, переданного другим сервером (--attach-pid), или null.</param>
@@ -75,6 +78,8 @@ public sealed class KompasSession : IDisposable
                 processId = KompasProcesses.SingleNew(before, KompasProcesses.Snapshot());
             if (mode == KompasInstanceMode.Private)
                 _launched = KompasProcesses.Capture(processId);
+            else if (!OperatingSystem.IsWindows())
+                _running = Tuple.Create(instance, progId);
         }
         else if (OperatingSystem.IsWindows() && _attachPid is int wanted)
         {
@@ -106,10 +111,10 @@ public sealed class KompasSession : IDisposable
         return this;
     }
 
-    /// <summary>Присоединиться к запущенному экземпляру (только там, где есть COM).</summary>
+    /// <summary>Присоединиться к запущенному экземпляру; где нет COM — к запущенному сессией этого процесса.</summary>
     private static (object?, string?) Attach()
     {
-        if (!OperatingSystem.IsWindows()) return (null, null);
+        if (!OperatingSystem.IsWindows()) return _running is { } running ? running.ToValueTuple() : (null, null);
         foreach (var progId in ProgIds)
             if (NativeMethods.GetActiveObject(progId) is { } active)
                 return (active, progId);

@@ -31,17 +31,23 @@ public sealed class HttpTransportTests
         => Assert.Equal(allowed, LocalHttpAccess.IsAllowed(IPAddress.Parse(remote), scheme, host, origin));
 
     [Fact]
-    public async Task ServerAnswersLocalClientAndRefusesForeignOrigin()
+    public async Task ServerAnswersLocalClientAsksBeforeCloseAllAndRefusesForeignOrigin()
     {
         using var services = KompasServices.Create(new ServerOptions(KompasInstanceMode.Private, null));
         await using var app = KompasServer.BuildHttp(services, "http://127.0.0.1:0");
         await app.StartAsync();
         var url = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
 
-        await using (var client = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(url) })))
+        var options = new McpClientOptions();
+        options.Handlers.ElicitationHandler = (_, _) => ValueTask.FromResult(new ElicitResult { Action = "decline" });
+        await using (var client = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(url) }), options))
         {
-            var status = await client.CallToolAsync("kompas_status", new Dictionary<string, object?>());
-            Assert.Contains("Журнал операций", ((TextContentBlock)status.Content[0]).Text);
+            async Task<string> Call(string tool, Dictionary<string, object?> args) =>
+                ((TextContentBlock)(await client.CallToolAsync(tool, args)).Content[0]).Text;
+            Assert.Contains("Журнал операций", await Call("kompas_status", []));
+            await Call("document_create", new() { ["type"] = "part", ["name"] = "Вал" });
+            Assert.EndsWith("пользователь не подтвердил, ничего не сделано.", await Call("document_close", new() { ["all"] = true }));
+            Assert.Contains("\"name\": \"Вал\"", await Call("document_list", []));
         }
 
         using var http = new HttpClient();

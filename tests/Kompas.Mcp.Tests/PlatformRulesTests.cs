@@ -519,6 +519,16 @@ public sealed class PlatformRulesTests : IDisposable
     public void SingleNew_PicksOnlyAnUnambiguousNewPid(int[] before, int[] after, int expected) =>
         Assert.Equal(expected, KompasProcesses.SingleNew([.. before], [.. after]));
 
+    [Fact]
+    public void Session_AttachFindsInstanceStartedSharedButNotPrivate()
+    {
+        using var shared = new KompasSession().Connect(KompasInstanceMode.Shared);
+        using var own = new KompasSession().Connect(KompasInstanceMode.Private);
+        using var attached = new KompasSession().Connect(KompasInstanceMode.AttachOnly);
+        Assert.Same(shared.Application, attached.Application);
+        Assert.NotSame(own.Application, attached.Application);
+    }
+
     [Theory]
     [InlineData(" Shared ", "shared", "SHARED")]
     [InlineData(null, "", "")]
