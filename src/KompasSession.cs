@@ -25,7 +25,7 @@ public sealed class KompasSession : IDisposable
     private KompasProcessIdentity? _launched;
 
     /// <summary>Там, где нет COM, — замена таблицы запущенных объектов: экземпляр, запущенный не в режиме Private.</summary>
-    private static Tuple<object, string>? _running;
+    private static (object, string)? _running;
 
     /// <summary>Сессия без подключения.</summary>
     /// <param name="defaultMode">Режим, в котором подключается инструмент, когда kompas_connect ещё не вызывали.</param>
@@ -79,7 +79,7 @@ public sealed class KompasSession : IDisposable
             if (mode == KompasInstanceMode.Private)
                 _launched = KompasProcesses.Capture(processId);
             else if (!OperatingSystem.IsWindows())
-                _running = Tuple.Create(instance, progId);
+                _running = (instance, progId);
         }
         else if (OperatingSystem.IsWindows() && _attachPid is int wanted)
         {
@@ -114,7 +114,7 @@ public sealed class KompasSession : IDisposable
     /// <summary>Присоединиться к запущенному экземпляру; где нет COM — к запущенному сессией этого процесса.</summary>
     private static (object?, string?) Attach()
     {
-        if (!OperatingSystem.IsWindows()) return _running is { } running ? running.ToValueTuple() : (null, null);
+        if (!OperatingSystem.IsWindows()) return _running is { } running ? running : (null, null);
         foreach (var progId in ProgIds)
             if (NativeMethods.GetActiveObject(progId) is { } active)
                 return (active, progId);
