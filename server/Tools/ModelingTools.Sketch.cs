@@ -76,8 +76,15 @@ public sealed partial class ModelingTools(KompasServices services)
             return text + EntityRefs(refs) + SketchDimensions.Describe(dims, applied, state) + Anchoring(parsed, dims)
                    + Tail(cleanup?.Describe());
         }
-        var result = await services.Dispatcher.InvokeAsync(() => Modeler.SketchUpdate(id, parsed, SketchUpdateMode.Append, null), ct);
-        return text + EntityRefs(result.Notes) + Tail(cleanup?.Describe());
+        try
+        {
+            var result = await services.Dispatcher.InvokeAsync(() => Modeler.SketchUpdate(id, parsed, SketchUpdateMode.Append, null), ct);
+            return text + EntityRefs(result.Notes) + Tail(cleanup?.Describe());
+        }
+        catch (Exception ex)
+        {
+            throw new InvalidOperationException($"{ex.Message} {await Modeler.DiscardSketchAsync(id, ct)}", ex);
+        }
     }
 
     [McpServerTool(Name = "sketch_update"), Description("Наполнить существующий эскиз: заменить его геометрию (mode=replace) или дополнить (append), наложить размеры и ограничения, почистить контур от коротких черт (minSegment). Эскиз закрывается.")]

@@ -221,6 +221,10 @@ public sealed partial class PartModeler : IDisposable
             () => SketchAddConstrained(sketchId, entities, dims), ct);
     }
 
+    /// <summary>Удаляет эскиз, наполнение которого не удалось, вместе с его смещённой плоскостью; возвращает текст для ответа.</summary>
+    public Task<string> DiscardSketchAsync(string sketchId, CancellationToken ct = default) =>
+        _dispatcher.InvokeAsync(() => DiscardSketchCore(sketchId, RequireSketch(sketchId)), ct);
+
     /// <summary>Удаляет недостроенный эскиз из дерева; возвращает текст для ответа.</summary>
     private string DiscardSketchCore(string sketchId, SketchEntry sketch)
     {
@@ -511,7 +515,7 @@ public sealed partial class PartModeler : IDisposable
                     if (dim.Kind == SketchDimensionKind.Distance)
                     {
                         variables[i] = LineDistance(editor, symbols, (KompasAPI7.ILineSegment)objs[dim.Entity][dim.Segment],
-                            ObjectOf(dim.To), IndexOf(dim.To), PointOf(entities, objs, dim.To), Api7, owned);
+                            ObjectOf(dim.To), IndexOf(dim.To), PointOf(entities, ObjectOf, dim.To), Api7, owned);
                         continue;
                     }
 
@@ -533,7 +537,7 @@ public sealed partial class PartModeler : IDisposable
                             break;
                         default:
                             dimension = dim.To != null
-                                ? LinearDimension(symbols, PointOf(entities, objs, dim.Target), PointOf(entities, objs, dim.To), dim.Kind, owned)
+                                ? LinearDimension(symbols, PointOf(entities, ObjectOf, dim.Target), PointOf(entities, ObjectOf, dim.To), dim.Kind, owned)
                                 : SegmentDimension(symbols, (KompasAPI7.ILineSegment)objs[dim.Entity][dim.Segment], dim.Kind, owned);
                             break;
                     }
@@ -603,10 +607,11 @@ public sealed partial class PartModeler : IDisposable
     }
 
     /// <summary>Координаты точки привязки по объектам графа КОМПАС.</summary>
-    private static (double X, double Y) PointOf(IReadOnlyList<SketchEntity> entities, KompasAPI7.IDrawingObject[][] objs, SketchAnchor anchor)
+    private static (double X, double Y) PointOf(IReadOnlyList<SketchEntity> entities, Func<SketchAnchor, KompasAPI7.IDrawingObject> objectOf, SketchAnchor anchor)
     {
-        KompasAPI7.IDrawingObject obj = objs[anchor.Entity][anchor.Segment];
-        switch (entities[anchor.Entity].Kind)
+        KompasAPI7.IDrawingObject obj = objectOf(anchor);
+        // A reference side (entity -1) is the projected origin, a point of the sketch itself.
+        switch (anchor.IsRef ? SketchEntityKind.Point : entities[anchor.Entity].Kind)
         {
             case SketchEntityKind.Circle:
                 var circle = (KompasAPI7.ICircle)obj;

@@ -171,7 +171,7 @@ public static partial class InspectionText
     // Виды узлов дерева, которые являются операциями построения.
     private static readonly System.Collections.Generic.HashSet<string> OpKinds =
     [
-        "sketch", "extrusion", "cut_extrusion", "revolve", "cut_revolve", "fillet", "chamfer"
+        "sketch", "extrusion", "cut_extrusion", "revolve", "cut_revolve", "fillet", "chamfer", "primitive"
     ];
 
     /// <summary>

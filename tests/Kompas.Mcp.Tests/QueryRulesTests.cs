@@ -284,6 +284,10 @@ public sealed class QueryRulesTests
     }
 
     [Fact]
+    public void APartOfPrimitivesIsBuiltNotImported() =>
+        Assert.False(InspectionText.IsImported([new FeatureInfo { Index = 0, Name = "Блок:1", Kind = "primitive" }], 1));
+
+    [Fact]
     public void ComponentPassportSaysWhichSectionsItSkipsAndWhichAxesItUses()
     {
         var d = Block() with { ComponentIndex = 1, Variables = [], UnusedVariables = [] };
