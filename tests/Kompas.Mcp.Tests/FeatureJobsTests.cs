@@ -74,6 +74,8 @@ public sealed class FeatureJobsTests : IDisposable
         var cut = await server.OkAsync("extrude", new { sketchId = sketch, cut = true, throughAll = true });
         Near(60000 - Math.PI * 250, Volume(cut));
         Assert.DoesNotContain("⚠", cut);
+        var boss = Sketch(await server.OkAsync("sketch_create", new { plane = "XOY", entities = new[] { Circle(0, 0, 5) } }));
+        Near(60000, Volume(await server.OkAsync("extrude", new { sketchId = boss, depth = 10 })));
     }
 
     [Fact]
@@ -193,7 +195,10 @@ public sealed class FeatureJobsTests : IDisposable
         Assert.Single(server.Asked);
         var byIndex = await server.OkAsync("feature_delete", new { featureIndices = new[] { 2 } });
         Assert.Contains("\"deleted\": 1", byIndex);
-        Assert.Contains($"Операция {plate}", await server.OkAsync("feature_delete", new { ids = new[] { plate } }));
+        var top = Sketch(await server.OkAsync("sketch_create", new { face = 1, entities = new[] { Rectangle(-5, -5, 5, 5) } }));
+        await server.OkAsync("extrude", new { sketchId = top, depth = 10 });
+        Assert.Contains($"Операция {plate} «Элемент выдавливания:1» Каскадом удалено ещё 2: «Эскиз:3», «Элемент выдавливания:2»",
+            await server.OkAsync("feature_delete", new { ids = new[] { plate } }));
         Assert.Contains("не найден(а)", await server.FailAsync("feature_delete", new { id = plate }));
     }
 
@@ -251,6 +256,7 @@ public sealed class FeatureJobsTests : IDisposable
         await server.OkAsync("document_create", new { type = "drawing" });
         var placed = await server.OkAsync("place_fragment", new { path, x = 100, y = 50, angle = 30, mirror = true });
         Assert.Contains("вставлен как копия в (100, 50), угол 150°, зеркально, имя «plate»", placed);
+        Assert.Contains("(X 65.359…110, Y 50…87.321)", placed);
         Assert.Contains("Состав: insertion — 1.", placed);
         var exploded = await server.OkAsync("place_fragment", new { path, x = 0, y = 0, mode = "explode" });
         Assert.Contains("line — 4", exploded);

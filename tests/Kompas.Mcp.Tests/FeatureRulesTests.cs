@@ -5,7 +5,8 @@ using static Kompas.Mcp.Tests.FeatureJobsTests;
 namespace Kompas.Mcp.Tests;
 
 /// <summary>Правила операций: разбор хендлов и входа, проверки тонкой стенки, ребра и массивов, выбор ребра по
-/// ближайшей точке, текст каскада, вердикт переименования, объяснения отказа операции по сечениям и скругления.</summary>
+/// ближайшей точке, текст каскада, вердикт переименования, сторона обратного вращения, объяснения отказа операции по
+/// сечениям и скругления.</summary>
 public sealed class FeatureRulesTests
 {
     [Theory]
@@ -118,6 +119,17 @@ public sealed class FeatureRulesTests
     public void RenameThatDidNotStickIsAnError(string? tree, string? entity, string cause) =>
         Assert.Contains(cause, Assert.Throws<InvalidOperationException>(() =>
             FeatureRename.Confirm("Операция op_1", "Старое", "Плита", entity, tree)).Message);
+
+    [Fact]
+    public async Task RevolveBackwardSweepsToTheOtherSide()
+    {
+        await using var server = await ServerHarness.StartAsync();
+        await server.OkAsync("document_create", new { type = "part" });
+        var axis = new { type = "axis", points = new[] { Point(0, 0), Point(0, 30) } };
+        var sketch = Sketch(await server.OkAsync("sketch_create", new { plane = "XOY", entities = new object[] { Rectangle(10, 0, 20, 30), axis } }));
+        await server.OkAsync("revolve", new { sketchId = sketch, angle = 90, forward = false });
+        Assert.Contains("Z 0.00…20.00]", await server.OkAsync("describe_model", new { sections = "box" }));
+    }
 
     [Fact]
     public async Task LoftFailureMeasuresTheSections()

@@ -19,11 +19,13 @@ internal sealed partial class StandInBody : ksBody, IBody7, Body7
     private List<StandInEdge>? _edges;
     private List<StandInVertex>? _vertices;
 
-    internal StandInBody(StandInPart part, ModelBody shape, IReadOnlyList<StandInEntity> makers, int number)
+    internal StandInBody(StandInPart part, ModelBody shape, IReadOnlyList<StandInEntity> makers, int number,
+        IReadOnlyDictionary<Prism, StandInEntity> origins)
     {
         Part = part;
         Shape = shape;
         Makers = makers;
+        Origins = origins;
         Name = $"Тело{number}";
     }
 
@@ -34,6 +36,9 @@ internal sealed partial class StandInBody : ksBody, IBody7, Body7
 
     /// <summary>Операции дерева, построившие или изменившие тело.</summary>
     internal IReadOnlyList<StandInEntity> Makers { get; }
+
+    /// <summary>Операция, вложившая призму (<see cref="StandInBuild.Origins"/> того же пересчёта).</summary>
+    internal IReadOnlyDictionary<Prism, StandInEntity> Origins { get; }
 
     internal IReadOnlyList<StandInFace> Faces =>
         _faces ??= [.. Shape.Faces.Select(f => new StandInFace(this, f))];
@@ -93,6 +98,9 @@ internal sealed partial class StandInFace : StandInEntity, ksFaceDefinition, IFa
 
     /// <summary>Грань в ядре: вид, площадь, нормаль, центр, рёбра.</summary>
     internal ModelFace Geometry { get; }
+
+    /// <summary>Операция, давшая грань (вложившая её призму); null — призма из правки тела.</summary>
+    internal StandInEntity? Maker => Body.Origins.GetValueOrDefault(Geometry.Prism);
 
     protected override bool Build() => false;
 

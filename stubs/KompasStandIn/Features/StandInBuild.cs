@@ -1,7 +1,8 @@
 // Подставной КОМПАС-3D: простая модель в процессе сервера, а не САПР. Пересчёт тел по дереву: объекты дерева
 // по порядку вкладывают в тела призмы (приклеить, вырезать); копии (массивы, зеркала) повторяют вклад исходных
 // операций, пропуская его через перенос, поворот или отражение. Приклеенная призма сливается с телами, которых
-// касается её габарит, иначе становится новым телом; вырез вычитается из тел, чей габарит он задевает.
+// касается её габарит, иначе становится новым телом; вырез вычитается из тел, чей габарит он задевает (из того,
+// что в них стояло до него).
 // Грань и ребро, на которые опирается операция, запоминаются точкой и направлением и находятся заново.
 using System.Text.Json.Nodes;
 using KompasStandIn.Model;
@@ -63,6 +64,9 @@ internal sealed class StandInBuild(StandInPart part)
 
     internal List<StandInBodyState> Bodies { get; } = [];
 
+    /// <summary>Операция, вложившая призму (приклеила или вырезала): по ней грань знает, какая операция её дала.</summary>
+    internal Dictionary<Prism, StandInEntity> Origins { get; } = [];
+
     /// <summary>Объект дерева, чей вклад сейчас считается (у массива — сам массив, не копируемая операция).</summary>
     internal StandInEntity? Current { get; set; }
 
@@ -79,6 +83,7 @@ internal sealed class StandInBuild(StandInPart part)
     internal void Add(Prism prism)
     {
         prism = Motion.Map(prism);
+        Origins[prism] = Current!;
         var box = prism.Box;
         var touched = Bodies.Where(b => b.Shape.Box.Gap(box) <= Touch).ToList();
         if (touched.Count == 0)
@@ -86,7 +91,7 @@ internal sealed class StandInBuild(StandInPart part)
             Bodies.Add(new StandInBodyState(ModelBody.Of(prism), Makers([])));
             return;
         }
-        var merged = touched.Skip(1).Aggregate(touched[0].Shape, (shape, other) => Merge(shape, other.Shape)).Add(prism);
+        var merged = touched.Skip(1).Aggregate(touched[0].Shape, (shape, other) => shape.Joined(other.Shape)).Add(prism);
         var at = Bodies.IndexOf(touched[0]);
         Bodies[at] = new StandInBodyState(merged, Makers(touched.SelectMany(b => b.Makers)));
         foreach (var other in touched.Skip(1)) Bodies.Remove(other);
@@ -96,6 +101,7 @@ internal sealed class StandInBuild(StandInPart part)
     internal bool Cut(Prism prism)
     {
         prism = Motion.Map(prism);
+        Origins[prism] = Current!;
         var box = prism.Box;
         var any = false;
         for (var i = 0; i < Bodies.Count; i++)
@@ -111,10 +117,6 @@ internal sealed class StandInBuild(StandInPart part)
     /// <summary>Заменить геометрию тела (зеркало тела, правки граней и тел).</summary>
     internal void Replace(int index, ModelBody shape) =>
         Bodies[index] = new StandInBodyState(shape, Makers(Bodies[index].Makers));
-
-    /// <summary>Тела объединяются призмами (вырезы одного вычитаются из всего итога).</summary>
-    private static ModelBody Merge(ModelBody a, ModelBody b) =>
-        new([.. a.Positives, .. b.Positives], [.. a.Cuts, .. b.Cuts], [.. a.Clips, .. b.Clips]);
 
     private IReadOnlyList<StandInEntity> Makers(IEnumerable<StandInEntity> before) =>
         [.. before.Append(Current).OfType<StandInEntity>().Distinct()];

@@ -330,8 +330,8 @@ internal sealed class StandInMirrorAll(StandInPart part)
                 build.Fail(27);
                 return;
             }
-            build.Replace(i, new ModelBody([.. shape.Positives, .. shape.Positives.Select(reflect.Map)],
-                [.. shape.Cuts, .. shape.Cuts.Select(reflect.Map)]));
+            build.Replace(i, shape.Joined(new ModelBody(shape.Positives.Select(reflect.Map), shape.Cuts.Select(reflect.Map),
+                cutsBefore: shape.CutsBefore)));
         }
     }
 

@@ -239,7 +239,8 @@ internal sealed class StandInRotation(StandInPart part, bool cut)
             build.Fail(22);
             return;
         }
-        var prisms = StandInSketches.Revolved(frame, profile, start, along.Normalized(), Math.Min(angle, 360));
+        var prisms = StandInSketches.Revolved(frame, profile, start, along.Normalized(), Math.Min(angle, 360),
+            directionType == (short)Direction_Type.dtReverse);
         if (prisms is null)
         {
             build.Fail(21);

@@ -262,14 +262,14 @@ internal sealed class StandInInsertion : StandInObject, IInsertionFragment
         Mirrored = !Mirrored;
     }
 
-    /// <summary>Габарит — углы содержимого, перенесённые положением вставки.</summary>
+    /// <summary>Габарит — углы содержимого, перенесённые положением вставки; зеркальная — отражённая по своей оси X.</summary>
     internal override (double, double, double, double)? Box()
     {
         if (Content is not var (x1, y1, x2, y2)) return (P[0], P[1], P[0], P[1]);
         var a = Angle * Math.PI / 180;
         var corners = new[] { (x1, y1), (x2, y1), (x2, y2), (x1, y2) }.Select(c =>
         {
-            var (u, v) = (c.Item1 * Scale * (Mirrored ? -1 : 1), c.Item2 * Scale);
+            var (u, v) = (c.Item1 * Scale, c.Item2 * Scale * (Mirrored ? -1 : 1));
             return (X: P[0] + u * Math.Cos(a) - v * Math.Sin(a), Y: P[1] + u * Math.Sin(a) + v * Math.Cos(a));
         }).ToList();
         return (corners.Min(c => c.X), corners.Min(c => c.Y), corners.Max(c => c.X), corners.Max(c => c.Y));

@@ -55,7 +55,7 @@ internal sealed partial class StandInPart : IFeature7
             build.Bodies.AddRange(before);
         }
         var number = 0;
-        _bodies = [.. build.Bodies.Select(b => new StandInBody(this, b.Shape, b.Makers, ++number))];
+        _bodies = [.. build.Bodies.Select(b => new StandInBody(this, b.Shape, b.Makers, ++number, build.Origins))];
         return Tree.All(e => e.Error == 0);
     }
 

@@ -111,10 +111,11 @@ internal static class StandInSketches
 
     /// <summary>
     /// Тело вращения профиля вокруг прямой эскиза (точка <paramref name="start"/>, единичное направление
-    /// <paramref name="along"/>) на <paramref name="degrees"/>: призмы вдоль оси — кольцо или кольцевой сектор на
-    /// каждую полосу профиля между соседними вершинами по оси; null — профиль пересекает ось.
+    /// <paramref name="along"/>) на <paramref name="degrees"/> (с <paramref name="reverse"/> — в обратную сторону): призмы
+    /// вдоль оси — кольцо или кольцевой сектор на каждую полосу профиля между соседними вершинами по оси;
+    /// null — профиль пересекает ось.
     /// </summary>
-    public static List<Prism>? Revolved(Frame frame, Profile profile, Vec2 start, Vec2 along, double degrees)
+    public static List<Prism>? Revolved(Frame frame, Profile profile, Vec2 start, Vec2 along, double degrees, bool reverse)
     {
         var normal = new Vec2(-along.Y, along.X);
         var points = profile.Loops.SelectMany(l => l.Polygon()).ToList();
@@ -125,12 +126,12 @@ internal static class StandInSketches
         var axisOrigin = frame.ToWorld(start);
         var axisDirection = frame.DirectionToWorld(new Vec3(along.X, along.Y, 0));
         var radial = frame.DirectionToWorld(new Vec3(normal.X * side, normal.Y * side, 0));
-        var prismFrame = Frame.Create(axisOrigin, axisDirection, radial);
+        var sweep = degrees * Math.PI / 180;
+        var prismFrame = Frame.Create(axisOrigin, axisDirection, radial).Rotated(axisOrigin, axisDirection, reverse ? -sweep : 0);
         var levels = points.Select(p => along.Dot(p - start)).Distinct().Order().ToList();
         var cuts = new List<double>();
         for (var i = 0; i < levels.Count; i++)
             if (i == 0 || levels[i] - cuts[^1] > 1e-6) cuts.Add(levels[i]);
-        var sweep = degrees * Math.PI / 180;
         var result = new List<Prism>();
         for (var i = 0; i + 1 < cuts.Count; i++)
         {

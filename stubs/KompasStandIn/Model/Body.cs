@@ -5,9 +5,9 @@ using System.Runtime.InteropServices;
 namespace KompasStandIn.Model;
 
 /// <summary>
-/// Тело = (объединение <see cref="Positives"/>) минус (объединение <see cref="Cuts"/>), пересечённое с
-/// полупространствами <see cref="Clips"/> (под каждой плоскостью; они появляются, только когда тело
-/// рассечено плоскостью наискось к осям призм). Первая положительная призма — основание.
+/// Тело = объединение <see cref="Positives"/>, из каждой вычтены вырезы <see cref="Cuts"/>, стоящие после неё
+/// (<see cref="CutsBefore"/>), пересечённое с полупространствами <see cref="Clips"/> (под каждой плоскостью; они
+/// появляются, только когда тело рассечено плоскостью наискось к осям призм). Первая положительная призма — основание.
 /// Неизменяемо: каждая правка возвращает новое тело; счёт (объём, грани) кэшируется при первом чтении.
 /// </summary>
 internal sealed class ModelBody
@@ -15,12 +15,14 @@ internal sealed class ModelBody
     private VolumeMoments? _moments;
     private BodyTopology? _topology;
 
-    public ModelBody(IEnumerable<Prism> positives, IEnumerable<Prism>? cuts = null, IEnumerable<Plane3>? clips = null)
+    public ModelBody(IEnumerable<Prism> positives, IEnumerable<Prism>? cuts = null, IEnumerable<Plane3>? clips = null,
+        IEnumerable<int>? cutsBefore = null)
     {
         Positives = [.. positives];
         if (Positives.Count == 0) throw new ArgumentException("У тела нет ни одной положительной призмы.");
         Cuts = [.. cuts ?? []];
         Clips = [.. clips ?? []];
+        CutsBefore = [.. cutsBefore ?? Positives.Select(_ => 0)];
     }
 
     public static ModelBody Of(Prism prism) => new([prism]);
@@ -28,6 +30,9 @@ internal sealed class ModelBody
     public IReadOnlyList<Prism> Positives { get; }
     public IReadOnlyList<Prism> Cuts { get; }
     public IReadOnlyList<Plane3> Clips { get; }
+
+    /// <summary>Сколько вырезов стояло до каждой положительной призмы: её вырезают только следующие.</summary>
+    public IReadOnlyList<int> CutsBefore { get; }
 
     /// <summary>Интегралы объёма в мировых координатах (<see cref="VolumeMoments.Exact"/> — точно ли).</summary>
     public VolumeMoments Moments => _moments ??= BodyIntegrals.Of(this);
@@ -54,10 +59,10 @@ internal sealed class ModelBody
     public IReadOnlyList<Triangle3> Triangles => Topology.Mesh;
 
     /// <summary>Тело с ещё одной положительной призмой (приклеивание).</summary>
-    public ModelBody Add(Prism prism) => new([.. Positives, prism], Cuts, Clips);
+    public ModelBody Add(Prism prism) => new([.. Positives, prism], Cuts, Clips, [.. CutsBefore, Cuts.Count]);
 
     /// <summary>Тело с ещё одним вырезом.</summary>
-    public ModelBody Cut(Prism prism) => new(Positives, [.. Cuts, prism], Clips);
+    public ModelBody Cut(Prism prism) => new(Positives, [.. Cuts, prism], Clips, CutsBefore);
 
     public ModelBody Translated(Vec3 offset) =>
         Map(p => p.Translated(offset), c => c.Translated(offset));
@@ -73,7 +78,7 @@ internal sealed class ModelBody
     public ModelBody Scaled(Vec3 centre, double factor) => Scaled(centre, new Vec3(factor, factor, factor));
 
     private ModelBody Map(Func<Prism, Prism> prism, Func<Plane3, Plane3> plane) =>
-        new(Positives.Select(prism), Cuts.Select(prism), Clips.Select(plane));
+        new(Positives.Select(prism), Cuts.Select(prism), Clips.Select(plane), CutsBefore);
 
     /// <summary>
     /// Сдвиг торцевой грани призмы (нижней или верхней, у положительной призмы или выреза) вдоль её нормали
@@ -93,8 +98,8 @@ internal sealed class ModelBody
             throw new COMException("Подставной КОМПАС: после сдвига грани толщина призмы стала бы нулевой или отрицательной.");
         var moved = p.WithRange(z0, z1);
         return face.Inner
-            ? new(Positives, Cuts.Select(c => ReferenceEquals(c, p) ? moved : c), Clips)
-            : new(Positives.Select(q => ReferenceEquals(q, p) ? moved : q), Cuts, Clips);
+            ? new(Positives, Cuts.Select(c => ReferenceEquals(c, p) ? moved : c), Clips, CutsBefore)
+            : new(Positives.Select(q => ReferenceEquals(q, p) ? moved : q), Cuts, Clips, CutsBefore);
     }
 
     /// <summary>
@@ -108,25 +113,31 @@ internal sealed class ModelBody
     {
         var positives = Positives.Select(p => p.Clip(plane)).ToList();
         if (positives.All(r => r.Kept is null)) return null;
-        var cuts = Cuts.Select(c => c.Clip(plane).Kept).OfType<Prism>();
-        return new(positives.Select(r => r.Kept).OfType<Prism>(), cuts,
-            positives.Any(r => r.NeedsPlane) ? [.. Clips, plane] : Clips);
+        var cuts = Cuts.Select(c => c.Clip(plane).Kept).ToList();
+        var kept = positives.Select((r, i) => (r.Kept, Before: cuts.Take(CutsBefore[i]).Count(c => c is not null)))
+            .Where(k => k.Kept is not null).ToList();
+        return new(kept.Select(k => k.Kept!), cuts.OfType<Prism>(),
+            positives.Any(r => r.NeedsPlane) ? [.. Clips, plane] : Clips, kept.Select(k => k.Before));
     }
 
-    /// <summary>Объединение: списки призм складываются (вырезы каждого тела вычитаются из всего итога).</summary>
+    /// <summary>Объединение: списки призм складываются (см. <see cref="Joined"/>).</summary>
     public ModelBody Union(ModelBody other)
     {
         if (Clips.Count > 0 || other.Clips.Count > 0)
             throw new COMException("Подставной КОМПАС: объединение тела, рассечённого наискось, не поддерживается.");
-        return new([.. Positives, .. other.Positives], [.. Cuts, .. other.Cuts]);
+        return Joined(other);
     }
+
+    /// <summary>Призмы и плоскости обоих тел: вырезы этого тела не трогают призм другого, вырезы другого — все призмы.</summary>
+    public ModelBody Joined(ModelBody other) => new([.. Positives, .. other.Positives], [.. Cuts, .. other.Cuts],
+        [.. Clips, .. other.Clips], [.. CutsBefore, .. other.CutsBefore.Select(n => n + Cuts.Count)]);
 
     /// <summary>Вычитание: положительные призмы другого тела становятся вырезами (его вырезы не учитываются).</summary>
     public ModelBody Subtract(ModelBody other)
     {
         if (other.Clips.Count > 0)
             throw new COMException("Подставной КОМПАС: вычитание тела, рассечённого наискось, не поддерживается.");
-        return new(Positives, [.. Cuts, .. other.Positives], Clips);
+        return new(Positives, [.. Cuts, .. other.Positives], Clips, CutsBefore);
     }
 
     /// <summary>Сечение плоскостью XY системы <paramref name="plane"/>; null — плоскость тело не задевает.</summary>

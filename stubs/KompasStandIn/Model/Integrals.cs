@@ -4,10 +4,10 @@
 namespace KompasStandIn.Model;
 
 /// <summary>
-/// Интегралы тела (P₁ ∪ … ∪ Pₙ) \ (C₁ ∪ … ∪ Cₘ) ∩ H₁ ∩ … (H — полупространства тела) по формуле включений-исключений:
-/// сумма по наборам призм (хотя бы одна положительная) со знаком (−1)^(k+1), k — число призм в наборе,
-/// интегралов их пересечения. Пустые пересечения (по габаритам или точно) отбрасываются вместе со всеми
-/// надмножествами, так что у обычных тел наборов мало.
+/// Интегралы тела ∪ᵢ (Pᵢ \ вырезы после Pᵢ) ∩ H₁ ∩ … (H — полупространства тела) по формуле включений-исключений:
+/// сумма по наборам призм (хотя бы одна положительная; вырезы — только стоящие после какой-нибудь из его
+/// положительных) со знаком (−1)^(k+1), k — число призм в наборе, интегралов их пересечения. Пустые пересечения
+/// (по габаритам или точно) отбрасываются вместе со всеми надмножествами, так что у обычных тел наборов мало.
 /// Пересечение призм с параллельными осями — призма с профилем «пересечение профилей» (выпуклые куски
 /// ломаных) на общей высоте: точно по ломаным, а по дугам — у одиночной призмы и когда общий профиль
 /// совпал с профилем одной из призм. Прочее — сетка по габариту
@@ -26,21 +26,24 @@ internal static class BodyIntegrals
         var total = VolumeMoments.Zero;
         var terms = 0;
 
-        bool Visit(int from, Term term)
+        // cutsFrom — номер в prisms первого выреза, стоящего после какой-нибудь положительной призмы набора.
+        bool Visit(int from, Term term, int cutsFrom)
         {
             for (var i = from; i < prisms.Count; i++)
             {
                 if (term.Prisms.Count == 0 && i >= body.Positives.Count) break;
+                if (i >= body.Positives.Count && i < cutsFrom) continue;
                 if (term.With(prisms[i]) is not { } next) continue;
                 if (++terms > MaxTerms) return false;
                 total += next.Integrate(body.Clips) * (next.Prisms.Count % 2 == 1 ? 1 : -1);
-                if (!Visit(i + 1, next)) return false;
+                var after = i < body.Positives.Count ? Math.Min(cutsFrom, body.Positives.Count + body.CutsBefore[i]) : cutsFrom;
+                if (!Visit(i + 1, next, after)) return false;
             }
             return true;
         }
 
-        return Visit(0, Term.Empty) ? total : Grid(body.Positives.Aggregate(Box3.Empty, (b, p) => b.Union(p.Box)), p =>
-            body.Positives.Any(q => q.Contains(p)) && !body.Cuts.Any(q => q.Contains(p)) &&
+        return Visit(0, Term.Empty, int.MaxValue) ? total : Grid(body.Positives.Aggregate(Box3.Empty, (b, p) => b.Union(p.Box)), p =>
+            body.Positives.Where((q, i) => q.Contains(p) && !body.Cuts.Skip(body.CutsBefore[i]).Any(c => c.Contains(p))).Any() &&
             body.Clips.All(c => c.SignedDistance(p) <= 0));
     }
 

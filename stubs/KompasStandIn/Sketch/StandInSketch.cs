@@ -49,9 +49,9 @@ internal sealed partial class StandInSketch : StandInEntity, ksSketchDefinition,
 
     internal override object? Variables => new StandInSketchVariables(VariableList);
 
-    /// <summary>Плоскость эскиза, если она — объект дерева: её удаление уносит эскиз.</summary>
+    /// <summary>Плоскость эскиза, если она — объект дерева, или операция, давшая его грань: их удаление уносит эскиз.</summary>
     internal override IEnumerable<StandInEntity> Inputs =>
-        _plane is StandInEntity plane && Part.Tree.Contains(plane) ? [plane] : [];
+        ((_plane as StandInFace)?.Maker ?? _plane) is StandInEntity plane && Part.Tree.Contains(plane) ? [plane] : [];
 
     /// <summary>Записать плоскость (ссылкой и системой координат) и геометрию рисунка.</summary>
     internal override void StoreInputs(System.Text.Json.Nodes.JsonObject data, StandInTreeRefs refs)
