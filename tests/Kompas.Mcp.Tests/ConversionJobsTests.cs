@@ -63,6 +63,7 @@ public sealed class ConversionJobsTests : IDisposable
         Assert.Contains("Пришла триангулированная СЕТКА, а не тело", mesh);
         Assert.Contains("В исходном файле: двоичный STL, 12 треугольник(ов).", mesh);
         Assert.EndsWith("Построение чистое. Тел: 0.", mesh);
+        Assert.Contains("[X 0.00…100.00; Y 0.00…60.00; Z 0.00…10.00]", await server.OkAsync("describe_model", new { sections = "box" }));
         Assert.Contains("Подставной КОМПАС: конвертера «-4» нет.",
             await server.FailAsync("import_model", new { path = At("plate.stl"), format = "iges" }));
     }

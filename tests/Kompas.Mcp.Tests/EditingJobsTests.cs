@@ -86,7 +86,7 @@ public sealed partial class EditingJobsTests
         await server.OkAsync("move_body", new { bodyIndex = 1, dz = 10 });
         await server.OkAsync("feature_delete", new { featureIndex = 3 });
         var errors = await server.OkAsync("validate_model");
-        Assert.Contains("\"Перемещение тела:1\" (код 185: объект не найден)", errors);
+        Assert.StartsWith("⚠ Внимание: 1 операц. в ошибке: \"Перемещение тела:1\" (код 185: объект не найден)", errors);
         Assert.Contains("\"errorCode\": 185", errors);
     }
 

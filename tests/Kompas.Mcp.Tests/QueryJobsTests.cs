@@ -68,9 +68,11 @@ public sealed class QueryJobsTests : IDisposable
         Assert.Contains("\"originZ\": 50", list);
         Assert.Contains("\"rotationZ\": 90", list);
         Assert.Contains("\"mates\": []", list);
-        var component = await server.OkAsync("describe_model", new { component = 1, sections = "box,bodies" });
+        Assert.Contains("МЦХ: объём 34994.7 мм³, масса 274.71 г", await server.OkAsync("describe_model", new { sections = "mass" }));
+        var component = await server.OkAsync("describe_model", new { component = 1, sections = "box,bodies,mass" });
         Assert.Contains("Паспорт КОМПОНЕНТА [1] — не всей сборки.", component);
         Assert.Contains("Z 50.00…70.00", component);
+        Assert.Contains("центр масс (-15.00, 16.28, 58.43)", component);
         Assert.Contains("габарит X 0.00…40.00, Y 0.00…30.00, Z 0.00…20.00", component);
         Assert.Contains("\"count\": 1", await server.OkAsync("list_faces", new { component = 0, type = "cylinder" }));
     }

@@ -40,6 +40,9 @@ internal sealed partial class StandInPart : Part7, IMeasurementContainer
     /// <summary>Точка этой детали в осях документа, где она лежит: у компонента — по его положению (и положению подсборки).</summary>
     internal Vec3 ToAssembly(Vec3 p) => Assembly?.ToAssembly(Place.Frame.ToWorld(p)) ?? p;
 
+    /// <summary>Интегралы объёма этой детали в осях документа, где она лежит.</summary>
+    internal VolumeMoments ToAssembly(VolumeMoments m) => Assembly?.ToAssembly(m.ToWorld(Place.Frame)) ?? m;
+
     /// <summary>Направление этой детали в осях документа, где она лежит.</summary>
     internal Vec3 DirectionToAssembly(Vec3 d) => Assembly?.DirectionToAssembly(Place.Frame.DirectionToWorld(d)) ?? d;
 

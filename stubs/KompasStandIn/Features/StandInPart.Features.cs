@@ -26,8 +26,9 @@ internal sealed partial class StandInPart : IFeature7
 
     internal IReadOnlyList<StandInVertex> Vertices => [.. _bodies.SelectMany(b => b.Vertices)];
 
-    /// <summary>Габарит всех тел; пустой — тел нет.</summary>
-    internal Box3 Box => _bodies.Aggregate(Box3.Empty, (b, body) => b.Union(body.Box));
+    /// <summary>Габарит всех тел и сеток импорта; пустой — нет ни тех, ни других.</summary>
+    internal Box3 Box => _bodies.Aggregate(Box3.Of(Tree.OfType<StandInImported>().Where(e => !e.Excluded)
+        .SelectMany(e => e.Mesh.SelectMany(t => new[] { t.A, t.B, t.C }))), (b, body) => b.Union(body.Box));
 
     /// <summary>
     /// Пересчитать тела по дереву: каждый построенный и не исключённый объект по порядку вкладывает своё;
@@ -126,11 +127,18 @@ internal sealed partial class StandInPart : IFeature7
         return !b.IsEmpty;
     }
 
-    /// <summary>Масса-инерция всех тел при плотности материала (без материала — 7,85 г/см³, сталь по умолчанию);
-    /// единицы — мм и кг (система, которую просит код: 17).</summary>
+    /// <summary>Масса-инерция всех тел при плотности материала (без материала — 7,85 г/см³, сталь по умолчанию),
+    /// у компонента — в осях сборки; единицы — мм и кг (система, которую просит код: 17).</summary>
     public object? CalcMassInertiaProperties(uint bitVector) =>
-        new StandInMassInertia(_bodies.Select(b => b.Shape.Mass(Density > 0 ? Density : DefaultDensity)).ToList(),
-            _bodies.Sum(b => b.Faces.Sum(f => f.Geometry.Area)));
+        new StandInMassInertia([.. LocalMoments.Select(m => ToAssembly(m.Moments).Mass(m.Density))], Area);
+
+    /// <summary>Интегралы тел в собственных осях с плотностью их детали: у сборки — тел компонентов по их положению.</summary>
+    private IEnumerable<(VolumeMoments Moments, double Density)> LocalMoments => _components.Count > 0
+        ? _components.SelectMany(c => c.LocalMoments.Select(m => (m.Moments.ToWorld(c.Place.Frame), m.Density)))
+        : _bodies.Select(b => (b.Shape.Moments, Density > 0 ? Density : DefaultDensity));
+
+    /// <summary>Площадь граней всех тел: у сборки — её компонентов.</summary>
+    private double Area => _components.Count > 0 ? _components.Sum(c => c.Area) : _bodies.Sum(b => b.Faces.Sum(f => f.Geometry.Area));
 
     /// <summary>Плотность детали без материала, г/см³.</summary>
     internal const double DefaultDensity = 7.85;
@@ -154,7 +162,8 @@ internal sealed partial class StandInPart : IFeature7
 
     string IFeature7.Name => Name;
 
-    public bool Valid => Tree.All(e => e.Error == 0);
+    /// <summary>Состояние самой детали: ошибки объектов дерева — у их собственных узлов.</summary>
+    public bool Valid => true;
 
     public int ObjectError => 0;
 
