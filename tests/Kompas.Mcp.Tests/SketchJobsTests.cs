@@ -8,15 +8,15 @@ public sealed class SketchJobsTests
 {
     private static object Point(double x, double y) => new { x, y };
 
-    private static object Rectangle(double x1, double y1, double x2, double y2) =>
+    internal static object Rectangle(double x1, double y1, double x2, double y2) =>
         new { type = "rectangle", points = new[] { Point(x1, y1), Point(x2, y2) } };
 
     private static object Line(double x1, double y1, double x2, double y2) =>
         new { type = "line", points = new[] { Point(x1, y1), Point(x2, y2) } };
 
-    private static string Handle(string text) => Regex.Match(text, @"sk_[0-9a-f]+_\d+_\d+").Value;
+    internal static string Handle(string text) => Regex.Match(text, @"sk_[0-9a-f]+_\d+_\d+").Value;
 
-    private static async Task<ServerHarness> PartAsync()
+    internal static async Task<ServerHarness> PartAsync()
     {
         var server = await ServerHarness.StartAsync();
         await server.OkAsync("document_create", new { type = "part", name = "Плита" });
@@ -79,26 +79,6 @@ public sealed class SketchJobsTests
     }
 
     [Fact]
-    public async Task DimensionsFromTheOriginPlaceTheRectangle()
-    {
-        await using var server = await PartAsync();
-        var origin = new { @ref = "origin" };
-        var id = Handle(await server.OkAsync("sketch_create", new
-        {
-            plane = "XOY", entities = new[] { Rectangle(10, 5, 50, 35) },
-            dimensions = new object[]
-            {
-                new { entity = 0, kind = "length", segment = 0, value = 40 }, new { entity = 0, kind = "length", segment = 1, value = 30 },
-                new { entity = 0, kind = "horizontal", to = origin, value = 12 }, new { entity = 0, kind = "vertical", to = origin, value = 7 },
-            },
-        }));
-
-        var described = await server.OkAsync("sketch_describe", new { sketchId = id });
-        Assert.Contains("\"geometry\": \"(12; 7) – (52; 7)\"", described);
-        Assert.Contains("Эскиз полностью определён", described);
-    }
-
-    [Fact]
     public async Task SketchDescribeListsPrimitivesBoxContourAndState()
     {
         await using var server = await PartAsync();
@@ -140,7 +120,7 @@ public sealed class SketchJobsTests
     }
 
     [Fact]
-    public async Task BuildHandlesAreListedAndDroppedWhenTheDocumentSwitchesOrASketchFails()
+    public async Task BuildHandlesAreListedAndDroppedWhenTheDocumentSwitches()
     {
         await using var server = await PartAsync();
         var id = Handle(await server.OkAsync("sketch_create", new { plane = "XOY", entities = new[] { Rectangle(0, 0, 5, 5) } }));
@@ -150,14 +130,6 @@ public sealed class SketchJobsTests
 
         Assert.Equal("Живых объектов в сессии построения сейчас нет.", await server.OkAsync("build_handles"));
         Assert.Contains($"Хендл «{id}» здесь не действует", await server.FailAsync("sketch_describe", new { sketchId = id }));
-
-        var refused = await server.FailAsync("sketch_create", new
-        {
-            plane = "XOY", offset = 10, entities = new[] { new { type = "circle", centerX = 0, centerY = 0, radius = -1 } },
-        });
-        Assert.Contains("Эскиз этого вызова удалён из дерева", refused);
-        Assert.Equal("Живых объектов в сессии построения сейчас нет.", await server.OkAsync("build_handles"));
-        Assert.DoesNotContain("Смещённая плоскость", await server.OkAsync("describe_model", new { sections = "tree" }));
     }
 
     [Fact]

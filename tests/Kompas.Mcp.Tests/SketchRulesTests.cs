@@ -1,10 +1,11 @@
 using System.Text.Json;
 using Kompas.Mcp.Core.Modeling;
+using static Kompas.Mcp.Tests.SketchJobsTests;
 
 namespace Kompas.Mcp.Tests;
 
 /// <summary>Правила классов эскиза, написанных в issue 5: ввод примитивов (JSON и entitiesFile),
-/// поле расстояний силуэта, сторона ребра.</summary>
+/// поле расстояний силуэта, сторона ребра; размер от начала координат, откат неудавшегося эскиза.</summary>
 public sealed class SketchRulesTests : IDisposable
 {
     private readonly string _temp = Directory.CreateTempSubdirectory("sketch-rules-").FullName;
@@ -15,6 +16,39 @@ public sealed class SketchRulesTests : IDisposable
     }
 
     private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+
+    [Fact]
+    public async Task DimensionsFromTheOriginPlaceTheRectangle()
+    {
+        await using var server = await PartAsync();
+        var origin = new { @ref = "origin" };
+        var id = Handle(await server.OkAsync("sketch_create", new
+        {
+            plane = "XOY", entities = new[] { Rectangle(10, 5, 50, 35) },
+            dimensions = new object[]
+            {
+                new { entity = 0, kind = "length", segment = 0, value = 40 }, new { entity = 0, kind = "length", segment = 1, value = 30 },
+                new { entity = 0, kind = "horizontal", to = origin, value = 12 }, new { entity = 0, kind = "vertical", to = origin, value = 7 },
+            },
+        }));
+
+        var described = await server.OkAsync("sketch_describe", new { sketchId = id });
+        Assert.Contains("\"geometry\": \"(12; 7) – (52; 7)\"", described);
+        Assert.Contains("Эскиз полностью определён", described);
+    }
+
+    [Fact]
+    public async Task RefusedEntityLeavesNoSketchBehind()
+    {
+        await using var server = await PartAsync();
+        var refused = await server.FailAsync("sketch_create", new
+        {
+            plane = "XOY", offset = 10, entities = new[] { new { type = "circle", centerX = 0, centerY = 0, radius = -1 } },
+        });
+        Assert.Contains("Эскиз этого вызова удалён из дерева", refused);
+        Assert.Equal("Живых объектов в сессии построения сейчас нет.", await server.OkAsync("build_handles"));
+        Assert.DoesNotContain("Смещённая плоскость", await server.OkAsync("describe_model", new { sections = "tree" }));
+    }
 
     [Fact]
     public void EntityInputJsonTakesNumbersAndNumericStringsAndKeepsDefaults()
