@@ -10,6 +10,7 @@ internal static class ToolText
     private static readonly JsonSerializerOptions Options = new()
     {
         WriteIndented = true,
+        IncludeFields = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,

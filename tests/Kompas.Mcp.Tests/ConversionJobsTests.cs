@@ -99,7 +99,9 @@ public sealed class ConversionJobsTests : IDisposable
         await using var server = await ServerHarness.StartAsync();
         const string Entities = "0\nLINE\n10\n0\n20\n0\n11\n100\n21\n0\n0\nCIRCLE\n10\n50\n20\n25\n40\n10\n0\nARC\n10\n0\n20\n0\n40\n5\n50\n0\n51\n90\n";
         File.WriteAllText(At("plan.dxf"), $"0\nSECTION\n2\nENTITIES\n{Entities}0\nENDSEC\n0\nEOF\n");
-        Assert.Contains("\"total\": 3", await server.OkAsync("import_drawing", new { path = At("plan.dxf") }));
+        var imported = await server.OkAsync("import_drawing", new { path = At("plan.dxf") });
+        Assert.Contains("\"total\": 3", imported);
+        Assert.Contains("\"item3\": 100,\n      \"item4\": 35", imported.ReplaceLineEndings("\n"));
         await server.OkAsync("document_open", new { path = At("plan.frw") });
         Assert.Contains("\"total\": 3", await server.OkAsync("describe_drawing_2d"));
         Assert.Contains(At("plan.cdw"), await server.OkAsync("import_drawing", new { path = At("plan.dxf"), target = "drawing" }));
