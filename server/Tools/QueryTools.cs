@@ -1,7 +1,4 @@
 using System.ComponentModel;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Text.Json.Nodes;
 using Kompas.Mcp.Core.Appearance;
 using Kompas.Mcp.Core.Query;
@@ -32,7 +29,7 @@ public sealed class QueryTools(KompasServices services)
             var root = InspectionJson.Model(model, wanted);
             if (selection is not null) root["selection"] = InspectionJson.Selection(selection);
             if (appearance is not null) root["appearance"] = JsonNode.Parse(ToolText.Json(appearance));
-            return root.ToJsonString(JsonOptions);
+            return ToolText.Json(root);
         }
         var text = InspectionText.Render(model, wanted);
         if (selection is not null) text += "\n" + InspectionText.RenderSelection(selection);
@@ -72,8 +69,8 @@ public sealed class QueryTools(KompasServices services)
         };
         var faces = await services.Query.ListFacesAsync(filter.IsEmpty ? null : filter, geometryLimit, component, ct);
         var shown = faces.Count <= geometryLimit;
-        return InspectionJson.Faces(faces, shown, shown ? null : Narrow(faces.Count, "граней", "type, normal, minArea, minX…maxZ"))
-            .ToJsonString(JsonOptions);
+        return ToolText.Json(InspectionJson.Faces(faces, shown,
+            shown ? null : Narrow(faces.Count, "граней", "type, normal, minArea, minX…maxZ")));
     }
 
     [McpServerTool(Name = "list_edges", ReadOnly = true), Description("Рёбра активной детали (или компонента сборки) с отбором: тип, выпуклость, оба конца внутри параллелепипеда minX…maxZ, принадлежность грани faceIndex. Концы, выпуклость и угол между гранями — у небольшого списка (до verticesLimit рёбер).")]
@@ -98,8 +95,8 @@ public sealed class QueryTools(KompasServices services)
         };
         var edges = await services.Query.ListEdgesAsync(filter.IsEmpty ? null : filter, verticesLimit, component, ct);
         var shown = edges.Count <= verticesLimit;
-        return InspectionJson.Edges(edges, shown, shown ? null : Narrow(edges.Count, "рёбер", "type, convexity, faceIndex, minX…maxZ"))
-            .ToJsonString(JsonOptions);
+        return ToolText.Json(InspectionJson.Edges(edges, shown,
+            shown ? null : Narrow(edges.Count, "рёбер", "type, convexity, faceIndex, minX…maxZ")));
     }
 
     [McpServerTool(Name = "describe_face", ReadOnly = true), Description("Одна грань по индексу из list_faces: тип, площадь, нормаль, центр, точка на грани, радиус и ось, число рёбер.")]
@@ -109,7 +106,7 @@ public sealed class QueryTools(KompasServices services)
         CancellationToken ct = default)
     {
         var face = await services.Inspection.DescribeFaceAsync(index, component, ct);
-        return InspectionText.FaceSummary(face) + "\n" + InspectionJson.Face(face).ToJsonString(JsonOptions);
+        return InspectionText.FaceSummary(face) + "\n" + ToolText.Json(InspectionJson.Face(face));
     }
 
     [McpServerTool(Name = "describe_edge", ReadOnly = true), Description("Одно ребро по индексу из list_edges: тип, длина, типы смежных граней, концы; у окружности и дуги — радиус, центр и ось.")]
@@ -119,7 +116,7 @@ public sealed class QueryTools(KompasServices services)
         CancellationToken ct = default)
     {
         var edge = await services.Inspection.DescribeEdgeAsync(index, component, ct);
-        return InspectionText.EdgeSummary(edge) + InspectionText.EdgeCircular(edge) + "\n" + InspectionJson.Edge(edge).ToJsonString(JsonOptions);
+        return InspectionText.EdgeSummary(edge) + InspectionText.EdgeCircular(edge) + "\n" + ToolText.Json(InspectionJson.Edge(edge));
     }
 
     [McpServerTool(Name = "measure", ReadOnly = true), Description("Измерить взаимное положение двух объектов модели: минимальное расстояние с ближайшими точками, а где измеритель умеет — максимальное и нормальное расстояния, угол, взаимное положение, точка контакта. Объект — face, edge, vertex (по индексу из list_faces/list_edges), body (по индексу из describe_model(sections=bodies)) или вспомогательный объект СК (plane_xy, plane_xz, plane_yz, axis_x, axis_y, axis_z, origin); грань и тело можно указать точкой x, y, z на грани; componentIndex — объект компонента сборки.")]
@@ -159,7 +156,7 @@ public sealed class QueryTools(KompasServices services)
         CancellationToken ct = default)
     {
         var (t1, t2, m) = await MeasureAsync(kind1, index1, x1, y1, z1, componentIndex1, kind2, index2, x2, y2, z2, componentIndex2, ct);
-        return InspectionJson.Measurement(m, t1.Describe(), t2.Describe()).ToJsonString(JsonOptions);
+        return ToolText.Json(InspectionJson.Measurement(m, t1.Describe(), t2.Describe()));
     }
 
     [McpServerTool(Name = "measure_contact", ReadOnly = true), Description("Касаются ли два объекта модели: точка касания (при нулевом зазоре и совпавших ближайших точках) или зазор, мм. Объекты — как у measure.")]
@@ -179,13 +176,12 @@ public sealed class QueryTools(KompasServices services)
         CancellationToken ct = default)
     {
         var (t1, t2, m) = await MeasureAsync(kind1, index1, x1, y1, z1, componentIndex1, kind2, index2, x2, y2, z2, componentIndex2, ct);
-        var contact = MeasureContact.Point(m);
         return ToolText.Json(new
         {
             object1 = t1.Describe(),
             object2 = t2.Describe(),
             gap = m.MinDistance,
-            contactPoint = contact is { } p ? new { x = p.X, y = p.Y, z = p.Z } : null,
+            contactPoint = MeasureContact.Point(m),
             note = m.MinDistance == 0 ? MeasureContact.ZeroGapNote : null,
         });
     }
@@ -199,7 +195,7 @@ public sealed class QueryTools(KompasServices services)
         CancellationToken ct = default)
     {
         var result = await services.Sections.MeasureAsync(SectionRequest.Parse(plane, offset, bodyIndex), ct);
-        return json ? InspectionJson.Section(result).ToJsonString(JsonOptions) : SectionText.Render(result);
+        return json ? ToolText.Json(InspectionJson.Section(result)) : SectionText.Render(result);
     }
 
     [McpServerTool(Name = "describe_drawing", ReadOnly = true), Description("Состав активного чертежа или фрагмента: виды, число объектов по семействам, габарит, вставки фрагментов; с kind — перечень объектов этого семейства (адрес, текст, якорь или габарит), с viewNumber — один вид.")]
@@ -216,7 +212,7 @@ public sealed class QueryTools(KompasServices services)
         [Description("Номер вида; без него — все виды.")] int? viewNumber = null,
         [Description("Сколько объектов перечислить поимённо.")] int limit = 50,
         CancellationToken ct = default) =>
-        JsonSerializer.Serialize(await services.Drawings2d.DescribeActiveAsync(kind, viewNumber, limit, ct), RecordJson);
+        ToolText.Json(await services.Drawings2d.DescribeActiveAsync(kind, viewNumber, limit, ct));
 
     [McpServerTool(Name = "get_selection", ReadOnly = true), Description("Что человек выделил в окне активной детали или сборки: грани, рёбра, вершины, тела, эскизы, операции. Только чтение: выделяет сам человек.")]
     public async Task<string> GetSelection(CancellationToken ct = default) =>
@@ -234,21 +230,4 @@ public sealed class QueryTools(KompasServices services)
     /// <summary>Подсказка к длинному списку: подробности не показаны — сузить отбор.</summary>
     private static string Narrow(int count, string what, string filters) =>
         $"{what[..1].ToUpperInvariant()}{what[1..]} {count} — подробности не показаны; сузьте отбор ({filters}).";
-
-    private static readonly JsonSerializerOptions JsonOptions = new()
-    {
-        WriteIndented = true,
-        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-    };
-
-    /// <summary>Запись службы в JSON вместе с полями кортежей (габарит, якорь) — иначе они выходят пустыми.</summary>
-    private static readonly JsonSerializerOptions RecordJson = new()
-    {
-        WriteIndented = true,
-        IncludeFields = true,
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-        Converters = { new JsonStringEnumConverter() },
-    };
 }
