@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Kompas.Mcp.Core;
 using Kompas.Mcp.Core.Startup;
 using Microsoft.AspNetCore.Builder;
@@ -78,7 +77,6 @@ public static class KompasServer
     /// <summary>
     /// Службы и MCP-сервер с инструментами из Tools и обёрткой каждого вызова; общее для запуска и тестов.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static IMcpServerBuilder AddKompasMcp(IServiceCollection collection, KompasServices services)
     {
         collection.AddSingleton(services);

@@ -21,7 +21,6 @@ public sealed class KompasServices : IDisposable
 {
     private KompasServices(ServerOptions options)
     {
-        Options = options;
         Dispatcher = new KompasDispatcher();
         Session = new KompasSession(options.Mode, options.AttachPid);
         Modeler = new PartModeler(Session, Dispatcher);
@@ -54,7 +53,6 @@ public sealed class KompasServices : IDisposable
     /// <summary>Собрать службы (без подключения к КОМПАС: оно — при первом вызове или kompas_connect).</summary>
     public static KompasServices Create(ServerOptions options) => new(options);
 
-    public ServerOptions Options { get; }
     public KompasDispatcher Dispatcher { get; }
     public KompasSession Session { get; }
     public PartModeler Modeler { get; }
