@@ -16,7 +16,6 @@ public sealed class KompasSession : IDisposable
 {
     private const string Api7ProgId = "KOMPAS.Application.7";
     private const string Api5ProgId = "KOMPAS.Application.5";
-    private static readonly string[] ProgIds = ["KOMPAS.Application.7", "KOMPAS.Application.5", "KOMPASLT.Application.5"];
 
     private readonly KompasInstanceMode _defaultMode;
     private readonly int? _attachPid;
@@ -115,7 +114,7 @@ public sealed class KompasSession : IDisposable
     private static (object?, string?) Attach()
     {
         if (!OperatingSystem.IsWindows()) return _running is { } running ? running : (null, null);
-        foreach (var progId in ProgIds)
+        foreach (var progId in KompasInstallLocator.ProgIds)
             if (NativeMethods.GetActiveObject(progId) is { } active)
                 return (active, progId);
         return (null, null);
@@ -124,7 +123,7 @@ public sealed class KompasSession : IDisposable
     /// <summary>Запустить экземпляр по первому ProgID, у которого есть класс.</summary>
     private static (object, string) Launch()
     {
-        foreach (var progId in ProgIds)
+        foreach (var progId in KompasInstallLocator.ProgIds)
         {
             var type = OperatingSystem.IsWindows() ? Type.GetTypeFromProgID(progId) : FindProgIdClass(progId);
             if (type != null)

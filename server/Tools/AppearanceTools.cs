@@ -42,7 +42,7 @@ public sealed class AppearanceTools(KompasServices services)
     /// </summary>
     private static string? TextureLibrary()
     {
-        var install = OperatingSystem.IsWindows() ? KompasInstallLocator.TryFindInstallDirectory() : AppContext.BaseDirectory;
+        var install = KompasInstallLocator.InstallDirectoryOrBesideServer();
         return install is null ? null : AppearanceTextures.LibraryRoot(install);
     }
 }

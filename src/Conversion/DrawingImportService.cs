@@ -417,7 +417,7 @@ public sealed class DrawingImportService
     {
         // Without an install directory there is no way to locate the library, so the import stops
         // before touching any file.
-        string root = (OperatingSystem.IsWindows() ? KompasInstallLocator.TryFindInstallDirectory() : AppContext.BaseDirectory)
+        string root = KompasInstallLocator.InstallDirectoryOrBesideServer()
             ?? throw new InvalidOperationException(
                 "Каталог установки КОМПАС не определён — путь к библиотеке импорта DWG/DXF собрать не из чего.");
         string library = Path.Combine(root, "Libs", "ImpExp", "dwgdxfImp.rtw");

@@ -9,7 +9,7 @@ public static class KompasInstallLocator
     /// <summary>
     /// Order is priority: the first ProgID whose registered path exists on disk wins.
     /// </summary>
-    private static readonly string[] ProgIds =
+    internal static readonly string[] ProgIds =
     [
         "KOMPAS.Application.7",
         "KOMPAS.Application.5",
@@ -30,6 +30,13 @@ public static class KompasInstallLocator
         }
         return null;
     }
+
+    /// <summary>
+    /// Каталог установки КОМПАС: на Windows — зарегистрированной (<see cref="TryFindInstallDirectory"/>); где COM нет,
+    /// приложение берётся из сборки рядом с сервером — там и его установка (<see cref="AppContext.BaseDirectory"/>).
+    /// </summary>
+    public static string? InstallDirectoryOrBesideServer() =>
+        OperatingSystem.IsWindows() ? TryFindInstallDirectory() : AppContext.BaseDirectory;
 
     /// <summary>Исполняемый файл COM-сервера, если он зарегистрирован и существует.</summary>
     [SupportedOSPlatform("windows")]
