@@ -37,13 +37,8 @@ public sealed partial class ModelingTools
                 ? new AxialExtrusion(plane.Axis, plane.GrowsTowardPositive(forward),
                     depthInput.IsExpression || thin.IsExpression || thin.Value > 0 ? null : depthInput.Value)
                 : null;
-        return await services.EditAsync(expectation, async () =>
-        {
-            var report = new FeatureLinkReport();
-            var handle = await Modeler.ExtrudeAsync(id, depthInput, cut, forward, draftAngle, throughAll, thin, side, name, ct,
-                report, untilFace);
-            return Built(handle, report);
-        }, ct);
+        return await BuildAsync(expectation, report => Modeler.ExtrudeAsync(id, depthInput, cut, forward, draftAngle, throughAll,
+            thin, side, name, ct, report, untilFace), ct);
     }
 
     [McpServerTool(Name = "revolve"), Description("Вращение (cut=false) или вырез вращением (cut=true) замкнутого контура эскиза вокруг его осевой линии на угол angle (по умолчанию 360°).")]
@@ -57,11 +52,8 @@ public sealed partial class ModelingTools
     {
         var id = BuildHandleInputs.Parse(sketchId, "sketchId");
         var angleInput = ParameterInputs.ParseOptional(angle, "angle");
-        return services.EditAsync(cut ? new VolumeRemoval() : null, async () =>
-        {
-            var report = new FeatureLinkReport();
-            return Built(await Modeler.RevolveAsync(id, angleInput, cut, forward, name, ct, report), report);
-        }, ct);
+        return BuildAsync(cut ? new VolumeRemoval() : null,
+            report => Modeler.RevolveAsync(id, angleInput, cut, forward, name, ct, report), ct);
     }
 
     [McpServerTool(Name = "sweep"), Description("Кинематическая операция: контур эскиза-профиля движется вдоль траектории из другого эскиза (её начало — на плоскости профиля); cut=true — вырез.")]
@@ -133,12 +125,7 @@ public sealed partial class ModelingTools
         Func<IReadOnlyList<int>, FeatureLinkReport, string> byIndices,
         Func<IReadOnlyList<Point3d>, FeatureLinkReport, string> byPoints,
         CancellationToken ct) =>
-        services.EditAsync(null, () =>
-        {
-            var report = new FeatureLinkReport();
-            var handle = edges.Indices is { } indices ? byIndices(indices, report) : byPoints(edges.Points!, report);
-            return Task.FromResult(Built(handle, report));
-        }, ct);
+        BuildAsync(null, report => edges.Indices is { } indices ? byIndices(indices, report) : byPoints(edges.Points!, report), ct);
 
     [McpServerTool(Name = "shell"), Description("Оболочка: убрать грани faceIndices (из list_faces) и оставить стенку толщиной thickness внутрь (outward=false) или наружу.")]
     public Task<string> Shell(
@@ -149,11 +136,8 @@ public sealed partial class ModelingTools
         CancellationToken ct = default)
     {
         var t = ParameterInputs.Parse(thickness, "thickness");
-        return services.EditAsync(outward ? null : new VolumeRemoval(), () =>
-        {
-            var report = new FeatureLinkReport();
-            return Task.FromResult(Built(Modeler.CreateShell(faceIndices, t, name, outward, report), report));
-        }, ct);
+        return BuildAsync(outward ? null : new VolumeRemoval(),
+            report => Modeler.CreateShell(faceIndices, t, name, outward, report), ct);
     }
 
     [McpServerTool(Name = "draft"), Description("Уклон граней faceIndices (из list_faces) на угол angle относительно нейтральной базовой плоскости neutralPlane; outward — по нормали плоскости.")]
@@ -167,11 +151,7 @@ public sealed partial class ModelingTools
     {
         var a = ParameterInputs.Parse(angle, "angle");
         var plane = BasePlanes.Parse(neutralPlane);
-        return services.EditAsync(null, () =>
-        {
-            var report = new FeatureLinkReport();
-            return Task.FromResult(Built(Modeler.CreateIncline(faceIndices, a, plane, name, outward, report), report));
-        }, ct);
+        return BuildAsync(null, report => Modeler.CreateIncline(faceIndices, a, plane, name, outward, report), ct);
     }
 
     [McpServerTool(Name = "rib"), Description("Ребро жёсткости по контуру эскиза: толщина thickness (symmetric — поровну в обе стороны от эскиза), сторона эскиза side, угол уклона angle.")]
@@ -187,11 +167,7 @@ public sealed partial class ModelingTools
         var id = BuildHandleInputs.Parse(sketchId, "sketchId");
         var t = ParameterInputs.Parse(thickness, "thickness");
         var a = ParameterInputs.Parse(angle, "angle");
-        return services.EditAsync(null, () =>
-        {
-            var report = new FeatureLinkReport();
-            return Task.FromResult(Built(Modeler.CreateRib(id, side, t, a, name, symmetric, report), report));
-        }, ct);
+        return BuildAsync(null, report => Modeler.CreateRib(id, side, t, a, name, symmetric, report), ct);
     }
 
     [McpServerTool(Name = "pattern"), Description("Копии операций: kind=linear — массив вдоль оси axis (count копий с шагом step, мм), circular — вокруг оси axis (count копий с шагом step, градусы; reverse — обратно), mirror — зеркальная копия относительно базовой плоскости plane. geometric — копировать геометрию, а не операции.")]
@@ -210,18 +186,13 @@ public sealed partial class ModelingTools
         var ids = BuildHandleInputs.ParseMany([.. featureIds.Cast<object?>()], "featureIds");
         var parsed = PatternKinds.Parse(kind, ids.Count, axis?.ToString()!, ParameterInputs.IsGiven(count) ? count : null,
             ParameterInputs.IsGiven(step) ? step : null, plane, reverse, geometric);
-        return services.EditAsync(null, () =>
+        return BuildAsync(null, report => parsed switch
         {
-            var report = new FeatureLinkReport();
-            var handle = parsed switch
-            {
-                PatternKind.Linear => Modeler.CreateLinearPattern(ids, ParameterInputs.Parse(count, "count"),
-                    ParameterInputs.Parse(step, "step"), axis!.Value, name, report, geometric),
-                PatternKind.Circular => Modeler.CreateCircularPattern(ids, ParameterInputs.Parse(count, "count"),
-                    ParameterInputs.Parse(step, "step"), axis!.Value, name, reverse, report, geometric),
-                _ => Modeler.CreateMirror(ids, BasePlanes.Parse(plane!), name),
-            };
-            return Task.FromResult(Built(handle, report));
+            PatternKind.Linear => Modeler.CreateLinearPattern(ids, ParameterInputs.Parse(count, "count"),
+                ParameterInputs.Parse(step, "step"), axis!.Value, name, report, geometric),
+            PatternKind.Circular => Modeler.CreateCircularPattern(ids, ParameterInputs.Parse(count, "count"),
+                ParameterInputs.Parse(step, "step"), axis!.Value, name, reverse, report, geometric),
+            _ => Modeler.CreateMirror(ids, BasePlanes.Parse(plane!), name),
         }, ct);
     }
 
@@ -282,7 +253,6 @@ public sealed partial class ModelingTools
         var handles = BuildHandleInputs.ParseMany(ids?.Cast<object?>().ToArray(), "ids").ToList();
         if (BuildHandleInputs.ParseOptional(id, "id") is { } one) handles.Insert(0, one);
         List<int> indices = [.. featureIndex is { } i ? [i] : Array.Empty<int>(), .. featureIndices ?? []];
-        FeatureSuppressInput.Validate(handles.Count, indices.Count, indices);
         return services.EditAsync(null, async () =>
             ToolText.Json(await Modeler.SuppressAsync(handles, indices, suppress, ct)), ct);
     }
@@ -337,6 +307,20 @@ public sealed partial class ModelingTools
             _ => (null, [new Point3d(x ?? 0, y ?? 0, z ?? 0)]),
         };
     }
+
+    /// <summary>Операция под авто-проверкой: отчёт о связанных выражениях заводится здесь, ответ — <see cref="Built"/>.</summary>
+    private Task<string> BuildAsync(BuildExpectation? expectation, Func<FeatureLinkReport, Task<string>> build,
+        CancellationToken ct) =>
+        services.EditAsync(expectation, async () =>
+        {
+            var report = new FeatureLinkReport();
+            return Built(await build(report), report);
+        }, ct);
+
+    /// <summary>То же для операции, которая строится синхронно.</summary>
+    private Task<string> BuildAsync(BuildExpectation? expectation, Func<FeatureLinkReport, string> build,
+        CancellationToken ct) =>
+        BuildAsync(expectation, report => Task.FromResult(build(report)), ct);
 
     /// <summary>Ответ операции: хендл op_… и, если есть, отчёт о связанных выражениях.</summary>
     private static string Built(string handle, FeatureLinkReport? report) =>

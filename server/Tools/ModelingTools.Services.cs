@@ -141,15 +141,11 @@ public sealed partial class ModelingTools
     {
         var parsedKind = Primitives.ParseKind(kind);
         var parsedResult = Primitives.ParseResult(result);
-        return services.EditAsync(parsedResult == PrimitiveResult.Subtract ? new VolumeRemoval() : null, async () =>
-        {
-            var report = new FeatureLinkReport();
-            var handle = await services.Primitives.PrimitiveAsync(parsedKind, ParameterInputs.Parse(x, "x"),
+        return BuildAsync(parsedResult == PrimitiveResult.Subtract ? new VolumeRemoval() : null,
+            report => services.Primitives.PrimitiveAsync(parsedKind, ParameterInputs.Parse(x, "x"),
                 ParameterInputs.Parse(y, "y"), ParameterInputs.Parse(z, "z"), ParameterInputs.ParseOptional(length, "length"),
                 ParameterInputs.ParseOptional(width, "width"), ParameterInputs.ParseOptional(height, "height"),
-                ParameterInputs.ParseOptional(diameter, "diameter"), parsedResult, forward, name, axis, ct, report);
-            return ToolText.Json(new { handle, report = report.Text.Length > 0 ? report.Text : null });
-        }, ct);
+                ParameterInputs.ParseOptional(diameter, "diameter"), parsedResult, forward, name, axis, ct, report), ct);
     }
 
     [McpServerTool(Name = "create_thread"), Description("Модельная резьба на цилиндрическую грань (вал или отверстие): грань — индексом из list_faces или точкой x,y,z на ней. Номинал и шаг без diameter/pitch подбираются по Ø грани и таблицам резьб.")]
