@@ -88,11 +88,20 @@ public sealed class KompasServices : IDisposable
     /// Правка детали под авто-проверкой: снимок до (если есть ожидание), правка, затем сводка построения и вердикт
     /// ожидания дописываются к её ответу.
     /// </summary>
-    public async Task<string> EditAsync(BuildExpectation? expectation, Func<Task<string>> edit, CancellationToken ct)
+    public Task<string> EditAsync(BuildExpectation? expectation, Func<Task<string>> edit, CancellationToken ct) =>
+        EditAsync(expectation, edit, message => message, _ => expectation, ct);
+
+    /// <summary>
+    /// Правка, ответ и ожидание которой известны только по её результату: снимок до — по заготовке
+    /// <paramref name="capture"/> того же вида (авто-проверке от неё нужно лишь, читать ли габарит и грани), ответ
+    /// <paramref name="message"/> и сверка после — по ожиданию <paramref name="expectation"/> из результата.
+    /// </summary>
+    public async Task<string> EditAsync<T>(BuildExpectation? capture, Func<Task<T>> edit, Func<T, string> message,
+        Func<T, BuildExpectation?> expectation, CancellationToken ct)
     {
-        var before = await AutoValidation.CaptureAsync(expectation, ct);
-        var message = await edit();
-        return await AutoValidation.AnnotateAsync(message, expectation, before, ct);
+        var before = await AutoValidation.CaptureAsync(capture, ct);
+        var result = await edit();
+        return await AutoValidation.AnnotateAsync(message(result), expectation(result), before, ct);
     }
 
     public void Dispose()

@@ -44,8 +44,8 @@ public sealed class EditingTools(KompasServices services)
         [Description("Точки на гранях (вместо faceIndices).")] Point3dInput[]? points = null,
         [Description("Имя узла дерева.")] string? name = null,
         CancellationToken ct = default) =>
-        EditAsync(new FaceResized(null, size),
-            () => Faces.ResizeFacesAsync(faceIndices ?? [], Point3dInputs.Parse(points), size, name, ct),
+        services.EditAsync(new FaceResized(null, size),
+            () => Faces.ResizeFacesAsync(faceIndices ?? [], Point3dInputs.Parse(points), size, name, ct), ToolText.Json,
             r => new FaceResized(r.PreviousSize, r.Size), ct);
 
     [McpServerTool(Name = "remove_face"), Description("Удалить грани детали с залечиванием тела (КОМПАС v25+). Грани — индексами из list_faces или точками; при отказе — saveBody с противоположным значением или другой набор граней.")]
@@ -55,8 +55,8 @@ public sealed class EditingTools(KompasServices services)
         [Description("Сохранить тело твёрдым (залечить на месте удалённых граней).")] bool saveBody = true,
         [Description("Имя узла дерева.")] string? name = null,
         CancellationToken ct = default) =>
-        EditAsync(new FaceRemoved(saveBody),
-            () => Faces.RemoveFacesAsync(faceIndices ?? [], Point3dInputs.Parse(points), saveBody, name, ct),
+        services.EditAsync(new FaceRemoved(saveBody),
+            () => Faces.RemoveFacesAsync(faceIndices ?? [], Point3dInputs.Parse(points), saveBody, name, ct), ToolText.Json,
             r => new FaceRemoved(r.EffectiveSaveBody), ct);
 
     [McpServerTool(Name = "replace_face"), Description("Заменить грани детали целевой гранью или базовой плоскостью (КОМПАС v25+), с отступом. Заменяемые грани — индексами или точками; цель — targetPlane, targetFaceIndex или targetPoint.")]
@@ -75,8 +75,9 @@ public sealed class EditingTools(KompasServices services)
             : targetFaceIndex is { } index ? new FaceReplaceTarget.FaceIndex(index)
             : targetPoint is not null ? new FaceReplaceTarget.Face(Point3dInputs.Parse([targetPoint], "targetPoint")[0])
             : null;
-        return EditAsync(new FaceOnPlane(default, 0, null),
+        return services.EditAsync(new FaceOnPlane(default, 0, null),
             () => Faces.ReplaceFacesAsync(faceIndices ?? [], Point3dInputs.Parse(points), target!, offset, beyond, name, ct),
+            ToolText.Json,
             r => r is { Axis: { } axis, TargetPosition: { } position } ? new FaceOnPlane(axis, position, r.FacePositionBefore) : null, ct);
     }
 
@@ -132,20 +133,8 @@ public sealed class EditingTools(KompasServices services)
     {
         var (kx, ky, kz, _) = SolidEditService.ScaleFactors(scale, scaleX, scaleY, scaleZ);
         Point3d? anchor = center is null ? null : Point3dInputs.Parse([center], "center")[0];
-        return EditAsync(new BodyScaled(kx, ky, kz),
-            () => Solids.ScaleAsync(scale, scaleX, scaleY, scaleZ, anchor, bodyIndex, name, ct),
+        return services.EditAsync(new BodyScaled(kx, ky, kz),
+            () => Solids.ScaleAsync(scale, scaleX, scaleY, scaleZ, anchor, bodyIndex, name, ct), ToolText.Json,
             r => r.WholePart ? new BodyScaled(r.ScaleX, r.ScaleY, r.ScaleZ) : null, ct);
-    }
-
-    /// <summary>
-    /// Правка, ожидание которой известно только по её результату: снимок до — по заготовке того же вида
-    /// (авто-проверке от неё нужно лишь, читать ли габарит и грани), сверка после — по ожиданию из результата.
-    /// </summary>
-    private async Task<string> EditAsync<T>(BuildExpectation capture, Func<Task<T>> edit,
-        Func<T, BuildExpectation?> expectation, CancellationToken ct)
-    {
-        var before = await services.AutoValidation.CaptureAsync(capture, ct);
-        var result = await edit();
-        return await services.AutoValidation.AnnotateAsync(ToolText.Json(result), expectation(result), before, ct);
     }
 }
