@@ -30,6 +30,7 @@ internal static class ComHelper
     /// matters.
     /// </summary>
     internal static double SafeNum(Func<double> f) { try { return f(); } catch { return 0; } }
+    internal static int SafeInt(Func<int> f) { try { return f(); } catch { return 0; } }
     internal static bool SafeBool(Func<bool> f) { try { return f(); } catch { return false; } }
     internal static T? SafeObj<T>(Func<T> f) where T : class { try { return f(); } catch { return null; } }
 

@@ -11,45 +11,16 @@ public sealed partial class ModelInspectionService
     /// сетка не дала точки — середина параметрической области поверхности (OnFace = false, точка может лежать
     /// вне грани). Площадь — в мм², 0 — не прочитана.
     /// </summary>
-    internal static IReadOnlyList<FaceAddress> FaceAddressPoints(ksPart part, IReadOnlyList<int> indices)
-    {
-        ArgumentNullException.ThrowIfNull(indices);
-        // As in FaceCenterPoints, an empty list throws, so callers that take [0] never go out of
-        // range.
-        if (indices.Count == 0)
+    internal static IReadOnlyList<FaceAddress> FaceAddressPoints(ksPart part, IReadOnlyList<int> indices) =>
+        ReadFaces(part, indices, (face, index) =>
         {
-            throw new ArgumentException("Не задан ни один индекс грани.", nameof(indices));
-        }
-
-        var faces = Faces(part);
-        try
-        {
-            var result = new List<FaceAddress>(indices.Count);
-            foreach (var index in indices)
-            {
-                var face = FaceAt(faces, index);
-                try
-                {
-                    // An unreadable, non-finite or negative area becomes 0, which AreaMatches treats
-                    // as unknown.
-                    var area = SafeOptional(() => face.GetArea(MixMm)) is { } a && double.IsFinite(a) && a > 0 ? a : 0;
-                    var onFace = FaceGeometry.Read(face).PointOnFace;
-                    var (x, y, z) = onFace ?? FaceMidPoint(face, index);
-                    result.Add(new FaceAddress { Index = index, X = x, Y = y, Z = z, Area = area, OnFace = onFace is not null });
-                }
-                finally
-                {
-                    Release(face);
-                }
-            }
-
-            return result;
-        }
-        finally
-        {
-            Release(faces);
-        }
-    }
+            // An unreadable, non-finite or negative area becomes 0, which AreaMatches treats
+            // as unknown.
+            var area = SafeOptional(() => face.GetArea(MixMm)) is { } a && double.IsFinite(a) && a > 0 ? a : 0;
+            var onFace = FaceGeometry.Read(face).PointOnFace;
+            var (x, y, z) = onFace ?? FaceMidPoint(face, index);
+            return new FaceAddress { Index = index, X = x, Y = y, Z = z, Area = area, OnFace = onFace is not null };
+        });
 
     /// <summary>
     /// Измерение измерителем API7: тела, грани по индексу и по точке, вспомогательная геометрия, в том числе
@@ -250,20 +221,6 @@ public sealed partial class ModelInspectionService
         catch
         {
             return (null, null);
-        }
-    }
-
-    // An unreadable relation code or document reference becomes 0: MeasureRelations leaves code 0
-    // unlabelled, and EnsureSameDocumentRef skips a 0 reference.
-    private static int SafeInt(Func<int> read)
-    {
-        try
-        {
-            return read();
-        }
-        catch
-        {
-            return 0;
         }
     }
 }

@@ -787,7 +787,15 @@ public sealed partial class ModelInspectionService
         }, ct);
     }
 
-    internal static IReadOnlyList<Modeling.Point3d> FaceCenterPoints(ksPart part, IReadOnlyList<int> indices)
+    internal static IReadOnlyList<Modeling.Point3d> FaceCenterPoints(ksPart part, IReadOnlyList<int> indices) =>
+        ReadFaces(part, indices, (face, index) =>
+        {
+            var (x, y, z) = FaceMidPoint(face, index);
+            return new Modeling.Point3d(x, y, z);
+        });
+
+    /// <summary>Читает грани по индексам: <paramref name="read"/> получает грань и её индекс.</summary>
+    private static IReadOnlyList<T> ReadFaces<T>(ksPart part, IReadOnlyList<int> indices, Func<ksFaceDefinition, int, T> read)
     {
         ArgumentNullException.ThrowIfNull(indices);
         // An empty index list throws instead of returning an empty list, so callers that index [0]
@@ -800,14 +808,13 @@ public sealed partial class ModelInspectionService
         var faces = Faces(part);
         try
         {
-            var result = new List<Modeling.Point3d>(indices.Count);
+            var result = new List<T>(indices.Count);
             foreach (var index in indices)
             {
                 var face = FaceAt(faces, index);
                 try
                 {
-                    var (x, y, z) = FaceMidPoint(face, index);
-                    result.Add(new Modeling.Point3d(x, y, z));
+                    result.Add(read(face, index));
                 }
                 finally
                 {
