@@ -233,6 +233,30 @@ public sealed partial class PartModeler
         }
     }
 
+    /// <summary>
+    /// Общий габарит объектов; объект без габарита делает его неполным (<c>Complete</c> = false), остальные
+    /// всё равно учитываются. Без единого габарита границы — <c>null</c>.
+    /// </summary>
+    private static (double? MinX, double? MinY, double? MaxX, double? MaxY, bool Complete) GabaritUnion(
+        IEnumerable<(double MinX, double MinY, double MaxX, double MaxY)?> boxes)
+    {
+        double? minX = null, minY = null, maxX = null, maxY = null;
+        var complete = true;
+        foreach (var box in boxes)
+        {
+            if (box is not { } b)
+            {
+                complete = false;
+                continue;
+            }
+            minX = Math.Min(minX ?? b.MinX, b.MinX);
+            minY = Math.Min(minY ?? b.MinY, b.MinY);
+            maxX = Math.Max(maxX ?? b.MaxX, b.MaxX);
+            maxY = Math.Max(maxY ?? b.MaxY, b.MaxY);
+        }
+        return (minX, minY, maxX, maxY, complete);
+    }
+
     /// <summary>Освободить содержимое динамического массива; сбой и <c>null</c> не мешают освобождению остального.</summary>
     private static void DeleteArraySafely(ksDynamicArray? array)
     {
@@ -310,21 +334,7 @@ public sealed partial class PartModeler
         ReadSketch(sketch, editor =>
         {
             var all = ObjectsOfType(editor, AllObjects);
-            double? minX = null, minY = null, maxX = null, maxY = null;
-            var complete = true;
-            foreach (var reference in all)
-            {
-                // An object without a gabarit leaves the box incomplete; the others still count.
-                if (GabaritOf(editor, reference) is not { } box)
-                {
-                    complete = false;
-                    continue;
-                }
-                minX = Math.Min(minX ?? box.MinX, box.MinX);
-                minY = Math.Min(minY ?? box.MinY, box.MinY);
-                maxX = Math.Max(maxX ?? box.MaxX, box.MaxX);
-                maxY = Math.Max(maxY ?? box.MaxY, box.MaxY);
-            }
+            var (minX, minY, maxX, maxY, complete) = GabaritUnion(all.Select(reference => GabaritOf(editor, reference)));
             return new LoftSectionScan(id, position, all.Count, maxX - minX, maxY - minY, complete && all.Count > 0);
         });
 

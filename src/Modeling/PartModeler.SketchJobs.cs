@@ -106,22 +106,14 @@ public sealed partial class PartModeler
                 named.TryAdd(reference, (type, name));
 
         var primitives = new List<SketchPrimitive>();
-        double? minX = null, minY = null, maxX = null, maxY = null;
-        var complete = true;
+        var boxes = new List<(double MinX, double MinY, double MaxX, double MaxY)?>();
         foreach (var reference in ObjectsOfType(editor, AllObjects).Where(named.ContainsKey))
         {
             var box = GabaritOf(editor, reference);
             primitives.Add(Primitive(editor.reference, reference, named[reference], box));
-            if (box is not { } b)
-            {
-                complete = false;
-                continue;
-            }
-            minX = Math.Min(minX ?? b.MinX, b.MinX);
-            minY = Math.Min(minY ?? b.MinY, b.MinY);
-            maxX = Math.Max(maxX ?? b.MaxX, b.MaxX);
-            maxY = Math.Max(maxY ?? b.MaxY, b.MaxY);
+            boxes.Add(box);
         }
+        var (minX, minY, maxX, maxY, complete) = GabaritUnion(boxes);
         return new SketchDescription(primitives.Count, primitives, minX, minY, maxX, maxY, complete, wasClosed);
     }
 
