@@ -196,7 +196,7 @@ public sealed class DrawingImportService
             if (result != 1)
                 throw new InvalidOperationException(
                     $"Конвертер импорта {format} вернул код отказа {result}.");
-            Drawing2dContent content = Drawing2dService.Describe(target, null, null, 50);
+            Drawing2dContent content = Drawing2dService.Describe(target);
             // A success code with zero objects is still a failure, so an empty document is never
             // saved over the target path.
             if (content.Total == 0)

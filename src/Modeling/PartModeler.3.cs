@@ -822,7 +822,7 @@ public sealed partial class PartModeler : IDisposable {
 				}
 			}
 
-			Drawing2dContent content = Drawing2dService.Describe(doc2d, null, null, 50);
+			Drawing2dContent content = Drawing2dService.Describe(doc2d, null);
 			keep = true;
 			return content;
 		} catch (Exception e) {

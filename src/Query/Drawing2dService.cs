@@ -77,7 +77,7 @@ public sealed class Drawing2dService
     /// <summary>
     /// Сводка двумерного документа: обход видов и семейств объектов из <see cref="DrawingObjectKinds"/>.
     /// </summary>
-    internal static Drawing2dContent Describe(KompasAPI7.IKompasDocument2D doc, string? kind, int? viewNumber, int limit)
+    internal static Drawing2dContent Describe(KompasAPI7.IKompasDocument2D doc, string? kind = null, int? viewNumber = null, int limit = 50)
     {
         var wanted = DrawingObjectKinds.Resolve(kind);
         // narrowed is null when Resolve yields every known kind. In that case no object is listed
