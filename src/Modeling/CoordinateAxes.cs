@@ -18,11 +18,5 @@ public static class CoordinateAxes
     };
 
     /// <summary>Тип оси для объектов по умолчанию API7 (<c>IPart7.DefaultObject</c>).</summary>
-    public static ksObj3dTypeEnum ToKsObj3dType(CoordinateAxis axis) => axis switch
-    {
-        CoordinateAxis.X => ksObj3dTypeEnum.o3d_axisOX,
-        CoordinateAxis.Y => ksObj3dTypeEnum.o3d_axisOY,
-        CoordinateAxis.Z => ksObj3dTypeEnum.o3d_axisOZ,
-        _ => throw new ArgumentOutOfRangeException(nameof(axis), axis, "Неизвестная ось.")
-    };
+    public static ksObj3dTypeEnum ToKsObj3dType(CoordinateAxis axis) => (ksObj3dTypeEnum)ToObj3dType(axis);
 }

@@ -36,8 +36,6 @@ public static class SketchContourCheck
     public static int OpenEnds(IReadOnlyList<((double X, double Y) A, (double X, double Y) B)> curves, double tolerance)
     {
         ArgumentNullException.ThrowIfNull(curves);
-        bool Near((double X, double Y) p, (double X, double Y) q) =>
-            Math.Abs(p.X - q.X) <= tolerance && Math.Abs(p.Y - q.Y) <= tolerance;
 
         var open = 0;
         for (var i = 0; i < curves.Count; i++)
@@ -47,7 +45,7 @@ public static class SketchContourCheck
                 // The curve's own other end does not close it: a single segment stays open.
                 var joined = false;
                 for (var j = 0; j < curves.Count && !joined; j++)
-                    joined = j != i && (Near(end, curves[j].A) || Near(end, curves[j].B));
+                    joined = j != i && (ContourGeometry.Near(end, curves[j].A, tolerance) || ContourGeometry.Near(end, curves[j].B, tolerance));
                 if (!joined) open++;
             }
         }

@@ -182,9 +182,7 @@ public static class SectionGeometry
 
         // The segment is oriented along (triangle normal) × (plane normal): for a closed surface
         // with consistent winding this makes every outline of one body run the same way round.
-        var u = Sub(p1, p0);
-        var v = Sub(p2, p0);
-        var normal = new Point3d(u.Y * v.Z - u.Z * v.Y, u.Z * v.X - u.X * v.Z, u.X * v.Y - u.Y * v.X);
+        var normal = SketchAuxPlane.Cross(Sub(p1, p0), Sub(p2, p0));
         // Cross with the unit axis e_k of the plane normal: (N × e_k) keeps the two other components.
         var along = plane.NormalIndex switch
         {

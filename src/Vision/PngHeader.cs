@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 
 namespace Kompas.Mcp.Core.Vision;
 
@@ -17,15 +18,12 @@ public static class PngHeader
 		if (bytes is null || bytes.Length < 24 || !bytes.AsSpan(0, 8).SequenceEqual(Signature)
 			|| bytes[12] != 'I' || bytes[13] != 'H' || bytes[14] != 'D' || bytes[15] != 'R')
 			return false;
-		var w = BigEndian(bytes, 16);
-		var h = BigEndian(bytes, 20);
+		var w = BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(16));
+		var h = BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(20));
 		// Zero and sizes past int are not a valid PNG size.
 		if (w == 0 || h == 0 || w > int.MaxValue || h > int.MaxValue)
 			return false;
 		(width, height) = ((int)w, (int)h);
 		return true;
 	}
-
-	private static uint BigEndian(byte[] bytes, int at) =>
-		(uint)bytes[at] << 24 | (uint)bytes[at + 1] << 16 | (uint)bytes[at + 2] << 8 | bytes[at + 3];
 }
