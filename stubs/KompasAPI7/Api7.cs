@@ -51,7 +51,14 @@ public partial interface IPart7
     object? FindObjectsByPoint(double x, double y, double z, bool all);
 }
 
-/// <summary>Грань тела.</summary>
-public partial interface IFace
+/// <summary>
+/// Именованное свойство с аргументом, как его видит C# у интеропа: <c>X[k]</c> рядом с <c>get_X(k)</c>/<c>set_X(k, v)</c>.
+/// </summary>
+public sealed class IndexedProperty<TKey, TValue>(Func<TKey, TValue> getter, Action<TKey, TValue>? setter = null)
 {
+    public TValue this[TKey key]
+    {
+        get => getter(key);
+        set => (setter ?? throw new NotSupportedException("Свойство только для чтения."))(key, value);
+    }
 }

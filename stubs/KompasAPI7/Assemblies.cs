@@ -38,7 +38,7 @@ public partial interface IPart7 : IKompasAPIObject
     object? MateConstraints { get; }
 
     /// <summary>Объект по умолчанию: <c>DefaultObject[t]</c> рядом с <see cref="get_DefaultObject"/>.</summary>
-    PartDefaultObjectIndexer DefaultObject { get; }
+    IndexedProperty<ksObj3dTypeEnum, IModelObject?> DefaultObject => new(get_DefaultObject);
 
     /// <summary>Плоскость, ось или начало координат компонента.</summary>
     IModelObject? get_DefaultObject(ksObj3dTypeEnum type);
@@ -53,28 +53,16 @@ public partial interface IPart7 : IKompasAPIObject
     object Owner { get; }
 }
 
-/// <summary>Индексатор именованного свойства <see cref="IPart7.DefaultObject"/>.</summary>
-public sealed class PartDefaultObjectIndexer(IPart7 part)
-{
-    public IModelObject? this[ksObj3dTypeEnum type] => part.get_DefaultObject(type);
-}
-
 public partial interface IParts7
 {
     /// <summary>Компонент по номеру: <c>Part[i]</c> рядом с <see cref="get_Part"/>.</summary>
-    PartsPartIndexer Part { get; }
+    IndexedProperty<int, Part7> Part => new(get_Part);
 
     /// <summary>Вставить компонент из файла; результат — <see cref="IPart7"/> или null.</summary>
     object? AddFromFile(string fileName, bool external, bool redraw);
 
     /// <summary>Вставить компонент из файла с параметрами вставки (исполнение).</summary>
     object? AddFromFileWithParam(string fileName, object? placement, InsertPartParameters parameters, bool redraw);
-}
-
-/// <summary>Индексатор именованного свойства <see cref="IParts7.Part"/>.</summary>
-public sealed class PartsPartIndexer(IParts7 parts)
-{
-    public Part7 this[int index] => parts.get_Part(index);
 }
 
 /// <summary>Параметры вставки компонента.</summary>
@@ -111,16 +99,10 @@ public partial interface IMateConstraints3D
     int Count { get; }
 
     /// <summary>Сопряжение по номеру: <c>MateConstraint3D[i]</c> рядом с <see cref="get_MateConstraint3D"/>.</summary>
-    MateConstraintsMateConstraint3DIndexer MateConstraint3D { get; }
+    IndexedProperty<int, object?> MateConstraint3D => new(get_MateConstraint3D);
 
     /// <summary>Сопряжение по номеру (<see cref="IMateConstraint3D"/>).</summary>
     object? get_MateConstraint3D(int index);
-}
-
-/// <summary>Индексатор именованного свойства <see cref="IMateConstraints3D.MateConstraint3D"/>.</summary>
-public sealed class MateConstraintsMateConstraint3DIndexer(IMateConstraints3D mates)
-{
-    public object? this[int index] => mates.get_MateConstraint3D(index);
 }
 
 /// <summary>Сопряжение сборки.</summary>
@@ -145,6 +127,7 @@ public partial interface IFeature7
     bool Delete();
 }
 
+/// <summary>Грань тела.</summary>
 public partial interface IFace : IKompasAPIObject
 {
     double GetArea(ksLengthUnitsEnum units);
@@ -211,17 +194,11 @@ public partial interface ICollisionResult
     int CollisionsCount { get; }
 
     /// <summary>Величина по номеру: <c>CollisionValue[i]</c> рядом с <see cref="get_CollisionValue"/>.</summary>
-    CollisionResultCollisionValueIndexer CollisionValue { get; }
+    IndexedProperty<int, double> CollisionValue => new(get_CollisionValue);
 
     /// <summary>Объём пересечения или величина зазора.</summary>
     double get_CollisionValue(int index);
 
     /// <summary>Конец отрезка зазора на первом (<paramref name="first"/>) или втором наборе; false — это не зазор.</summary>
     bool GetGapPoint(int index, bool first, ref double x, ref double y, ref double z);
-}
-
-/// <summary>Индексатор именованного свойства <see cref="ICollisionResult.CollisionValue"/>.</summary>
-public sealed class CollisionResultCollisionValueIndexer(ICollisionResult result)
-{
-    public double this[int index] => result.get_CollisionValue(index);
 }

@@ -10,16 +10,10 @@ public partial interface IApplication
     /// Конвертер: <c>Converter[x]</c> рядом с <see cref="get_Converter"/>. Аргумент — код формата (int)
     /// или путь библиотеки конвертации (string).
     /// </summary>
-    ApplicationConverterIndexer Converter { get; }
+    IndexedProperty<object, Converter> Converter => new(get_Converter);
 
     /// <summary>Конвертер по коду формата или по пути библиотеки конвертации.</summary>
     Converter get_Converter(object format);
-}
-
-/// <summary>Индексатор именованного свойства <see cref="IApplication.Converter"/>.</summary>
-public sealed class ApplicationConverterIndexer(IApplication application)
-{
-    public Converter this[object format] => application.get_Converter(format);
 }
 
 /// <summary>Конвертер обменного формата.</summary>

@@ -180,7 +180,7 @@ public partial interface IBlockBySizes
     double Width { get; set; }
 
     /// <summary>Высота в направлении: <c>Height[forward]</c> рядом с <see cref="get_Height"/>.</summary>
-    BlockBySizesHeightIndexer Height { get; }
+    IndexedProperty<bool, double> Height => new(get_Height, set_Height);
     double get_Height(bool forward);
     void set_Height(bool forward, double value);
 
@@ -190,21 +190,9 @@ public partial interface IBlockBySizes
     bool ForwardDirection { get; set; }
 
     /// <summary>Способ задания высоты: <c>HeightType[forward]</c> рядом с <see cref="get_HeightType"/>.</summary>
-    BlockBySizesHeightTypeIndexer HeightType { get; }
+    IndexedProperty<bool, ksEndTypeEnum> HeightType => new(get_HeightType, set_HeightType);
     ksEndTypeEnum get_HeightType(bool forward);
     void set_HeightType(bool forward, ksEndTypeEnum value);
-}
-
-/// <summary>Индексатор именованного свойства <see cref="IBlockBySizes.Height"/>.</summary>
-public sealed class BlockBySizesHeightIndexer(IBlockBySizes block)
-{
-    public double this[bool forward] { get => block.get_Height(forward); set => block.set_Height(forward, value); }
-}
-
-/// <summary>Индексатор именованного свойства <see cref="IBlockBySizes.HeightType"/>.</summary>
-public sealed class BlockBySizesHeightTypeIndexer(IBlockBySizes block)
-{
-    public ksEndTypeEnum this[bool forward] { get => block.get_HeightType(forward); set => block.set_HeightType(forward, value); }
 }
 
 /// <summary>Цилиндр.</summary>
@@ -213,7 +201,7 @@ public partial interface ICylinder
     double Diameter { get; set; }
 
     /// <summary>Высота в направлении: <c>Height[forward]</c> рядом с <see cref="get_Height"/>.</summary>
-    CylinderHeightIndexer Height { get; }
+    IndexedProperty<bool, double> Height => new(get_Height, set_Height);
     double get_Height(bool forward);
     void set_Height(bool forward, double value);
 
@@ -221,21 +209,9 @@ public partial interface ICylinder
     bool ForwardDirection { get; set; }
 
     /// <summary>Способ задания высоты: <c>HeightType[forward]</c> рядом с <see cref="get_HeightType"/>.</summary>
-    CylinderHeightTypeIndexer HeightType { get; }
+    IndexedProperty<bool, ksEndTypeEnum> HeightType => new(get_HeightType, set_HeightType);
     ksEndTypeEnum get_HeightType(bool forward);
     void set_HeightType(bool forward, ksEndTypeEnum value);
-}
-
-/// <summary>Индексатор именованного свойства <see cref="ICylinder.Height"/>.</summary>
-public sealed class CylinderHeightIndexer(ICylinder cylinder)
-{
-    public double this[bool forward] { get => cylinder.get_Height(forward); set => cylinder.set_Height(forward, value); }
-}
-
-/// <summary>Индексатор именованного свойства <see cref="ICylinder.HeightType"/>.</summary>
-public sealed class CylinderHeightTypeIndexer(ICylinder cylinder)
-{
-    public ksEndTypeEnum this[bool forward] { get => cylinder.get_HeightType(forward); set => cylinder.set_HeightType(forward, value); }
 }
 
 /// <summary>Сфера.</summary>
@@ -250,12 +226,12 @@ public partial interface IConeByHeight
     double BaseDiameter { get; set; }
 
     /// <summary>Диаметр вершины: <c>Diameter[forward]</c> рядом с <see cref="get_Diameter"/>.</summary>
-    ConeByHeightDiameterIndexer Diameter { get; }
+    IndexedProperty<bool, double> Diameter => new(get_Diameter, set_Diameter);
     double get_Diameter(bool forward);
     void set_Diameter(bool forward, double value);
 
     /// <summary>Высота в направлении: <c>Height[forward]</c> рядом с <see cref="get_Height"/>.</summary>
-    ConeByHeightHeightIndexer Height { get; }
+    IndexedProperty<bool, double> Height => new(get_Height, set_Height);
     double get_Height(bool forward);
     void set_Height(bool forward, double value);
 
@@ -263,27 +239,9 @@ public partial interface IConeByHeight
     bool ForwardDirection { get; set; }
 
     /// <summary>Способ задания высоты: <c>HeightType[forward]</c> рядом с <see cref="get_HeightType"/>.</summary>
-    ConeByHeightHeightTypeIndexer HeightType { get; }
+    IndexedProperty<bool, ksEndTypeEnum> HeightType => new(get_HeightType, set_HeightType);
     ksEndTypeEnum get_HeightType(bool forward);
     void set_HeightType(bool forward, ksEndTypeEnum value);
-}
-
-/// <summary>Индексатор именованного свойства <see cref="IConeByHeight.Diameter"/>.</summary>
-public sealed class ConeByHeightDiameterIndexer(IConeByHeight cone)
-{
-    public double this[bool forward] { get => cone.get_Diameter(forward); set => cone.set_Diameter(forward, value); }
-}
-
-/// <summary>Индексатор именованного свойства <see cref="IConeByHeight.Height"/>.</summary>
-public sealed class ConeByHeightHeightIndexer(IConeByHeight cone)
-{
-    public double this[bool forward] { get => cone.get_Height(forward); set => cone.set_Height(forward, value); }
-}
-
-/// <summary>Индексатор именованного свойства <see cref="IConeByHeight.HeightType"/>.</summary>
-public sealed class ConeByHeightHeightTypeIndexer(IConeByHeight cone)
-{
-    public ksEndTypeEnum this[bool forward] { get => cone.get_HeightType(forward); set => cone.set_HeightType(forward, value); }
 }
 
 /// <summary>Обозначения модели (та же деталь, что <see cref="IPart7"/>).</summary>

@@ -117,16 +117,10 @@ public partial interface IVariable7
 public partial interface IViews
 {
     /// <summary>Вид по порядковому номеру с 0: <c>View[n]</c> рядом с <see cref="get_View"/>.</summary>
-    ViewsViewIndexer View { get; }
+    IndexedProperty<int, IView?> View => new(get_View);
 
     /// <summary>Вид по порядковому номеру с 0 (<see cref="IView"/>).</summary>
     IView? get_View(int index);
-}
-
-/// <summary>Индексатор именованного свойства <see cref="IViews.View"/>.</summary>
-public sealed class ViewsViewIndexer(IViews views)
-{
-    public IView? this[int index] => views.get_View(index);
 }
 
 /// <summary>Вставка фрагмента в вид.</summary>

@@ -74,8 +74,6 @@ internal sealed class StandInCollisionResult(List<(double Value, Vec3? Point1, V
 {
     public int CollisionsCount => found.Count;
 
-    public CollisionResultCollisionValueIndexer CollisionValue => new(this);
-
     public double get_CollisionValue(int index) => found[index].Value;
 
     public bool GetGapPoint(int index, bool first, ref double x, ref double y, ref double z)

@@ -81,8 +81,6 @@ internal sealed class StandInMates(StandInPart top) : IMateConstraints3D
 
     public int Count => _items.Count;
 
-    public MateConstraintsMateConstraint3DIndexer MateConstraint3D => new(this);
-
     public object? get_MateConstraint3D(int index) => index >= 0 && index < _items.Count ? _items[index] : null;
 
     internal void Accept(StandInMate mate)

@@ -61,8 +61,6 @@ internal sealed partial class StandInPart : Part7, IMeasurementContainer
 
     public object? MateConstraints => Mates;
 
-    public PartDefaultObjectIndexer DefaultObject => new(this);
-
     /// <summary>Точка компонента <paramref name="part"/> этой сборки — в осях сборки.</summary>
     public bool TransformPoint(ref double x, ref double y, ref double z, Part7 part)
     {
@@ -206,8 +204,6 @@ internal sealed class StandInInsertParameters : InsertPartParameters
 internal sealed class StandInParts(StandInPart top) : IParts7, ksPartCollection
 {
     public int Count => top.Components.Count;
-
-    public PartsPartIndexer Part => new(this);
 
     public Part7 get_Part(int index) => index >= 0 && index < Count
         ? top.Components[index]

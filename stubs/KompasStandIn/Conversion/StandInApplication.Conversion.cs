@@ -10,8 +10,6 @@ namespace KompasStandIn;
 
 public sealed partial class StandInApplication
 {
-    public ApplicationConverterIndexer Converter => new(this);
-
     /// <summary>Конвертер по коду формата (экспорт — положительный, импорт — отрицательный) или по пути библиотеки.</summary>
     public KompasAPI7.Converter get_Converter(object format) => format switch
     {

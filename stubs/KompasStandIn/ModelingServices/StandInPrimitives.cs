@@ -200,11 +200,9 @@ internal sealed class StandInBlock(StandInPart part) : StandInElementaryBody(par
 
     public double Length { get => P("Длина", _length); set => _length = value; }
     public double Width { get => P("Ширина", _width); set => _width = value; }
-    public BlockBySizesHeightIndexer Height => new(this);
     public bool LengthDirection { get; set; } = true;
     public bool WidthDirection { get; set; } = true;
     public ksDirectionTypeEnum HeightDirection { get; set; }
-    public BlockBySizesHeightTypeIndexer HeightType => new(this);
 
     protected override IEnumerable<(string Note, double Value)> Sizes =>
         [("Длина", _length), ("Ширина", _width), ("Расстояние 1", Heights[0])];
@@ -234,9 +232,7 @@ internal sealed class StandInCylinder(StandInPart part) : StandInElementaryBody(
     private double _diameter;
 
     public double Diameter { get => P("Диаметр", _diameter); set => _diameter = value; }
-    public CylinderHeightIndexer Height => new(this);
     public ksDirectionTypeEnum HeightDirection { get; set; }
-    public CylinderHeightTypeIndexer HeightType => new(this);
 
     protected override IEnumerable<(string Note, double Value)> Sizes => [("Диаметр", _diameter), ("Расстояние 1", Heights[0])];
 
@@ -274,12 +270,9 @@ internal sealed class StandInCone(StandInPart part) : StandInElementaryBody(part
     protected override string DefaultName => "Конус";
 
     public double BaseDiameter { get => P("Диаметр основания", _base); set => _base = value; }
-    public ConeByHeightDiameterIndexer Diameter => new(this);
     public double get_Diameter(bool forward) => _tops[forward ? 0 : 1];
     public void set_Diameter(bool forward, double value) => _tops[forward ? 0 : 1] = value;
-    public ConeByHeightHeightIndexer Height => new(this);
     public ksDirectionTypeEnum ConeDirection { get; set; }
-    public ConeByHeightHeightTypeIndexer HeightType => new(this);
 
     protected override IEnumerable<(string Note, double Value)> Sizes =>
         [("Диаметр основания", _base), ("Расстояние 1", Heights[0])];

@@ -6,8 +6,6 @@ namespace KompasStandIn;
 
 internal sealed partial class StandInViews
 {
-    public ViewsViewIndexer View => new(this);
-
     public IView? get_View(int index)
     {
         var ordered = Items.OrderBy(v => v.Number).ToList();
