@@ -50,7 +50,7 @@ public partial interface FaceMovers : IFaceMovers
 }
 
 /// <summary>Перемещение граней: узел дерева построения.</summary>
-public partial interface IFaceMover
+public partial interface IFaceMover : IModelObject
 {
     /// <summary>Задать грани: массив <see cref="IFace"/>.</summary>
     bool SetFaces(object faces, bool redraw);
@@ -61,8 +61,6 @@ public partial interface IFaceMover
     /// <summary>Сторона смещения: true — прямое направление.</summary>
     bool Direction { get; set; }
 
-    string Name { get; set; }
-    bool Update();
     IFeature7? Owner { get; }
 }
 
@@ -78,7 +76,7 @@ public partial interface IFaceResizers
 }
 
 /// <summary>Изменение размера граней: узел дерева построения.</summary>
-public partial interface IFaceResizer
+public partial interface IFaceResizer : IModelObject
 {
     /// <summary>Грани: массив <see cref="IFace"/>.</summary>
     object Faces { get; set; }
@@ -89,8 +87,6 @@ public partial interface IFaceResizer
     double CylinderDiameter { get; set; }
     double SphereDiameter { get; set; }
     double ConeAngle { get; set; }
-    string Name { get; set; }
-    bool Update();
     IFeature7? Owner { get; }
 }
 
@@ -101,7 +97,7 @@ public partial interface IFaceRemovers
 }
 
 /// <summary>Удаление граней: узел дерева построения.</summary>
-public partial interface IFaceRemover
+public partial interface IFaceRemover : IModelObject
 {
     /// <summary>Грани: массив <see cref="IFace"/>.</summary>
     object Faces { get; set; }
@@ -109,8 +105,6 @@ public partial interface IFaceRemover
     /// <summary>Залечить тело на месте удалённых граней.</summary>
     bool SaveBody { get; set; }
 
-    string Name { get; set; }
-    bool Update();
     IFeature7? Owner { get; }
 }
 
@@ -121,7 +115,7 @@ public partial interface IFaceReplacers
 }
 
 /// <summary>Замена граней: узел дерева построения.</summary>
-public partial interface IFaceReplacer
+public partial interface IFaceReplacer : IModelObject
 {
     /// <summary>Заменяемые грани: массив <see cref="IFace"/>.</summary>
     object BaseObjects { get; set; }
@@ -134,9 +128,6 @@ public partial interface IFaceReplacer
 
     /// <summary>Сторона отступа.</summary>
     bool OffsetDirection { get; set; }
-
-    string Name { get; set; }
-    bool Update();
 
     /// <summary>У замены есть другое решение.</summary>
     bool IsNextSolutionAvailable { get; }
@@ -192,12 +183,10 @@ public partial interface ISplitSolids
 }
 
 /// <summary>Рассечение тел: узел дерева построения.</summary>
-public partial interface ISplitSolid
+public partial interface ISplitSolid : IModelObject
 {
     /// <summary>Секущий объект.</summary>
     object CutObjects { get; set; }
-
-    bool Update();
 }
 
 /// <summary>Переносы тел.</summary>
@@ -208,15 +197,13 @@ public partial interface IBodyRepositions
 }
 
 /// <summary>Перенос тела: узел дерева построения.</summary>
-public partial interface IBodyReposition
+public partial interface IBodyReposition : IModelObject
 {
     /// <summary>Переносимое тело.</summary>
     IKompasAPIObject RepositionBody { get; set; }
 
     /// <summary>Система координат тела после переноса.</summary>
     ILocalCoordinateSystem Position { get; }
-
-    bool Update();
 }
 
 /// <summary>Перенос тела (коклассовый интерфейс).</summary>
@@ -242,7 +229,7 @@ public partial interface IBooleans
 }
 
 /// <summary>Булева операция: узел дерева построения.</summary>
-public partial interface IBoolean
+public partial interface IBoolean : IModelObject
 {
     /// <summary>Базовое тело.</summary>
     IKompasAPIObject BaseObject { get; set; }
@@ -251,7 +238,6 @@ public partial interface IBoolean
     object ModifyObjects { get; set; }
 
     ksBooleanType BooleanType { get; set; }
-    bool Update();
 }
 
 /// <summary>Масштабирования тел.</summary>
@@ -261,7 +247,7 @@ public partial interface IScalings3D
 }
 
 /// <summary>Масштабирование тел: узел дерева построения.</summary>
-public partial interface IScaling3D
+public partial interface IScaling3D : IModelObject
 {
     /// <summary>Масштабируемые тела: массив <see cref="IBody7"/>.</summary>
     object ScalingObjects { get; set; }
@@ -281,7 +267,5 @@ public partial interface IScaling3D
     /// <summary>Центр масштабирования объектом (начало координат).</summary>
     IModelObject BasePoint { get; set; }
 
-    string Name { get; set; }
-    bool Update();
     IFeature7? Owner { get; }
 }

@@ -30,14 +30,13 @@ public partial interface Points3D
     IPoint3D? Add();
 }
 
-/// <summary>Точка модели (тот же объект — <see cref="IModelObject"/>).</summary>
-public partial interface IPoint3D
+/// <summary>Точка модели.</summary>
+public partial interface IPoint3D : IModelObject
 {
     ksPoint3DTypeEnum ParameterType { get; set; }
     double X { get; set; }
     double Y { get; set; }
     double Z { get; set; }
-    bool Update();
 
     /// <summary>Узел дерева построения точки.</summary>
     IFeature7? Owner { get; }
@@ -50,8 +49,8 @@ public partial interface Holes3D
     IHole3D? Add();
 }
 
-/// <summary>Отверстие (тот же объект — <see cref="IModelObject"/> и <see cref="IHoleDisposal"/>).</summary>
-public partial interface IHole3D
+/// <summary>Отверстие (тот же объект — <see cref="IHoleDisposal"/>).</summary>
+public partial interface IHole3D : IModelObject
 {
     ksHoleTypeEnum HoleType { get; set; }
     double Diameter { get; set; }
@@ -68,8 +67,6 @@ public partial interface IHole3D
     /// <summary>Параметры по типу отверстия: <see cref="ISpotfacingHoleParameters"/>,
     /// <see cref="ICountersinkHoleParameters"/> или <see cref="IConicHoleParameters"/>.</summary>
     object? HoleParameters { get; }
-
-    bool Update();
 
     /// <summary>Узел дерева построения отверстия.</summary>
     IFeature7? Owner { get; }
@@ -134,13 +131,11 @@ public partial interface ElementaryBodies : IElementaryBodies
 {
 }
 
-/// <summary>Элементарное тело (тот же объект — <see cref="IModelObject"/> и интерфейс его вида:
+/// <summary>Элементарное тело (тот же объект — интерфейс его вида:
 /// <see cref="IBlockBySizes"/>, <see cref="ICylinder"/>, <see cref="ISphere"/>, <see cref="IConeByHeight"/>).</summary>
-public partial interface IElementaryBody
+public partial interface IElementaryBody : IModelObject
 {
     ksOperationResultEnum OperationResult { get; set; }
-    string Name { get; set; }
-    bool Update();
 
     /// <summary>Узел дерева построения тела.</summary>
     IFeature7? Owner { get; }
@@ -259,7 +254,7 @@ public partial interface IThreads
 }
 
 /// <summary>Модельная резьба (тот же объект — <see cref="IThreadsParameters"/>).</summary>
-public partial interface IThread
+public partial interface IThread : IModelObject
 {
     /// <summary>Цилиндрическая грань под резьбу.</summary>
     IModelObject? BaseObject { get; set; }
@@ -270,8 +265,6 @@ public partial interface IThread
     bool AutoLenght { get; set; }
 
     bool LeftThread { get; set; }
-    string Name { get; set; }
-    bool Update();
 
     /// <summary>Длина резьбы (имя — как в интерфейсе).</summary>
     double Lenght { get; set; }
