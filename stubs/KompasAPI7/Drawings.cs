@@ -418,13 +418,8 @@ public partial interface DrawingTexts : IDrawingTexts
 {
 }
 
-/// <summary>Выноска (общее).</summary>
-public partial interface IBaseLeader : IDrawingObject
-{
-}
-
 /// <summary>Выноска (класс).</summary>
-public partial interface BaseLeader : IBaseLeader
+public partial interface BaseLeader : IDrawingObject
 {
 }
 
