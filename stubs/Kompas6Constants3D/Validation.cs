@@ -12,7 +12,4 @@ public enum ksFeatureTypeEnum
 {
     /// <summary>Узел-компонент сборки.</summary>
     ksFeaturePart = 104,
-
-    /// <summary>Узел-контейнер.</summary>
-    ksFeatureContainer = 143,
 }
