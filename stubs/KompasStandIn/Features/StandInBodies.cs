@@ -77,7 +77,7 @@ internal sealed partial class StandInBody : ksBody, IBody7, Body7
         return !b.IsEmpty;
     }
 
-    public object? FaceCollection() => new StandInFaceList([.. Faces]);
+    public object? FaceCollection() => new StandInEntityList().With(Faces);
 }
 
 /// <summary>Грань тела.</summary>
@@ -141,7 +141,7 @@ internal sealed partial class StandInFace : StandInEntity, ksFaceDefinition, IFa
 
     public bool normalOrientation => true;
 
-    public object? EdgeCollection() => new StandInEdgeList([.. Geometry.Edges.Select(i => Body.Edges[i])]);
+    public object? EdgeCollection() => new StandInEntityList().With(Geometry.Edges.Select(i => Body.Edges[i]));
 
     public bool GetCylinderParam(out double height, out double radius)
     {
@@ -246,12 +246,9 @@ internal sealed partial class StandInVertex : StandInEntity, ksVertexDefinition,
 
     internal StandInVertex(StandInBody body, Vec3 point) : base(body.Part, Obj3dType.o3d_vertex)
     {
-        Body = body;
         Point = point;
         MarkBuilt();
     }
-
-    internal StandInBody Body { get; }
 
     public Vec3 Point { get; }
 
@@ -272,28 +269,4 @@ internal sealed partial class StandInVertex : StandInEntity, ksVertexDefinition,
         (x, y, z) = (Point.X, Point.Y, Point.Z);
         return true;
     }
-}
-
-/// <summary>Тела детали.</summary>
-internal sealed class StandInBodyList(List<StandInBody> items) : ksBodyCollection
-{
-    public int GetCount() => items.Count;
-
-    public object? GetByIndex(int index) => index >= 0 && index < items.Count ? items[index] : null;
-}
-
-/// <summary>Грани тела.</summary>
-internal sealed class StandInFaceList(List<StandInFace> items) : ksFaceCollection
-{
-    public int GetCount() => items.Count;
-
-    public object? GetByIndex(int index) => index >= 0 && index < items.Count ? items[index] : null;
-}
-
-/// <summary>Рёбра грани.</summary>
-internal sealed class StandInEdgeList(List<StandInEdge> items) : ksEdgeCollection
-{
-    public int GetCount() => items.Count;
-
-    public object? GetByIndex(int index) => index >= 0 && index < items.Count ? items[index] : null;
 }

@@ -56,11 +56,9 @@ internal sealed class StandInMotion
 internal sealed record StandInBodyState(ModelBody Shape, IReadOnlyList<StandInEntity> Makers);
 
 /// <summary>Пересчёт тел детали по дереву.</summary>
-internal sealed class StandInBuild(StandInPart part)
+internal sealed class StandInBuild
 {
     private const double Touch = 1e-6;
-
-    internal StandInPart Part { get; } = part;
 
     internal List<StandInBodyState> Bodies { get; } = [];
 
@@ -114,6 +112,13 @@ internal sealed class StandInBuild(StandInPart part)
         return any;
     }
 
+    /// <summary>Вырезать призму (<paramref name="cut"/>) или приклеить её.</summary>
+    internal void Put(Prism prism, bool cut)
+    {
+        if (cut) Cut(prism);
+        else Add(prism);
+    }
+
     /// <summary>Заменить геометрию тела (зеркало тела, правки граней и тел).</summary>
     internal void Replace(int index, ModelBody shape) =>
         Bodies[index] = new StandInBodyState(shape, Makers(Bodies[index].Makers));
@@ -156,7 +161,7 @@ internal sealed record StandInFaceKey(Vec3 Point, Vec3 Normal)
     public double Distance(ModelFace face)
     {
         if (face.Kind == FaceKind.Planar && face.Normal.Dot(Normal) < 1 - 1e-6) return double.PositiveInfinity;
-        return face.Triangles.Count == 0 ? double.PositiveInfinity : face.Triangles.Min(t => StandInGeometry.Distance(Point, t));
+        return Measure.Distance(Point, face).Distance;
     }
 
     public JsonNode Store() => new JsonArray(Point.X, Point.Y, Point.Z, Normal.X, Normal.Y, Normal.Z);
@@ -176,11 +181,7 @@ internal sealed record StandInEdgeKey(Vec3 Start, Vec3 Middle, Vec3 End)
         edge is StandInEdge e ? new StandInEdgeKey(e.Geometry.Start, e.Geometry.Mid, e.Geometry.End) : null;
 
     /// <summary>Наибольшее из расстояний от трёх точек ключа до ломаной ребра.</summary>
-    public double Distance(ModelEdge edge)
-    {
-        var line = edge.Curve.Polyline();
-        return new[] { Start, Middle, End }.Max(p => StandInGeometry.Distance(p, line));
-    }
+    public double Distance(ModelEdge edge) => new[] { Start, Middle, End }.Max(p => Measure.Distance(p, edge).Distance);
 
     public JsonNode Store() => new JsonArray(Start.X, Start.Y, Start.Z, Middle.X, Middle.Y, Middle.Z, End.X, End.Y, End.Z);
 
@@ -188,37 +189,4 @@ internal sealed record StandInEdgeKey(Vec3 Start, Vec3 Middle, Vec3 End)
         data is JsonArray { Count: 9 } a && a.Select(n => (double?)n ?? double.NaN).ToArray() is var v
             ? new StandInEdgeKey(new Vec3(v[0], v[1], v[2]), new Vec3(v[3], v[4], v[5]), new Vec3(v[6], v[7], v[8]))
             : null;
-}
-
-/// <summary>Расстояния от точки до треугольника и до ломаной.</summary>
-internal static class StandInGeometry
-{
-    public static double Distance(Vec3 p, Triangle3 t)
-    {
-        var n = (t.B - t.A).Cross(t.C - t.A);
-        if (n.Length > 1e-15)
-        {
-            var unit = n.Normalized();
-            var q = p - unit * unit.Dot(p - t.A);
-            bool Inside(Vec3 a, Vec3 b) => (b - a).Cross(q - a).Dot(n) >= -1e-12;
-            if (Inside(t.A, t.B) && Inside(t.B, t.C) && Inside(t.C, t.A)) return p.DistanceTo(q);
-        }
-        return Math.Min(Segment(p, t.A, t.B), Math.Min(Segment(p, t.B, t.C), Segment(p, t.C, t.A)));
-    }
-
-    public static double Distance(Vec3 p, IReadOnlyList<Vec3> polyline)
-    {
-        if (polyline.Count == 1) return p.DistanceTo(polyline[0]);
-        var best = double.PositiveInfinity;
-        for (var i = 0; i + 1 < polyline.Count; i++) best = Math.Min(best, Segment(p, polyline[i], polyline[i + 1]));
-        return best;
-    }
-
-    public static double Segment(Vec3 p, Vec3 a, Vec3 b)
-    {
-        var d = b - a;
-        var len2 = d.Dot(d);
-        var t = len2 > 0 ? Math.Clamp((p - a).Dot(d) / len2, 0, 1) : 0;
-        return p.DistanceTo(a + d * t);
-    }
 }

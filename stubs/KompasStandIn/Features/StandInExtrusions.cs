@@ -31,8 +31,6 @@ internal class StandInExtrusion(StandInPart part, bool cut)
 
     protected override string DefaultName => Cut ? "Вырезать выдавливанием" : "Элемент выдавливания";
 
-    internal StandInSketch? Sketch => _sketch;
-
     internal override IEnumerable<StandInEntity> Inputs => _sketch is null ? [] : [_sketch];
 
     public short directionType { get; set; }
@@ -102,9 +100,7 @@ internal class StandInExtrusion(StandInPart part, bool cut)
             build.Fail(28);
             return;
         }
-        var prism = new Prism(frame, profile, z0, z1);
-        if (Cut) build.Cut(prism);
-        else build.Add(prism);
+        build.Put(new Prism(frame, profile, z0, z1), Cut);
     }
 
     /// <summary>Пределы призмы по нормали эскиза.</summary>
@@ -246,9 +242,7 @@ internal sealed class StandInRotation(StandInPart part, bool cut)
             build.Fail(21);
             return;
         }
-        foreach (var prism in prisms)
-            if (Cut) build.Cut(prism);
-            else build.Add(prism);
+        foreach (var prism in prisms) build.Put(prism, Cut);
     }
 
     protected override void StoreDefinition(JsonObject data, StandInTreeRefs refs)
@@ -329,9 +323,7 @@ internal sealed class StandInEvolution(StandInPart part, bool cutKind)
             else if (current.Z.Dot(direction) < 0)
                 current = current.Rotated(current.Origin, current.X, Math.PI);
             current = current.WithOrigin(path[i - 1]);
-            var prism = new Prism(current, profile, 0, step.Length);
-            if (cut) build.Cut(prism);
-            else build.Add(prism);
+            build.Put(new Prism(current, profile, 0, step.Length), cut);
         }
     }
 
@@ -400,9 +392,7 @@ internal sealed class StandInLoft(StandInPart part, bool cutKind)
                 build.Fail(30);
                 return;
             }
-            var prism = new Prism(frame, profile, Math.Min(0, height), Math.Max(0, height));
-            if (cut) build.Cut(prism);
-            else build.Add(prism);
+            build.Put(new Prism(frame, profile, Math.Min(0, height), Math.Max(0, height)), cut);
         }
     }
 

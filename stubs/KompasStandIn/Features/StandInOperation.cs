@@ -68,8 +68,12 @@ internal abstract class StandInOperation(StandInPart part, Obj3dType kind) : Sta
     protected abstract bool LoadDefinition(JsonObject data, StandInTreeRefs refs);
 }
 
-/// <summary>Коллекция объектов определения (рёбра, грани, эскизы, операции) — ksEntityCollection и ksSketchEntityCollection.</summary>
-internal sealed class StandInEntityList : ksEntityCollection, ksSketchEntityCollection
+/// <summary>
+/// Коллекция объектов определения (рёбра, грани, эскизы, операции) — ksEntityCollection и ksSketchEntityCollection;
+/// она же — тела детали, грани тела и рёбра грани (ksBodyCollection, ksFaceCollection, ksEdgeCollection).
+/// </summary>
+internal sealed class StandInEntityList : ksEntityCollection, ksSketchEntityCollection, ksBodyCollection, ksFaceCollection,
+    ksEdgeCollection
 {
     private readonly List<object> _items = [];
 

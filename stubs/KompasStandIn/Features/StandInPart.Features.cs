@@ -36,7 +36,7 @@ internal sealed partial class StandInPart : IFeature7
     /// </summary>
     internal bool Rebuild()
     {
-        var build = new StandInBuild(this);
+        var build = new StandInBuild();
         foreach (var entity in Tree)
         {
             entity.Error = 0;
@@ -108,7 +108,7 @@ internal sealed partial class StandInPart : IFeature7
 
     // ——— ksPart: дерево, тела, объекты по типу, габарит, масса-инерция ———
 
-    public object? BodyCollection() => new StandInBodyList([.. _bodies]);
+    public object? BodyCollection() => new StandInEntityList().With(_bodies);
 
     /// <summary>Грани, рёбра, вершины всех тел по номерам либо объекты дерева заданного типа.</summary>
     public object? EntityCollection(short objType) => new StandInEntityList().With((Obj3dType)objType switch
@@ -148,9 +148,8 @@ internal sealed partial class StandInPart : IFeature7
     public object? FindObjectsByPoint(double x, double y, double z, bool all)
     {
         if (Components.Count > 0) return FindInComponents(x, y, z, all);
-        var key = new StandInFaceKey(new Vec3(x, y, z), Vec3.Zero);
-        var found = Faces.Select(f => (Face: f, Distance: f.Geometry.Triangles.Count == 0 ? double.PositiveInfinity
-                : f.Geometry.Triangles.Min(t => StandInGeometry.Distance(key.Point, t))))
+        var point = new Vec3(x, y, z);
+        var found = Faces.Select(f => (Face: f, Distance: Measure.Distance(point, f.Geometry).Distance))
             .Where(c => c.Distance <= PointTolerance).OrderBy(c => c.Distance).Select(c => (object)c.Face).ToArray();
         return found.Length switch { 0 => null, 1 => found[0], _ => all ? found : found[0] };
     }

@@ -56,29 +56,14 @@ internal static class StandInSketches
             loops.Add(outer);
             loops.Add(inner);
         }
-        try
-        {
-            return new Profile(loops);
-        }
-        catch (ArgumentException)
-        {
-            return null;
-        }
+        return new Profile(loops);
     }
 
     /// <summary>Профиль, все контуры которого отодвинуты от материала на <paramref name="distance"/> (&lt; 0 — в материал); null — вырождается.</summary>
     public static Profile? OffsetProfile(Profile profile, double distance)
     {
         var loops = profile.Loops.Select(l => Offset(l, distance)).ToList();
-        if (loops.Any(l => l is null)) return null;
-        try
-        {
-            return new Profile(loops!);
-        }
-        catch (ArgumentException)
-        {
-            return null;
-        }
+        return loops.Any(l => l is null) ? null : new Profile(loops!);
     }
 
     /// <summary>Контур, отодвинутый вправо от обхода (наружу от материала) на <paramref name="distance"/>.</summary>

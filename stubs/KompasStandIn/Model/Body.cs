@@ -34,7 +34,7 @@ internal sealed class ModelBody
     /// <summary>Сколько вырезов стояло до каждой положительной призмы: её вырезают только следующие.</summary>
     public IReadOnlyList<int> CutsBefore { get; }
 
-    /// <summary>Интегралы объёма в мировых координатах (<see cref="VolumeMoments.Exact"/> — точно ли).</summary>
+    /// <summary>Интегралы объёма в мировых координатах (как считаются — в <see cref="BodyIntegrals"/>).</summary>
     public VolumeMoments Moments => _moments ??= BodyIntegrals.Of(this);
 
     public double Volume => Moments.Volume;
@@ -74,8 +74,6 @@ internal sealed class ModelBody
     /// <summary>Масштаб относительно центра по мировым осям (ограничения — в <see cref="Prism.Scaled"/>).</summary>
     public ModelBody Scaled(Vec3 centre, Vec3 factors) =>
         Map(p => p.Scaled(centre, factors), c => c.Scaled(centre, factors));
-
-    public ModelBody Scaled(Vec3 centre, double factor) => Scaled(centre, new Vec3(factor, factor, factor));
 
     private ModelBody Map(Func<Prism, Prism> prism, Func<Plane3, Plane3> plane) =>
         new(Positives.Select(prism), Cuts.Select(prism), Clips.Select(plane), CutsBefore);
@@ -139,7 +137,4 @@ internal sealed class ModelBody
             throw new COMException("Подставной КОМПАС: вычитание тела, рассечённого наискось, не поддерживается.");
         return new(Positives, [.. Cuts, .. other.Positives], Clips, CutsBefore);
     }
-
-    /// <summary>Сечение плоскостью XY системы <paramref name="plane"/>; null — плоскость тело не задевает.</summary>
-    public PlaneSection? Section(Frame plane) => PlaneSection.Of(this, plane);
 }

@@ -1,5 +1,5 @@
 // Подставной КОМПАС-3D: простая модель геометрии (призмы из контуров), а не САПР и не ядро геометрии.
-// Система координат (эскиза, призмы, сечения) и плоскость.
+// Система координат (эскиза, призмы) и плоскость.
 namespace KompasStandIn.Model;
 
 /// <summary>
@@ -78,14 +78,6 @@ internal readonly record struct Plane3
 
     public Vec3 Point { get; }
     public Vec3 Normal { get; }
-
-    /// <summary>Плоскость, параллельная мировой координатной плоскости: нормаль по оси 0/1/2 (X/Y/Z), смещение вдоль неё.</summary>
-    public static Plane3 AxisAligned(int normalAxis, double offset) => normalAxis switch
-    {
-        0 => new(new(offset, 0, 0), Vec3.UnitX),
-        1 => new(new(0, offset, 0), Vec3.UnitY),
-        _ => new(new(0, 0, offset), Vec3.UnitZ)
-    };
 
     /// <summary>Знаковое расстояние точки до плоскости (положительно со стороны нормали).</summary>
     public double SignedDistance(Vec3 p) => (p - Point).Dot(Normal);

@@ -16,7 +16,7 @@ namespace KompasStandIn.Model;
 /// </summary>
 internal static class BodyIntegrals
 {
-    public const int MaxTerms = 4096;
+    private const int MaxTerms = 4096;
     private const int GridPoints = 250_000;
     private const double Tolerance = 1e-9;
 
@@ -46,10 +46,6 @@ internal static class BodyIntegrals
             body.Positives.Where((q, i) => q.Contains(p) && !body.Cuts.Skip(body.CutsBefore[i]).Any(c => c.Contains(p))).Any() &&
             body.Clips.All(c => c.SignedDistance(p) <= 0));
     }
-
-    /// <summary>Интегралы пересечения двух призм (для проверки, перекрываются ли тела).</summary>
-    public static VolumeMoments Intersection(Prism a, Prism b) =>
-        Term.Empty.With(a)!.With(b)?.Integrate([]) ?? VolumeMoments.Zero;
 
     /// <summary>
     /// Пересечение набора призм: сами призмы, общий габарит и, пока оси параллельны, точное описание —
@@ -122,7 +118,7 @@ internal static class BodyIntegrals
     private static VolumeMoments Grid(Box3 box, Func<Vec3, bool> inside)
     {
         var size = box.Size;
-        if (box.IsEmpty || box.Volume <= 0) return new(0, Vec3.Zero, default, false);
+        if (box.IsEmpty || box.Volume <= 0) return VolumeMoments.Zero;
         var h = Math.Cbrt(box.Volume / GridPoints);
         int Cells(double length) => Math.Clamp((int)Math.Ceiling(length / h), 1, 2000);
         var (nx, ny, nz) = (Cells(size.X), Cells(size.Y), Cells(size.Z));
@@ -140,6 +136,6 @@ internal static class BodyIntegrals
                     (xx, yy, zz) = (xx + p.X * p.X, yy + p.Y * p.Y, zz + p.Z * p.Z);
                     (xy, xz, yz) = (xy + p.X * p.Y, xz + p.X * p.Z, yz + p.Y * p.Z);
                 }
-        return new(v * dv, new Vec3(sx, sy, sz) * dv, new Tensor3(xx, yy, zz, xy, xz, yz) * dv, false);
+        return new(v * dv, new Vec3(sx, sy, sz) * dv, new Tensor3(xx, yy, zz, xy, xz, yz) * dv);
     }
 }

@@ -1,12 +1,9 @@
 // Подставной КОМПАС-3D: простая модель геометрии (призмы из контуров), а не САПР и не ядро геометрии.
-// Расстояния между точками, гранями и рёбрами (по их треугольникам и ломаным) и касание тел.
+// Расстояния между точками, гранями и рёбрами (по их треугольникам и ломаным).
 namespace KompasStandIn.Model;
 
 /// <summary>Кратчайшее расстояние и пара ближайших точек (на первом и втором объекте).</summary>
 internal readonly record struct Closest(double Distance, Vec3 A, Vec3 B);
-
-/// <summary>Как тела расположены друг к другу.</summary>
-internal enum ContactKind { Apart, Touch, Overlap }
 
 /// <summary>
 /// Измерения по сетке: грани — их треугольниками, рёбра — ломаными (дуги хордами, <see cref="Loop.CircleChords"/>
@@ -28,21 +25,6 @@ internal static class Measure
             if (q.DistanceTo(point) < best.Distance) best = new(q.DistanceTo(point), point, q);
         }
         return best;
-    }
-
-    /// <summary>
-    /// Перекрываются ли тела (общий объём положительных призм больше 10⁻⁶ меньшей из них; точно у параллельных,
-    /// по сетке у прочих), касаются (сетки ближе <paramref name="tolerance"/> мм) или разнесены. Вырезы не учитываются.
-    /// </summary>
-    public static ContactKind Contact(ModelBody a, ModelBody b, double tolerance = 0.01)
-    {
-        foreach (var pa in a.Positives)
-            foreach (var pb in b.Positives)
-                if (pa.Box.Gap(pb.Box) <= 0 &&
-                    BodyIntegrals.Intersection(pa, pb).Volume > 1e-6 * Math.Min(pa.Volume, pb.Volume))
-                    return ContactKind.Overlap;
-        if (a.Box.Gap(b.Box) > tolerance) return ContactKind.Apart;
-        return Between(a.Triangles, b.Triangles).Distance <= tolerance ? ContactKind.Touch : ContactKind.Apart;
     }
 
     private static Closest Between(Vec3 point, IReadOnlyList<Triangle3> triangles)

@@ -16,15 +16,6 @@ internal readonly record struct AreaMoments(double Area, double Sx, double Sy, d
 
     public Vec2 Centroid => new(Sx / Area, Sy / Area);
 
-    /// <summary>Момент инерции относительно центральной оси, параллельной X: ∫(y − cy)².</summary>
-    public double CentralAboutX => Syy - Sy * Sy / Area;
-
-    /// <summary>Момент инерции относительно центральной оси, параллельной Y: ∫(x − cx)².</summary>
-    public double CentralAboutY => Sxx - Sx * Sx / Area;
-
-    /// <summary>Центробежный момент относительно центральных осей: ∫(x − cx)(y − cy).</summary>
-    public double CentralProduct => Sxy - Sx * Sy / Area;
-
     /// <summary>Интегралы многоугольника (вершины по порядку, без повтора первой; знак — по обходу).</summary>
     public static AreaMoments OfPolygon(IReadOnlyList<Vec2> p)
     {
@@ -68,17 +59,16 @@ internal readonly record struct AreaMoments(double Area, double Sx, double Sy, d
 
 /// <summary>
 /// Интегралы по телу: объём, ∫p dV, ∫p·pᵀ dV (мировые или локальные координаты — как сказано у источника).
-/// <see cref="Exact"/> — посчитано по формулам; false — численно по сетке (точность около 0,5 %).
 /// </summary>
-internal readonly record struct VolumeMoments(double Volume, Vec3 First, Tensor3 Second, bool Exact = true)
+internal readonly record struct VolumeMoments(double Volume, Vec3 First, Tensor3 Second)
 {
-    /// <summary>Пустое тело (точно).</summary>
+    /// <summary>Пустое тело.</summary>
     public static readonly VolumeMoments Zero = new(0, Vec3.Zero, default);
 
     public static VolumeMoments operator +(VolumeMoments a, VolumeMoments b) =>
-        new(a.Volume + b.Volume, a.First + b.First, a.Second + b.Second, a.Exact && b.Exact);
+        new(a.Volume + b.Volume, a.First + b.First, a.Second + b.Second);
     public static VolumeMoments operator *(VolumeMoments a, double k) =>
-        new(a.Volume * k, a.First * k, a.Second * k, a.Exact);
+        new(a.Volume * k, a.First * k, a.Second * k);
 
     public Vec3 Centroid => First / Volume;
 
@@ -98,7 +88,7 @@ internal readonly record struct VolumeMoments(double Volume, Vec3 First, Tensor3
         var o = frame.Origin;
         var rf = frame.DirectionToWorld(First);
         return new(Volume, o * Volume + rf,
-            Tensor3.Outer(o) * Volume + Tensor3.SymOuter(o, rf) + Second.Rotated(frame.X, frame.Y, frame.Z), Exact);
+            Tensor3.Outer(o) * Volume + Tensor3.SymOuter(o, rf) + Second.Rotated(frame.X, frame.Y, frame.Z));
     }
 
     /// <summary>
@@ -113,7 +103,7 @@ internal readonly record struct VolumeMoments(double Volume, Vec3 First, Tensor3
         var inertia = new Tensor3(
             central.Yy + central.Zz, central.Xx + central.Zz, central.Xx + central.Yy,
             -central.Xy, -central.Xz, -central.Yz) * rho;
-        return new(Volume, Volume * rho, c, inertia, Exact);
+        return new(Volume, Volume * rho, c, inertia);
     }
 }
 
@@ -121,4 +111,4 @@ internal readonly record struct VolumeMoments(double Volume, Vec3 First, Tensor3
 /// Масса-инерция тела: объём (мм³), масса (г), центр масс (мм) и тензор инерции (г·мм²) относительно центра
 /// масс по мировым осям (диагональ — осевые моменты, вне диагонали — со знаком минус центробежные).
 /// </summary>
-internal sealed record MassProperties(double Volume, double Mass, Vec3 Centroid, Tensor3 Inertia, bool Exact);
+internal sealed record MassProperties(double Volume, double Mass, Vec3 Centroid, Tensor3 Inertia);

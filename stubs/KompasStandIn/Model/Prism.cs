@@ -33,8 +33,6 @@ internal sealed class Prism
     public static Prism Cylinder(Vec3 baseCentre, Vec3 axis, double radius, double height) =>
         new(Frame.FromNormal(baseCentre, axis), Profile.Circle(default, radius), 0, height);
 
-    public double Volume => Profile.Area * Height;
-
     /// <summary>Интегралы объёма в мировых координатах (точно).</summary>
     public VolumeMoments Moments => _moments ??= VolumeMoments.Extrusion(Profile.Moments, Z0, Z1).ToWorld(Frame);
 

@@ -5,7 +5,7 @@ namespace KompasStandIn.Model;
 /// <summary>Замкнутый контур: звенья друг за другом, конец последнего — начало первого.</summary>
 internal sealed class Loop
 {
-    /// <summary>Хорд на полную окружность при разбиении дуг (сетка, сечения, пересечения профилей).</summary>
+    /// <summary>Хорд на полную окружность при разбиении дуг (сетка, пересечения профилей).</summary>
     public const int CircleChords = 96;
 
     private AreaMoments? _moments;
@@ -55,28 +55,6 @@ internal sealed class Loop
         var (min, max) = _bounds ??= Polygons.Bounds(Polygon());
         return p.X >= min.X && p.X <= max.X && p.Y >= min.Y && p.Y <= max.Y && Polygons.Contains(Polygon(), p);
     }
-
-    /// <summary>Замкнутые контуры из звеньев в любом порядке и направлении (как они лежат в эскизе).</summary>
-    public static List<Loop> Assemble(IEnumerable<Segment2> segments, double tolerance = 1e-6)
-    {
-        var rest = segments.ToList();
-        var loops = new List<Loop>();
-        while (rest.Count > 0)
-        {
-            var chain = new List<Segment2> { rest[0] };
-            rest.RemoveAt(0);
-            while ((chain[^1].End - chain[0].Start).Length > tolerance)
-            {
-                var end = chain[^1].End;
-                var i = rest.FindIndex(s => (s.Start - end).Length <= tolerance || (s.End - end).Length <= tolerance);
-                if (i < 0) throw new ArgumentException("Контур эскиза не замкнут: у звена нет продолжения.");
-                chain.Add((rest[i].Start - end).Length <= tolerance ? rest[i] : rest[i].Reversed());
-                rest.RemoveAt(i);
-            }
-            loops.Add(new Loop(chain));
-        }
-        return loops;
-    }
 }
 
 /// <summary>
@@ -105,10 +83,6 @@ internal sealed class Profile
     public static Profile Rectangle(Vec2 min, Vec2 max) => new([Loop.Rectangle(min, max)]);
 
     public static Profile Circle(Vec2 centre, double radius) => new([Loop.Circle(centre, radius)]);
-
-    /// <summary>Профиль из звеньев эскиза в любом порядке: контуры собираются, вложенные становятся дырками.</summary>
-    public static Profile FromSegments(IEnumerable<Segment2> segments, double tolerance = 1e-6) =>
-        new(Loop.Assemble(segments, tolerance));
 
     public AreaMoments Moments => _moments ??= Loops.Aggregate(default(AreaMoments), (m, l) => m + l.Moments);
 

@@ -104,18 +104,6 @@ internal sealed record Arc2(Vec2 Centre, double Radius, double StartAngle, doubl
     /// <summary>Полная окружность против часовой стрелки, начало — на оси +X от центра.</summary>
     public static Arc2 Circle(Vec2 centre, double radius) => new(centre, radius, 0, 2 * Math.PI);
 
-    /// <summary>Дуга по центру, началу и концу; при совпадении начала и конца — полная окружность.</summary>
-    public static Arc2 FromEnds(Vec2 centre, Vec2 start, Vec2 end, bool counterClockwise)
-    {
-        var r = (start - centre).Length;
-        var a0 = (start - centre).Angle;
-        var sweep = (end - centre).Angle - a0;
-        if ((end - start).Length < 1e-9 * Math.Max(1, r)) sweep = 2 * Math.PI;
-        else if (counterClockwise) sweep = sweep <= 0 ? sweep + 2 * Math.PI : sweep;
-        else sweep = sweep >= 0 ? sweep - 2 * Math.PI : sweep;
-        return new(centre, r, a0, counterClockwise ? Math.Abs(sweep) : -Math.Abs(sweep));
-    }
-
     public bool IsFullCircle => Math.Abs(Sweep) >= 2 * Math.PI - 1e-9;
 
     public override Vec2 Start => PointAt(0);

@@ -193,8 +193,8 @@ internal sealed class StandInHole(StandInPart part) : StandInEdit(part, StandInS
         if (build.Face(key) is { } face) return (face, at);
         return build.Bodies.SelectMany(b => b.Shape.Faces)
             .Where(f => f.Kind == FaceKind.Planar && f.Normal.Dot(key.Normal) >= 1 - 1e-6)
-            .Select(f => (Face: f, At: at - f.Normal * (at - f.Point).Dot(f.Normal)))
-            .Where(c => c.Face.Triangles.Any(t => StandInGeometry.Distance(c.At, t) <= StandInFaceKey.Tolerance))
+            .Select(f => (Face: f, At: new Plane3(f.Point, f.Normal).Project(at)))
+            .Where(c => Measure.Distance(c.At, c.Face).Distance <= StandInFaceKey.Tolerance)
             .OrderBy(c => c.At.DistanceTo(at)).Select(c => ((ModelFace, Vec3)?)c).FirstOrDefault();
     }
 

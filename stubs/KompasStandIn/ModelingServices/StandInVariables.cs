@@ -127,13 +127,8 @@ internal sealed class StandInVariables : ksVariableCollection
          ?? throw new KeyNotFoundException($"Параметра «{noteOrName}» нет."))
         .value;
 
-    /// <summary>Убрать коллекцию из пересчёта (узел удалён) или вернуть её.</summary>
+    /// <summary>Убрать коллекцию из пересчёта (узел удалён).</summary>
     internal void Retire() => Part.ParameterSets.Remove(this);
-
-    internal void Revive()
-    {
-        if (!Part.ParameterSets.Contains(this)) Part.ParameterSets.Add(this);
-    }
 
     internal StandInVariable? Find(string name, StringComparison comparison) =>
         _items.FirstOrDefault(v => string.Equals(v.name, name, comparison));
