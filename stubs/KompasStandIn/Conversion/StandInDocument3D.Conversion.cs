@@ -124,8 +124,7 @@ internal sealed partial class StandInDocument3D : IKompasDocument3D1
     }
 
     private static ModelBody Move(ModelBody body, Frame place) =>
-        new(body.Positives.Select(p => Move(p, place)), body.Cuts.Select(p => Move(p, place)),
-            body.Clips.Select(c => new Plane3(place.ToWorld(c.Point), place.DirectionToWorld(c.Normal))));
+        body.Map(p => Move(p, place), c => new Plane3(place.ToWorld(c.Point), place.DirectionToWorld(c.Normal)));
 
     private static Prism Move(Prism prism, Frame place) => new(Move(prism.Frame, place), prism.Profile, prism.Z0, prism.Z1);
 

@@ -32,8 +32,8 @@ internal sealed class StandInImported(StandInPart part) : StandInOperation(part,
         var m = build.Motion;
         foreach (var body in Solids)
         {
-            var shape = ReferenceEquals(m, StandInMotion.Identity) ? body : new ModelBody(body.Positives.Select(m.Map),
-                body.Cuts.Select(m.Map), body.Clips.Select(c => new Plane3(m.Map(c.Point), m.MapDirection(c.Normal))));
+            var shape = ReferenceEquals(m, StandInMotion.Identity) ? body
+                : body.Map(m.Map, c => new Plane3(m.Map(c.Point), m.MapDirection(c.Normal)));
             build.Bodies.Add(new StandInBodyState(shape, [build.Current ?? this]));
         }
     }

@@ -93,9 +93,7 @@ internal abstract class StandInEdit(StandInPart part, Obj3dType kind) : StandInO
     protected int BodyIndex(object? body) => body is StandInBody b ? Part.Bodies.ToList().IndexOf(b) : -1;
 
     /// <summary>Тело с заменённой призмой (положительной или вырезом).</summary>
-    protected static ModelBody WithPrism(ModelBody body, Prism old, Prism? now) => new(
-        body.Positives.Select(p => ReferenceEquals(p, old) ? now : p).OfType<Prism>(),
-        body.Cuts.Select(p => ReferenceEquals(p, old) ? now : p).OfType<Prism>(), body.Clips);
+    protected static ModelBody WithPrism(ModelBody body, Prism old, Prism? now) => body.Replace(old, now);
 
     protected static Vec3 Vector(JsonNode? data) =>
         data is JsonArray { Count: 3 } a ? new Vec3((double?)a[0] ?? 0, (double?)a[1] ?? 0, (double?)a[2] ?? 0) : Vec3.Zero;

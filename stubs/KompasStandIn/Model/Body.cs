@@ -75,7 +75,8 @@ internal sealed class ModelBody
     public ModelBody Scaled(Vec3 centre, Vec3 factors) =>
         Map(p => p.Scaled(centre, factors), c => c.Scaled(centre, factors));
 
-    private ModelBody Map(Func<Prism, Prism> prism, Func<Plane3, Plane3> plane) =>
+    /// <summary>Тело из преобразованных призм и плоскостей; вырез по-прежнему снимает только стоявшее до него.</summary>
+    internal ModelBody Map(Func<Prism, Prism> prism, Func<Plane3, Plane3> plane) =>
         new(Positives.Select(prism), Cuts.Select(prism), Clips.Select(plane), CutsBefore);
 
     /// <summary>
@@ -94,10 +95,18 @@ internal sealed class ModelBody
         var (z0, z1) = face.Role == FaceRole.Bottom ? (p.Z0 + dz, p.Z1) : (p.Z0, p.Z1 + dz);
         if (z1 - z0 <= 1e-9)
             throw new COMException("Подставной КОМПАС: после сдвига грани толщина призмы стала бы нулевой или отрицательной.");
-        var moved = p.WithRange(z0, z1);
-        return face.Inner
-            ? new(Positives, Cuts.Select(c => ReferenceEquals(c, p) ? moved : c), Clips, CutsBefore)
-            : new(Positives.Select(q => ReferenceEquals(q, p) ? moved : q), Cuts, Clips, CutsBefore);
+        return Replace(p, p.WithRange(z0, z1));
+    }
+
+    /// <summary>Тело, где призма <paramref name="old"/> (положительная или вырез) заменена на <paramref name="now"/>
+    /// (null — убрана); вырез по-прежнему снимает только стоявшее до него.</summary>
+    internal ModelBody Replace(Prism old, Prism? now)
+    {
+        var gone = now is null ? Cuts.ToList().FindIndex(c => ReferenceEquals(c, old)) : -1;
+        var kept = Positives.Select((p, i) => (P: ReferenceEquals(p, old) ? now : p,
+            Before: gone >= 0 && CutsBefore[i] > gone ? CutsBefore[i] - 1 : CutsBefore[i])).Where(k => k.P is not null).ToList();
+        return new(kept.Select(k => k.P!), Cuts.Select(c => ReferenceEquals(c, old) ? now : c).OfType<Prism>(), Clips,
+            kept.Select(k => k.Before));
     }
 
     /// <summary>
