@@ -38,38 +38,4 @@ internal static class BasePlaneFrames
 
     /// <summary>Точка детали в осях эскиза (проекция на его плоскость).</summary>
     public static (double U, double V) ToPlane(this Frame frame, Vec3 world) => frame.ToLocal(world) is var l ? (l.X, l.Y) : default;
-
-    /// <summary>Нормаль плоскости системы — её ось Z.</summary>
-    extension(Frame frame)
-    {
-        public Vec3 Normal => frame.Z;
-    }
-}
-
-/// <summary>Точка или направление в осях детали (простое; для новых частей — <see cref="Vec3"/> ядра геометрии).</summary>
-internal readonly record struct P3(double X, double Y, double Z)
-{
-    public static P3 operator +(P3 a, P3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-    public static P3 operator -(P3 a, P3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static P3 operator *(P3 a, double k) => new(a.X * k, a.Y * k, a.Z * k);
-
-    public static implicit operator P3(Vec3 v) => new(v.X, v.Y, v.Z);
-
-    public static implicit operator Vec3(P3 p) => new(p.X, p.Y, p.Z);
-
-    public double Dot(P3 b) => X * b.X + Y * b.Y + Z * b.Z;
-
-    public P3 Cross(P3 b) => new(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
-
-    public double Length => Math.Sqrt(Dot(this));
-
-    public P3 Unit => Length is var l && l > 0 ? this * (1 / l) : this;
-
-    /// <summary>Поворот вокруг единичной оси <paramref name="axis"/> на <paramref name="degrees"/> (по правилу правой руки).</summary>
-    public P3 Rotate(P3 axis, double degrees)
-    {
-        var a = degrees * Math.PI / 180;
-        var (c, s) = (Math.Cos(a), Math.Sin(a));
-        return this * c + axis.Cross(this) * s + axis * (axis.Dot(this) * (1 - c));
-    }
 }

@@ -22,60 +22,10 @@ internal sealed record SketchCurve((double X, double Y) A, (double X, double Y) 
     }
 
     public SketchCurve Reversed() => IsArc ? ArcOf(Center, Radius, StartDeg + SweepDeg, -SweepDeg) : Line(B, A);
-
-    /// <summary>Точки куска от A к B (у дуги — через каждые ≤ <paramref name="stepDeg"/>°), без последней.</summary>
-    public IEnumerable<(double X, double Y)> Sample(double stepDeg = 5)
-    {
-        if (!IsArc)
-        {
-            yield return A;
-            yield break;
-        }
-        var steps = Math.Max(2, (int)Math.Ceiling(Math.Abs(SweepDeg) / stepDeg));
-        for (var i = 0; i < steps; i++)
-        {
-            var a = (StartDeg + SweepDeg * i / steps) * Math.PI / 180;
-            yield return (Center.X + Radius * Math.Cos(a), Center.Y + Radius * Math.Sin(a));
-        }
-    }
 }
 
 /// <summary>Замкнутая петля эскиза.</summary>
-internal sealed record SketchLoop(IReadOnlyList<SketchCurve> Curves)
-{
-    /// <summary>Петля — одна полная окружность: её центр и радиус.</summary>
-    public (double X, double Y, double Radius)? Circle =>
-        Curves is [{ IsArc: true } c] && Math.Abs(Math.Abs(c.SweepDeg) - 360) < 1e-9 ? (c.Center.X, c.Center.Y, c.Radius) : null;
-
-    /// <summary>Петля ломаной по точкам кусков.</summary>
-    public IReadOnlyList<(double X, double Y)> Polygon => [.. Curves.SelectMany(c => c.Sample())];
-
-    /// <summary>Площадь со знаком: > 0 — обход против часовой стрелки.</summary>
-    public double Area
-    {
-        get
-        {
-            if (Circle is { } circle) return Math.Sign(Curves[0].SweepDeg) * Math.PI * circle.Radius * circle.Radius;
-            var p = Polygon;
-            var sum = 0.0;
-            for (var i = 0; i < p.Count; i++)
-            {
-                var (a, b) = (p[i], p[(i + 1) % p.Count]);
-                sum += a.X * b.Y - b.X * a.Y;
-            }
-            return sum / 2;
-        }
-    }
-
-    public (double MinX, double MinY, double MaxX, double MaxY) Box
-    {
-        get
-        {
-            var p = Polygon;
-            return (p.Min(q => q.X), p.Min(q => q.Y), p.Max(q => q.X), p.Max(q => q.Y));
-        }
-    }
-}
+internal sealed record SketchLoop(IReadOnlyList<SketchCurve> Curves);
 
 internal sealed partial class StandInSketch
 {
@@ -114,22 +64,6 @@ internal sealed partial class StandInSketch
         }
         loops.AddRange(Chain(open));
         return loops;
-    }
-
-    /// <summary>Свободные концы основных отрезков, дуг и открытых сплайнов (0 — все контуры замкнуты).</summary>
-    internal int OpenEnds
-    {
-        get
-        {
-            var ends = MainItems.SelectMany(i => i switch
-            {
-                SketchLine l => new[] { (l.X1, l.Y1), (l.X2, l.Y2) },
-                SketchArc a => [(a.X1, a.Y1), (a.X2, a.Y2)],
-                SketchPolyCurve { Closed: false, Kind: "spline" } s => [s.Points[0], s.Points[^1]],
-                _ => [],
-            }).ToList();
-            return ends.Count(e => ends.Count(o => Near(o, e)) % 2 == 1);
-        }
     }
 
     /// <summary>Осевые линии эскиза (стиль 3): ось вращения.</summary>
