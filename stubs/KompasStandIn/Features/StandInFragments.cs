@@ -9,6 +9,7 @@ using System.Text.Json.Nodes;
 using Kompas6API5;
 using Kompas6Constants;
 using KompasAPI7;
+using static KompasStandIn.Figures2D;
 
 namespace KompasStandIn;
 
@@ -18,7 +19,7 @@ internal partial class StandInDocument2D
     private (int Reference, List<int> Members)? _openGroup;
     private (List<(double X, double Y)> Points, bool Closed)? _spline;
 
-    private StandInView SystemView => Views.Items.First(v => v.Number == 0);
+    internal StandInView SystemView => Views.Items.First(v => v.Number == 0);
 
     /// <summary>Положить объект в системный вид (и в открытую группу); ссылка на него.</summary>
     private int Place(string kind, StandInObject item)
@@ -27,8 +28,6 @@ internal partial class StandInDocument2D
         _openGroup?.Members.Add(item.Reference);
         return item.Reference;
     }
-
-    private static bool Finite(params double[] values) => values.All(double.IsFinite);
 
     public bool ksSaveDocument(string fileName) => !string.IsNullOrWhiteSpace(fileName) && SaveAs(fileName);
 
@@ -78,47 +77,24 @@ internal partial class StandInDocument2D
 
     public int ksArcBy3Points(double x1, double y1, double x2, double y2, double x3, double y3, int style)
     {
-        var d = 2 * (x1 * (y2 - y3) + x2 * (y3 - y1) + x3 * (y1 - y2));
-        if (!Finite(x1, y1, x2, y2, x3, y3) || Math.Abs(d) < 1e-12) return 0;
-        double Sq(double x, double y) => x * x + y * y;
-        var xc = (Sq(x1, y1) * (y2 - y3) + Sq(x2, y2) * (y3 - y1) + Sq(x3, y3) * (y1 - y2)) / d;
-        var yc = (Sq(x1, y1) * (x3 - x2) + Sq(x2, y2) * (x1 - x3) + Sq(x3, y3) * (x2 - x1)) / d;
-        double Angle(double x, double y) => Math.Atan2(y - yc, x - xc) * 180 / Math.PI;
-        var (a1, am, a2) = (Angle(x1, y1), Angle(x2, y2), Angle(x3, y3));
+        if (!Finite(x1, y1, x2, y2, x3, y3) || SketchArc.Through((x1, y1), (x2, y2), (x3, y3)) is not var (xc, yc, radius, a1, a2, ccw))
+            return 0;
         double Ccw(double from, double to) => (to - from) - 360 * Math.Floor((to - from) / 360);
-        // Против часовой стрелки, если промежуточная точка лежит на пути от начала к концу против часовой.
-        var ccw = Ccw(a1, am) <= Ccw(a1, a2);
-        var sweep = ccw ? Ccw(a1, a2) : -Ccw(a2, a1);
-        return Place("arc", StandInArcObject.Arc(SystemView, xc, yc, Math.Sqrt(Sq(x1 - xc, y1 - yc)), a1, sweep));
+        return Place("arc", StandInArcObject.Arc(SystemView, xc, yc, radius, a1, ccw ? Ccw(a1, a2) : -Ccw(a2, a1)));
     }
 
     public int ksEllipse(ksEllipseParam param)
     {
         if (param is null || !Finite(param.xc, param.yc, param.A, param.B, param.angle) || !(param.A > 0 && param.B > 0)) return 0;
-        var rotation = param.angle * Math.PI / 180;
-        var points = Enumerable.Range(0, 72).SelectMany(k =>
-        {
-            var t = k * Math.PI / 36;
-            var (u, v) = (param.A * Math.Cos(t), param.B * Math.Sin(t));
-            return new[]
-            {
-                param.xc + u * Math.Cos(rotation) - v * Math.Sin(rotation), param.yc + u * Math.Sin(rotation) + v * Math.Cos(rotation),
-            };
-        }).ToArray();
-        return Place("ellipse", new StandInShape(SystemView, points));
+        var points = EllipsePoints(param.xc, param.yc, param.A, param.B, param.angle);
+        return Place("ellipse", new StandInShape(SystemView, [.. points.SelectMany(p => new[] { p.X, p.Y })]));
     }
 
     public int ksRegularPolygon(ksRegularPolygonParam param)
     {
         if (param is null || param.count < 3 || !Finite(param.xc, param.yc, param.radius, param.ang) || !(param.radius > 0)) return 0;
-        // Описанный вокруг окружности — вершины дальше радиуса на 1/cos(π/n).
-        var r = param.describe ? param.radius / Math.Cos(Math.PI / param.count) : param.radius;
-        var points = Enumerable.Range(0, param.count).SelectMany(k =>
-        {
-            var a = param.ang * Math.PI / 180 + 2 * Math.PI * k / param.count;
-            return new[] { param.xc + r * Math.Cos(a), param.yc + r * Math.Sin(a) };
-        }).ToArray();
-        return Place("polygon", new StandInShape(SystemView, points));
+        var points = PolygonPoints(param.xc, param.yc, param.radius, param.count, param.ang, param.describe);
+        return Place("polygon", new StandInShape(SystemView, [.. points.SelectMany(p => new[] { p.X, p.Y })]));
     }
 
     public int ksNurbs(short order, bool closed, int style)
@@ -316,7 +292,7 @@ internal sealed class StandInFragmentPlacer(StandInDocument2D document) : ksFrag
         if (definition < 1 || definition > _definitions.Count || placement is null || !(placement.scale_ > 0)) return 0;
         var (path, name, type) = _definitions[definition - 1];
         if (Read(path) is not { } objects) return 0;
-        var view = document.Views.Items.First(v => v.Number == 0);
+        var view = document.SystemView;
         var insertion = view.Of("insertion").Put(new StandInInsertion(view)
         {
             P = [placement.xBase, placement.yBase], Angle = placement.angle, Scale = placement.scale_,
@@ -329,7 +305,7 @@ internal sealed class StandInFragmentPlacer(StandInDocument2D document) : ksFrag
     public int ksReadFragment(string fileName, bool insertAsGroup, ksPlacementParam placement)
     {
         if (placement is null || !(placement.scale_ > 0) || Read(fileName) is not { } objects || objects.Count == 0) return 0;
-        var view = document.Views.Items.First(v => v.Number == 0);
+        var view = document.SystemView;
         var a = placement.angle * Math.PI / 180;
         foreach (var (kind, data) in objects)
         {

@@ -52,8 +52,7 @@ internal partial class StandInDocument2D
         var s = string.Concat(items.Select(i => i.s));
         if (s.Length == 0 || items[0].Font is not { } font || !(font.height > 0) || !(font.ksu > 0)
             || !double.IsFinite(paragraph.x) || !double.IsFinite(paragraph.y)) return 0;
-        var view = Views.Items.First(v => v.Number == 0);
-        var item = view.Of("text").Put(new StandInDrawingText(view) { X = paragraph.x, Y = paragraph.y, Angle = paragraph.ang, Str = s });
+        var item = SystemView.Of("text").Put(new StandInDrawingText(SystemView) { X = paragraph.x, Y = paragraph.y, Angle = paragraph.ang, Str = s });
         _texts[item.Reference] = (s, font.height, font.ksu, (font.bitVector & 256) != 0);
         return item.Reference;
     }

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using Kompas6API5;
 using Kompas6Constants;
 using Kompas6Constants3D;
+using static KompasStandIn.Figures2D;
 
 namespace KompasStandIn;
 
@@ -61,8 +62,6 @@ internal sealed partial class StandInSketchDocument : ksDocument2D
     private int Put(SketchItem item) => Add(item).Reference;
 
     private SketchItem? ByReference(int reference) => Items.FirstOrDefault(i => i.Reference == reference);
-
-    private static bool Finite(params double[] values) => values.All(double.IsFinite);
 
     /// <summary>Удалить объект с его ограничениями и размерами, привязанными к нему.</summary>
     internal bool Remove(SketchItem item)
@@ -148,10 +147,7 @@ internal sealed partial class StandInSketchDocument : ksDocument2D
     public int ksEllipse(ksEllipseParam param)
     {
         if (param is not StandInEllipseParam p || !Finite(p.xc, p.yc, p.A, p.B, p.angle) || p.A <= 0 || p.B <= 0) return 0;
-        var a = p.angle * Math.PI / 180;
-        var points = Enumerable.Range(0, 72).Select(i => i * Math.PI / 36)
-            .Select(t => (p.xc + p.A * Math.Cos(t) * Math.Cos(a) - p.B * Math.Sin(t) * Math.Sin(a),
-                p.yc + p.A * Math.Cos(t) * Math.Sin(a) + p.B * Math.Sin(t) * Math.Cos(a))).ToList();
+        var points = EllipsePoints(p.xc, p.yc, p.A, p.B, p.angle);
         return Put(new SketchPolyCurve(this, SketchItem.EllipseType, "ellipse", points, true, 5,
             $"центр ({Format(p.xc)}, {Format(p.yc)}), полуоси {Format(p.A)} × {Format(p.B)}, поворот {Format(p.angle)}°")
             { LineStyle = p.style });
@@ -160,10 +156,7 @@ internal sealed partial class StandInSketchDocument : ksDocument2D
     public int ksRegularPolygon(ksRegularPolygonParam param)
     {
         if (param is not StandInRegularPolygonParam p || !Finite(p.xc, p.yc, p.radius, p.ang) || p.count < 3 || p.radius <= 0) return 0;
-        // Описанный вокруг окружности многоугольник касается её серединами сторон: вершины дальше на 1/cos(π/n).
-        var r = p.describe ? p.radius / Math.Cos(Math.PI / p.count) : p.radius;
-        var points = Enumerable.Range(0, p.count).Select(i => (p.ang + 360.0 * i / p.count) * Math.PI / 180)
-            .Select(t => (p.xc + r * Math.Cos(t), p.yc + r * Math.Sin(t))).ToList();
+        var points = PolygonPoints(p.xc, p.yc, p.radius, p.count, p.ang, p.describe);
         return Put(new SketchPolyCurve(this, SketchItem.PolylineType, "polygon", points, true, 4,
             $"{p.count} вершин, центр ({Format(p.xc)}, {Format(p.yc)}), R{Format(p.radius)} {(p.describe ? "описан" : "вписан")}")
             { LineStyle = p.style });
