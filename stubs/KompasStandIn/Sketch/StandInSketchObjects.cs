@@ -46,7 +46,8 @@ internal abstract class SketchItem : IDrawingObject, IDrawingObject1
 
     public bool Delete() => Document.Remove(this);
 
-    /// <summary>Степени свободы объекта: сколько чисел задают его положение и форму.</summary>
+    /// <summary>Степени свободы объекта без параметров (<see cref="ParamCount"/> = 0): сколько чисел задают его
+    /// положение и форму; у объекта с параметрами их считает система уравнений.</summary>
     internal virtual int Freedom => 0;
 
     /// <summary>Габарит в осях эскиза; null — габарита нет.</summary>
@@ -99,8 +100,6 @@ internal sealed class SketchLine(StandInSketchDocument document, double x1, doub
 
     internal double Length => Math.Sqrt((X2 - X1) * (X2 - X1) + (Y2 - Y1) * (Y2 - Y1));
 
-    internal override int Freedom => 4;
-
     internal override (double, double, double, double)? Box() => BoxOf([(X1, Y1), (X2, Y2)]);
 
     internal override void Move(double dx, double dy) => (X1, Y1, X2, Y2) = (X1 + dx, Y1 + dy, X2 + dx, Y2 + dy);
@@ -133,8 +132,6 @@ internal sealed class SketchCircle(StandInSketchDocument document, double xc, do
     public double Xc { get; set; } = xc;
     public double Yc { get; set; } = yc;
     public double Radius { get; set; } = radius;
-
-    internal override int Freedom => 3;
 
     internal override (double, double, double, double)? Box() => (Xc - Radius, Yc - Radius, Xc + Radius, Yc + Radius);
 
@@ -206,8 +203,6 @@ internal sealed class SketchArc(StandInSketchDocument document, double xc, doubl
         return (xc, yc, Math.Sqrt((a.X - xc) * (a.X - xc) + (a.Y - yc) * (a.Y - yc)), Angle(a), Angle(b), ccw);
     }
 
-    internal override int Freedom => 5;
-
     /// <summary>Точки дуги через каждые ≤ 5°, от начала к концу.</summary>
     internal IEnumerable<(double X, double Y)> Sample()
     {
@@ -253,8 +248,6 @@ internal sealed class SketchPoint(StandInSketchDocument document, double x, doub
 {
     public double X { get; set; } = x;
     public double Y { get; set; } = y;
-
-    internal override int Freedom => 2;
 
     internal override (double, double, double, double)? Box() => (X, Y, X, Y);
 
