@@ -68,7 +68,7 @@ internal partial class StandInDocument2D : StandInDocument, IKompasDocument2D, I
             throw new COMException("Параметры растра — не от этого КОМПАС.");
         var sheet = Sheets?.Items.FirstOrDefault()
             ?? throw new COMException("Подставной КОМПАС выводит в растр только чертёж — по его первому листу.");
-        return raster.WritePng(fileName, sheet.Width / 25.4, sheet.Height / 25.4);
+        return raster.WritePng(fileName, sheet.FormatWidth / 25.4, sheet.FormatHeight / 25.4);
     }
 
     protected override void Store(JsonObject data)

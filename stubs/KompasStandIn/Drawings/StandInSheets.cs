@@ -98,9 +98,6 @@ internal sealed class StandInLayoutSheet : ILayoutSheet, SheetFormat
         set => _userHeight = value;
     }
 
-    internal double Width => FormatWidth;
-    internal double Height => FormatHeight;
-
     internal JsonObject Store() => new()
     {
         ["format"] = Kind.ToString(), ["vertical"] = _vertical, ["width"] = _userWidth, ["height"] = _userHeight,
