@@ -40,16 +40,8 @@ internal sealed partial class StandInDocument3D
     public object? SelectionManager => _selection ??= new StandInSelection();
 }
 
-/// <summary>Выделенное в окне модели: null — ничего, один объект — сам объект, несколько — массив.</summary>
+/// <summary>Выделенное в окне модели: щёлкать в подставном КОМПАС некому, поэтому ничего (null).</summary>
 internal sealed class StandInSelection : ISelectionManager
 {
-    /// <summary>Выделенные объекты; щёлкать в подставном КОМПАС некому, поэтому список пуст.</summary>
-    internal List<object> Items { get; } = [];
-
-    public object? SelectedObjects => Items.Count switch
-    {
-        0 => null,
-        1 => Items[0],
-        _ => Items.ToArray(),
-    };
+    public object? SelectedObjects => null;
 }
