@@ -9,7 +9,8 @@ namespace KompasStandIn;
 /// <summary>Документ подставного приложения.</summary>
 internal partial class StandInDocument(StandInApplication app, DocumentTypeEnum type) : IKompasDocument
 {
-    protected StandInApplication App { get; } = app;
+    /// <summary>Приложение документа: через него и компонент сборки читает свой файл.</summary>
+    internal StandInApplication App { get; } = app;
 
     public static StandInDocument Create(StandInApplication app, DocumentTypeEnum type) => type switch
     {

@@ -90,7 +90,7 @@ internal sealed partial class StandInPart : Part7, IMeasurementContainer
     internal StandInPart? Insert(string path, object? embodiment)
     {
         var full = Path.GetFullPath(path);
-        if (StandInDocuments.Read(owner.Application, full) is not StandInDocument3D document || document.TopPart is not StandInPart part)
+        if (StandInDocuments.Read(owner.App, full) is not StandInDocument3D document || document.TopPart is not StandInPart part)
             return null;
         if (embodiment is not null) part.SelectEmbodiment(embodiment);
         Attach(part, full);
@@ -161,16 +161,10 @@ internal sealed partial class StandInPart : Part7, IMeasurementContainer
     /// <summary>Компонент, чей файл не прочитался: пустая деталь с прежним путём, чтобы номера остальных не сдвинулись.</summary>
     private StandInPart Missing(string path)
     {
-        var document = (StandInDocument3D)StandInDocument.Create(owner.Application, DocumentTypeEnum.ksDocumentPart);
+        var document = (StandInDocument3D)StandInDocument.Create(owner.App, DocumentTypeEnum.ksDocumentPart);
         document.PathName = path;
         return (StandInPart)document.TopPart!;
     }
-}
-
-internal partial class StandInDocument
-{
-    /// <summary>Приложение документа: через него компонент читает свой файл.</summary>
-    internal StandInApplication Application => App;
 }
 
 internal sealed partial class StandInDocument3D : IKompasDocument1
