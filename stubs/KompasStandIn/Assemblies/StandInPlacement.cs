@@ -43,24 +43,10 @@ internal sealed class StandInPlacement(Action changed) : IPlacement3D
         changed();
     }
 
-    public bool GetOrigin(out double x, out double y, out double z)
-    {
-        (x, y, z) = (Frame.Origin.X, Frame.Origin.Y, Frame.Origin.Z);
-        return true;
-    }
+    public bool GetOrigin(out double x, out double y, out double z) => new StandInFramePlacement(Frame).GetOrigin(out x, out y, out z);
 
-    public bool GetVector(ksObj3dTypeEnum axis, out double x, out double y, out double z)
-    {
-        Vec3? v = axis switch
-        {
-            ksObj3dTypeEnum.o3d_axisOX => Frame.X,
-            ksObj3dTypeEnum.o3d_axisOY => Frame.Y,
-            ksObj3dTypeEnum.o3d_axisOZ => Frame.Z,
-            _ => null,
-        };
-        (x, y, z) = v is { } d ? (d.X, d.Y, d.Z) : (0, 0, 0);
-        return v is not null;
-    }
+    public bool GetVector(ksObj3dTypeEnum axis, out double x, out double y, out double z) =>
+        new StandInFramePlacement(Frame).GetVector((short)axis, out x, out y, out z);
 
     /// <summary>Габарит компонента (в его осях) в осях сборки: наименьший параллелепипед вокруг восьми углов.</summary>
     public Box3 BoxToWorld(Box3 box) => box.IsEmpty ? box : Box3.Of(box.Corners().Select(Frame.ToWorld));
