@@ -6,9 +6,5 @@ namespace KompasStandIn;
 
 internal sealed partial class StandInViews
 {
-    public IView? get_View(int index)
-    {
-        var ordered = Items.OrderBy(v => v.Number).ToList();
-        return index >= 0 && index < ordered.Count ? ordered[index] : null;
-    }
+    public IView? get_View(int index) => Items.OrderBy(v => v.Number).ElementAtOrDefault(index);
 }
