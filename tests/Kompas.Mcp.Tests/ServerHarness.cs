@@ -15,14 +15,14 @@ public sealed class ServerHarness : IAsyncDisposable
     private readonly IHost _host;
     public McpClient Client { get; }
     public KompasServices Services { get; }
-    /// <summary>Что отвечает клиент на просьбу подтвердить; null — клиент без элицитации.</summary>
-    public string? ConfirmAction { get; set; } = "accept";
+    /// <summary>Что отвечает клиент на просьбу подтвердить.</summary>
+    public string ConfirmAction { get; set; } = "accept";
     public List<string> Asked { get; } = [];
 
     private ServerHarness(IHost host, McpClient client, KompasServices services)
         => (_host, Client, Services) = (host, client, services);
 
-    public static async Task<ServerHarness> StartAsync(bool elicitation = true)
+    public static async Task<ServerHarness> StartAsync()
     {
         var toServer = new Pipe();
         var toClient = new Pipe();
@@ -35,12 +35,11 @@ public sealed class ServerHarness : IAsyncDisposable
         await host.StartAsync();
         ServerHarness? harness = null;
         var options = new McpClientOptions();
-        if (elicitation)
-            options.Handlers.ElicitationHandler = (request, _) =>
-            {
-                harness!.Asked.Add(request!.Message);
-                return ValueTask.FromResult(new ElicitResult { Action = harness.ConfirmAction! });
-            };
+        options.Handlers.ElicitationHandler = (request, _) =>
+        {
+            harness!.Asked.Add(request!.Message);
+            return ValueTask.FromResult(new ElicitResult { Action = harness.ConfirmAction });
+        };
         var client = await McpClient.CreateAsync(
             new StreamClientTransport(toServer.Writer.AsStream(), toClient.Reader.AsStream(), null), options);
         harness = new ServerHarness(host, client, services);
