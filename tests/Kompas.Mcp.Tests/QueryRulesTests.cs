@@ -124,15 +124,7 @@ public sealed class QueryRulesTests
     [InlineData(true, "C:\\m\\asm.a3d", 2, "Файл сборки-владельца: C:\\m\\asm.a3d")]
     public void DocumentFileTextTellsSavedUnsavedAndUnreadApart(bool read, string path, int? component, string expected)
     {
-        var d = new ModelDescription
-        {
-            Name = "Деталь",
-            DocumentPath = path,
-            DocumentIdentityRead = read,
-            ComponentIndex = component,
-            IsEmpty = true, Imported = false,
-            Bodies = [], FaceTypes = [], EdgeTypes = [], Features = [], Variables = [],
-        };
+        var d = Block() with { DocumentPath = path, DocumentIdentityRead = read, ComponentIndex = component };
 
         Assert.Equal(expected, InspectionText.DocumentFileText(d));
     }
