@@ -6,8 +6,12 @@ namespace Kompas.Mcp.Tests;
 
 /// <summary>Правила обмена без КОМПАС: разбор форматов экспорта и чертежа, VRML превью, сводки STL- и STEP-файлов,
 /// оговорки ответов обмена.</summary>
-public sealed class ConversionRulesTests
+public sealed class ConversionRulesTests : IDisposable
 {
+    private readonly string _dir = Directory.CreateTempSubdirectory("exchange-rules").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
     private const string Vrml = "#VRML V2.0 utf8\n";
 
     private static string Quad(string extra = "") =>
@@ -50,23 +54,15 @@ public sealed class ConversionRulesTests
     [Fact]
     public void MeshFactsAndMeshImportNoteSpeakOnlyForTheirFormats()
     {
-        string dir = Directory.CreateTempSubdirectory("exchange-rules").FullName;
-        try
-        {
-            string stl = Path.Combine(dir, "m.stl");
-            File.WriteAllText(stl, "solid m\nendsolid m\n");
-            Assert.Equal(" (текстовый STL, 0 треугольник(ов))", ModelExchangeText.MeshFacts(stl, ModelExportFormat.Stl));
-            Assert.Equal(" (содержимое не похоже на STEP: нет заголовка ISO-10303-21)", ModelExchangeText.MeshFacts(stl, ModelExportFormat.Ap203));
-            Assert.Equal("", ModelExchangeText.MeshFacts("", ModelExportFormat.Step));
-            Assert.EndsWith("норма для STL, а не провал импорта; габарит при этом настоящий. В исходном файле: текстовый STL, 0 треугольник(ов).",
-                ModelExchangeText.MeshImportNote(ModelImportFormat.Stl, stl));
-            Assert.EndsWith("норма для OBJ, а не провал импорта; габарит при этом настоящий.", ModelExchangeText.MeshImportNote(ModelImportFormat.Obj, stl));
-            Assert.Equal("", ModelExchangeText.MeshImportNote(ModelImportFormat.Step, stl));
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
+        string stl = Path.Combine(_dir, "m.stl");
+        File.WriteAllText(stl, "solid m\nendsolid m\n");
+        Assert.Equal(" (текстовый STL, 0 треугольник(ов))", ModelExchangeText.MeshFacts(stl, ModelExportFormat.Stl));
+        Assert.Equal(" (содержимое не похоже на STEP: нет заголовка ISO-10303-21)", ModelExchangeText.MeshFacts(stl, ModelExportFormat.Ap203));
+        Assert.Equal("", ModelExchangeText.MeshFacts("", ModelExportFormat.Step));
+        Assert.EndsWith("норма для STL, а не провал импорта; габарит при этом настоящий. В исходном файле: текстовый STL, 0 треугольник(ов).",
+            ModelExchangeText.MeshImportNote(ModelImportFormat.Stl, stl));
+        Assert.EndsWith("норма для OBJ, а не провал импорта; габарит при этом настоящий.", ModelExchangeText.MeshImportNote(ModelImportFormat.Obj, stl));
+        Assert.Equal("", ModelExchangeText.MeshImportNote(ModelImportFormat.Step, stl));
     }
 
     private static AppearanceState Look(int color = 9474192, double opacity = 1, string? texture = null, string? cutout = null) =>
@@ -175,54 +171,38 @@ public sealed class ConversionRulesTests
     [Fact]
     public void StlKindIsDetectedAndTrianglesCounted()
     {
-        string dir = Directory.CreateTempSubdirectory("stl-rules").FullName;
-        try
-        {
-            // Двоичный узнаётся по длине, даже если его заголовок начинается со «solid».
-            var binary = new byte[84 + 2 * 50];
-            Encoding.ASCII.GetBytes("solid exported").CopyTo(binary, 0);
-            BitConverter.GetBytes(2u).CopyTo(binary, 80);
-            File.WriteAllBytes(Path.Combine(dir, "b.stl"), binary);
-            string facet = "facet normal 0 0 1\n outer loop\n vertex 0 0 0\n vertex 1 0 0\n vertex 0 1 0\n endloop\nendfacet\n";
-            File.WriteAllText(Path.Combine(dir, "t.stl"), "solid t\n" + facet + facet + facet + "endsolid t\n");
-            File.WriteAllText(Path.Combine(dir, "cut.stl"), "solid t\n" + facet);
-            File.WriteAllText(Path.Combine(dir, "x.stl"), "ISO-10303-21;");
+        // Двоичный узнаётся по длине, даже если его заголовок начинается со «solid».
+        var binary = new byte[84 + 2 * 50];
+        Encoding.ASCII.GetBytes("solid exported").CopyTo(binary, 0);
+        BitConverter.GetBytes(2u).CopyTo(binary, 80);
+        File.WriteAllBytes(Path.Combine(_dir, "b.stl"), binary);
+        string facet = "facet normal 0 0 1\n outer loop\n vertex 0 0 0\n vertex 1 0 0\n vertex 0 1 0\n endloop\nendfacet\n";
+        File.WriteAllText(Path.Combine(_dir, "t.stl"), "solid t\n" + facet + facet + facet + "endsolid t\n");
+        File.WriteAllText(Path.Combine(_dir, "cut.stl"), "solid t\n" + facet);
+        File.WriteAllText(Path.Combine(_dir, "x.stl"), "ISO-10303-21;");
 
-            Assert.Equal("двоичный STL, 2 треугольник(ов)", StlFile.Summarize(Path.Combine(dir, "b.stl")));
-            Assert.Equal("текстовый STL, 3 треугольник(ов)", StlFile.Summarize(Path.Combine(dir, "t.stl")));
-            Assert.EndsWith("без завершающего «endsolid» — файл оборван", StlFile.Summarize(Path.Combine(dir, "cut.stl")));
-            Assert.StartsWith("содержимое не похоже на STL", StlFile.Summarize(Path.Combine(dir, "x.stl")));
-            Assert.StartsWith("файл не прочитался", StlFile.Summarize(Path.Combine(dir, "none.stl")));
-            Assert.Equal("", StlFile.Summarize(" "));
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
+        Assert.Equal("двоичный STL, 2 треугольник(ов)", StlFile.Summarize(Path.Combine(_dir, "b.stl")));
+        Assert.Equal("текстовый STL, 3 треугольник(ов)", StlFile.Summarize(Path.Combine(_dir, "t.stl")));
+        Assert.EndsWith("без завершающего «endsolid» — файл оборван", StlFile.Summarize(Path.Combine(_dir, "cut.stl")));
+        Assert.StartsWith("содержимое не похоже на STL", StlFile.Summarize(Path.Combine(_dir, "x.stl")));
+        Assert.StartsWith("файл не прочитался", StlFile.Summarize(Path.Combine(_dir, "none.stl")));
+        Assert.Equal("", StlFile.Summarize(" "));
     }
 
     [Fact]
     public void StepColorsAreListedOnceWithTransparency()
     {
-        string dir = Directory.CreateTempSubdirectory("step-rules").FullName;
-        try
-        {
-            string head = "ISO-10303-21;\nHEADER;\nENDSEC;\nDATA;\n";
-            File.WriteAllText(Path.Combine(dir, "c.step"), head +
-                "#1=COLOUR_RGB('',0.56470588,0.56470588,0.56470588);\n#2=COLOUR_RGB('x', 1., 0.E+00, 0.);\n" +
-                "#3=COLOUR_RGB('',0.5647,0.5647,0.5647);\n#4=DRAUGHTING_PRE_DEFINED_COLOUR('green');\n" +
-                "#5=SURFACE_STYLE_TRANSPARENT(0.4);\n#6=SURFACE_STYLE_TRANSPARENT(0.);\nENDSEC;");
-            File.WriteAllText(Path.Combine(dir, "plain.step"), head + "#1=CARTESIAN_POINT('',(0.,0.,0.));\nENDSEC;");
-            File.WriteAllText(Path.Combine(dir, "x.step"), "solid x");
+        string head = "ISO-10303-21;\nHEADER;\nENDSEC;\nDATA;\n";
+        File.WriteAllText(Path.Combine(_dir, "c.step"), head +
+            "#1=COLOUR_RGB('',0.56470588,0.56470588,0.56470588);\n#2=COLOUR_RGB('x', 1., 0.E+00, 0.);\n" +
+            "#3=COLOUR_RGB('',0.5647,0.5647,0.5647);\n#4=DRAUGHTING_PRE_DEFINED_COLOUR('green');\n" +
+            "#5=SURFACE_STYLE_TRANSPARENT(0.4);\n#6=SURFACE_STYLE_TRANSPARENT(0.);\nENDSEC;");
+        File.WriteAllText(Path.Combine(_dir, "plain.step"), head + "#1=CARTESIAN_POINT('',(0.,0.,0.));\nENDSEC;");
+        File.WriteAllText(Path.Combine(_dir, "x.step"), "solid x");
 
-            Assert.Equal("цветов в файле: 3 (#909090, #FF0000, green), прозрачных стилей: 1",
-                StepColors.Summarize(Path.Combine(dir, "c.step")));
-            Assert.Equal("цветов в файле нет", StepColors.Summarize(Path.Combine(dir, "plain.step")));
-            Assert.StartsWith("содержимое не похоже на STEP", StepColors.Summarize(Path.Combine(dir, "x.step")));
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
+        Assert.Equal("цветов в файле: 3 (#909090, #FF0000, green), прозрачных стилей: 1",
+            StepColors.Summarize(Path.Combine(_dir, "c.step")));
+        Assert.Equal("цветов в файле нет", StepColors.Summarize(Path.Combine(_dir, "plain.step")));
+        Assert.StartsWith("содержимое не похоже на STEP", StepColors.Summarize(Path.Combine(_dir, "x.step")));
     }
 }
