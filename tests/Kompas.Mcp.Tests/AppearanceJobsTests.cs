@@ -1,28 +1,20 @@
-using System.Text.RegularExpressions;
-
 namespace Kompas.Mcp.Tests;
 
 /// <summary>Вид модели через сервер: деталь, грани, операции, тела и компоненты; текстуры; полупрозрачное и снимок.</summary>
-public sealed partial class AppearanceJobsTests : IDisposable
+public sealed class AppearanceJobsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("kompas-look").FullName;
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     /// <summary>Деталь-плита 100×60×10; хендл её операции выдавливания.</summary>
-    private static async Task<string> PlateAsync(ServerHarness server)
+    internal static async Task<string> PlateAsync(ServerHarness server)
     {
         await server.OkAsync("document_create", new { type = "part", name = "Плита", marking = "ПЛ.001" });
-        var sketch = Handle().Match(await server.OkAsync("sketch_create", new
-        {
-            plane = "XOY",
-            entities = new object[] { new { type = "rectangle", points = new object[] { new { x = 0, y = 0 }, new { x = 100, y = 60 } } } },
-        })).Value;
-        return Handle().Match(await server.OkAsync("extrude", new { sketchId = sketch, depth = 10 })).Value;
+        var sketch = FeatureJobsTests.Sketch(await server.OkAsync("sketch_create",
+            new { plane = "XOY", entities = new[] { FeatureJobsTests.Rectangle(0, 0, 100, 60) } }));
+        return FeatureJobsTests.Op(await server.OkAsync("extrude", new { sketchId = sketch, depth = 10 }));
     }
-
-    [GeneratedRegex(@"(sk|op)_[0-9A-Za-z_]+")]
-    private static partial Regex Handle();
 
     [Fact]
     public async Task PaintsPartFaceAndFeatureAndKeepsThemThroughSaveAndOpen()

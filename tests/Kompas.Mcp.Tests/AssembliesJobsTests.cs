@@ -1,5 +1,3 @@
-using System.Text.RegularExpressions;
-
 namespace Kompas.Mcp.Tests;
 
 /// <summary>Работы со сборкой через сервер: вставка компонентов из сохранённых деталей, сопряжения, перевод точек,
@@ -14,14 +12,12 @@ public sealed class AssembliesJobsTests : IDisposable
 
     private string Bush => Path.Combine(_dir, "bush.m3d");
 
-    private static object Point(double x, double y) => new { x, y };
-
     /// <summary>Деталь из одного выдавленного эскиза, сохранённая в <paramref name="path"/>.</summary>
     private static async Task SavePartAsync(ServerHarness server, string name, string marking, object entity, double depth, string path)
     {
         await server.OkAsync("document_create", new { type = "part", name, marking });
         var sketch = await server.OkAsync("sketch_create", new { plane = "XOY", entities = new[] { entity } });
-        await server.OkAsync("extrude", new { sketchId = Regex.Match(sketch, @"sk_[0-9a-f]+_\d+_\d+").Value, depth });
+        await server.OkAsync("extrude", new { sketchId = FeatureJobsTests.Sketch(sketch), depth });
         await server.OkAsync("document_save", new { path });
     }
 
@@ -30,7 +26,7 @@ public sealed class AssembliesJobsTests : IDisposable
     private async Task<ServerHarness> AssemblyAsync()
     {
         var server = await ServerHarness.StartAsync();
-        await SavePartAsync(server, "Плита", "ПЛ.001", new { type = "rectangle", points = new[] { Point(0, 0), Point(100, 60) } }, 10, Plate);
+        await SavePartAsync(server, "Плита", "ПЛ.001", FeatureJobsTests.Rectangle(0, 0, 100, 60), 10, Plate);
         await SavePartAsync(server, "Втулка", "ВТ.002", new { type = "circle", centerX = 0, centerY = 0, radius = 15 }, 40, Bush);
         await server.OkAsync("document_create", new { type = "assembly", name = "Узел" });
         await server.OkAsync("assembly_add_component", new { path = Plate });

@@ -14,10 +14,7 @@ public sealed class ConversionJobsTests : IDisposable
     private static async Task<ServerHarness> BlockAsync()
     {
         var server = await ServerHarness.StartAsync();
-        await server.OkAsync("document_create", new { type = "part", name = "Плита", marking = "ПЛ.001" });
-        var sketch = FeatureJobsTests.Sketch(await server.OkAsync("sketch_create",
-            new { plane = "XOY", entities = new[] { FeatureJobsTests.Rectangle(0, 0, 100, 60) } }));
-        await server.OkAsync("extrude", new { sketchId = sketch, depth = 10 });
+        await AppearanceJobsTests.PlateAsync(server);
         return server;
     }
 

@@ -1,13 +1,8 @@
-using System.Text.RegularExpressions;
-
 namespace Kompas.Mcp.Tests;
 
 /// <summary>Правки граней и тел и проверка построения через сервер: блок 40×20×10 из эскиза и выдавливания.</summary>
-public sealed partial class EditingJobsTests
+public sealed class EditingJobsTests
 {
-    [GeneratedRegex(@"\bsk_[0-9a-z]+_\d+_\d+")]
-    private static partial Regex SketchHandle();
-
     /// <summary>Сервер с деталью-блоком 40×20×10 (и, по желанию, сквозным отверстием Ø6 в (10; 10)).</summary>
     private static async Task<ServerHarness> BlockAsync(bool hole = false)
     {
@@ -22,7 +17,7 @@ public sealed partial class EditingJobsTests
     private static async Task ExtrudeAsync(ServerHarness server, object entity, bool cut)
     {
         var sketch = await server.OkAsync("sketch_create", new { plane = "XOY", entities = new[] { entity } });
-        var id = SketchHandle().Match(sketch).Value;
+        var id = FeatureJobsTests.Sketch(sketch);
         await server.OkAsync("extrude", cut ? new { sketchId = id, cut, throughAll = true } : (object)new { sketchId = id, depth = 10 });
     }
 

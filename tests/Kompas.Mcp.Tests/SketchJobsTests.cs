@@ -1,4 +1,4 @@
-using System.Text.RegularExpressions;
+using static Kompas.Mcp.Tests.FeatureJobsTests;
 
 namespace Kompas.Mcp.Tests;
 
@@ -6,15 +6,8 @@ namespace Kompas.Mcp.Tests;
 /// вспомогательная плоскость, замеры, хендлы сессии построения.</summary>
 public sealed class SketchJobsTests
 {
-    private static object Point(double x, double y) => new { x, y };
-
-    internal static object Rectangle(double x1, double y1, double x2, double y2) =>
-        new { type = "rectangle", points = new[] { Point(x1, y1), Point(x2, y2) } };
-
     private static object Line(double x1, double y1, double x2, double y2) =>
         new { type = "line", points = new[] { Point(x1, y1), Point(x2, y2) } };
-
-    internal static string Handle(string text) => Regex.Match(text, @"sk_[0-9a-f]+_\d+_\d+").Value;
 
     internal static async Task<ServerHarness> PartAsync()
     {
@@ -55,7 +48,7 @@ public sealed class SketchJobsTests
     {
         await using var server = await PartAsync();
         await server.OkAsync("set_variable", new { variables = new[] { new { name = "W", expression = "60" } } });
-        var id = Handle(await server.OkAsync("sketch_create", new { plane = "XOY" }));
+        var id = Sketch(await server.OkAsync("sketch_create", new { plane = "XOY" }));
 
         var dimensioned = await server.OkAsync("sketch_update", new
         {
@@ -82,7 +75,7 @@ public sealed class SketchJobsTests
     public async Task SketchDescribeListsPrimitivesBoxContourAndState()
     {
         await using var server = await PartAsync();
-        var id = Handle(await server.OkAsync("sketch_create", new
+        var id = Sketch(await server.OkAsync("sketch_create", new
         {
             plane = "YOZ", entities = new object[] { Rectangle(0, 0, 80, 40), Line(0, 50, 10, 50) },
         }));
@@ -123,7 +116,7 @@ public sealed class SketchJobsTests
     public async Task BuildHandlesAreListedAndDroppedWhenTheDocumentSwitches()
     {
         await using var server = await PartAsync();
-        var id = Handle(await server.OkAsync("sketch_create", new { plane = "XOY", entities = new[] { Rectangle(0, 0, 5, 5) } }));
+        var id = Sketch(await server.OkAsync("sketch_create", new { plane = "XOY", entities = new[] { Rectangle(0, 0, 5, 5) } }));
         Assert.Equal($"Живые хендлы сессии: {id}.", await server.OkAsync("build_handles"));
 
         await server.OkAsync("document_create", new { type = "part", name = "Плита" });

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Kompas.Mcp.Core.Modeling;
+using static Kompas.Mcp.Tests.FeatureJobsTests;
 using static Kompas.Mcp.Tests.SketchJobsTests;
 
 namespace Kompas.Mcp.Tests;
@@ -22,7 +23,7 @@ public sealed class SketchRulesTests : IDisposable
     {
         await using var server = await PartAsync();
         var origin = new { @ref = "origin" };
-        var id = Handle(await server.OkAsync("sketch_create", new
+        var id = Sketch(await server.OkAsync("sketch_create", new
         {
             plane = "XOY", entities = new[] { Rectangle(10, 5, 50, 35) },
             dimensions = new object[]
