@@ -135,8 +135,14 @@ public sealed class DrawingImportService
         // partial result.
         try
         {
+            // When the output replaces the source itself, the source has just been moved to the
+            // backup name and is read from there.
+            string source = backup is not null
+                && string.Equals(Path.GetFullPath(output), input, StringComparison.OrdinalIgnoreCase)
+                ? backup
+                : input;
             DrawingImportResult result = ConvertIntoDocument(
-                input, output, format, type, library, open, afterSwitch);
+                source, output, format, type, library, open, afterSwitch);
             // The backup is dropped only after a successful import; failing to delete it does not
             // turn success into failure.
             DropBackup(backup);

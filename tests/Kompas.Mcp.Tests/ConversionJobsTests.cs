@@ -102,6 +102,8 @@ public sealed class ConversionJobsTests : IDisposable
         await server.OkAsync("document_open", new { path = At("plan.frw") });
         Assert.Contains("\"total\": 3", await server.OkAsync("describe_drawing_2d"));
         Assert.Contains(At("plan.cdw"), await server.OkAsync("import_drawing", new { path = At("plan.dxf"), target = "drawing" }));
+        File.Copy(At("plan.dxf"), At("copy.frw"));
+        Assert.Contains("\"total\": 3", await server.OkAsync("import_drawing", new { path = At("copy.frw"), format = "dxf" }));
         File.WriteAllText(At("empty.dxf"), "0\nSECTION\n2\nENTITIES\n0\nENDSEC\n0\nEOF\n");
         Assert.Contains("в документ не попало ни одного объекта", await server.FailAsync("import_drawing", new { path = At("empty.dxf") }));
         File.WriteAllBytes(At("plan.dwg"), [0x41, 0x43, 0x31, 0]);
@@ -109,6 +111,6 @@ public sealed class ConversionJobsTests : IDisposable
         Assert.Contains("Файл DWG не найден", await server.FailAsync("import_drawing", new { path = At("none.dwg") }));
         Assert.Contains("Для 3D-моделей (.step, .iges, …) — import_model",
             await server.FailAsync("import_drawing", new { path = At("plate.step") }));
-        Assert.Equal(["empty.dxf", "plan.cdw", "plan.dwg", "plan.dxf", "plan.frw"], Directory.GetFiles(_dir).Select(Path.GetFileName).Order());
+        Assert.Equal(["copy.frw", "empty.dxf", "plan.cdw", "plan.dwg", "plan.dxf", "plan.frw"], Directory.GetFiles(_dir).Select(Path.GetFileName).Order());
     }
 }
