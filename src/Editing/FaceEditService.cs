@@ -154,7 +154,7 @@ public sealed class FaceEditService
     }
   }
 
-  // FaceMover: Add → SetFaces → Offset → Direction (смена + Update при первом отказе).
+  // FaceMover: Add → SetFaces → Offset → Direction → Update.
   // Имя узла дерева — опционально; null — КОМПАС назовёт сам.
   // Модуль смещения хранится отдельно от направления: модуль + Direction.
   private static void MoveOne(IKompasDocument3D doc3d, IPart7 top, FaceMovers movers, Point3d p, double distance, string? title)
@@ -176,15 +176,10 @@ public sealed class FaceEditService
         // имя разделяет узлы в дереве построения; null — КОМПАС назовёт сам
         if (title is not null) fm.Name = title;
         fm.Direction = distance > 0;
-        // If Update fails in the direction given by the sign of distance, the opposite direction
-        // is tried once. The face can therefore end up moved against the requested sign, and the
-        // exception is thrown only when both directions fail.
+        // If Update fails in the direction given by the sign of distance, the exception is thrown
+        // and the opposite direction is not tried, so the face never moves against the requested sign.
         if (!fm.Update())
-        {
-          fm.Direction = !fm.Direction;
-          if (!fm.Update())
-            throw new InvalidOperationException("FaceMover.Update вернул FALSE для обоих направлений.");
-        }
+          throw new InvalidOperationException("FaceMover.Update вернул FALSE для заданного направления.");
       }
       catch
       {

@@ -27,6 +27,8 @@ public sealed class EditingJobsTests
     public async Task MoveFaceByPointAndByIndexWithExpression()
     {
         await using var server = await BlockAsync();
+        Assert.Contains("FaceMover.Update вернул FALSE для заданного направления",
+            await server.FailAsync("move_face", new { points = TopFace, distance = -15 }));
         Assert.Equal("Сдвинуто граней: 1 на 5 мм. Построение чистое. Тел: 1, объём 12000.0 мм³.",
             await server.OkAsync("move_face", new { points = TopFace, distance = 5 }));
         await server.OkAsync("set_variable", new { variables = new[] { new { name = "h", expression = "2" } } });
