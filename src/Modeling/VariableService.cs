@@ -83,6 +83,7 @@ public sealed class VariableService
                 // The snapshot is taken before the expression changes. Snapshot also throws
                 // KeyNotFoundException for a missing name before anything is modified.
                 var undo = new List<UndoStep> { Snapshot(vc, name) };
+                var before = FeatureParameterBinder.VariableNames(vc);
                 var v = RequireVariable(vc, name);
                 try
                 {
@@ -98,6 +99,17 @@ public sealed class VariableService
                     throw new InvalidOperationException(
                         $"Не удалось пересчитать модель с выражением «{expression}» для '{name}' " +
                         $"(недопустимое выражение или ссылка на несуществующую переменную?). Прежнее выражение возвращено.");
+                }
+
+                // Names that KOMPAS created silently with value 1 for unknown references in the
+                // expression fail the change, the same as in the batch path.
+                var invented = NamesBeyond(part, before);
+                if (invented.Count > 0)
+                {
+                    RollbackAndSweep(part, doc, vc, undo, before);
+                    throw new InvalidOperationException(
+                        $"Выражение «{expression}» для '{name}' ссылается на переменные, которых нет в детали: " +
+                        $"{string.Join(", ", invented.OrderBy(n => n, StringComparer.Ordinal))}. Прежнее выражение возвращено.");
                 }
 
                 // RebuildModel может вернуть TRUE, даже когда новое значение делает операцию
