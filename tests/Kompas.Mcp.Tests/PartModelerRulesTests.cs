@@ -2,7 +2,7 @@ using Kompas.Mcp.Core.Modeling;
 
 namespace Kompas.Mcp.Tests;
 
-/// <summary>Правила классов построения детали, написанных в issue 5: инкарнация сессии и её хендлы,
+/// <summary>Правила классов построения детали: инкарнация сессии и её хендлы,
 /// поиск ребра по точке, замер контура эскиза для пояснения отказа операции.</summary>
 public sealed class PartModelerRulesTests
 {

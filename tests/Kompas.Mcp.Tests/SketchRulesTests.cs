@@ -5,7 +5,7 @@ using static Kompas.Mcp.Tests.SketchJobsTests;
 
 namespace Kompas.Mcp.Tests;
 
-/// <summary>Правила классов эскиза, написанных в issue 5: ввод примитивов (JSON и entitiesFile),
+/// <summary>Правила классов эскиза: ввод примитивов (JSON и entitiesFile),
 /// поле расстояний силуэта, сторона ребра; размер от начала координат, откат неудавшегося эскиза.</summary>
 public sealed class SketchRulesTests : IDisposable
 {
@@ -194,7 +194,7 @@ public sealed class SketchRulesTests : IDisposable
     public void RibSideCheckRejectsOtherSides() =>
         Assert.Throws<ArgumentException>(() => SketchGeometry.RequireSide("sideways"));
 
-    // ——— issue 6: правила работ эскиза ———
+    // ——— правила работ эскиза ———
 
     private static IReadOnlyList<SketchEntity> Entities(string json) =>
         SketchEntityInputs.Parse(JsonSerializer.Deserialize<SketchEntityInput[]>(json, Web)!);
