@@ -18,18 +18,18 @@ public sealed partial class PartModeler
     /// <summary>
     /// Опоры эскиза для размеров и ограничений — начало координат и оси X/Y эскиза. Опора
     /// проецируется в эскиз из объектов детали при первом обращении и дальше берётся из кэша;
-    /// проекции и служебные объекты уходят в список <c>btp</c>, который освобождает вызывающий.
+    /// проекции и служебные объекты уходят в список <c>_owned</c>, который освобождает вызывающий.
     /// </summary>
     private sealed partial class SketchAnchors
     {
         /// <summary>Модельер — через него виден КОМПАС.</summary>
-        private readonly PartModeler btn;
+        private readonly PartModeler _modeler;
 
         /// <summary>Эскиз, в который проецируются опоры.</summary>
-        private readonly SketchEntry bto;
+        private readonly SketchEntry _entry;
 
         /// <summary>Объекты, которые освобождает вызывающий по окончании пакета.</summary>
-        private readonly List<object> btp;
+        private readonly List<object> _owned;
 
         private readonly Dictionary<SketchRef, IDrawingObject> _projected = new();
         private ISketch? _sketch;
@@ -37,9 +37,9 @@ public sealed partial class PartModeler
 
         public SketchAnchors(PartModeler owner, SketchEntry sketch, List<object> owned)
         {
-            btn = owner;
-            bto = sketch;
-            btp = owned;
+            _modeler = owner;
+            _entry = sketch;
+            _owned = owned;
         }
 
         /// <summary>Опора <paramref name="r"/> как объект эскиза: точка для начала координат, линия для оси.</summary>
@@ -63,7 +63,7 @@ public sealed partial class PartModeler
                 throw new ArgumentException("Опора эскиза не задана (ref=none).", nameof(r));
             // Only sketches on a base plane or on a plane parallel to it have axes that are parallel
             // to the part's axes and an origin over the part's origin.
-            var plane = bto.Plane?.Plane
+            var plane = _entry.Plane?.Plane
                 ?? throw new InvalidOperationException(
                     $"Опора {SketchAnchor.Of(r)} есть только у эскиза на базовой или смещённой плоскости; " +
                     "у эскиза на плоскости под углом или через три вершины привязывайтесь к его примитивам.");

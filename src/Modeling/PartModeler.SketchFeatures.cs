@@ -17,22 +17,22 @@ public sealed partial class PartModeler : IDisposable
         private IDrawingObject Project(ksObj3dTypeEnum what, SketchRef r)
         {
             // The API7 sketch and its part are fetched once on first use and cached; both go into
-            // btp, so later projections reuse them without converting again.
+            // _owned, so later projections reuse them without converting again.
             if (_sketch is null)
             {
-                object api7 = btn._session.Kompas.TransferInterface(bto.Entity, 2, 0);
+                object api7 = _modeler._session.Kompas.TransferInterface(_entry.Entity, 2, 0);
                 _sketch = api7 as ISketch;
                 if (_sketch is null)
                 {
                     // The interface from TransferInterface has to be released here because it was
-                    // not added to btp when the cast failed.
+                    // not added to _owned when the cast failed.
                     ReleaseCom(api7);
                     throw new InvalidOperationException("эскиз не отдал API7 ISketch — проецировать опору некуда.");
                 }
 
-                btp.Add(_sketch);
+                _owned.Add(_sketch);
                 _part = ((IModelObject)_sketch).Part;
-                btp.Add(_part);
+                _owned.Add(_part);
             }
 
             IModelObject owner = _part!.DefaultObject[what];
@@ -52,17 +52,17 @@ public sealed partial class PartModeler : IDisposable
                 // projection, any other reference wants a line.
                 projection = created.FirstOrDefault(item => r == SketchRef.Origin ? item is IPoint : item is ILine) as IDrawingObject
                     ?? throw new InvalidOperationException($"КОМПАС не спроецировал в эскиз {SketchAnchor.Of(r)} — привязать к ней нечем.");
-                btp.Add(projection);
+                _owned.Add(projection);
                 return projection;
             }
             finally
             {
                 // Release every object the projection produced except the one handed back and
-                // registered with btp; that one's lifetime now belongs to btp. If the lookup
+                // registered with _owned; that one's lifetime now belongs to _owned. If the lookup
                 // threw, projection is null and every created object is released.
                 foreach (var created1 in created)
                 {
-                    if (created1 != projection || !btp.Contains(projection))
+                    if (created1 != projection || !_owned.Contains(projection))
                     {
                         ReleaseCom(created1);
                     }
