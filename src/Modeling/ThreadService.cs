@@ -343,41 +343,41 @@ public sealed class ThreadService
         public static MetricThreadTables Read(IApplication app)
         {
             var tables = new MetricThreadTables();
-            object? coarseRaw = null;
+            object? librariesRaw = null;
             try
             {
                 tables._settings = app.SystemSettings;
                 if (tables._settings is not ISystemSettings settings) return tables;
 
-                coarseRaw = settings.StandardsThreadsListSettings;
-                if (coarseRaw is not ILibArraySettings libraries) return tables;
+                librariesRaw = settings.StandardsThreadsListSettings;
+                if (librariesRaw is not ILibArraySettings libraries) return tables;
 
                 var seen = new HashSet<double>();
                 var ok = false;
                 for (var i = 0; i < libraries.LibraryCount; i++)
                 {
-                    var tall = libraries.GetLibrary(i, ref ok);
-                    if (!ok || tall is null) continue;
+                    var tableName = libraries.GetLibrary(i, ref ok);
+                    if (!ok || tableName is null) continue;
 
                     // Only tables whose names start with cil0_ or cil1_ are read; other thread
                     // standards are skipped.
-                    bool metric = tall.StartsWith("cil0_", StringComparison.OrdinalIgnoreCase)
-                        || tall.StartsWith("cil1_", StringComparison.OrdinalIgnoreCase);
+                    bool metric = tableName.StartsWith("cil0_", StringComparison.OrdinalIgnoreCase)
+                        || tableName.StartsWith("cil1_", StringComparison.OrdinalIgnoreCase);
                     if (!metric) continue;
 
                     object? patternRaw = null;
                     try
                     {
-                        patternRaw = settings.get_ThreadPattern(tall);
+                        patternRaw = settings.get_ThreadPattern(tableName);
                         if (patternRaw is not IThreadPattern pattern) continue;
 
-                        tables._tables.Add((tall, pattern));
+                        tables._tables.Add((tableName, pattern));
                         // The pattern now belongs to _tables and is released in Dispose. Setting
                         // this to null stops the finally block from releasing it twice.
                         patternRaw = null;
 
-                        var rusData = pattern.SelectDiameters();
-                        if (rusData is System.Array diameters)
+                        var selected = pattern.SelectDiameters();
+                        if (selected is System.Array diameters)
                         {
                             foreach (var raw in diameters)
                             {
@@ -410,7 +410,7 @@ public sealed class ThreadService
             }
             finally
             {
-                ComHelper.Release(coarseRaw);
+                ComHelper.Release(librariesRaw);
             }
         }
 
@@ -426,9 +426,9 @@ public sealed class ThreadService
             // largest pitch from all metric tables is used.
             var onlyCoarse = _tables.Any(t => IsCoarse(t.Name));
             double? best = null;
-            foreach (var (tall, pattern) in _tables)
+            foreach (var (tableName, pattern) in _tables)
             {
-                if (onlyCoarse && !IsCoarse(tall)) continue;
+                if (onlyCoarse && !IsCoarse(tableName)) continue;
 
                 try
                 {
@@ -460,14 +460,14 @@ public sealed class ThreadService
             // These ref outputs are needed by the call but not used. Only a non-empty result
             // string is checked.
             double angle = 0, profileK = 0, shrink = 0;
-            foreach (var (tall, pattern) in _tables)
+            foreach (var (tableName, pattern) in _tables)
             {
                 try
                 {
                     var set = pattern.SelectParameters(diameter, pitch, ref angle, ref profileK, ref shrink);
                     // The first table that has the combination wins, in the order the tables were
                     // read.
-                    if (!string.IsNullOrWhiteSpace(set)) return tall;
+                    if (!string.IsNullOrWhiteSpace(set)) return tableName;
                 }
                 catch (COMException)
                 {
