@@ -83,7 +83,7 @@ public sealed class PrimitiveService
             // Both snapshots are taken before Add. The volume check and node registration compare
             // against the model without the primitive.
             var volumeBefore = CurrentVolume();
-            var bodiesBefore = _modeler.TreeCountOnSta();
+            var treeBefore = _modeler.TreeCountOnSta();
             ElementaryBody body = bodies.Add(Primitives.ToObj3dType(kind))
                 ?? throw new InvalidOperationException($"ElementaryBodies.Add({kind}) вернул null.");
             try
@@ -121,8 +121,8 @@ public sealed class PrimitiveService
                     report?.Append(volumeNote.TrimStart());
                 }
 
-                // bodiesBefore is the tree count taken before Add.
-                return _modeler.RegisterApi7NodeOnSta(bodiesBefore, null, false);
+                // treeBefore is the tree count taken before Add.
+                return _modeler.RegisterApi7NodeOnSta(treeBefore, null, false);
             }
             catch
             {

@@ -104,7 +104,7 @@ public sealed class ThreadService
             var diameter = face.Radius * 2.0;
 
             // Число узлов дерева — до постановки, для регистрации нового узла.
-            var staBefore = _modeler.TreeCountOnSta();
+            var treeBefore = _modeler.TreeCountOnSta();
 
             symbolsRaw = (topPart as ISymbols3DContainer)?.Threads;
             if (symbolsRaw is not IThreads collection)
@@ -232,7 +232,7 @@ public sealed class ThreadService
             doc3d.RebuildDocument();
 
             return new ThreadResult(
-                Handle: _modeler.RegisterApi7NodeOnSta(staBefore, null),
+                Handle: _modeler.RegisterApi7NodeOnSta(treeBefore, null),
                 Name: actualName,
                 Designation: string.IsNullOrWhiteSpace(cite) ? null : cite,
                 Standard: string.IsNullOrWhiteSpace(standard) ? null : standard,
