@@ -190,7 +190,7 @@ public static class SilhouetteMeasure
 
         // Distance values are in pixels; the smallest per-region peak is the half-width of the
         // thinnest region.
-        var widestMm = regions.Count == 0 ? deepest : regions.Min(r => r.Peak);
+        var thinnestHalfPx = regions.Count == 0 ? deepest : regions.Min(r => r.Peak);
 
         var neck = DistanceTransform.FindNeck(field, width, height, Persistence, region);
         // HalfWidth is in pixels, so the neck in mm is 2·HalfWidth·step; for example, 5 px at 0.1
@@ -200,7 +200,7 @@ public static class SilhouetteMeasure
 
         // The thinnest feature is whichever is smaller, the neck or the thinnest region's full
         // width; with no neck, MaxValue leaves only the region width.
-        var feature = Math.Min(neckMm ?? double.MaxValue, 2 * widestMm * step);
+        var feature = Math.Min(neckMm ?? double.MaxValue, 2 * thinnestHalfPx * step);
 
         if (feature / step < MinPixelsAcross)
         {
@@ -220,7 +220,7 @@ public static class SilhouetteMeasure
         }
 
         return new SilhouetteMeasurement(entities.Count, outlines.Loops.Count, box, step, width, height,
-            areaMm, regions.Count, 2 * widestMm * step, deepest * step, World(deepestAt, width, box.MinX, box.MinY, step), neckMm, neckAt, insets, notes);
+            areaMm, regions.Count, 2 * thinnestHalfPx * step, deepest * step, World(deepestAt, width, box.MinX, box.MinY, step), neckMm, neckAt, insets, notes);
     }
 
     /// <summary>
@@ -353,17 +353,17 @@ public static class SilhouetteMeasure
         var coefficient2 = box.Width * box.Height;
         var coefficient1 = (2.0 * Pad + 1) * (box.Width + box.Height);
         var constant = (2.0 * Pad + 1) * (2.0 * Pad + 1) - MaxPixels;
-        var step = (-coefficient1 + Math.Sqrt(coefficient1 * coefficient1 - 4 * coefficient2 * constant)) / (2 * coefficient2);
-        var guard = 1.0 / step;
+        var inverseStep = (-coefficient1 + Math.Sqrt(coefficient1 * coefficient1 - 4 * coefficient2 * constant)) / (2 * coefficient2);
+        var step = 1.0 / inverseStep;
 
         // Floating rounding in the ceiling can still go over the budget, so the step grows 1% at a
         // time, at most 64 times.
-        for (var attempt = 0; attempt < 64 && Pixels(box, guard) > MaxPixels; attempt++)
+        for (var attempt = 0; attempt < 64 && Pixels(box, step) > MaxPixels; attempt++)
         {
-            guard *= 1.01;
+            step *= 1.01;
         }
 
-        return guard;
+        return step;
     }
 
     private static long Pixels(ContourBox box, double step) =>
