@@ -26,16 +26,16 @@ public static class EdgeSizeCheck
         var measured = edges.Where(e => e.Length is { } l && double.IsFinite(l)).ToList();
         // Holds edges strictly shorter than the size, sorted ascending so the first one is the
         // shortest. An edge equal to the size is not included.
-        var tooLong = measured.Where(e => e.Length!.Value < size).OrderBy(e => e.Length!.Value).ToList();
+        var tooShort = measured.Where(e => e.Length!.Value < size).OrderBy(e => e.Length!.Value).ToList();
 
-        if (tooLong.Count > 0)
+        if (tooShort.Count > 0)
         {
-            var shortest = tooLong[0].Length!.Value;
-            var names = string.Join(", ", tooLong.Take(Listed).Select(e => $"{e.Label} {Mm(e.Length!.Value)}"));
-            var tail = tooLong.Count > Listed ? $" … (ещё {tooLong.Count - Listed})" : "";
+            var shortest = tooShort[0].Length!.Value;
+            var names = string.Join(", ", tooShort.Take(Listed).Select(e => $"{e.Label} {Mm(e.Length!.Value)}"));
+            var tail = tooShort.Count > Listed ? $" … (ещё {tooShort.Count - Listed})" : "";
             var count = edges.Count(e => e.Length is not null);
             return head
-                 + $"{SizeName(op)} больше длины {tooLong.Count} из {count} переданных рёбер: {names}{tail} (мм). "
+                 + $"{SizeName(op)} больше длины {tooShort.Count} из {count} переданных рёбер: {names}{tail} (мм). "
                  + "На контуре это самая частая причина отказа, но не единственно возможная: размер откладывается ПОПЕРЁК ребра, и короткое ребро между широкими гранями его иногда принимает — если правка ниже не помогла, причина в другом. "
                  + $"Что пробовать: взять {SizeName(op)} меньше {Mm(shortest)} мм либо убрать короткие сегменты "
                  + "ИЗ КОНТУРА эскиза, сомкнув соседей (sketch_update с чищеной геометрией). Исключить короткие рёбра из edgeIndices недостаточно: ребро остаётся в теле, и соседние притупления упираются в него сбоку.";
