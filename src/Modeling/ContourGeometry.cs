@@ -81,8 +81,8 @@ public static class ContourGeometry
                 if (e.Radius > 0)
                 {
                     (double, double) center = (e.CenterX, e.CenterY);
-                    double start = Deg(e.StartAngle);
-                    double end = Deg(e.EndAngle);
+                    double start = ToRadians(e.StartAngle);
+                    double end = ToRadians(e.EndAngle);
                     // Sweep is always in (0; 2π], so equal start and end angles give a full circle
                     // rather than a zero-length arc.
                     double sweep = Norm(e.CounterClockwise ? end - start : start - end);
@@ -343,8 +343,8 @@ public static class ContourGeometry
                     break;
                 case SketchEntityKind.Ellipse:
                 {
-                    double cos = Math.Cos(Deg(e.Angle));
-                    double sin = Math.Sin(Deg(e.Angle));
+                    double cos = Math.Cos(ToRadians(e.Angle));
+                    double sin = Math.Sin(ToRadians(e.Angle));
                     // Columns of the rotation applied to the semi-axes; the half-width is the
                     // length of the x row (a, q) and the half-height that of the y row (p, b).
                     // Example: at 0° tilt with 10 by 4, the half-sizes are 10 and 4; at 90° they
@@ -413,8 +413,8 @@ public static class ContourGeometry
         }
 
         List<IReadOnlyList<(double X, double Y)>> loops = [];
-        List<string> replaced = [];
         List<string> open = [];
+        List<string> notes = [];
         int skipped = 0;
         // Records pieces already drawn by a chain so the second pass does not draw them again as
         // standalone shapes.
@@ -437,7 +437,7 @@ public static class ContourGeometry
                 (double, double) start = first.Reversed ? pieces[first.Index].B : pieces[first.Index].A;
                 (double, double) end = last.Reversed ? pieces[last.Index].A : pieces[last.Index].B;
                 loop.Add(end);
-                replaced.Add(FormattableString.Invariant($"примитивы [{string.Join(", ", chain.Links.Select(l => l.Index))}]: конец ({end.Item1:0.###}, {end.Item2:0.###}) не сходится с началом ({start.Item1:0.###}, {start.Item2:0.###})"));
+                open.Add(FormattableString.Invariant($"примитивы [{string.Join(", ", chain.Links.Select(l => l.Index))}]: конец ({end.Item1:0.###}, {end.Item2:0.###}) не сходится с началом ({start.Item1:0.###}, {start.Item2:0.###})"));
             }
             // A chain yielding fewer than three points, such as one open segment, cannot enclose
             // an area and is left out of the loops.
@@ -460,7 +460,7 @@ public static class ContourGeometry
                     loops.Add(Ellipse((e.CenterX, e.CenterY), e.Radius, e.Radius, 0, chordError));
                     break;
                 case SketchEntityKind.Ellipse:
-                    loops.Add(Ellipse((e.CenterX, e.CenterY), e.SemiMajor, e.SemiMinor, Deg(e.Angle), chordError));
+                    loops.Add(Ellipse((e.CenterX, e.CenterY), e.SemiMajor, e.SemiMinor, ToRadians(e.Angle), chordError));
                     break;
                 case SketchEntityKind.Rectangle when e.Points.Count >= 2:
                     loops.Add(new[]
@@ -477,14 +477,14 @@ public static class ContourGeometry
                 case SketchEntityKind.Polyline when e.Points.Count >= 2:
                     if (e.Points.Count < 3)
                     {
-                        replaced.Add($"ломаная [{i}] из двух точек — контура она не образует");
+                        open.Add($"ломаная [{i}] из двух точек — контура она не образует");
                         // This continue moves the outer for loop on, so a two-point polyline is
                         // neither drawn nor counted as skipped.
                         continue;
                     }
                     if (!e.Closed)
                     {
-                        replaced.Add($"ломаная [{i}] задана с closed=false");
+                        open.Add($"ломаная [{i}] задана с closed=false");
                     }
                     // An open polyline is still used as a closed loop; the message only reports
                     // that it was defined as open.
@@ -497,9 +497,9 @@ public static class ContourGeometry
         }
         if (skipped > 0)
         {
-            open.Add($"примитивов, не дающих силуэта (сплайн, надпись, точка, ось), пропущено: {skipped}");
+            notes.Add($"примитивов, не дающих силуэта (сплайн, надпись, точка, ось), пропущено: {skipped}");
         }
-        return new ContourOutlines(loops, skipped, replaced, open);
+        return new ContourOutlines(loops, skipped, open, notes);
     }
 
     /// <summary>
@@ -702,7 +702,7 @@ public static class ContourGeometry
                 }
                 if (Crosses(s.A, s.B, t.A, t.B, tolerance))
                 {
-                    return Middle(s.A, s.B, t.A, t.B);
+                    return LineIntersection(s.A, s.B, t.A, t.B);
                 }
             }
             sweep.Add(index);
@@ -791,7 +791,7 @@ public static class ContourGeometry
     }
 
     /// <summary>Точка пересечения прямых <paramref name="a"/>-<paramref name="b"/> и <paramref name="c"/>-<paramref name="d"/>.</summary>
-    private static (double X, double Y) Middle((double X, double Y) a, (double X, double Y) b, (double X, double Y) c, (double X, double Y) d)
+    private static (double X, double Y) LineIntersection((double X, double Y) a, (double X, double Y) b, (double X, double Y) c, (double X, double Y) d)
     {
         double denominator = (b.X - a.X) * (d.Y - c.Y) - (b.Y - a.Y) * (d.X - c.X);
         if (Math.Abs(denominator) < Eps)
@@ -818,7 +818,7 @@ public static class ContourGeometry
         // as the apothem and scaled by 1/cos(π/n). Example: a hexagon with radius 10 has vertices
         // at 10/cos 30° ≈ 11.547.
         double radius = e.Inscribed ? e.Radius : e.Radius / Math.Cos(Math.PI / e.VertexCount);
-        double start = Deg(e.Angle);
+        double start = ToRadians(e.Angle);
         for (int k = 0; k < e.VertexCount; k++)
         {
             yield return OnCircle((e.CenterX, e.CenterY), radius, start + TwoPi * k / e.VertexCount);
@@ -883,10 +883,10 @@ public static class ContourGeometry
     }
 
     /// <summary>
-    /// Converts degrees to radians despite the name; every angle read from a sketch entity passes
+    /// Converts degrees to radians; every angle read from a sketch entity passes
     /// through here before trigonometry.
     /// </summary>
-    private static double Deg(double degrees) => degrees * Math.PI / 180;
+    private static double ToRadians(double degrees) => degrees * Math.PI / 180;
 
     /// <summary>Угол, приведённый к промежутку (0; 2π].</summary>
     private static double Norm(double angle)
