@@ -35,15 +35,15 @@ public static class ContourCleanup
             // The inner call gets no construction entities, so it goes straight to cleanup.
             // Construction entities are appended unchanged and counted in both Before and After.
             ContourCleanupResult inner = Apply(entities.Where(e => !e.Construction).ToList(), minSegment);
-            List<SketchEntity> axes = entities.Where(e => e.Construction).ToList();
-            var merged = new List<SketchEntity>(inner.Entities.Count + axes.Count);
+            List<SketchEntity> construction = entities.Where(e => e.Construction).ToList();
+            var merged = new List<SketchEntity>(inner.Entities.Count + construction.Count);
             merged.AddRange(inner.Entities);
-            merged.AddRange(axes);
+            merged.AddRange(construction);
             return inner with
             {
                 Entities = merged,
-                Before = inner.Before + axes.Count,
-                After = inner.After + axes.Count,
+                Before = inner.Before + construction.Count,
+                After = inner.After + construction.Count,
             };
         }
 
