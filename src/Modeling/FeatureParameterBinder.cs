@@ -153,12 +153,12 @@ internal static class FeatureParameterBinder
         {
             // The collection is fetched anew after the rebuild instead of reusing the caller's,
             // and the probe is removed first so the rebuild that follows no longer sees it.
-            ksVariableCollection before_ = RootVariables(part);
+            ksVariableCollection current = RootVariables(part);
             try
             {
                 try
                 {
-                    before_.RemoveVariable(probeName);
+                    current.RemoveVariable(probeName);
                     part.RebuildModel();
                 }
                 catch
@@ -167,7 +167,7 @@ internal static class FeatureParameterBinder
             }
             finally
             {
-                ComHelper.Release(before_);
+                ComHelper.Release(current);
             }
 
             // Сносим только переменные, которых до вычисления не было.

@@ -331,8 +331,8 @@ public sealed class FeatureParameterService
         int count = tree.GetCount();
         var list = new List<FeatureNode>(count);
         for (int i = 0; i < count; i++)
-            if (tree.GetByIndex(i) is ksFeature root)
-                list.Add(new FeatureNode(i, ComHelper.SafeStr(() => root.name) ?? "", root));
+            if (tree.GetByIndex(i) is ksFeature node)
+                list.Add(new FeatureNode(i, ComHelper.SafeStr(() => node.name) ?? "", node));
         return list;
     }
 
@@ -383,8 +383,8 @@ public sealed class FeatureParameterService
 
         // Nodes in the not-found message are only read for their names; their COM objects were
         // released already in the loop.
-        var decoys = string.Join(", ", nodes.Select(n => $"[{n.Index}] «{n.Name}»"));
-        throw new KeyNotFoundException($"Операция «{feature}» не найдена. В дереве построения: {decoys}.");
+        var listing = string.Join(", ", nodes.Select(n => $"[{n.Index}] «{n.Name}»"));
+        throw new KeyNotFoundException($"Операция «{feature}» не найдена. В дереве построения: {listing}.");
     }
 
     /// <summary>Параметры операции — её переменные с подписью (parameterNote).</summary>

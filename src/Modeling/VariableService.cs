@@ -471,18 +471,18 @@ public sealed class VariableService
             // cannot be cleared would otherwise loop forever.
             while (left.Count > 0)
             {
-                var batch = FeatureParameterBinder.RootVariables(part);
+                var vars = FeatureParameterBinder.RootVariables(part);
                 try
                 {
                     foreach (var n in left)
                     {
                         // Each removal is attempted on its own, so one name that cannot be removed
                         // does not block the others.
-                        try { batch.RemoveVariable(n); }
+                        try { vars.RemoveVariable(n); }
                         catch { /* имя занято подузлом или операцией — не снять */ }
                     }
                 }
-                finally { ComHelper.Release(batch); }
+                finally { ComHelper.Release(vars); }
 
                 try { part.RebuildModel(); } catch { /* лучшее старание */ }
                 var next = NamesBeyond(part, before);
