@@ -425,7 +425,7 @@ public sealed partial class PartModeler : IDisposable {
 			raw = entity.GetFeature();
 			// Returns null when the entity has no tree node, so the caller can tell "no node"
 			// apart from an empty name.
-			return raw as ksFeature is { } exemplar ? exemplar.name : null;
+			return raw as ksFeature is { } feature ? feature.name : null;
 		} catch (COMException) {
 			return null;
 		} finally {
