@@ -270,7 +270,7 @@ public static class ContourGeometry
     /// <remarks>
     /// Дуга — по концам и точкам пересечения окружности с осями, лежащим на дуге.
     /// Эллипс — габарит повёрнутого эллипса. Многоугольник — по вершинам.
-    /// Сплайн и надпись — по их точкам; это лишь оценка, и <see cref="ContourBox.Exact"/>
+    /// Сплайн и надпись — по их точкам; это лишь оценка, и <see cref="ContourBox.Complete"/>
     /// тогда сброшен.
     /// </remarks>
     public static ContourBox? Box(IEnumerable<ContourPiece> pieces)

@@ -8,7 +8,7 @@ namespace Kompas.Mcp.Core.Modeling;
 public sealed record ParameterLinkSpec(string Feature, string Parameter, string Expression);
 
 /// <summary>
-/// Итог связи после <c>ParameterContainer.AddExpression</c>. <see cref="Applied"/> — что
+/// Итог связи после записи в <c>ksVariable.Expression</c> и чтения обратно. <see cref="Applied"/> — что
 /// в <see cref="Actual"/> именно записанное выражение, а не то, что подразумевалось.
 /// </summary>
 public sealed record ParameterLinkResult(

@@ -29,8 +29,8 @@ public static class ThreadSizing
     /// <param name="faceDiameter">Ø грани, мм</param>
     /// <param name="isInternal">Грань — внутренняя поверхность отверстия</param>
     /// <param name="request">Заявленный диаметр и шаг берутся как есть.</param>
-    /// <param name="diameters">Стандартные номиналы из GetDiameterStepList</param>
-    /// <param name="coarsePitch">Крупный шаг для номинала из GetPitch</param>
+    /// <param name="diameters">Стандартные номиналы из <c>IThreadPattern.SelectDiameters</c></param>
+    /// <param name="coarsePitch">Крупный шаг для номинала из <c>IThreadPattern.SelectP</c></param>
     /// <param name="k">Коэффициент внутренней ΔD = k·P; неположительное или нечисловое значение
     /// заменяется на <see cref="DefaultInternalCoefficient"/>.</param>
     public static ThreadSize Resolve(
