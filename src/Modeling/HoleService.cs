@@ -237,17 +237,13 @@ public sealed class HoleService
         {
             if (first.IsExpression)
             {
-                var resolved = first;
                 // The struct is copied, changed and written back because ParameterInput is used as
                 // a value; the expression stays in it for later binding.
-                resolved = resolved with { Value = FeatureParameterBinder.Resolve(part, first, firstName) };
-                first = resolved;
+                first = first with { Value = FeatureParameterBinder.Resolve(part, first, firstName) };
             }
             if (second.IsExpression)
             {
-                var resolved = second;
-                resolved = resolved with { Value = FeatureParameterBinder.Resolve(part, second, secondName) };
-                second = resolved;
+                second = second with { Value = FeatureParameterBinder.Resolve(part, second, secondName) };
             }
             return (first, second);
         }

@@ -40,11 +40,9 @@ public sealed partial class PartModeler : IDisposable
             throw new InvalidOperationException("Надпись не удалось выровнять: ksMoveObj отверг кривые. Постройте её с align=left и сместите точку вставки сами.");
         }
 
-        TextMetrics moved = metrics;
         // The curves were moved by (dx, dy), so the box is shifted by the same amount. A box of
         // (0,0,10,5) moved by (-5,0) becomes (-5,0,5,5).
-        moved = moved with { Box = (box.Item1 + dx, box.Item2 + dy, box.Item3 + dx, box.Item4 + dy) };
-        return moved;
+        return metrics with { Box = (box.Item1 + dx, box.Item2 + dy, box.Item3 + dx, box.Item4 + dy) };
     }
 
     /// <summary>Создаёт надпись, переводит её в кривые и возвращает метрики и ссылку на надпись.</summary>

@@ -117,9 +117,8 @@ public sealed partial class PartModeler : IDisposable
             if (index < 0 || index >= count)
                 throw new ArgumentOutOfRangeException(parameter,
                     $"Индекс {what} вне диапазона [0; {count - 1}]. Сверьтесь с {source}.");
-            var entity = ComHelper.As<ksEntity>(entities.GetByIndex(index))
+            return ComHelper.As<ksEntity>(entities.GetByIndex(index))
                          ?? throw new InvalidOperationException($"{char.ToUpperInvariant(what[0])}{what[1..]} по индексу не приводится к ksEntity.");
-            return entity;
         }
         finally
         {

@@ -267,11 +267,7 @@ public sealed class PrimitiveService
     }
 
     private static ParameterInput Resolve(ksPart part, ParameterInput input, string parameter)
-    {
-        var resolved = input;
-        resolved = resolved with { Value = FeatureParameterBinder.Resolve(part, input, parameter) };
-        return resolved;
-    }
+        => input with { Value = FeatureParameterBinder.Resolve(part, input, parameter) };
 
     private static ParameterInput? Resolve(ksPart part, ParameterInput? input, string parameter)
         => input is { } value ? Resolve(part, value, parameter) : null;
@@ -450,13 +446,12 @@ public sealed class PrimitiveService
     /// </summary>
     private static string Explain(PrimitiveResult result)
     {
-        var situation = result switch
+        return result switch
         {
             PrimitiveResult.Subtract => "вычитание не пересекает ни одно тело или удалило бы его целиком?",
             PrimitiveResult.Union => "объединять не с чем — примитив не касается существующих тел?",
             PrimitiveResult.Intersect => "пересечение пустое?",
             _ => "нулевые или несовместимые размеры?",
         };
-        return situation;
     }
 }

@@ -60,23 +60,21 @@ public static class SketchFillets
             double t = f.Radius / Math.Tan(angle / 2);                        // до точек касания
             // два скругления на одной кривой не должны перекрывать друг друга: иначе точки касания
             // разрежут кривую вдоль, а не поперёк
-            double trim = t;
             // The overlap check runs only for a curve already trimmed by an earlier fillet. Lines
             // get a 0.999 margin, while arcs may run up to 5% over their length.
             foreach ((int idx, Curve c) in new[] { (f.First, a), (f.Second, b) })
             {
                 if (!trimmedBy.TryGetValue(idx, out (double Length, int Fillet) earlier)) continue;
-                double need = trim;
-                if (need > c.Length * (c.IsLine ? 0.999 : 1.05))
+                if (t > c.Length * (c.IsLine ? 0.999 : 1.05))
                     Fail(f, $"скругления {earlier.Fillet} и {f.Index} на примитиве {idx} перекрываются: " +
-                        $"ему длины {c.Length + earlier.Length:G4} мм нужно ~{earlier.Length + need:G4}. " +
+                        $"ему длины {c.Length + earlier.Length:G4} мм нужно ~{earlier.Length + t:G4}. " +
                         $"Уберите его и скруглите прямо между соседями — одним fillet.");
             }
             // The latest fillet on each curve is recorded, so a third fillet is checked against
             // the most recent one only.
             foreach (int idx in new[] { f.First, f.Second })
             {
-                trimmedBy[idx] = (trim, f.Index);
+                trimmedBy[idx] = (t, f.Index);
             }
             // The hard failure applies only to line↔line corners. A corner with an arc is clamped
             // below instead.
