@@ -263,7 +263,7 @@ public static class ContourGeometry
         // at 180° gives (3π/2, false).
         return Norm(Angle(piece.Center, piece.M) - start) < along
             ? (along, true)
-            : (2 * Math.PI - along, false);
+            : (TwoPi - along, false);
     }
 
     /// <summary>Габарит примитивов или <c>null</c>, если в них нет ни одной точки.</summary>
@@ -598,7 +598,7 @@ public static class ContourGeometry
     {
         // Steps are computed from the larger semi-axis, where the curvature is lowest; this is an
         // estimate, not a guaranteed chord error for the ellipse.
-        int steps = Steps(Math.Max(a, b), 2 * Math.PI, chordError);
+        int steps = Steps(Math.Max(a, b), TwoPi, chordError);
         List<(double, double)> points = new(steps);
         double cos = Math.Cos(tilt);
         double sin = Math.Sin(tilt);
@@ -606,7 +606,7 @@ public static class ContourGeometry
         {
             // The ellipse is sampled evenly in its parameter angle, and no point is repeated at
             // 2π, since a loop is closed implicitly.
-            double angle = 2 * Math.PI * i / steps;
+            double angle = TwoPi * i / steps;
             double x = a * Math.Cos(angle);
             double y = b * Math.Sin(angle);
             points.Add((center.X + x * cos - y * sin, center.Y + x * sin + y * cos));

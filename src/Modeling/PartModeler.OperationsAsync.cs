@@ -142,13 +142,13 @@ public sealed partial class PartModeler : IDisposable
             }
             edges.Add(new PickedEdge(com.Own(pick.Entity), where));
         }
-        // The 0.1 in this message is only text telling the user about the search tolerance. It
-        // does not set the tolerance used by TrySelectEdgeByPoint.
+        // The message quotes EdgePicker.Tolerance, the search tolerance used by
+        // TrySelectEdgeByPoint.
         if (missing.Count > 0)
             throw new InvalidOperationException(
                 "Ребра нет в точках: " + string.Join("; ", missing) +
                 ". Надёжнее адресовать рёбра индексами (edgeIndices) из list_edges: точка ищет ребро в допуске " +
-                FormattableString.Invariant($"{0.1:0.###}") + " мм, а индекс попадает всегда.");
+                FormattableString.Invariant($"{EdgePicker.Tolerance:0.###}") + " мм, а индекс попадает всегда.");
         return edges;
     }
 
@@ -179,7 +179,7 @@ public sealed partial class PartModeler : IDisposable
             {
                 definition = edge.Entity.GetDefinition();
                 if (definition is ksEdgeDefinition ed)
-                    length = ed.GetLength(1);
+                    length = ed.GetLength(EdgeLengthMm);
             }
             catch (Exception) { }
             finally { ReleaseCom(definition); }

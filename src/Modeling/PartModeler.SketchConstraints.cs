@@ -108,7 +108,7 @@ public sealed partial class PartModeler : IDisposable
             font.bitVector = (e.Bold ? FontBoldOn : 0) | (e.Italic ? FontItalicOn : 0);
             itemParam.SetItemFont(font);
 
-            items = _session.Kompas.GetDynamicArray(4) as ksDynamicArray
+            items = _session.Kompas.GetDynamicArray(TextItemArrType) as ksDynamicArray
                     ?? throw new InvalidOperationException("GetDynamicArray(TEXT_ITEM_ARR) вернул null.");
             items.ksAddArrayItem(-1, itemParam);
 
@@ -117,7 +117,7 @@ public sealed partial class PartModeler : IDisposable
             lineParam.style = 1;
             lineParam.SetTextItemArr(items);
 
-            lines = _session.Kompas.GetDynamicArray(3) as ksDynamicArray
+            lines = _session.Kompas.GetDynamicArray(TextLineArrType) as ksDynamicArray
                     ?? throw new InvalidOperationException("GetDynamicArray(TEXT_LINE_ARR) вернул null.");
             lines.ksAddArrayItem(-1, lineParam);
             textParam.SetTextLineArr(lines);
@@ -433,7 +433,7 @@ public sealed partial class PartModeler : IDisposable
             foreach (int line in midLines)
             {
                 var (start, end) = SketchDimensions.SegmentPoints(entities[line])[0];
-                KompasAPI7.IDrawingObject middle = Api7(editor.ksPoint((start.Item1 + end.Item1) / 2d, (start.Item2 + end.Item2) / 2d, 0));
+                KompasAPI7.IDrawingObject middle = Api7(editor.ksPoint((start.Item1 + end.Item1) / 2d, (start.Item2 + end.Item2) / 2d, PointStyle));
                 Constrain(middle, ksConstraintTypeEnum.ksCFixedPoint, "опора отрезка между скруглениями", 0, null, 0, null);
                 Constrain(middle, ksConstraintTypeEnum.ksCPointOnCurve, "опора на отрезке между скруглениями", 0, objs[line][0], 0, null);
             }
@@ -595,7 +595,7 @@ public sealed partial class PartModeler : IDisposable
 
         // The helper segment is drawn from the point to the foot. Start index 0 and end index 1
         // are the point numbers used by the merge and point-on-curve constraints below.
-        KompasAPI7.IDrawingObject perpendicular = api7(LineCore(editor, p, foot, 6));
+        KompasAPI7.IDrawingObject perpendicular = api7(LineCore(editor, p, foot, ConstructionLineStyle));
         // Ties the start to the point, the end to the line and the direction to a right angle.
         // Only with all three does the length dimension equal the point-to-line distance.
         Constrain(perpendicular, ksConstraintTypeEnum.ksCMergePoints, "начало перпендикуляра в точке", 0, point, pointIndex, null);

@@ -130,7 +130,7 @@ public sealed partial class PartModeler : IDisposable
                 ComHelper.Release(definition);
             }
 
-            LinkCreatedFeature(part, obj, [("Расстояние", offset)], report);
+            LinkCreatedFeature(part, obj, [(SketchOffsetPlane.DistanceNote, offset)], report);
             // The sign of the offset along the normal depends on two things: whether the base
             // plane normal is positive and which way the offset goes. When they agree the offset
             // is kept, otherwise it is negated. For example, a base with a negative normal and
@@ -207,7 +207,7 @@ public sealed partial class PartModeler : IDisposable
                 ComHelper.Release(definition);
             }
 
-            LinkCreatedFeature(part, obj, [("Угол", angle)], report);
+            LinkCreatedFeature(part, obj, [(SketchAuxPlane.AngleNote, angle)], report);
             string id = SketchOnOwnedPlane(part, obj, validated);
             adopted = true;
             // The frame is read from the registered sketch entity, so obj has to be adopted first.
@@ -437,7 +437,7 @@ public sealed partial class PartModeler : IDisposable
         ksEntity? face = untilFace.HasValue ? SelectFaceByIndex(part, untilFace.Value) : null;
         try
         {
-            Obj3dType type = cut ? (Obj3dType)ContourObj : Obj3dType.o3d_bossExtrusion;
+            Obj3dType type = cut ? Obj3dType.o3d_cutExtrusion : Obj3dType.o3d_bossExtrusion;
             ksEntity entity = g.Own<ksEntity>(NewEntity(part, type, name));
             if (cut)
             {

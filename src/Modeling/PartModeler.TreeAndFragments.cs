@@ -540,14 +540,14 @@ public sealed partial class PartModeler : IDisposable {
 			param.type = (short)Kompas6Cnst.DocType.lt_DocFragment;
 			// A value of 1 creates the document without showing it; it must therefore always be
 			// closed below, or it stays hidden in the process.
-			param.regime = 1; // невидимый режим
+			param.regime = DocRegimeBlind; // невидимый режим
 			if (!doc2d.ksCreateDocument(param)) {
 				throw new InvalidOperationException("ksCreateDocument(фрагмент) вернул FALSE — документ не создан.");
 			}
 			created = true;
 
 			// Примитивы собираются в группу, чтобы затем взять её габарит.
-			int group_ref = doc2d.ksNewGroup((short)0);
+			int group_ref = doc2d.ksNewGroup(GroupModel);
 			try {
 				for (int i = 0; i < entities.Count; i++) {
 					SketchEntity entity = entities[i]

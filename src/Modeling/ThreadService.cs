@@ -131,7 +131,7 @@ public sealed class ThreadService
                 request,
                 tables.Diameters,
                 tables.CoarsePitch,
-                coef > 0 ? coef : 1.082531755);
+                coef > 0 ? coef : ThreadSizing.DefaultInternalCoefficient);
 
             // Auto diameter is switched off before the size is set, so the nominal diameter chosen
             // below is kept.
