@@ -2,6 +2,7 @@ using System.Globalization;
 using Kompas.Mcp.Core.Interop;
 using Kompas.Mcp.Core.Threading;
 using Kompas6API5;
+using Kompas6Constants3D;
 using System.Runtime.Versioning;
 
 namespace Kompas.Mcp.Core.Modeling;
@@ -515,7 +516,7 @@ public sealed class FeatureParameterService
         {
             document = _session.Kompas.ActiveDocument3D() as ksDocument3D
                 ?? throw new InvalidOperationException("Нет активного 3D-документа.");
-        part = document.GetPart(-1) as ksPart
+        part = document.GetPart((int)Part_Type.pTop_Part) as ksPart
             ?? throw new InvalidOperationException("Не удалось получить вершинный компонент (ksPart).");
         root = part.GetFeature() as ksFeature
             ?? throw new InvalidOperationException("GetFeature() вернул null (нет дерева построения).");

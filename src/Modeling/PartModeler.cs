@@ -90,7 +90,7 @@ public sealed partial class PartModeler : IDisposable
         var doc = ActiveDoc3D();
         try
         {
-            return ComHelper.As<ksPart>(doc.GetPart(-1)) ?? throw new InvalidOperationException("Не удалось получить вершинный компонент (ksPart).");
+            return ComHelper.As<ksPart>(doc.GetPart((int)Part_Type.pTop_Part)) ?? throw new InvalidOperationException("Не удалось получить вершинный компонент (ksPart).");
         }
         finally { ReleaseCom(doc); }
     }
@@ -184,7 +184,7 @@ public sealed partial class PartModeler : IDisposable
         var doc = ActiveDoc3D();
         try
         {
-            var part = doc.GetPart(-1) as ksPart
+            var part = doc.GetPart((int)Part_Type.pTop_Part) as ksPart
                        ?? throw new InvalidOperationException("Не удалось получить вершинный компонент (ksPart).");
             try
             {
@@ -262,7 +262,7 @@ public sealed partial class PartModeler : IDisposable
         var doc = ActiveDoc3D();
         try
         {
-            if (doc.GetPart(-1) is not ksPart part) return 0;
+            if (doc.GetPart((int)Part_Type.pTop_Part) is not ksPart part) return 0;
             try { return FeatureParameterBinder.TreeCount(part); }
             finally { ReleaseCom(part); }
         }

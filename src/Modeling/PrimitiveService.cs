@@ -208,7 +208,7 @@ public sealed class PrimitiveService
             ?? throw new InvalidOperationException("Нет активного 3D-документа.");
         try
         {
-            var part = doc.GetPart(-1) as ksPart
+            var part = doc.GetPart((int)Part_Type.pTop_Part) as ksPart
                 ?? throw new InvalidOperationException("Не удалось получить вершинный компонент (ksPart).");
             try
             {
@@ -257,7 +257,7 @@ public sealed class PrimitiveService
             ?? throw new InvalidOperationException("Нет активного 3D-документа.");
         try
         {
-            return doc.GetPart(-1) as ksPart
+            return doc.GetPart((int)Part_Type.pTop_Part) as ksPart
                 ?? throw new InvalidOperationException("Не удалось получить вершинный компонент (ksPart).");
         }
         finally
@@ -425,7 +425,7 @@ public sealed class PrimitiveService
             // Each step throws instead of returning 0, so a missing document is not mistaken for
             // an empty model.
             if (doc is not ksDocument3D doc3) throw new InvalidOperationException("Нет активного 3D-документа (API5).");
-            part = doc3.GetPart(-1);
+            part = doc3.GetPart((int)Part_Type.pTop_Part);
             if (part is not ksPart part5) throw new InvalidOperationException("Не удалось получить вершинный компонент (ksPart).");
             raw = part5.CalcMassInertiaProperties(17u);
             // A result of another type reads as zero volume.

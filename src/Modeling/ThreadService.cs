@@ -5,6 +5,7 @@ using Kompas.Mcp.Core.Interop;
 using Kompas.Mcp.Core.Query;
 using Kompas.Mcp.Core.Threading;
 using Kompas6API5;
+using Kompas6Constants3D;
 using KompasAPI7;
 
 namespace Kompas.Mcp.Core.Modeling;
@@ -272,7 +273,7 @@ public sealed class ThreadService
             if (doc3DRaw is not ksDocument3D doc3D)
                 throw new InvalidOperationException("Нет активного 3D-документа (API5).");
 
-            partRaw = doc3D.GetPart(-1);
+            partRaw = doc3D.GetPart((int)Part_Type.pTop_Part);
             if (partRaw is not ksPart part)
                 throw new InvalidOperationException("Не удалось получить вершинный компонент (ksPart).");
 
