@@ -4,7 +4,7 @@ using Kompas6Constants3D;
 namespace Kompas.Mcp.Core.Modeling;
 
 /// <summary>
-/// Соответствия базовой плоскости координатам и нормали (спека §3.3):
+/// Соответствия базовой плоскости координатам и нормали:
 /// координаты в плоскости — местная система эскиза, третья ось — нормаль.
 /// </summary>
 public static class BasePlanes

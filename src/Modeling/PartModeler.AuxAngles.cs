@@ -9,7 +9,7 @@ namespace Kompas.Mcp.Core.Modeling;
 
 public sealed partial class PartModeler
 {
-    /// <summary>(§238) Плоскость под углом к базовой плоскости вокруг оси детали или прямого ребра и эскиз на ней.
+    /// <summary>Плоскость под углом к базовой плоскости вокруг оси детали или прямого ребра и эскиз на ней.
     /// Строится на STA.</summary>
     public Task<AuxPlaneSketch> OpenSketchOnAnglePlaneAsync(
         BasePlane basePlane, ParameterInput angle, AuxPlaneAxis axis, string? name = null,

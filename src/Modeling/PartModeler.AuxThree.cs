@@ -10,7 +10,7 @@ namespace Kompas.Mcp.Core.Modeling;
 
 public sealed partial class PartModeler
 {
-    /// <summary>(§238) <c>AddByThreePoints</c>: плоскость через три вершины + эскиз на ней, `Plane3PointsDefinition`.</summary>
+    /// <summary><c>AddByThreePoints</c>: плоскость через три вершины + эскиз на ней, `Plane3PointsDefinition`.</summary>
     public Task<AuxPlaneSketch> OpenSketchOnThreePointsAsync(
         System.Collections.Generic.IReadOnlyList<Point3d> points, string? name = null, CancellationToken ct = default) =>
         _dispatcher.InvokeAsync(() =>
@@ -87,7 +87,7 @@ public sealed partial class PartModeler
             }
         }, ct);
 
-    /// <summary>(§266) Эскиз на плоскости, построенной под текущий вызов; при сбое плоскость удаляется из дерева.</summary>
+    /// <summary>Эскиз на плоскости, построенной под текущий вызов; при сбое плоскость удаляется из дерева.</summary>
     private string SketchOnOwnedPlane(ksPart part, ksEntity planeEntity, string sketchName)
     {
         try
@@ -107,7 +107,7 @@ public sealed partial class PartModeler
         }
     }
 
-    /// <summary>(§266) Удалить объект из дерева и перестроить документ; <c>false</c> — удалить не удалось.</summary>
+    /// <summary>Удалить объект из дерева и перестроить документ; <c>false</c> — удалить не удалось.</summary>
     private bool TryDeleteFromTree(ksEntity entity)
     {
         ksDocument3D? document = null;
@@ -132,7 +132,7 @@ public sealed partial class PartModeler
         }
     }
 
-    /// <summary>(§266) Вершина модели, ближайшая к точке, и её индекс. Допуск — 0.1 мм: дальше — отказ,
+    /// <summary>Вершина модели, ближайшая к точке, и её индекс. Допуск — 0.1 мм: дальше — отказ,
     /// который называет ближайшую вершину и расстояние до неё.</summary>
     private static (ksEntity Entity, int Index) PickVertex(ksPart part, Point3d point, int position)
     {
@@ -196,7 +196,7 @@ public sealed partial class PartModeler
         }
     }
 
-    /// <summary>(§266) Начало и нормаль эскиза в осях детали через API7 <c>ISketch.GetPoint3D</c>;
+    /// <summary>Начало и нормаль эскиза в осях детали через API7 <c>ISketch.GetPoint3D</c>;
     /// <c>null</c>, если КОМПАС их не отдал.</summary>
     private SketchFrame? ReadSketchFrame(ksEntity sketchEntity)
     {

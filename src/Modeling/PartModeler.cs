@@ -64,13 +64,13 @@ public sealed partial class PartModeler : IDisposable
         _guard = new ExclusiveGuard(_dispatcher);
     }
 
-    /// <summary>Освободить все «живые» объекты построения и начать новую инкарнацию сессии (§190).</summary>
+    /// <summary>Освободить все «живые» объекты построения и начать новую инкарнацию сессии.</summary>
     public Task ResetAsync(CancellationToken ct = default) => _dispatcher.InvokeAsync(ResetCore, ct);
 
-    /// <summary>То же — для пути без диспатчера, на уже запущенном STA (§213).</summary>
+    /// <summary>То же — для пути без диспатчера, на уже запущенном STA.</summary>
     public void ResetOnSta() => ResetCore();
 
-    /// <summary>(§195) Структура параметров нужного типа из <c>GetParamStruct</c>; иначе — освобождение и отказ.</summary>
+    /// <summary>Структура параметров нужного типа из <c>GetParamStruct</c>; иначе — освобождение и отказ.</summary>
     private T NewParam<T>(Kompas6Constants.StructType2DEnum kind) where T : class
     {
         var raw = _session.Kompas.GetParamStruct((short)kind);
@@ -84,7 +84,7 @@ public sealed partial class PartModeler : IDisposable
         ComHelper.As<ksDocument3D>(_session.Kompas.ActiveDocument3D())
         ?? throw new InvalidOperationException("Нет активного 3D-документа.");
 
-    /// <summary>(§191) Вершинный компонент активного 3D-документа.</summary>
+    /// <summary>Вершинный компонент активного 3D-документа.</summary>
     private ksPart GetTopPart()
     {
         var doc = ActiveDoc3D();
@@ -151,14 +151,14 @@ public sealed partial class PartModeler : IDisposable
         return _scope.Next(kind).Text;
     }
 
-    /// <summary>(§190) Привязать текущую инкарнацию к метке документа перед первым хендлом.</summary>
+    /// <summary>Привязать текущую инкарнацию к метке документа перед первым хендлом.</summary>
     private void EnsureScopeBound()
     {
         if (_scope.Bound) return;
         _scope.Bind(ReadDocumentLabel());
     }
 
-    /// <summary>(§238) Зарегистрировать операцию под новым хендлом; <paramref name="owned"/> освобождается вместе с ней.</summary>
+    /// <summary>Зарегистрировать операцию под новым хендлом; <paramref name="owned"/> освобождается вместе с ней.</summary>
     private string Register(ksEntity entity, ksEntity? owned = null)
     {
         var text = Mint(BuildHandleKind.Feature);
@@ -168,7 +168,7 @@ public sealed partial class PartModeler : IDisposable
         return text;
     }
 
-    /// <summary>(§238) Зарегистрировать операцию и вывести её объект из-под <paramref name="scope"/>:
+    /// <summary>Зарегистрировать операцию и вывести её объект из-под <paramref name="scope"/>:
     /// дальше им владеет сессия построения.</summary>
     private string RegisterOwned(ksEntity entity, ComScope scope)
     {
@@ -225,7 +225,7 @@ public sealed partial class PartModeler : IDisposable
         finally { ReleaseCom(doc); }
     }
 
-    /// <summary>(§238) Последний узел дерева в диапазоне [<paramref name="floor"/>; <paramref name="last"/>]
+    /// <summary>Последний узел дерева в диапазоне [<paramref name="floor"/>; <paramref name="last"/>]
     /// с пометкой <paramref name="note"/>; −1, если такого нет.</summary>
     private static int NodeWithNote(ksFeatureCollection tree, int floor, int last, string note)
     {
@@ -240,7 +240,7 @@ public sealed partial class PartModeler : IDisposable
         return -1;
     }
 
-    /// <summary>(§238) Объект узла дерева по индексу, если это <c>ksEntity</c>; иначе <c>null</c>.</summary>
+    /// <summary>Объект узла дерева по индексу, если это <c>ksEntity</c>; иначе <c>null</c>.</summary>
     private static ksEntity? EntityAt(ksFeatureCollection tree, int index)
     {
         var node = tree.GetByIndex(index);
@@ -256,7 +256,7 @@ public sealed partial class PartModeler : IDisposable
         finally { ReleaseCom(node); }
     }
 
-    /// <summary>Число узлов дерева детали — на STA (§170).</summary>
+    /// <summary>Число узлов дерева детали — на STA.</summary>
     public int TreeCountOnSta()
     {
         var doc = ActiveDoc3D();
@@ -313,7 +313,7 @@ public sealed partial class PartModeler : IDisposable
         return feature.Entity;
     }
 
-    /// <summary>(§226) Объект операции по хендлу — на STA.</summary>
+    /// <summary>Объект операции по хендлу — на STA.</summary>
     internal ksEntity FeatureEntityOnSta(string handle) => RequireFeature(handle);
 
     private SketchEntry RequireOpenSketch(string handle)
@@ -324,7 +324,7 @@ public sealed partial class PartModeler : IDisposable
         return sketch;
     }
 
-    /// <summary>Исключение о нераспознанном хендле (§190).</summary>
+    /// <summary>Исключение о нераспознанном хендле.</summary>
     private Exception Unknown(string handle, BuildHandleKind? expected) =>
         new KeyNotFoundException(UnknownText(handle, expected));
 
@@ -352,7 +352,7 @@ public sealed partial class PartModeler : IDisposable
                $"(в том числе каскадом, вместе со своим эскизом). {Live()}";
     }
 
-    /// <summary>Пояснение для хендла чужого процесса, другого документа или прошлой инкарнации сессии (§216).</summary>
+    /// <summary>Пояснение для хендла чужого процесса, другого документа или прошлой инкарнации сессии.</summary>
     private string Stale(string handle, BuildHandle parsed)
     {
         if (!BuildHandles.IsOwnProcess(parsed.Scope))
@@ -377,7 +377,7 @@ public sealed partial class PartModeler : IDisposable
                $"{Live()}";
     }
 
-    /// <summary>(§171) Перечень живых хендлов сессии.</summary>
+    /// <summary>Перечень живых хендлов сессии.</summary>
     public string DescribeLiveHandles() => Live();
 
     private string Live()
@@ -393,7 +393,7 @@ public sealed partial class PartModeler : IDisposable
         return $"Живые хендлы сессии: {shown}{more}.";
     }
 
-    /// <summary>(§238) Закрыть эскиз; отказ, если КОМПАС его не закрыл.</summary>
+    /// <summary>Закрыть эскиз; отказ, если КОМПАС его не закрыл.</summary>
     /// <exception cref="InvalidOperationException">Эскиз остался открытым на редактирование.</exception>
     private void CloseSketchCore(string sketchId, SketchEntry s)
     {
@@ -401,7 +401,7 @@ public sealed partial class PartModeler : IDisposable
             throw new InvalidOperationException(SketchNotClosed(sketchId));
     }
 
-    /// <summary>(§238) Завершить редактирование эскиза и освободить его редактор; <c>false</c> — эскиз не закрылся.</summary>
+    /// <summary>Завершить редактирование эскиза и освободить его редактор; <c>false</c> — эскиз не закрылся.</summary>
     private bool TryEndEdit(SketchEntry sketch)
     {
         if (sketch.Editor == null) return true;
@@ -456,10 +456,10 @@ public sealed partial class PartModeler : IDisposable
         _scope = new BuildScope(_scope.Generation + 1);
     }
 
-    /// <summary>Отпустить COM-оболочку (§161, §167).</summary>
+    /// <summary>Отпустить COM-оболочку.</summary>
     private static void ReleaseCom(object? comObject) => ComHelper.Release(comObject);
 
-    /// <summary>Освободить объекты построения на STA, ожидая не дольше 5 секунд (§190).</summary>
+    /// <summary>Освободить объекты построения на STA, ожидая не дольше 5 секунд.</summary>
     public void Dispose()
     {
         // Dispose blocks for at most 5 seconds and swallows errors, so a hung or failed dispatcher
