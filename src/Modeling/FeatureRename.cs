@@ -12,7 +12,7 @@ namespace Kompas.Mcp.Core.Modeling;
 /// а не ответом «готово».
 /// </para>
 /// <para>
-/// <b>Метод подтверждения (ADR-0011).</b> Имя считается записанным, только если его
+/// <b>Метод подтверждения.</b> Имя считается записанным, только если его
 /// перечитывает <i>независимый</i> держатель (узел дерева); если узел дерева перечитать
 /// нельзя, — перечитывает сам объект, и это помечается отдельно.
 /// </para>
@@ -121,7 +121,7 @@ public static class FeatureRename
     }
 
     /// <summary>
-    /// Короткий пересказ для ответа сервера (<c>TextOutput</c>, ADR-0013). Вместо полного
+    /// Короткий пересказ для ответа сервера (<c>TextOutput</c>). Вместо полного
     /// JSON — факт и канал проверки.
     /// </summary>
     public static string SuccessText(FeatureRenameResult result)
@@ -138,7 +138,7 @@ public static class FeatureRename
     }
 }
 
-/// <summary>Результат <c>rename_*</c>: что стало, что было и как подтверждено (ADR-0011).</summary>
+/// <summary>Результат <c>rename_*</c>: что стало, что было и как подтверждено.</summary>
 /// <param name="Target">Кто переименован.</param>
 /// <param name="Before">Имя до записи — <c>null</c>, если не прочиталось.</param>
 /// <param name="Name">Записанное имя.</param>
@@ -204,7 +204,7 @@ public sealed record FeatureSuppressResult(int Changed, IReadOnlyList<string> Li
 /// </remarks>
 public static class FragmentPlaceModes
 {
-    /// <summary>Зеркалить россыпь нечем — отвергается полностью (ADR-0006), до любого COM.</summary>
+    /// <summary>Зеркалить россыпь нечем — отвергается полностью, до любого COM.</summary>
     /// <exception cref="ArgumentException">Зеркало не укладывается в <c>explode</c>.</exception>
     public static void RequireMirrorable(FragmentPlaceMode mode, bool mirror)
     {
@@ -252,7 +252,7 @@ public static class FragmentPlaceModes
             nameof(mode), mode, "Режим explode вставки не создаёт — у него нет типа вставки."),
     };
 
-    /// <summary>Человекочитаемое имя режима — для пересказа в TextOutput (ADR-0013).</summary>
+    /// <summary>Человекочитаемое имя режима — для пересказа в TextOutput.</summary>
     public static string Describe(FragmentPlaceMode mode) => mode switch
     {
         FragmentPlaceMode.Copy => "копия",
@@ -281,7 +281,7 @@ public sealed record FragmentPlacement(
     Drawing2dContent Content)
 {
     /// <summary>
-    /// Краткий пересказ для текстового ответа (ADR-0013): где и каким режимом встала вставка,
+    /// Краткий пересказ для текстового ответа: где и каким режимом встала вставка,
     /// и состав — <see cref="Drawing2dContent.Describe"/>.
     /// </summary>
     /// <remarks>
