@@ -120,9 +120,9 @@ public sealed partial class ModelInspectionService
 
                     // Box is built only when GetGabarit returns true. Otherwise box stays null and
                     // the model counts as empty.
-                    var isEmpty = part.GetGabarit(false, false, out var x1, out var y1, out var z1,
+                    var gabaritRead = part.GetGabarit(false, false, out var x1, out var y1, out var z1,
                         out var x2, out var y2, out var z2);
-                    var box = isEmpty ? Box(x1, y1, z1, x2, y2, z2) : null;
+                    var box = gabaritRead ? Box(x1, y1, z1, x2, y2, z2) : null;
                     // A box that exists but is degenerate in size also counts as empty, as judged
                     // by InspectionText.IsEmptyGabarit.
                     var empty = box is null || InspectionText.IsEmptyGabarit(box.SizeX, box.SizeY, box.SizeZ);
