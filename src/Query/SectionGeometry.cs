@@ -344,17 +344,17 @@ public sealed class SectionAccumulator
         double da = other._refA!.Value - _refA!.Value;
         double db = other._refB!.Value - _refB!.Value;
         double area = other._area * sign;
-        double sto = other._sa * sign;
-        double stroke = other._sb * sign;
+        double sa = other._sa * sign;
+        double sb = other._sb * sign;
 
         _area += area;
-        _sa += sto + area * da;
-        _sb += stroke + area * db;
+        _sa += sa + area * da;
+        _sb += sb + area * db;
         // This is the parallel-axis shift about a point that is not the centroid. It needs the
-        // first moment (stroke) as well as area·db².
-        _iaa += other._iaa * sign + 2 * db * stroke + area * db * db;
-        _ibb += other._ibb * sign + 2 * da * sto + area * da * da;
-        _iab += other._iab * sign + da * stroke + db * sto + area * da * db;
+        // first moment (sb) as well as area·db².
+        _iaa += other._iaa * sign + 2 * db * sb + area * db * db;
+        _ibb += other._ibb * sign + 2 * da * sa + area * da * da;
+        _iab += other._iab * sign + da * sb + db * sa + area * da * db;
         _minA = Math.Min(_minA, other._minA);
         _maxA = Math.Max(_maxA, other._maxA);
         _minB = Math.Min(_minB, other._minB);
