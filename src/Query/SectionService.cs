@@ -347,13 +347,13 @@ public sealed class SectionService
                 if (curvedSurface is not null)
                 {
                     ksSurface surface = curvedSurface;
-                    var split = SectionGeometry.Refine(a, b,
+                    var failures = SectionGeometry.Refine(a, b,
                         m => OnCurve(surface, plane, m),
                         RefineDepth, RefineTolerance, chordPoints);
                     // The count Refine returns is added to projection failures; a chord counts as
                     // refined only when that count is zero.
-                    stats.ProjectionFailures += split;
-                    if (split == 0) stats.RefinedChords++;
+                    stats.ProjectionFailures += failures;
+                    if (failures == 0) stats.RefinedChords++;
                     stats.RefinedPoints += chordPoints.Count;
                 }
 
