@@ -103,19 +103,18 @@ public sealed class Drawing2dService
         var total = 0;
         var matching = 0;
         var viewCount = 0;
-        object? views = null;
-        object? views1 = null;
+        object? managerObject = null;
+        object? viewsObject = null;
         try
         {
-            views = doc.ViewsAndLayersManager;
-            var manager = views as KompasAPI7.IViewsAndLayersManager;
+            managerObject = doc.ViewsAndLayersManager;
+            var manager = managerObject as KompasAPI7.IViewsAndLayersManager;
             var container = manager?.Views
                 ?? throw new InvalidOperationException("У документа нет менеджера видов (IViewsAndLayersManager).");
 
-            // The container is kept in views1 so the finally block releases it.
-            views1 = container;
-            var viewsList = (KompasAPI7.IViews)views1;
-            viewCount = viewsList.Count;
+            // The container is kept in viewsObject so the finally block releases it.
+            viewsObject = container;
+            viewCount = container.Count;
 
             // Views are fetched by position but identified and filtered by their Number.
             for (var n = 0; n < viewCount; n++)
@@ -123,7 +122,7 @@ public sealed class Drawing2dService
                 object? view = null;
                 try
                 {
-                    view = viewsList.View[n];
+                    view = container.View[n];
                     if (view is not KompasAPI7.IView iView) continue;
 
                     // Every view number is collected, even filtered-out ones, for the missing-view
@@ -141,19 +140,19 @@ public sealed class Drawing2dService
                             objects = k.Collection(view);
                             if (objects is not KompasAPI7.IDrawingObjects list) continue; // нет на этом типе документа - не ошибка
 
-                            var kinded = list.Count;
-                            if (kinded == 0) continue;
-                            total += kinded;
+                            var kindCount = list.Count;
+                            if (kindCount == 0) continue;
+                            total += kindCount;
                             // Counts accumulate across views, so the summary totals every viewed
                             // view.
-                            counts[name] = counts.TryGetValue(name, out var previous) ? previous + kinded : kinded;
+                            counts[name] = counts.TryGetValue(name, out var previous) ? previous + kindCount : kindCount;
 
                             // Insertions are read whatever kind filter is set; ReadInsertions
                             // fetches and releases its own items.
-                            if (name == "insertion") ReadInsertions(list, kinded, iView.Number, insertions);
+                            if (name == "insertion") ReadInsertions(list, kindCount, iView.Number, insertions);
 
                             var named = narrowed is not null && narrowed.Contains(name);
-                            for (var i = 0; i < kinded; i++)
+                            for (var i = 0; i < kindCount; i++)
                             {
                                 object? item;
                                 // An item that cannot be fetched is skipped but still counted in
@@ -237,8 +236,8 @@ public sealed class Drawing2dService
             // Пачка могла остаться непустой, если выше вылетело исключение.
             foreach (var item in batch) ComHelper.Release(item);
             // The container and the manager are released after all views have been walked.
-            ComHelper.Release(views1);
-            ComHelper.Release(views);
+            ComHelper.Release(viewsObject);
+            ComHelper.Release(managerObject);
         }
     }
 
