@@ -923,30 +923,30 @@ public sealed class DrawingService
 		(IView view, IDrawingContainer drawing) = RequireDrawingContainer(viewNumber);
 		DrawingTexts texts = drawing.DrawingTexts ?? throw new InvalidOperationException("Коллекция DrawingTexts недоступна на виде.");
 
-		DrawingText? dim = texts.Add() ?? throw new InvalidOperationException("DrawingTexts.Add вернул null.");
+		DrawingText? drawingText = texts.Add() ?? throw new InvalidOperationException("DrawingTexts.Add вернул null.");
 
 		try
 		{
-			dim.X = x;
-			dim.Y = y;
-			dim.Angle = angleDeg;
-			var txt = dim as IText ?? throw new InvalidOperationException("Надпись не приводится к IText.");
+			drawingText.X = x;
+			drawingText.Y = y;
+			drawingText.Angle = angleDeg;
+			var txt = drawingText as IText ?? throw new InvalidOperationException("Надпись не приводится к IText.");
 			txt.Str = text;
 
-			if (!dim.Update())
+			if (!drawingText.Update())
 				throw new InvalidOperationException("IDrawingText.Update вернул FALSE — надпись не построена.");
-			if (!dim.Valid)
+			if (!drawingText.Valid)
 				throw new InvalidOperationException("Надпись построена невалидной.");
 
-			(double rx, double ry) = (dim.X, dim.Y);
+			(double rx, double ry) = (drawingText.X, drawingText.Y);
 			string mismatch = DrawingValidation.DescribePlacementMismatch("Надпись", x, y, rx, ry);
 			if (mismatch.Length > 0)
 				throw new InvalidOperationException(mismatch);
 
-			string dimText = ((IText)dim).Str ?? string.Empty;
+			string placedText = ((IText)drawingText).Str ?? string.Empty;
 			return new DrawingAnnotationResult
 			{
-				Value = dimText,
+				Value = placedText,
 				ViewNumber = view.Number,
 				Placement = (rx, ry)
 			};
@@ -955,7 +955,7 @@ public sealed class DrawingService
 		{
 			try
 			{
-				dim.Delete();
+				drawingText.Delete();
 			}
 			catch
 			{
@@ -1028,12 +1028,12 @@ public sealed class DrawingService
 		(IView view, ISymbols2DContainer symbols) = RequireSymbols2DContainer(viewNumber);
 		Leaders leaders = symbols.Leaders ?? throw new InvalidOperationException("Коллекция Leaders недоступна на виде.");
 
-		BaseLeader? dim = leaders.Add(DrawingObjectTypeEnum.ksDrLeader)
+		BaseLeader? leader = leaders.Add(DrawingObjectTypeEnum.ksDrLeader)
 		                  ?? throw new InvalidOperationException("Leaders.Add вернул null.");
 
 		try
 		{
-			IBranchs? branches = dim as IBranchs
+			IBranchs? branches = leader as IBranchs
 			                     ?? throw new InvalidOperationException("Выноска не приводится к IBranchs.");
 
 			// A branch is added at index 0 with the leader's tip, and then the shelf point is set.
@@ -1043,18 +1043,18 @@ public sealed class DrawingService
 			branches.X0 = textX;
 			branches.Y0 = textY;
 
-			var leader = dim as ILeader
+			var shelf = leader as ILeader
 			             ?? throw new InvalidOperationException("Выноска не приводится к ILeader.");
-			IText shelfText = (IText)(leader.TextOnShelf
+			IText shelfText = (IText)(shelf.TextOnShelf
 			                  ?? throw new InvalidOperationException("Текст полки выноски недоступен (TextOnShelf == null)."));
 			shelfText.Str = text;
 			// Направление полки задаётся только явно.
 			if (shelfDirection != ShelfDirection.Auto)
-				leader.ShelfDirection = ShelfDirections.ToKompas(shelfDirection);
+				shelf.ShelfDirection = ShelfDirections.ToKompas(shelfDirection);
 
-			if (!dim.Update())
+			if (!leader.Update())
 				throw new InvalidOperationException("ILeader.Update вернул FALSE — выноска не построена.");
-			if (!dim.Valid)
+			if (!leader.Valid)
 				throw new InvalidOperationException("Выноска построена невалидной.");
 
 			double rshelfX = branches.X0;
@@ -1070,7 +1070,7 @@ public sealed class DrawingService
 			if (mismatch.Length > 0)
 				throw new InvalidOperationException(mismatch);
 
-			string leaderText = ((IText)leader.TextOnShelf)?.Str ?? string.Empty;
+			string leaderText = ((IText)shelf.TextOnShelf)?.Str ?? string.Empty;
 			return new DrawingAnnotationResult
 			{
 				Value = leaderText,
@@ -1082,7 +1082,7 @@ public sealed class DrawingService
 		{
 			try
 			{
-				dim.Delete();
+				leader.Delete();
 			}
 			catch
 			{
