@@ -105,10 +105,10 @@ public static class DrawingValidation
         else if (width != 0 || height != 0)
         {
             // When both are nonzero, width is reported as the offending parameter.
-            var mirror = width != 0 ? nameof(width) : nameof(height);
+            var paramName = width != 0 ? nameof(width) : nameof(height);
             throw new ArgumentException(
                 "Ширина/высота задаются только для format=user; для стандартного формата размеры авто (передайте 0).",
-                mirror);
+                paramName);
         }
     }
 
