@@ -105,7 +105,7 @@ public sealed class QueryService
             int count = parts.Count;
             // The capacity is only a hint. Entries that are not IPart7 are skipped, so the list
             // can be shorter than count.
-            var list = new List<ComponentInfo>((int)count);
+            var list = new List<ComponentInfo>(count);
             for (int i = 0; i < count; i++)
             {
                 object? raw = null;
@@ -624,7 +624,7 @@ public sealed class QueryService
                 {
                     raw = edges.GetByIndex(i);
                     if (raw is not ksEdgeDefinition ed) continue;
-                    double length = ed.GetLength((uint)MixMm);
+                    double length = ed.GetLength(MixMm);
                     var key = EdgeKey(GeomClassifiers.EdgeType(ed), length,
                         VertexPoint(ed, start: true), VertexPoint(ed, start: false), MidPoint(ed));
                     // A face can hold several edges with equal keys. The count lets the caller
@@ -752,7 +752,7 @@ public sealed class QueryService
                         {
                             Index = i,
                             Type = GeomClassifiers.EdgeType(def),
-                            Length = def.GetLength((uint)MixMm),
+                            Length = def.GetLength(MixMm),
                             Start = needsVertices ? VertexPoint(def, true) : null,
                             End = needsVertices ? VertexPoint(def, false) : null,
                         };
