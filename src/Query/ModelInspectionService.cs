@@ -462,7 +462,7 @@ public sealed partial class ModelInspectionService
                 }
             }
 
-            return ((IReadOnlyList<EmbodimentInfo>)Array.Empty<EmbodimentInfo>(), count, embodimentName);
+            return (Array.Empty<EmbodimentInfo>(), count, embodimentName);
         }
         finally
         {
