@@ -242,20 +242,19 @@ public sealed class DrawingService
 			// writing. After Update it is read again from the sheet.
 			fmtObj = sheet.Format ?? throw new InvalidOperationException("У листа недоступен формат (Format == null).");
 			var fmt = (SheetFormat)fmtObj;
-			ISheetFormat c = fmt;
-			c.Format = PaperFormats.ToKompas(format);
+			fmt.Format = PaperFormats.ToKompas(format);
 
 			// Width and height are written only for a user-defined format. Standard formats take
 			// only the orientation, and a user format never receives it.
 			if (format == PaperFormat.User)
 			{
-				c.FormatWidth = width;
-				c.FormatHeight = height;
+				fmt.FormatWidth = width;
+				fmt.FormatHeight = height;
 			}
 			else
 			{
 				// SheetFormat.VerticalOrientation: False — альбомный, True — книжный.
-				c.VerticalOrientation = !landscape;
+				fmt.VerticalOrientation = !landscape;
 			}
 
 			if (!sheet.Update())
@@ -523,10 +522,10 @@ public sealed class DrawingService
 
 			((IDimensionText)dim).AutoNominalValue = true;
 
-			if (!((IDiametralDimension)dim).Update())
+			if (!dim.Update())
 				throw new InvalidOperationException("IDiametralDimension.Update вернул FALSE — размер не построен.");
 
-			if (!((IDiametralDimension)dim).Valid)
+			if (!dim.Valid)
 				throw new InvalidOperationException("Диаметральный размер построен невалидным.");
 
 			double value = ((IDimensionText)dim).NominalValue;
@@ -643,10 +642,10 @@ public sealed class DrawingService
 			dim.DimensionType = true;
 			((IDimensionText)dim).AutoNominalValue = true;
 
-			if (!((IRadialDimension)dim).Update())
+			if (!dim.Update())
 				throw new InvalidOperationException("IRadialDimension.Update вернул FALSE — размер не построен.");
 
-			if (!((IRadialDimension)dim).Valid)
+			if (!dim.Valid)
 				throw new InvalidOperationException("Радиальный размер построен невалидным.");
 
 			double value = ((IDimensionText)dim).NominalValue;
