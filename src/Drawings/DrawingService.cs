@@ -143,8 +143,7 @@ public sealed class DrawingService
 
 		// get_Text returns null for a column the stamp does not have. That case becomes an error
 		// naming the column, not a null cell.
-		IText? cell = stamp.get_Text(columnId) ?? throw new InvalidOperationException($"Графа {columnId} основной надписи недоступна (Text[{columnId}] == null).");
-		return cell;
+		return stamp.get_Text(columnId) ?? throw new InvalidOperationException($"Графа {columnId} основной надписи недоступна (Text[{columnId}] == null).");
 	}
 
 	/// <summary>
@@ -169,9 +168,8 @@ public sealed class DrawingService
 			sheetCount = typed.Count;
 			// get_ItemByNumber takes the sheet number as given, counting from 1, and returns null
 			// when there is no such sheet.
-			ILayoutSheet? sheet = typed.get_ItemByNumber(sheetNumber)
+			return typed.get_ItemByNumber(sheetNumber)
 				?? throw new InvalidOperationException($"На чертеже нет листа оформления #{sheetNumber}.");
-			return sheet;
 		}
 		finally
 		{
@@ -1197,9 +1195,8 @@ public sealed class DrawingService
 			doc = RequireActiveDrawing();
 			var drawing = doc as IDrawingDocument
 			              ?? throw new InvalidOperationException("Активный чертёж не приводится к IDrawingDocument.");
-			ITechnicalDemand demand = drawing.TechnicalDemand
-			                          ?? throw new InvalidOperationException("У чертежа недоступны технические требования (TechnicalDemand == null).");
-			return demand;
+			return drawing.TechnicalDemand
+			       ?? throw new InvalidOperationException("У чертежа недоступны технические требования (TechnicalDemand == null).");
 		}
 		finally
 		{
@@ -2244,9 +2241,8 @@ public sealed class DrawingService
 		try
 		{
 			// The stamp is returned to the caller, and the sheet is released here.
-			IStamp? stamp = sheet.Stamp
-			                ?? throw new InvalidOperationException($"У листа оформления #{sheetNumber} нет основной надписи (Stamp).");
-			return stamp;
+			return sheet.Stamp
+			       ?? throw new InvalidOperationException($"У листа оформления #{sheetNumber} нет основной надписи (Stamp).");
 		}
 		finally
 		{
