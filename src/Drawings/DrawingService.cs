@@ -1026,7 +1026,7 @@ public sealed class DrawingService
 		Leaders leaders = symbols.Leaders ?? throw new InvalidOperationException("Коллекция Leaders недоступна на виде.");
 
 		BaseLeader? leader = leaders.Add(DrawingObjectTypeEnum.ksDrLeader)
-		                  ?? throw new InvalidOperationException("Leaders.Add вернул null.");
+		                     ?? throw new InvalidOperationException("Leaders.Add вернул null.");
 
 		try
 		{
@@ -1041,7 +1041,7 @@ public sealed class DrawingService
 			branches.Y0 = textY;
 
 			var shelf = leader as ILeader
-			             ?? throw new InvalidOperationException("Выноска не приводится к ILeader.");
+			            ?? throw new InvalidOperationException("Выноска не приводится к ILeader.");
 			IText shelfText = (IText)(shelf.TextOnShelf
 			                  ?? throw new InvalidOperationException("Текст полки выноски недоступен (TextOnShelf == null)."));
 			shelfText.Str = text;
