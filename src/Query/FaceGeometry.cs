@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using Kompas.Mcp.Core.Interop;
 using Kompas6API5;
+using Kompas6Constants3D;
 
 namespace Kompas.Mcp.Core.Query;
 
@@ -135,7 +136,7 @@ internal static class FaceGeometry
                 // A missing axis still keeps the radius.
                 if (placement is not ksPlacement pl) return (null, radius);
                 if (!pl.GetOrigin(out double ox, out double oy, out double oz)) return (null, radius);
-                if (!pl.GetVector(73, out double ax, out double ay, out double az)) return (null, radius);
+                if (!pl.GetVector((short)Obj3dType.o3d_axisOZ, out double ax, out double ay, out double az)) return (null, radius);
                 double len = Math.Sqrt(ax * ax + ay * ay + az * az);
                 // A zero or non-finite vector gives no axis. Otherwise it is normalized, e.g.
                 // (0,0,2) becomes (0,0,1).
