@@ -76,10 +76,10 @@ public static class KompasInstallLocator
             return closingQuote <= 1 ? null : value[1..closingQuote];
         }
 
-        var execution = value.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+        var exeIndex = value.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
         // For "C:\K\Bin\kompas.exe /x" the text is cut right after ".exe". Without ".exe" the
         // whole string is returned, arguments included.
-        return execution < 0 ? value : value[..(execution + 4)];
+        return exeIndex < 0 ? value : value[..(exeIndex + 4)];
     }
 
     /// <summary>Сначала режет имя исполняемого файла, затем каталог Bin.</summary>

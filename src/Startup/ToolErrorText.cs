@@ -73,16 +73,16 @@ public static partial class ToolErrorText
         if (e is NullReferenceException or InvalidCastException) return InternalFailure;
         if (e is JsonException bad) return DescribeJson(bad);
 
-        if (e is ArgumentException base_original)
+        if (e is ArgumentException argumentError)
         {
             // For example, "Value cannot be null. (Parameter 'path')" becomes "Value cannot be
             // null." with " [параметр path]" added.
-            var cleaned = ParameterTail().Replace(base_original.Message ?? "", "").Trim();
+            var cleaned = ParameterTail().Replace(argumentError.Message ?? "", "").Trim();
             // Имена параметров разбора значения (value, text, spec, v) к причине не добавляются.
-            var suffix = !string.IsNullOrEmpty(base_original.ParamName) &&
-                base_original.ParamName is not ("value" or "text" or "spec" or "v") &&
-                !cleaned.Contains(base_original.ParamName, StringComparison.OrdinalIgnoreCase)
-                    ? $" [параметр {base_original.ParamName}]" : "";
+            var suffix = !string.IsNullOrEmpty(argumentError.ParamName) &&
+                argumentError.ParamName is not ("value" or "text" or "spec" or "v") &&
+                !cleaned.Contains(argumentError.ParamName, StringComparison.OrdinalIgnoreCase)
+                    ? $" [параметр {argumentError.ParamName}]" : "";
             return cleaned + suffix;
         }
 
