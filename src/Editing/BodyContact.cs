@@ -99,14 +99,14 @@ public static class BodyContact
             .Select(g => "{" + string.Join(", ", g.Select(b => $"[{b.Index}]")) + "}");
         var more = groups.Count > Listed ? $" … (ещё {groups.Count - Listed})" : "";
         // Picks the smallest box-to-box gap over all pairs whose bodies lie in different groups.
-        var widest = WidestGapBetweenGroups(groups);
+        var narrowest = NarrowestGapBetweenGroups(groups);
 
         var certainty = unread > 0
             ? "между ними нет общего материала — но вывод НЕ окончателен: неизмеренное тело могло бы их соединять"
             : "между ними нет общего материала";
 
         return $"Тела распадаются на {groups.Count} несвязных групп(ы) ({certainty}): " +
-               $"{string.Join(" | ", parts)}{more}.{widest} " +
+               $"{string.Join(" | ", parts)}{more}.{narrowest} " +
                "Объединение требует общего материала: сведите группы (move_body на величину зазора " +
                "или move_face — нарастить грань реза), затем повторите boolean." +
                note;
@@ -155,7 +155,7 @@ public static class BodyContact
         return groups;
     }
 
-    private static string WidestGapBetweenGroups(IReadOnlyList<List<BodyBox>> groups)
+    private static string NarrowestGapBetweenGroups(IReadOnlyList<List<BodyBox>> groups)
     {
         var smallest = double.MaxValue;
         var where = "";

@@ -286,8 +286,8 @@ public sealed class FaceEditService
       }
       // KOMPAS infers the resize kind from the assigned faces. That is why the type is read only
       // after Faces is set, and why it decides which size property receives size.
-      var typed = resizer.FaceResizerType;
-      switch (typed)
+      var resizerType = resizer.FaceResizerType;
+      switch (resizerType)
       {
         case ksFaceResizerTypeEnum.ksFaceResizerCylinder:
           resizer.CylinderDiameter = size;
@@ -305,14 +305,14 @@ public sealed class FaceEditService
       if (name is not null) resizer.Name = name;
       if (!resizer.Update())
         throw new InvalidOperationException(
-          $"Изменение размера отвергнуто КОМПАС (тип {typed}, размер {size} мм). Чаще всего " +
+          $"Изменение размера отвергнуто КОМПАС (тип {resizerType}, размер {size} мм). Чаще всего " +
           "это значит, что новый размер несовместим с соседней геометрией: отверстие вышло за пределы тела или столкнулось с другим элементом.");
       // saved is set before RebuildDocument. A rebuild failure after a successful Update therefore
       // leaves the node in the tree.
       saved = true;
       doc3d.RebuildDocument();
       // A cone's size is an angle, so no previous diameter is reported for it.
-      return new FaceResizeResult(refs.Count, typed.ToString(), size, typed != ksFaceResizerTypeEnum.ksFaceResizerCone ? before : null);
+      return new FaceResizeResult(refs.Count, resizerType.ToString(), size, resizerType != ksFaceResizerTypeEnum.ksFaceResizerCone ? before : null);
     }
     finally
     {
