@@ -80,7 +80,7 @@ public sealed class ConversionService(KompasSession session, KompasDispatcher di
 
             // The out value from GetFilter, not the format command, is the key used to request
             // converter parameters below.
-            conv.GetFilter((int)type, false, out int temp);
+            conv.GetFilter((int)type, false, out int parametersType);
             documents = app.Documents;
             // The new document becomes a live document in KOMPAS from this point on, so every
             // failure after it has to close it in the finally block.
@@ -92,7 +92,7 @@ public sealed class ConversionService(KompasSession session, KompasDispatcher di
                     "Созданный документ не является 3D-документом (нет IKompasDocument3D1).");
             }
 
-            parameters = TakeParameters(conv, temp);
+            parameters = TakeParameters(conv, parametersType);
             parameters.Format = (Kompas6Constants.ksKOMPASConverterEnum)command;
             // Some converters do not expose NeedCreateComponentsFiles; the import still proceeds
             // and only the false return value reports that the flag was ignored.
@@ -439,8 +439,8 @@ public sealed class ConversionService(KompasSession session, KompasDispatcher di
             conv = GetConverter(app, format);
             // Export always queries the filter with 4 and true, regardless of format; the
             // resulting out value selects the parameter set.
-            conv.GetFilter(4, true, out int temp);
-            prop = TakeParameters(conv, temp);
+            conv.GetFilter(4, true, out int parametersType);
+            prop = TakeParameters(conv, parametersType);
             prop.Format = (Kompas6Constants.ksKOMPASConverterEnum)exportCode;
 
             if (ModelExportFormats.IsMesh(format))

@@ -172,7 +172,7 @@ public sealed class DrawingImportService
         try
         {
             converter = _session.Application.get_Converter(library);
-            if (converter is not IConverter strict)
+            if (converter is not IConverter typedConverter)
                 throw new InvalidOperationException(
                     $"get_Converter(«{library}») вернул {(converter is null ? "null" : "не IConverter")} — " +
                     "библиотека импорта DWG/DXF не загрузилась.");
@@ -192,12 +192,12 @@ public sealed class DrawingImportService
             int command = DrawingExchangeFormats.ImportCommand(format);
             // This is best effort. If the parameters cannot be set, Convert still runs with the
             // converter's own defaults.
-            AimAtCurrentDocument(strict, command);
+            AimAtCurrentDocument(typedConverter, command);
             int result;
             // The source stays open with FileShare.Read for the whole Convert call, so other
             // processes may read it but cannot write or delete it mid-read.
             using (OpenForReadingDuringConvert(input))
-                result = strict.Convert(input, "", command, false);
+                result = typedConverter.Convert(input, "", command, false);
             // Only code 1 counts as success; every other value throws before anything is saved.
             if (result != 1)
                 throw new InvalidOperationException(
