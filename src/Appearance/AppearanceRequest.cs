@@ -78,20 +78,20 @@ public sealed record AppearanceRequest
         var parsed = ParseTarget(target);
         // Duplicates are removed before validation and before Count, so indices [2, 2, 5] address
         // two objects and Count gives 2.
-        var ints = (indices ?? Array.Empty<int>()).Distinct().ToArray();
+        var distinctIndices = (indices ?? Array.Empty<int>()).Distinct().ToArray();
         // Handles are deduplicated with ordinal comparison, so "op_A" and "op_a" stay as two
         // distinct handles.
-        var strings = (handles ?? Array.Empty<string>()).Distinct(StringComparer.Ordinal).ToArray();
+        var distinctHandles = (handles ?? Array.Empty<string>()).Distinct(StringComparer.Ordinal).ToArray();
 
         // Negative indices are rejected for every target, including part, so this message takes
         // priority over the target-specific ones below.
-        if (ints.Any(i => i < 0))
+        if (distinctIndices.Any(i => i < 0))
             throw new ArgumentException("Индексы не могут быть отрицательными.", nameof(indices));
 
         if (parsed == AppearanceTarget.Part)
         {
             // Деталь целиком адресуется без индексов и хендлов.
-            if (ints.Length > 0 || strings.Length > 0)
+            if (distinctIndices.Length > 0 || distinctHandles.Length > 0)
                 throw new ArgumentException(
                     "target=part красит деталь целиком — indices и ids здесь не нужны. "
                     + "Для тела, грани или операции задайте target=body|face|feature.",
@@ -100,7 +100,7 @@ public sealed record AppearanceRequest
         else if (parsed == AppearanceTarget.Feature)
         {
             // Операцию адресуют либо индексом узла дерева, либо хендлом — смешивать нельзя.
-            var bothGiven = ints.Length > 0 && strings.Length > 0;
+            var bothGiven = distinctIndices.Length > 0 && distinctHandles.Length > 0;
             // Mixing is checked before emptiness, so supplying both kinds of address reports the
             // mixing error first.
             if (bothGiven)
@@ -110,7 +110,7 @@ public sealed record AppearanceRequest
                     nameof(indices));
             // A feature needs at least one address of either kind; the error is tagged "ids"
             // because handles are the first choice offered.
-            if (ints.Length == 0 && strings.Length == 0)
+            if (distinctIndices.Length == 0 && distinctHandles.Length == 0)
                 throw new ArgumentException(
                     "target=feature: передайте хендлы операций в ids (\u00abop_…\u00bb) либо индексы "
                     + "узлов describe_model(sections=tree) в indices.",
@@ -120,7 +120,7 @@ public sealed record AppearanceRequest
         {
             // For body, face and component, handles are refused before the empty-indices check, so
             // a call with only ids reports the handle error rather than missing indices.
-            if (strings.Length > 0)
+            if (distinctHandles.Length > 0)
                 throw new ArgumentException(
                     "ids (хендлы) адресуют только операции, а target="
                         + parsed.ToString().ToLowerInvariant()
@@ -128,7 +128,7 @@ public sealed record AppearanceRequest
                     "ids");
             // After the check above, these targets always carry at least one index; Count for them
             // is then just the index count.
-            if (ints.Length == 0)
+            if (distinctIndices.Length == 0)
                 throw new ArgumentException(
                     $"target={parsed.ToString().ToLowerInvariant()}: передайте indices — "
                     + IndexSource(parsed) + ".",
@@ -137,7 +137,7 @@ public sealed record AppearanceRequest
 
         // Finish and colour are parsed only after addressing passes, so addressing errors are
         // reported before value errors.
-        var appearance = ParseFinish(finish);
+        var parsedFinish = ParseFinish(finish);
         // A null colour means "leave unchanged"; a non-null string that fails parsing throws
         // instead of being treated as absent.
         var parsedColor = color is not null ? AppearanceColor.Parse(color, nameof(color)) : (int?)null;
@@ -192,7 +192,7 @@ public sealed record AppearanceRequest
         {
             // Reset is checked after texture and cutout are resolved, so a "none" texture still
             // counts as a change and cannot be combined with reset.
-            if (parsedColor is not null || opacity is not null || appearance is not null || resolvedTexture is not null
+            if (parsedColor is not null || opacity is not null || parsedFinish is not null || resolvedTexture is not null
                 || resolvedCutout is not null)
                 throw new ArgumentException(
                     "reset=true снимает собственный вид целиком — color, opacity, finish, "
@@ -206,7 +206,7 @@ public sealed record AppearanceRequest
                     + "color=\"#909090\" (серый КОМПАС по умолчанию).",
                     nameof(reset));
         }
-        else if (parsedColor is null && opacity is null && appearance is null && resolvedTexture is null
+        else if (parsedColor is null && opacity is null && parsedFinish is null && resolvedTexture is null
                  && resolvedCutout is null)
             throw new ArgumentException(
                 "Нечего менять: задайте color, opacity, finish, texture или cutout — либо reset=true, чтобы вернуть наследуемый вид.",
@@ -217,11 +217,11 @@ public sealed record AppearanceRequest
         return new AppearanceRequest
         {
             Target = parsed,
-            Indices = ints,
-            Handles = strings,
+            Indices = distinctIndices,
+            Handles = distinctHandles,
             Color = parsedColor,
             Opacity = opacity,
-            Finish = appearance,
+            Finish = parsedFinish,
             Reset = reset,
             Texture = resolvedTexture,
             Cutout = resolvedCutout,
