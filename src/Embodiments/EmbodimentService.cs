@@ -393,9 +393,9 @@ public sealed class EmbodimentService
     /// </summary>
     private static string BaseMarking(IEmbodimentsManager m, IReadOnlyList<EmbodimentInfo> list)
     {
-        var some = ComHelper.SafeStr(() => m.GetEmbodimentMarking(0, Kompas6Constants.ksVariantMarkingTypeEnum.ksVMTBase, false));
-        if (!string.IsNullOrWhiteSpace(some))
-            return some;
+        var marking = ComHelper.SafeStr(() => m.GetEmbodimentMarking(0, Kompas6Constants.ksVariantMarkingTypeEnum.ksVMTBase, false));
+        if (!string.IsNullOrWhiteSpace(marking))
+            return marking;
 
         // If the manager has no base marking, the fallback is the first root row's full marking,
         // or an empty string when no row has depth 0.

@@ -146,34 +146,34 @@ public sealed class AutoValidation
 
 		// An entry that is undefined but otherwise valid and not needing rebuild is filtered out
 		// here and reported as clean.
-		var hasProblem = errors
+		var problems = errors
 			.Where(e => !e.Valid || !Errors3d.IsOk(e.ErrorCode) || e.NeedsRebuild)
 			.ToList();
 
-		if (hasProblem.Count == 0)
+		if (problems.Count == 0)
 			return " Построение чистое.";
 
 		// NeedsRebuild без других ошибок — не проблема.
-		var rebuildOnly = hasProblem.Where(IsRebuildOnly).ToList();
+		var rebuildOnly = problems.Where(IsRebuildOnly).ToList();
 
 		// Undefined — не ошибка построения.
-		var undefinedOnly = hasProblem.Where(e => IsUndefinedOnly(e) && !IsRebuildOnly(e)).ToList();
+		var undefinedOnly = problems.Where(e => IsUndefinedOnly(e) && !IsRebuildOnly(e)).ToList();
 
 		// Реальные ошибки: всё остальное.
-		var realErrors = hasProblem.Where(e => !IsRebuildOnly(e) && !IsUndefinedOnly(e)).ToList();
+		var realErrors = problems.Where(e => !IsRebuildOnly(e) && !IsUndefinedOnly(e)).ToList();
 
-		var sb = "";
+		var summary = "";
 
 		if (realErrors.Count > 0)
 		{
 			var labels = realErrors.Select(e => $"{Label(e)} ({Reason(e)})");
-			sb += $" ⚠ Внимание: {realErrors.Count} операц. в ошибке: {string.Join("; ", labels)}. " +
+			summary += $" ⚠ Внимание: {realErrors.Count} операц. в ошибке: {string.Join("; ", labels)}. " +
 				$"Результат может быть некорректным.";
 		}
 		if (rebuildOnly.Count > 0)
 		{
 			var labels = string.Join(", ", rebuildOnly.Select(Label));
-			sb += $" ℹ Требуется перестроение ({rebuildOnly.Count}): {labels} — вызовите rebuild. " +
+			summary += $" ℹ Требуется перестроение ({rebuildOnly.Count}): {labels} — вызовите rebuild. " +
 				$"Это не ошибка построения.";
 		}
 		// Undefined components point to mates or fixing; undefined sketches point to dimensions.
@@ -182,18 +182,18 @@ public sealed class AutoValidation
 		if (unresolved.Count > 0)
 		{
 			var labels = string.Join(", ", unresolved.Select(Label));
-			sb += $" ℹ Не определено положение ({unresolved.Count}): {labels} — не хватает сопряжений " +
+			summary += $" ℹ Не определено положение ({unresolved.Count}): {labels} — не хватает сопряжений " +
 				$"(assembly_add_mate) или фиксации (assembly_fix_component). Это не ошибка построения.";
 		}
 		if (unfinished.Count > 0)
 		{
 			var labels = string.Join(", ", unfinished.Select(Label));
-			sb += $" ℹ Не определён эскиз ({unfinished.Count}): {labels} — КОМПАС считает его размеры и " +
+			summary += $" ℹ Не определён эскиз ({unfinished.Count}): {labels} — КОМПАС считает его размеры и " +
 				$"ограничения неполными или противоречивыми. Геометрия построена; если эскиз должен быть " +
 				$"определён, переиздайте его с размерами — help(topic=\"sketch-dimensions\").";
 		}
 
-		return sb;
+		return summary;
 	}
 
 	private static bool HasProblem(OperationError e)
