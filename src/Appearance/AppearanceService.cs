@@ -310,7 +310,7 @@ public sealed class AppearanceService
                 // read, and leaves Part null.
                 misses.Count++;
             }
-            var result = new ModelAppearance
+            return new ModelAppearance
             {
                 IsAssembly = !detail,
                 Part = whole,
@@ -322,7 +322,6 @@ public sealed class AppearanceService
                 Unreadable = misses.Count,
                 DocumentRef = SafeRef(doc),
             };
-            return result;
         }
         finally
         {

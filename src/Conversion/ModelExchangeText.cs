@@ -147,8 +147,7 @@ public static class ModelExchangeText
         if (requested)
             return SwitchMissing + " (файлов компонентов может не быть).";
 
-        string failure = report.Failure;
-        if (failure is { Length: > 0 })
+        if (report.Failure is { Length: > 0 })
             return SwitchMissing + ", и рядом с исходным файлом могли появиться .m3d, которых " +
                    "вы не просили; проверить каталог не удалось.";
         if (report.KompasModels.Count <= 0)
@@ -169,10 +168,9 @@ public static class ModelExchangeText
         if (!requested)
             return "";
         // Неизвестное — не провал: каталог не прочитался до экспорта, сказать об удаче или неудаче нечем.
-        string failure = report.Failure;
         // An unreadable directory returns "" even when files were requested, so no failure is
         // claimed.
-        if (failure is { Length: > 0 })
+        if (report.Failure is { Length: > 0 })
             return "";
         // Only a count of exactly zero suppresses the message; a null count (unknown) does not.
         if (components == 0)

@@ -677,10 +677,9 @@ public sealed class FaceEditService
       case FaceReplaceTarget.Plane plane:
         // The base plane is fetched as the part's default object of the matching type. It is
         // released with target3d in ReplaceCore.
-        var surface = top.get_DefaultObject((Kompas6Constants3D.ksObj3dTypeEnum)BasePlanes.ToObj3dType(plane.Which))
-                      ?? throw new InvalidOperationException(
-                        $"Базовая плоскость {plane.Which} у детали не найдена.");
-        return surface;
+        return top.get_DefaultObject((Kompas6Constants3D.ksObj3dTypeEnum)BasePlanes.ToObj3dType(plane.Which))
+               ?? throw new InvalidOperationException(
+                 $"Базовая плоскость {plane.Which} у детали не найдена.");
       default:
         throw new ArgumentOutOfRangeException(nameof(target), target, "Неизвестный вид цели.");
     }
