@@ -68,9 +68,9 @@ public static class ModelExchangeText
         string sentence;
         if (ModelExportFormats.IsMesh(format))
         {
-            // Any colour other than 9474192, or any opacity below 0.999999, counts as appearance
-            // lost in STL.
-            if (carried.Any(s => s.Color != 9474192 || s.Opacity < 0.999999))
+            // Any colour other than AppearanceColor.KompasDefault, or any opacity below 0.999999,
+            // counts as appearance lost in STL.
+            if (carried.Any(s => s.Color != AppearanceColor.KompasDefault || s.Opacity < 0.999999))
                 lost.Insert(0, "цвета и прозрачность");
             sentence = lost.Count == 0
                 ? ""

@@ -65,18 +65,18 @@ public sealed class ConversionRulesTests : IDisposable
         Assert.Equal("", ModelExchangeText.MeshImportNote(ModelImportFormat.Step, stl));
     }
 
-    private static AppearanceState Look(int color = 9474192, double opacity = 1, string? texture = null, string? cutout = null) =>
+    private static AppearanceState Look(int color = AppearanceColor.KompasDefault, double opacity = 1, string? texture = null, string? cutout = null) =>
         new(color, opacity, new AppearanceOptics(0.5, 0.6, 0.8, 0.8, 0.5), 0)
         {
             Texture = texture is null && cutout is null ? null! : new TextureState(texture ?? "", 100, 100, null) { CutoutFile = cutout },
         };
 
     [Theory]
-    [InlineData(ModelExportFormat.Stl, 9474192, 1, null, "")]
+    [InlineData(ModelExportFormat.Stl, AppearanceColor.KompasDefault, 1, null, "")]
     [InlineData(ModelExportFormat.Stl, 255, 1, null, "⚠ В STL не попало оформление: цвета и прозрачность — сетка несёт только геометрию, вид остаётся в модели КОМПАС.")]
     [InlineData(ModelExportFormat.Step, 255, 0.5, null, "")]
-    [InlineData(ModelExportFormat.Step, 9474192, 1, "/t/oak.png", "⚠ В STEP не попали текстуры (oak) — их несёт только модель КОМПАС; другая САПР получит цвета и прозрачность.")]
-    [InlineData(ModelExportFormat.Ap203, 9474192, 1, "/t/oak.png", "⚠ В STEP не попали текстуры (oak) — их несёт только модель КОМПАС.")]
+    [InlineData(ModelExportFormat.Step, AppearanceColor.KompasDefault, 1, "/t/oak.png", "⚠ В STEP не попали текстуры (oak) — их несёт только модель КОМПАС; другая САПР получит цвета и прозрачность.")]
+    [InlineData(ModelExportFormat.Ap203, AppearanceColor.KompasDefault, 1, "/t/oak.png", "⚠ В STEP не попали текстуры (oak) — их несёт только модель КОМПАС.")]
     public void AppearanceLossNamesWhatTheFormatDropped(ModelExportFormat format, int color, double opacity, string? texture, string expected) =>
         Assert.Equal(expected, ModelExchangeText.AppearanceLoss(new ModelAppearance
         {
