@@ -294,8 +294,7 @@ public sealed class DocumentService
             var (materialName, materialDensity) = PartMaterial.Validate(name, density);
             var doc3d = _session.Kompas.ActiveDocument3D() as ksDocument3D
                 ?? throw new InvalidOperationException("Нет активного 3D-документа.");
-            // -1 — вершинный компонент (pTop_Part).
-            var top = doc3d.GetPart(-1) as ksPart
+            var top = doc3d.GetPart((int)Part_Type.pTop_Part) as ksPart
                 ?? throw new InvalidOperationException("Не удалось получить вершинный компонент (ksPart).");
             try
             {

@@ -753,7 +753,7 @@ public sealed class FaceEditService
       raw = _session.Kompas.ActiveDocument3D();
       if (raw is not ksDocument3D doc3d)
         throw new InvalidOperationException("Нет активного 3D-документа (API5).");
-      var rootRaw = doc3d.GetPart(-1);   // -1 = вершинный компонент
+      var rootRaw = doc3d.GetPart((int)Kompas6Constants3D.Part_Type.pTop_Part);
       if (rootRaw is not ksPart part)
       {
         // The part that failed the cast is released here, because it is not returned and finally

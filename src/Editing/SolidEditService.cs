@@ -465,8 +465,8 @@ public sealed class SolidEditService
             doc = _session.Kompas.ActiveDocument3D();
             if (doc is not ksDocument3D doc3d)
                 return result;
-            // -1 selects the top part, matching TopPart in the API7 path.
-            top = doc3d.GetPart(-1);
+            // pTop_Part selects the top part, matching TopPart in the API7 path.
+            top = doc3d.GetPart((int)Part_Type.pTop_Part);
             if (top is not ksPart topPart)
                 return result;
             collection = topPart.BodyCollection();
@@ -542,7 +542,7 @@ public sealed class SolidEditService
         {
             doc = _session.Kompas.ActiveDocument3D();
             if (doc is not ksDocument3D doc3d) return null;
-            part = doc3d.GetPart(-1);
+            part = doc3d.GetPart((int)Part_Type.pTop_Part);
             if (part is not ksPart pt) return null;
             c = pt.BodyCollection();
             return c is ksBodyCollection coll ? coll.GetCount() : null;

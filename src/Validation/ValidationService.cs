@@ -192,7 +192,7 @@ public sealed class ValidationService
             if (doc3d is null) return null;
             try
             {
-                var part = doc3d.GetPart(-1) as ksPart;   //верхняя деталь
+                var part = doc3d.GetPart((int)Part_Type.pTop_Part) as ksPart;   //верхняя деталь
                 if (part is null) return null;
                 try
                 {
