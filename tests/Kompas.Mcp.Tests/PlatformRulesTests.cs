@@ -213,9 +213,9 @@ public sealed class PlatformRulesTests : IDisposable
         var root = doc.RootElement;
         Assert.Equal(["ts", "tool", "ms", "ok", "session", "client", "traceparent", "protocol", "negotiated",
             "elicitation", "mrtr", "progress", "args", "result", "resultChars"], Names(root));
-        Assert.Equal(new string('t', 200) + "…[+50 симв.]", root.GetProperty("traceparent").GetString());
+        Assert.Equal(new string('t', OperationLogEntry.TraceLimit) + "…[+50 симв.]", root.GetProperty("traceparent").GetString());
         Assert.Equal(5, root.GetProperty("args").GetProperty("d").GetInt32());
-        Assert.Equal(new string('r', 500) + "…[+700 симв.]", root.GetProperty("result").GetString());
+        Assert.Equal(new string('r', OperationLogEntry.ResultLimit) + "…[+700 симв.]", root.GetProperty("result").GetString());
         Assert.Equal(1200, root.GetProperty("resultChars").GetInt32());
     }
 
