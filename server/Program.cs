@@ -3,15 +3,15 @@ using Kompas.Mcp.Core.Interop;
 using Kompas.Mcp.Core.Startup;
 using Kompas.Mcp.Server;
 
-// 1. Запрос версии — раньше всего остального, в том числе раньше загрузчика интероп-сборок.
+// Запрос версии — раньше всего остального, в том числе раньше загрузчика интероп-сборок.
 if (CliArguments.IsVersionRequest(args))
 {
     Console.WriteLine($"kompas-mcp {typeof(KompasServer).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion}");
     return 0;
 }
 
-// 2. Загрузчик интероп-сборок — до первого обращения к типу КОМПАС.
+// Загрузчик интероп-сборок — до первого обращения к типу КОМПАС.
 KompasInteropLoader.Install();
 
-// 3–6. Режим подключения, службы и MCP-сервер поверх stdio.
+// Режим подключения, службы и MCP-сервер поверх stdio.
 return await KompasServer.RunAsync(args);
