@@ -11,7 +11,6 @@ public static class ExtrudeUntilFace
     /// </summary>
     public static void Validate(bool depthGiven, bool throughAll, int? untilFace)
     {
-        // With no untilFace nothing is checked, including depth together with throughAll.
         if (untilFace is not null)
         {
             // why: проверка ДО того, как параметры уйдут в КОМПАС — иначе человек не узнал бы,
@@ -37,6 +36,13 @@ public static class ExtrudeUntilFace
                     "untilFace и depth исключают друг друга: длину выдавливания определяет целевая грань. " +
                     "Уберите depth (или untilFace, если нужна именно глубина).", nameof(untilFace));
             }
+        }
+
+        if (throughAll && depthGiven)
+        {
+            throw new ArgumentException(
+                "throughAll и depth исключают друг друга: «насквозь» идёт через всю деталь, глубина ему не нужна. " +
+                "Уберите depth (или throughAll, если нужна именно глубина).", nameof(throughAll));
         }
     }
 }

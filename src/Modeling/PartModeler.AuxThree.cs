@@ -88,11 +88,11 @@ public sealed partial class PartModeler
         }, ct);
 
     /// <summary>Эскиз на плоскости, построенной под текущий вызов; при сбое плоскость удаляется из дерева.</summary>
-    private string SketchOnOwnedPlane(ksPart part, ksEntity planeEntity, string sketchName)
+    private string SketchOnOwnedPlane(ksPart part, ksEntity planeEntity, string sketchName, SketchPlane? plane = null)
     {
         try
         {
-            return CreateSketchOn(part, planeEntity, sketchName, planeEntity, null);
+            return CreateSketchOn(part, planeEntity, sketchName, planeEntity, plane);
         }
         catch (Exception ex)
         {

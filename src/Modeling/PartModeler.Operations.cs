@@ -403,9 +403,7 @@ public sealed partial class PartModeler
             }
             definition.SetPlane(plane);
             definition.angle = angle.Value;
-            // direction has the opposite sense to outward: false follows the neutral-plane normal,
-            // true goes against it.
-            definition.direction = !outward;  // false — наружу (по нормали плоскости), true — внутрь
+            definition.direction = outward;  // true — наружу, false — внутрь
             if (!feature.Create())
             {
                 throw new InvalidOperationException("Create() уклона вернул FALSE (грань не граничит с нейтральной плоскостью или несовместимая геометрия?).");

@@ -356,7 +356,7 @@ public sealed partial class PartModeler
                 {
                     var line = (KompasAPI7.ILineSegment)obj;
                     if (line.Style == AxisLineStyle) axes++;
-                    else ends.Add(((line.X1, line.Y1), (line.X2, line.Y2)));
+                    else if (line.Style != ConstructionLineStyle) ends.Add(((line.X1, line.Y1), (line.X2, line.Y2)));
                 }
                 finally { ReleaseCom(obj); }
             }
@@ -366,7 +366,7 @@ public sealed partial class PartModeler
                 try
                 {
                     var arc = (KompasAPI7.IArc)obj;
-                    ends.Add(((arc.X1, arc.Y1), (arc.X2, arc.Y2)));
+                    if (arc.Style != ConstructionLineStyle) ends.Add(((arc.X1, arc.Y1), (arc.X2, arc.Y2)));
                 }
                 finally { ReleaseCom(obj); }
             }

@@ -94,6 +94,7 @@ public sealed partial class PartModeler : IDisposable
     public string CreateSketchOnOffsetPlane(BasePlane basePlane, ParameterInput offset, bool direction, string? name,
         FeatureLinkReport? report)
     {
+        string validated = FeatureName.Normalize(name, nameof(name));
         using ComScope g = new();
         ksPart part = g.Own<ksPart>(GetTopPart());
         // The expression is resolved into a number before validation, so the check sees the value
@@ -136,7 +137,7 @@ public sealed partial class PartModeler : IDisposable
             // is kept, otherwise it is negated. For example, a base with a negative normal and
             // direction true turns an offset of 10 into -10.
             double normalOffset = BasePlanes.NormalIsPositive(basePlane) == direction ? offset.Value : -offset.Value;
-            string id = CreateSketchOn(part, obj, name, obj, new SketchPlane(basePlane, normalOffset));
+            string id = SketchOnOwnedPlane(part, obj, validated, new SketchPlane(basePlane, normalOffset));
             adopted = true;
             return id;
         }

@@ -9,7 +9,7 @@ public static class SketchContourCheck
 {
     /// <summary>
     /// Замер контура эскиза. <see cref="Total"/> — все объекты рисунка (−1 — эскиз не прочитан),
-    /// <see cref="Segments"/> — отрезки и дуги (без осевых), <see cref="OpenEnds"/> — их концы, ни с чем
+    /// <see cref="Segments"/> — отрезки и дуги (без осевых и вспомогательных), <see cref="OpenEnds"/> — их концы, ни с чем
     /// не сомкнутые, <see cref="Axes"/> — осевые линии, <see cref="Points"/> и <see cref="Texts"/> —
     /// точки и надписи. Остальные объекты (окружности, эллипсы, многоугольники, сплайны) —
     /// <see cref="Others"/>.

@@ -85,6 +85,9 @@ public partial interface IArc
     /// <summary>Конец дуги.</summary>
     double X2 { get; }
     double Y2 { get; }
+
+    /// <summary>Стиль линии (1 — основная, 3 — осевая, 6 — вспомогательная).</summary>
+    int Style { get; }
 }
 
 /// <summary>Точка.</summary>

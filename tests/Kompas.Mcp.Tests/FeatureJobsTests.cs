@@ -147,8 +147,11 @@ public sealed class FeatureJobsTests : IDisposable
         await using var _server = server;
         var shell = await server.OkAsync("shell", new { faceIndices = new[] { 1 }, thickness = 2 });
         Near(60000 - 96 * 56 * 8, Volume(shell));
-        var draft = await server.OkAsync("draft", new { faceIndices = new[] { 2 }, angle = 5, neutralPlane = "XOY" });
+        var draft = await server.OkAsync("draft", new { faceIndices = new[] { 2 }, angle = 5, neutralPlane = "XOY", outward = true });
         Near(Volume(shell), Volume(draft));
+        var path = Path.Combine(_dir, "draft.m3d");
+        await server.OkAsync("document_save", new { path });
+        Assert.Contains("\"angle\":5,\"direction\":true", File.ReadAllText(path));
         Assert.Contains("Угол уклона должен быть в (0; 90)", await server.FailAsync("draft", new { faceIndices = new[] { 2 }, angle = 90, neutralPlane = "XOY" }));
     }
 

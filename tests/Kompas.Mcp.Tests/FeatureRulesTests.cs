@@ -31,7 +31,8 @@ public sealed class FeatureRulesTests
     [InlineData(true, false, 2, "untilFace и depth исключают друг друга")]
     [InlineData(false, true, 2, "untilFace и throughAll исключают друг друга")]
     [InlineData(false, false, -1, "Индекс грани не может быть отрицательным")]
-    public void UntilFaceExcludesOtherEnds(bool depth, bool throughAll, int face, string cause) =>
+    [InlineData(true, true, null, "throughAll и depth исключают друг друга")]
+    public void ExtrudeEndsExcludeEachOther(bool depth, bool throughAll, int? face, string cause) =>
         Assert.Contains(cause, Assert.ThrowsAny<ArgumentException>(() => ExtrudeUntilFace.Validate(depth, throughAll, face)).Message);
 
     [Theory]

@@ -91,6 +91,24 @@ public sealed class SketchJobsTests
     }
 
     [Fact]
+    public async Task SketchDescribeLeavesConstructionLinesAndArcsOutOfTheContour()
+    {
+        await using var server = await PartAsync();
+        var id = Sketch(await server.OkAsync("sketch_create", new
+        {
+            plane = "XOY",
+            entities = new object[]
+            {
+                Rectangle(0, 0, 40, 20), new { type = "line", construction = true, points = new[] { Point(-10, 10), Point(50, 10) } },
+                new { type = "arc", construction = true, centerX = 20, centerY = 10, radius = 30, startAngle = 0, endAngle = 90 },
+            },
+        }));
+        var described = await server.OkAsync("sketch_describe", new { sketchId = id });
+        Assert.Contains("\"segments\": 4", described);
+        Assert.Contains("\"openEnds\": 0", described);
+    }
+
+    [Fact]
     public async Task AuxPlaneSketchAnswersWithItsNormalAndChecksItsInputs()
     {
         await using var server = await PartAsync();

@@ -39,7 +39,7 @@ public sealed class SketchRulesTests : IDisposable
     }
 
     [Fact]
-    public async Task RefusedEntityLeavesNoSketchBehind()
+    public async Task RefusedEntityOrNameLeavesNoSketchBehind()
     {
         await using var server = await PartAsync();
         var refused = await server.FailAsync("sketch_create", new
@@ -48,6 +48,8 @@ public sealed class SketchRulesTests : IDisposable
         });
         Assert.Contains("Эскиз этого вызова удалён из дерева", refused);
         Assert.Equal("Живых объектов в сессии построения сейчас нет.", await server.OkAsync("build_handles"));
+        Assert.Contains("Имя операции длиннее 100 символов",
+            await server.FailAsync("sketch_create", new { plane = "XOY", offset = 10, name = new string('Э', 101) }));
         Assert.DoesNotContain("Смещённая плоскость", await server.OkAsync("describe_model", new { sections = "tree" }));
     }
 

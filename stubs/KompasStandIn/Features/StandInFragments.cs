@@ -199,6 +199,9 @@ internal sealed class StandInArcObject : StandInObject, ICircle, IArc
     public double X2 => P[^2];
     public double Y2 => P[^1];
 
+    /// <summary>Стиль линии: в подставном виде всегда основная (1).</summary>
+    public int Style => 1;
+
     /// <summary>Габарит — по точкам дуги (без центра).</summary>
     internal override (double, double, double, double)? Box()
     {
