@@ -99,6 +99,12 @@ public sealed class FeatureParameterService
                             "Оставьте одно выражение.", nameof(specs));
                     seen[key] = i;
                 }
+                // Root names are captured before any change, as the baseline for names that KOMPAS
+                // creates silently with value 1 for unknown references in the expressions.
+                var names = FeatureParameterBinder.RootVariables(part);
+                HashSet<string> before;
+                try { before = FeatureParameterBinder.VariableNames(names); }
+                finally { ComHelper.Release(names); }
 
                 try
                 {
@@ -132,6 +138,19 @@ public sealed class FeatureParameterService
                     throw new InvalidOperationException(
                         $"Не удалось пересчитать связи ({Describe(specs)}) — недопустимое выражение " +
                         "или ссылка на несуществующую переменную. Пакет откачен, модель не изменена.");
+                }
+                var invented = VariableService.NamesBeyond(part, before);
+                if (invented.Count > 0)
+                {
+                    Rollback(part, document, undo);
+                    var vc = FeatureParameterBinder.RootVariables(part);
+                    try { foreach (var n in invented) vc.RemoveVariable(n); part.RebuildModel(); }
+                    catch { /* лучшее старание: первопричина — имена, которых нет в детали */ }
+                    finally { ComHelper.Release(vc); }
+                    throw new InvalidOperationException(
+                        $"Связи ({Describe(specs)}) ссылаются на переменные, которых нет в детали: " +
+                        $"{string.Join(", ", invented.OrderBy(n => n, StringComparer.Ordinal))}. КОМПАС завёл бы их молча со значением 1 " +
+                        "и посчитал формулы с потолка. Пакет откачен, модель не изменена; проверьте имена (в формуле регистр значим: «aq» не найдёт «Aq»; констант вроде pi в КОМПАС нет — заведите переменную через set_variable).");
                 }
                 if (!RebuildGeometry(document))
                 {

@@ -205,7 +205,7 @@ public sealed class VariableService
                 var results = new List<VariableResult>(specs.Count);
                 for (int i = 0; i < specs.Count; i++)
                 {
-                    var (value, formula, external) = ReadState(freshVc, specs[i].Name);
+                    var (value, information, external) = ReadState(freshVc, specs[i].Name);
                     // Results are read through a fresh root acquired after the previous one was
                     // released, so values reflect the rebuilt model rather than references taken
                     // before it.
@@ -215,7 +215,7 @@ public sealed class VariableService
                         value,
                         undo[i].Created,
                         unused.Contains(specs[i].Name, StringComparer.Ordinal),
-                        formula,
+                        information,
                         external));
                 }
                 return results;
@@ -430,7 +430,7 @@ public sealed class VariableService
         }, ct);
 
     /// <summary>Имена корневых переменных, которых нет в <paramref name="before"/>.</summary>
-    private static HashSet<string> NamesBeyond(ksPart part, HashSet<string> before)
+    internal static HashSet<string> NamesBeyond(ksPart part, HashSet<string> before)
     {
         var vc = FeatureParameterBinder.RootVariables(part);
         try
@@ -645,11 +645,11 @@ public sealed class VariableService
         finally { ComHelper.Release(v); }
     }
 
-    /// <summary>Значение переменной, признак «задана формулой» и флаг external.</summary>
-    private static (double Value, bool Formula, bool External) ReadState(ksVariableCollection vc, string name)
+    /// <summary>Значение переменной, флаг information и флаг external.</summary>
+    private static (double Value, bool Information, bool External) ReadState(ksVariableCollection vc, string name)
     {
         var v = RequireVariable(vc, name);
-        try { return (v.value, VariableUsage.IsReference(v.Information, v.Expression), v.external); }
+        try { return (v.value, v.Information, v.external); }
         finally { ComHelper.Release(v); }
     }
 

@@ -53,6 +53,16 @@ public sealed class ModelingServicesJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task InformationFlagOnFormulaIsApplied()
+    {
+        await using var server = await ServerHarness.StartAsync();
+        await server.OkAsync("document_create", new { type = "part" });
+        var set = await server.OkAsync("set_variable", new { variables = new object[]
+            { new { name = "w", expression = "40" }, new { name = "ref", expression = "w*0.5", information = true } } });
+        Assert.DoesNotContain("informationNotApplied", set);
+    }
+
+    [Fact]
     public async Task ParametersListedAndLinkedAllOrNothing()
     {
         var (server, _, _) = await PlateAsync();
