@@ -190,11 +190,11 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
                 throw new InvalidOperationException("Placement компонента не приводится к IPlacement3D.");
 
             // Rotations are applied first, about the assembly axes through the world origin in the
-            // order X, Y, Z (changing that order changes the final orientation); the origin is set
-            // after them, so a rotation does not carry the component away from (x, y, z).
-            RotateAbout(placement3D, 1, 0, 0, rx, "rx");
-            RotateAbout(placement3D, 0, 1, 0, ry, "ry");
+            // order Z, Y, X, which gives R = Rx·Ry·Rz, the order PlacementAngles reads back; the origin
+            // is set after them, so a rotation does not carry the component away from (x, y, z).
             RotateAbout(placement3D, 0, 0, 1, rz, "rz");
+            RotateAbout(placement3D, 0, 1, 0, ry, "ry");
+            RotateAbout(placement3D, 1, 0, 0, rx, "rx");
 
             if (!placement3D.SetOrigin(x, y, z))
                 throw new InvalidOperationException(

@@ -130,11 +130,12 @@ public static partial class InspectionText
             // Matching ignores case, so "Mass" and "MASS" both select the mass section; the error
             // message quotes the token as the caller wrote it.
             string name = token.ToLowerInvariant();
-            // "all" anywhere in the list wins at once, even after other names; later tokens are
-            // not checked, so an unknown name after "all" raises no error.
+            // "all" adds every section of All to the names beside it, such as selection; the other
+            // tokens are still checked.
             if (name == "all")
             {
-                return ModelSections.All;
+                result |= ModelSections.All;
+                continue;
             }
             var match = SectionNames.FirstOrDefault(s => s.Name == name);
             // FirstOrDefault on a tuple array returns default with a null Name when nothing

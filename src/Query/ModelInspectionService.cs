@@ -53,9 +53,9 @@ public sealed partial class ModelInspectionService
         {
             if (component != null)
             {
-                // A component's passport never includes assembly sections. Components, mates and
-                // embodiments are cleared even if the caller asked for them.
-                sections &= ~(InspectionText.ModelSections.Components | InspectionText.ModelSections.Mates | InspectionText.ModelSections.Embodiments);
+                // A component's passport never includes assembly sections. Components and mates are
+                // cleared even if the caller asked for them; embodiments are the component's own.
+                sections &= ~(InspectionText.ModelSections.Components | InspectionText.ModelSections.Mates);
             }
 
             // The part and the document reference are taken together so that EnsureSameDocument
@@ -128,7 +128,6 @@ public sealed partial class ModelInspectionService
                     var empty = box is null || InspectionText.IsEmptyGabarit(box.SizeX, box.SizeY, box.SizeZ);
 
                     // Primitive sizes are merged into the tree only when the tree is requested.
-                    // WithPrimitiveSizes adds nothing for a component.
                     var features = sections.HasFlag(InspectionText.ModelSections.Tree)
                         ? WithPrimitiveSizes(ReadFeatures(part), doc as IKompasDocument3D, component)
                         : Array.Empty<FeatureInfo>();
@@ -1236,7 +1235,16 @@ public sealed partial class ModelInspectionService
         var address = FaceAddressPoints(part5, [index])[0];
         var (x, y, z) = ToWorld(part7, componentPart, address.X, address.Y, address.Z);
         // An owner reference of 0 disables the owner check, so it is used only for the top part.
-        return FindFaceAt(part7, x, y, z, OwnerRef(componentPart))
+        // The first face at the point may be another body's face lying on this one; a face of
+        // another area is not the indexed face and is refused, as in BodyFaceByIndex.
+        var face = FindFaceAt(part7, x, y, z, OwnerRef(componentPart));
+        if (face is { } hit && !address.AreaMatches(SafeNum(() => hit.GetArea(ksLengthUnitsEnum.ksLUnMM))))
+        {
+            Release(face);
+            face = null;
+        }
+
+        return face
             ?? throw new InvalidOperationException(
                 Inv($"Грань[{index}] не нашлась по своей же точке ({x:G}, {y:G}, {z:G})")
                 + (componentPart is null
@@ -1607,8 +1615,8 @@ public sealed partial class ModelInspectionService
     private static IReadOnlyList<FeatureInfo> WithPrimitiveSizes(
         IReadOnlyList<FeatureInfo> features, IKompasDocument3D? doc3d, int? component)
     {
-        // Размеры элементарных тел читаются только у модели верхнего уровня.
-        if (component is not null || doc3d is null || features.Count == 0)
+        // Размеры элементарных тел читаются у модели верхнего уровня или у компонента.
+        if (doc3d is null || features.Count == 0)
         {
             return features;
         }
@@ -1617,7 +1625,7 @@ public sealed partial class ModelInspectionService
         try
         {
             // Only COM and cast failures are absorbed. The tree is then returned without sizes.
-            details = ReadPrimitiveDetails(doc3d);
+            details = ReadPrimitiveDetails(doc3d, component);
         }
         catch (COMException)
         {
@@ -1638,15 +1646,17 @@ public sealed partial class ModelInspectionService
         return PrimitiveDescription.Apply(features, details);
     }
 
-    private static Dictionary<string, string?> ReadPrimitiveDetails(IKompasDocument3D doc3d)
+    private static Dictionary<string, string?> ReadPrimitiveDetails(IKompasDocument3D doc3d, int? component)
     {
         var result = new Dictionary<string, string?>(StringComparer.Ordinal);
         object? top = null;
         object? collectionRaw = null;
+        var com = new List<object>();
         try
         {
             top = doc3d.TopPart;
-            if (top is not IModelContainer container)
+            // A component's elementary bodies are its own, read from its Part7.
+            if ((component is null ? top : ComponentPart((IPart7)top, component, com)) is not IModelContainer container)
             {
                 return result;
             }
@@ -1706,6 +1716,7 @@ public sealed partial class ModelInspectionService
         finally
         {
             Release(collectionRaw);
+            ReleaseAll(com);
             Release(top);
         }
     }

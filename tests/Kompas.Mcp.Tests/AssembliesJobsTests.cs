@@ -53,6 +53,14 @@ public sealed class AssembliesJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task RotationComesBackAsItWasGiven()
+    {
+        await using var server = await AssemblyAsync();
+        await server.OkAsync("assembly_add_component", new { path = Plate, rx = 30, rz = 45 });
+        Assert.Contains("\"rotationX\": 30,\n      \"rotationY\": 0,\n      \"rotationZ\": 45", await server.OkAsync("list_components"));
+    }
+
+    [Fact]
     public async Task SavedAssemblyIsInsertedAsOneComponent()
     {
         await using var server = await AssemblyAsync();

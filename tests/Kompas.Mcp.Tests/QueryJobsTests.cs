@@ -78,6 +78,22 @@ public sealed class QueryJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task ComponentOfAPrimitiveKeepsItsSizesAndEmbodiments()
+    {
+        await using var server = await ServerHarness.StartAsync();
+        await server.OkAsync("document_create", new { type = "part", marking = "Б.001" });
+        await server.OkAsync("create_primitive", new { kind = "block", length = 40, width = 30, height = 10 });
+        await server.OkAsync("embodiment", new { action = "add", number = "01" });
+        await server.OkAsync("document_save", new { path = Step });
+        await server.OkAsync("document_create", new { type = "assembly" });
+        await server.OkAsync("assembly_add_component", new { path = Step });
+
+        var component = await server.OkAsync("describe_model", new { component = 0, sections = "tree,embodiments" });
+        Assert.Contains("[0] «Блок:1» — блок длина 40, ширина 30, высота 10 мм", component);
+        Assert.Contains("[1] -01", component);
+    }
+
+    [Fact]
     public async Task FacesFilteredByTypeNormalAndBox()
     {
         await using var server = await SteppedAsync();
@@ -136,6 +152,17 @@ public sealed class QueryJobsTests : IDisposable
         Assert.Contains("\"gap\": 40", apart);
         Assert.DoesNotContain("contactPoint", apart);
         Assert.Contains("неизмерима", await server.FailAsync("measure", new { kind1 = "edge", index1 = 0, kind2 = "body", index2 = 0 }));
+    }
+
+    [Fact]
+    public async Task FaceByIndexCoveredByAnotherBodyIsRefused()
+    {
+        await using var server = await ServerHarness.StartAsync();
+        await server.OkAsync("document_create", new { type = "part" });
+        await server.OkAsync("create_primitive", new { kind = "block", length = 10, width = 30, height = 30 });
+        await server.OkAsync("create_primitive", new { kind = "block", x = 10, length = 10, width = 10, height = 10 });
+        Assert.Contains("Грань[11] не нашлась по своей же точке (10, 5, 5) — возможно, она скрыта другим телом",
+            await server.FailAsync("measure_distance", new { kind1 = "face", index1 = 11, kind2 = "face", x2 = 20, y2 = 5, z2 = 5 }));
     }
 
     [Fact]

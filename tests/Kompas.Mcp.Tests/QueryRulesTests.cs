@@ -271,8 +271,8 @@ public sealed class QueryRulesTests
         Assert.DoesNotContain("Тела:", text);
         Assert.Equal(["documentType", "isAssembly", "isEmpty", "document", "documentHasFile", "documentPath", "documentFile",
             "notes", "box", "tree", "imported", "variables"], json.Select(p => p.Key));
-        Assert.Equal(InspectionText.ModelSections.All, InspectionText.ParseSections("tree, all, nonsense"));
-        Assert.Contains("Неизвестный раздел 'boxes'", Assert.Throws<ArgumentException>(() => InspectionText.ParseSections("boxes")).Message);
+        Assert.Equal(InspectionText.ModelSections.All | InspectionText.ModelSections.Selection, InspectionText.ParseSections("all, selection"));
+        Assert.Contains("Неизвестный раздел 'nonsense'", Assert.Throws<ArgumentException>(() => InspectionText.ParseSections("tree, all, nonsense")).Message);
     }
 
     [Fact]
