@@ -41,7 +41,7 @@ public sealed class FaceEditService
 
   /// <summary>
   /// Сдвиг граней по индексам из <c>list_faces</c> (<c>[i]</c> → <c>i</c>):
-  /// грани находятся по точкам их центров.
+  /// грани находятся по точкам на них.
   /// </summary>
   public Task MoveFaceIndicesAsync(IReadOnlyList<int> faceIndices, ParameterInput distance, string? name = null, CancellationToken ct = default, FeatureLinkReport? report = null)
     => _dispatcher.InvokeAsync(() => MoveFacesCore(null, faceIndices, distance, name, report), ct);
@@ -76,7 +76,7 @@ public sealed class FaceEditService
         if (distance.IsExpression)
           distance = distance with { Value = FeatureParameterBinder.Resolve(partApi5!, distance, "distance") };
       }
-      points ??= ModelInspectionService.FaceCenterPoints(partApi5, faceIndices);
+      points ??= FacePoints(partApi5, faceIndices);
       // This check runs after the expression is resolved, so an expression that evaluates to 0 or
       // to a non-finite value is rejected here too.
       if (!double.IsFinite(distance.Value) || distance.Value == 0.0)
@@ -253,8 +253,8 @@ public sealed class FaceEditService
     var container = top as ISurfaceContainer
                     ?? throw new InvalidOperationException("Деталь не приводится к ISurfaceContainer.");
     if (points is null || points.Count == 0)
-      points = ModelInspectionService.FaceCenterPoints(Api5().part, faceIndices);
-    // грани находятся по точкам их центров
+      points = FacePoints(Api5().part, faceIndices);
+    // грани находятся по точкам на них
     var refs = new List<object>(points.Count);
     object? box = null;
     IFaceResizer? resizer = null;
@@ -425,7 +425,7 @@ public sealed class FaceEditService
       try
       {
         (api5, partApi5) = Api5();
-        points = ModelInspectionService.FaceCenterPoints(partApi5, faceIndices);
+        points = FacePoints(partApi5, faceIndices);
       }
       finally
       {
@@ -574,11 +574,11 @@ public sealed class FaceEditService
     // which ResolveTarget resolves through it.
     if (points is null || points.Count == 0 || target is FaceReplaceTarget.FaceIndex)
       (_, partApi5) = Api5();
-    points ??= ModelInspectionService.FaceCenterPoints(partApi5, faceIndices);
+    points ??= FacePoints(partApi5, faceIndices);
     if (points.Count == 0 && faceIndices is not null && faceIndices.Count > 0)
-      points = ModelInspectionService.FaceCenterPoints(partApi5, faceIndices);
+      points = FacePoints(partApi5, faceIndices);
 
-    // грани находятся по точкам их центров
+    // грани находятся по точкам на них
     var refs = new List<object>(points.Count);
     object? target3d = null;
     object? box = null;
@@ -686,14 +686,14 @@ public sealed class FaceEditService
   }
 
   /// <summary>
-  /// Цель — грань по индексу <c>[i]</c>: грань находится по точке её
-  /// центра через <see cref="FaceLookup.At"/>.
+  /// Цель — грань по индексу <c>[i]</c>: грань находится по точке на ней
+  /// через <see cref="FaceLookup.At"/>.
   /// </summary>
   private static object ResolveTargetByIndex(IPart7 top, ksPart? part5, int index)
   {
     // An index target cannot be resolved without the API5 part. Without it this throws instead of
     // falling back to something else.
-    var points = ModelInspectionService.FaceCenterPoints(
+    var points = FacePoints(
       part5 ?? throw new InvalidOperationException("Деталь API5 недоступна для перевода индекса грани."),
       new[] { index });
     if (points.Count == 0)
@@ -701,6 +701,10 @@ public sealed class FaceEditService
     return FaceLookup.At(top, points[0].X, points[0].Y, points[0].Z)
            ?? throw new InvalidOperationException($"Целевая грань [{index}] недоступна по своей точке.");
   }
+
+  /// <summary>Точки на самих гранях по индексам; середина параметрической области — лишь если такой точки нет.</summary>
+  private static IReadOnlyList<Point3d> FacePoints(ksPart part, IReadOnlyList<int> indices)
+    => ModelInspectionService.FaceAddressPoints(part, indices).Select(a => new Point3d(a.X, a.Y, a.Z)).ToList();
 
   // Удаление несостоявшегося узла FaceReplacer из дерева построения.
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

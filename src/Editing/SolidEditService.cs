@@ -47,31 +47,42 @@ public sealed class SolidEditService
         CancellationToken ct = default) =>
         _dispatcher.InvokeAsync(() =>
         {
-            // The plane is created in the part's auxiliary-geometry collection before the split,
-            // so it stays in the model tree even if the split itself fails afterwards.
+            // The name is checked before the plane is added, so a rejected name leaves the model
+            // unchanged.
+            var featureName = FeatureName.Normalize(name, nameof(name));
             var (doc3d, part) = ActivePart();
             var oplane = (IPlane3DByOffset)((IPlanes3D)(part as IAuxiliaryGeomContainer
                     ?? throw new InvalidOperationException("Деталь не приводится к IAuxiliaryGeomContainer."))
                 .Planes3D)
                 .Add(ksObj3dTypeEnum.o3d_planeOffset);
-            // The base plane is the part's own default plane. PlaneType throws for an unknown
-            // BasePlane value before any feature is created.
-            oplane.BasePlane = part.get_DefaultObject(PlaneType(basePlane));
-            oplane.Offset = offset;
-            oplane.Direction = direction;
-            // The plane must be built before it is used as the cutting object; a plane that fails
-            // to update would give the split nothing to cut with.
-            if (!oplane.Update())
-                throw new InvalidOperationException("Не удалось построить секущую плоскость.");
-            var split = ((ISplitSolids)ModelContainer(part).SplitSolids).Add();
-            split.CutObjects = oplane;
-            // Normalize runs after the plane exists, so a rejected name throws with the offset
-            // plane already added to the model.
-            if (FeatureName.Normalize(name, nameof(name)) is { } featureName)
-                ((IModelObject)split).Name = featureName;
-            if (!split.Update())
-                throw new InvalidOperationException(
-                    "SplitSolid.Update вернул FALSE (рассечение не удалось).");
+            ISplitSolid? split = null;
+            try
+            {
+                // The base plane is the part's own default plane. PlaneType throws for an unknown
+                // BasePlane value, and the new plane is then removed below.
+                oplane.BasePlane = part.get_DefaultObject(PlaneType(basePlane));
+                oplane.Offset = offset;
+                oplane.Direction = direction;
+                // The plane must be built before it is used as the cutting object; a plane that
+                // fails to update would give the split nothing to cut with.
+                if (!oplane.Update())
+                    throw new InvalidOperationException("Не удалось построить секущую плоскость.");
+                split = ((ISplitSolids)ModelContainer(part).SplitSolids).Add();
+                split.CutObjects = oplane;
+                if (featureName is not null)
+                    ((IModelObject)split).Name = featureName;
+                if (!split.Update())
+                    throw new InvalidOperationException(
+                        "SplitSolid.Update вернул FALSE (рассечение не удалось).");
+            }
+            catch
+            {
+                // Откат: несостоявшееся рассечение и его плоскость удаляются из дерева
+                try { split?.Owner?.Delete(); } catch { }
+                try { oplane.Owner?.Delete(); } catch { }
+                try { doc3d.RebuildDocument(); } catch { }
+                throw;
+            }
             // The full rebuild comes before the boxes are read, so the returned sizes reflect the
             // bodies after the split.
             doc3d.RebuildDocument();

@@ -158,6 +158,9 @@ public partial interface IPlane3DByOffset
     double Offset { get; set; }
     bool Direction { get; set; }
     bool Update();
+
+    /// <summary>Узел дерева построения плоскости.</summary>
+    IFeature7? Owner { get; }
 }
 
 /// <summary>Операции с телами детали (та же деталь, что <see cref="IPart7"/>).</summary>
@@ -187,6 +190,9 @@ public partial interface ISplitSolid : IModelObject
 {
     /// <summary>Секущий объект.</summary>
     object CutObjects { get; set; }
+
+    /// <summary>Узел дерева построения рассечения.</summary>
+    IFeature7? Owner { get; }
 }
 
 /// <summary>Переносы тел.</summary>

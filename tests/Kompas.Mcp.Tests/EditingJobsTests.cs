@@ -39,6 +39,14 @@ public sealed class EditingJobsTests
     }
 
     [Fact]
+    public async Task MoveFaceByIndexFindsAFaceWithAHoleInItsMiddle()
+    {
+        await using var server = await BlockAsync();
+        await server.OkAsync("create_primitive", new { kind = "cylinder", x = 20, y = 10, diameter = 6, height = 10, result = "subtract" });
+        Assert.Contains("Сдвинуто граней: 1 на 5 мм", await server.OkAsync("move_face", new { faceIndices = new[] { 1 }, distance = 5 }));
+    }
+
+    [Fact]
     public async Task ResizeRemoveAndReplaceFaces()
     {
         await using var server = await BlockAsync(hole: true);
@@ -62,6 +70,15 @@ public sealed class EditingJobsTests
         Assert.Contains("Ближе всего [0]↔[1]: 10 мм между габаритами (по осям: Z 10)", await server.FailAsync("boolean", new { op = "union" }));
         await server.OkAsync("move_body", new { bodyIndex = 1, dx = 5, dz = -10 });
         Assert.Contains("\"after\": 1", await server.OkAsync("boolean", new { }));
+    }
+
+    [Fact]
+    public async Task FailedSplitLeavesTheTreeUnchanged()
+    {
+        await using var server = await BlockAsync();
+        await server.FailAsync("split_solid_by_plane", new { plane = "XOY", offset = 4, name = "a\nb" });
+        Assert.Contains("SplitSolid.Update вернул FALSE", await server.FailAsync("split_solid_by_plane", new { plane = "XOY", offset = 50 }));
+        Assert.DoesNotContain("Смещённая плоскость", await server.OkAsync("describe_model", new { sections = "tree" }));
     }
 
     [Fact]

@@ -31,6 +31,8 @@ internal sealed class StandInPlane3DByOffset(StandInPart part) : IPlane3DByOffse
     public bool Direction { get => Plane.direction; set => Plane.direction = value; }
 
     public bool Update() => Plane.Built || Plane.Create();
+
+    public IFeature7? Owner => Plane.GetFeature() as IFeature7;
 }
 
 /// <summary>Рассечение тел плоскостью: каждое тело, которое она пересекает, становится двумя.</summary>
