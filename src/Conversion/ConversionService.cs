@@ -445,9 +445,7 @@ public sealed class ConversionService(KompasSession session, KompasDispatcher di
 
             if (ModelExportFormats.IsMesh(format))
             {
-                // The value written is the inverse of binary, so a binary export sets FormatBinary
-                // to false.
-                try { prop.FormatBinary = !binary; }
+                try { prop.FormatBinary = binary; }
                 catch (Exception ex) when (IsMissingProperty(ex))
                 {
                     // Свойства FormatBinary у конвертера нет — экспорт в его формате по умолчанию.

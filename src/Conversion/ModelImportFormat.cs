@@ -3,9 +3,6 @@ namespace Kompas.Mcp.Core.Conversion;
 /// <summary>Формат импортируемой модели.</summary>
 public enum ModelImportFormat
 {
-    /// <summary>
-    /// Values are negative and stored as given; a cast to int keeps the sign.
-    /// </summary>
     Sat = -1, ParasolidXt = -2, Step = -3, Iges = -4, Stl = -6, C3d = -7, Jt = -8, Obj = -9,
-    Nx = -100, Creo = -101, SolidWorks = -102, Inventor = -103, Catia = -104, SolidEdge = -105, Xml3d = -106,
+    Nx = 100, Creo = 101, SolidWorks = 102, Inventor = 103, Catia = 104, SolidEdge = 105, Xml3d = 106,
 }

@@ -27,10 +27,9 @@ internal sealed partial class StandInDocument3D : IKompasDocument3D1
                         items.Where(i => i.Body is not null).Select(i => new StandInSolid(i.Name, i.Body!, i.Color, i.Opacity))));
                     break;
                 case 6:
-                    // Как читает src: FormatBinary = true — текстовый STL, false — двоичный.
                     var triangles = items.SelectMany(i => i.Triangles).ToList();
-                    if (parameters.FormatBinary) File.WriteAllText(path, StandInStl.WriteText(name, triangles));
-                    else File.WriteAllBytes(path, StandInStl.WriteBinary(name, triangles));
+                    if (parameters.FormatBinary) File.WriteAllBytes(path, StandInStl.WriteBinary(name, triangles));
+                    else File.WriteAllText(path, StandInStl.WriteText(name, triangles));
                     break;
                 case 5:
                     File.WriteAllText(path, StandInVrml.Write(items.Select(i => (i.Name, i.Triangles, i.Color, i.Opacity))));
