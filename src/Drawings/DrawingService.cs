@@ -1146,10 +1146,8 @@ public sealed class DrawingService
 			ComHelper.Release(demand);
 		}
 
-		// Trailing newlines are trimmed before counting, so they do not count as empty items.
-		// Example: "a\nb\n" gives 2.
-		string trimmed = normalized.TrimEnd('\n');
-		return trimmed.Split('\n').Length;
+		// Lines are counted as read_drawing counts them, without blank lines at the start and end.
+		return TechnicalRequirementsText.CountLines(normalized);
 	}
 
 	/// <summary>Возвращает текст технических требований чертежа; пустая строка — не заданы.</summary>
@@ -2789,11 +2787,11 @@ public sealed class DrawingService
 					: " ВНИМАНИЕ: линию разреза на базовом виде удалить не удалось — обозначение осталось висеть без своего разреза (уберите его drawing_delete(target=object, kind=cutLine)).";
 			}
 
-			// View 0 is the system sheet view. It is always present, so it is left out of the list
-			// of remaining views.
+			// View 0 is the system sheet view. It is always present, so it is left out of the count
+			// before and of the list of remaining views.
 			List<int> rest = after.Where(n => n != 0).Order().ToList();
 			return $"Вид {number} «{name}» удалён вместе с геометрией ({objects} объектов) и своими " +
-			       $"обозначениями (было видов: {before.Count}).{cutNote} Остались виды: " +
+			       $"обозначениями (было видов: {before.Count(n => n != 0)}).{cutNote} Остались виды: " +
 			       (rest.Count == 0 ? "только системный вид листа (0)." : string.Join(", ", rest) + ".");
 		}
 		finally

@@ -62,11 +62,11 @@ public static class DestructiveTools
                 ? DestructiveVerdict.Confirm("закрытие ВСЕХ документов без сохранения")
                 : DestructiveVerdict.Harmless;
         }
-        // A missing or non-string action means no confirmation is asked. The comparison ignores
-        // case.
+        // A missing or non-string action means no confirmation is asked. The action is read as
+        // the tool reads it (EnumInput.Key: trimmed, any case).
         if (name.Equals("embodiment", StringComparison.OrdinalIgnoreCase)
             && Text(arguments, "action") is { } action
-            && action.Equals("delete", StringComparison.OrdinalIgnoreCase))
+            && EnumInput.Key(action, "action") == "delete")
         {
             return DestructiveVerdict.Confirm("удаление исполнения");
         }

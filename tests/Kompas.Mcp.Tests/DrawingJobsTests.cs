@@ -81,6 +81,7 @@ public sealed class DrawingJobsTests : IDisposable
         await server.OkAsync("drawing_add_section", new { baseViewNumber = 1, x = 200, y = 60, x1 = -10, y1 = 25, x2 = 60, y2 = 25 });
         var deleted = await server.OkAsync("drawing_delete", new { target = "view", viewNumber = 4 });
         Assert.Contains("Линия разреза «А-А» на базовом виде удалена", deleted);
+        Assert.Contains("было видов: 4", deleted);
         Assert.Contains("Остались виды: 1, 2, 3.", deleted);
         Assert.Contains("Вид 4", await server.OkAsync("drawing_add_view", new { path = Part, orientation = "iso", x = 300, y = 100, scale = 0.5 }));
         await server.OkAsync("drawing_add_text", new { viewNumber = 4, x = 0, y = 0, text = "Изо" });
@@ -156,7 +157,7 @@ public sealed class DrawingJobsTests : IDisposable
     public async Task RequirementsSetAndRead()
     {
         await using var server = await DrawingAsync();
-        Assert.Contains("строк 2", await server.OkAsync("drawing_set_requirements", new { text = "1. Кромки притупить.\r\n2. Радиусы 1 мм.\n" }));
+        Assert.Contains("строк 2", await server.OkAsync("drawing_set_requirements", new { text = "\n1. Кромки притупить.\r\n2. Радиусы 1 мм.\n" }));
         var read = await server.OkAsync("read_drawing", new { sections = "requirements, view" });
         Assert.Contains("\"summary\": \"2 пункт(ов)\"", read);
         Assert.Contains("Вид 1 «Спереди»", read);

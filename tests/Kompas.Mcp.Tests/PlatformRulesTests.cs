@@ -146,7 +146,7 @@ public sealed class PlatformRulesTests : IDisposable
     [InlineData("document_close", "{\"all\":\"true\"}", null)]
     [InlineData("document_close", "[true]", null)]
     [InlineData("document_close", "{}", null)]
-    [InlineData("EMBODIMENT", "{\"action\":\"Delete\"}", "удаление исполнения")]
+    [InlineData("EMBODIMENT", "{\"action\":\" Delete \"}", "удаление исполнения")]
     [InlineData("embodiment", "{\"action\":\"set\"}", null)]
     [InlineData("embodiment", "{\"action\":true}", null)]
     [InlineData("feature_create", "{\"all\":true,\"action\":\"delete\"}", null)]
