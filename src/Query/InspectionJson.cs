@@ -270,6 +270,9 @@ public static class InspectionJson
             foreach (var note in notes) noteList.Add(note);
             root["notes"] = noteList;
         }
+        // As in the text, a component's passport has no errors, components or mates of the whole
+        // document; the notes above already say they were skipped.
+        if (d.ComponentIndex is not null) sections &= ~InspectionText.DocumentOnlySections;
 
         // Box and mass are given in world coordinates, while bodies use the component's local
         // frame. The map is written only when one of these sections is requested for a component.

@@ -112,7 +112,8 @@ public sealed partial class ModelInspectionService
 
     /// <summary>
     /// Измерение измерителем API5: грань, ребро и вершина по индексу и вспомогательная геометрия. Отдаёт
-    /// минимальное расстояние с точками и код отношения; угол — между нормалями, если оба объекта — грани.
+    /// минимальное расстояние с точками и код отношения; угол — между нормалями, если оба объекта — плоские грани
+    /// одного компонента.
     /// </summary>
     private MeasureResult MeasureViaApi5(MeasureTarget t1, MeasureTarget t2)
     {
@@ -145,7 +146,8 @@ public sealed partial class ModelInspectionService
             }
 
             var (min1, min2) = PointPair(measurer.GetMinPoints);
-            var angle = FaceAngle(first, second);
+            // Normals are read in each component's own axes, so an angle between two components is not given.
+            var angle = t1.ComponentIndex == t2.ComponentIndex ? FaceAngle(first, second) : null;
             return new MeasureResult
             {
                 MinDistance = measurer.distance,
@@ -175,7 +177,7 @@ public sealed partial class ModelInspectionService
         return ResolveApi5(part, t, com);
     }
 
-    /// <summary>Угол между нормалями двух граней, градусы; null — хотя бы один объект не грань или нормаль не читается.</summary>
+    /// <summary>Угол между нормалями двух плоских граней, градусы; null — хотя бы один объект не плоская грань или нормаль не читается.</summary>
     private static double? FaceAngle(object first, object second)
     {
         object? def1 = null;
@@ -185,6 +187,7 @@ public sealed partial class ModelInspectionService
             def1 = SafeObj(() => (first as ksEntity)?.GetDefinition());
             def2 = SafeObj(() => (second as ksEntity)?.GetDefinition());
             if (def1 is not ksFaceDefinition face1 || def2 is not ksFaceDefinition face2
+                || !SafeBool(() => face1.IsPlanar()) || !SafeBool(() => face2.IsPlanar())
                 || FaceNormal(face1) is not { } n1 || FaceNormal(face2) is not { } n2)
             {
                 return null;

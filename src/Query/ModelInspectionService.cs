@@ -2043,7 +2043,8 @@ public sealed partial class ModelInspectionService
                     Axis1 = ReadPoint(p.GetAxisX),
                     Axis2 = ReadPoint(p.GetAxisY),
                     Axis3 = ReadPoint(p.GetAxisZ),
-                    GyrationRadius = p.r,
+                    // p.r is the material density, so the radius is the polar one about the centre of mass.
+                    GyrationRadius = p.m > 0 ? Math.Sqrt((p.jx0 + p.jy0 + p.jz0) / (2 * p.m)) : 0,
                 },
             };
         }

@@ -1,7 +1,8 @@
 namespace Kompas.Mcp.Core.Query;
 
 /// <summary>Decomposes an orientation given by three axis vectors into Euler angles in degrees:
-///   x = atan2(-Z.y, Z.z), y = asin(Z.x), z = atan2(-Y.x, X.x). Angles are rounded to 6 digits, -0 becomes 0.
+///   x = atan2(-Z.y, Z.z), y = asin(Z.x), z = atan2(-Y.x, X.x); at y = ±90° z = 0, x = atan2(Y.z, Y.y).
+///   Angles are rounded to 6 digits, -0 becomes 0.
 ///   Ok is false when an axis has zero or non-finite length; Degenerate is true for a left-handed basis.</summary>
 public static class PlacementAngles
 {
@@ -19,8 +20,10 @@ public static class PlacementAngles
         if (det < 0) return (true, true, 0, 0, 0);
         // The clamp keeps rounding error that pushes Z.x just past ±1 from making Asin return NaN.
         var y = Math.Asin(Math.Clamp(axisZ.X, -1, 1));
-        var z = Math.Atan2(-axisY.X, axisX.X);
-        var x = Math.Atan2(-axisZ.Y, axisZ.Z);
+        // With Z along ±X (y = ±90°) x and z turn about one axis: z is set to 0 and x read from Y = (0, cos x, sin x).
+        var gimbal = Math.Abs(axisZ.X) > 1 - 1e-12;
+        var z = gimbal ? 0 : Math.Atan2(-axisY.X, axisX.X);
+        var x = gimbal ? Math.Atan2(axisY.Z, axisY.Y) : Math.Atan2(-axisZ.Y, axisZ.Z);
         return (true, false, Normalize(Degrees(x)), Normalize(Degrees(y)), Normalize(Degrees(z)));
     }
 

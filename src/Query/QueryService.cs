@@ -578,8 +578,9 @@ public sealed class QueryService
             raw = _session.Kompas.TransferInterface(entity, 2, 0);
             if (raw is not IEdge edge) return info;
             // An unrecognised angle type yields null, and the edge is then returned unchanged,
-            // with FacesAngle left unset as well.
-            var c = EdgeConvexity.FromAngleType((int)edge.get_AngleType(0.5));
+            // with FacesAngle left unset as well. The argument of AngleType is the angle tolerance in
+            // radians, not a point on the edge, so only tangent faces count as smooth.
+            var c = EdgeConvexity.FromAngleType((int)edge.get_AngleType(1e-4));
             return c is null
                 ? info
                 : info with { Convexity = c, FacesAngle = edge.get_FacesAngle(0.5) * 180.0 / Math.PI };

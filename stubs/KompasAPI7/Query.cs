@@ -64,8 +64,8 @@ public partial interface IModelObject : IKompasAPIObject
 /// <summary>Ребро тела.</summary>
 public partial interface IEdge
 {
-    /// <summary>Как сходятся смежные грани ребра в точке с параметром <paramref name="t"/> (0…1 вдоль ребра).</summary>
-    ksEdgeAngleTypeEnum get_AngleType(double t);
+    /// <summary>Как сходятся смежные грани ребра; <paramref name="angleEpsilon"/> — допуск угла, радианы.</summary>
+    ksEdgeAngleTypeEnum get_AngleType(double angleEpsilon);
 
     /// <summary>Угол между смежными гранями в точке с параметром <paramref name="t"/>, радианы.</summary>
     double get_FacesAngle(double t);

@@ -50,6 +50,7 @@ public sealed class QueryJobsTests : IDisposable
         var json = await server.OkAsync("describe_model", new { sections = "box,mass,selection", json = true });
         Assert.Contains("\"sizeZ\": 20", json);
         Assert.Contains("\"principalJ1\"", json);
+        Assert.Contains("\"gyrationRadiusMm\": 15.1086", json);
         Assert.Contains("\"selection\": []", json);
         Assert.DoesNotContain("\"tree\"", json);
         Assert.Contains("Неизвестный раздел 'boxes'", await server.FailAsync("describe_model", new { sections = "boxes" }));
@@ -75,6 +76,8 @@ public sealed class QueryJobsTests : IDisposable
         Assert.Contains("центр масс (-15.00, 16.28, 58.43)", component);
         Assert.Contains("габарит X 0.00…40.00, Y 0.00…30.00, Z 0.00…20.00", component);
         Assert.Contains("\"count\": 1", await server.OkAsync("list_faces", new { component = 0, type = "cylinder" }));
+        Assert.DoesNotContain("\"components\"", await server.OkAsync("describe_model", new { component = 1, sections = "components", json = true }));
+        Assert.DoesNotContain("угол", await server.OkAsync("measure", new { kind1 = "face", index1 = 3, componentIndex1 = 0, kind2 = "face", index2 = 3, componentIndex2 = 1 }));
     }
 
     [Fact]
@@ -139,6 +142,7 @@ public sealed class QueryJobsTests : IDisposable
         Assert.StartsWith("face[0] ↔ face[7]: минимальное расстояние 20.000 мм", faces);
         Assert.Contains("угол: 180.00°", faces);
         Assert.Contains("поверхности параллельны", faces);
+        Assert.DoesNotContain("угол", await server.OkAsync("measure", new { kind1 = "face", index1 = 12, kind2 = "face", index2 = 3 }));
 
         var byPoint = await server.OkAsync("measure_distance", new { kind1 = "face", x1 = 10, y1 = 15, z1 = 20, kind2 = "face", index2 = 0 });
         Assert.Contains("\"normalDistance\": 20", byPoint);

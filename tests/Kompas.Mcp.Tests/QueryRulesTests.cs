@@ -199,6 +199,7 @@ public sealed class QueryRulesTests
     [InlineData(1, 0, 0, 0, 1, 0, 0, 0, 1, true, false, 0, 0, 0)]
     [InlineData(0, 2, 0, -2, 0, 0, 0, 0, 2, true, false, 0, 0, 90)]
     [InlineData(1, 0, 0, 0, 0, 1, 0, -1, 0, true, false, 90, 0, 0)]
+    [InlineData(0, -1, 0, 0, 0, 1, -1, 0, 0, true, false, 90, -90, 0)]
     [InlineData(1, 0, 0, 0, 1, 0, 0, 0, -1, true, true, 0, 0, 0)]
     [InlineData(0, 0, 0, 0, 1, 0, 0, 0, 1, false, false, 0, 0, 0)]
     public void PlacementAnglesDecomposeRotationsAndRefuseMirrorsAndZeroAxes(

@@ -298,7 +298,8 @@ internal sealed partial class StandInMassInertia : ksMassInertiaParam
     public double jx0 => Principal.Values[0];
     public double jy0 => Principal.Values[1];
     public double jz0 => Principal.Values[2];
-    public double r => m > 0 ? Math.Sqrt((jx0 + jy0 + jz0) / (2 * m)) : 0;
+    // Как у КОМПАС, r — плотность материала (масса на объём), а не радиус инерции.
+    public double r => v > 0 ? m / v : 0;
 
     public bool GetAxisX(out double x, out double y, out double z) => Axis(0, out x, out y, out z);
     public bool GetAxisY(out double x, out double y, out double z) => Axis(1, out x, out y, out z);
