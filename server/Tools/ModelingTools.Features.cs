@@ -35,7 +35,7 @@ public sealed partial class ModelingTools
         BuildExpectation? expectation = cut ? new VolumeRemoval()
             : await Modeler.SketchPlaneAsync(id, ct) is { } plane && untilFace is null
                 ? new AxialExtrusion(plane.Axis, plane.GrowsTowardPositive(forward),
-                    depthInput.IsExpression || thin.IsExpression || thin.Value > 0 ? null : depthInput.Value)
+                    depthInput.IsExpression || thin.IsExpression || thin.Value > 0 ? null : depthInput.Value, plane.Coordinate)
                 : null;
         return await BuildAsync(expectation, report => Modeler.ExtrudeAsync(id, depthInput, cut, forward, draftAngle, throughAll,
             thin, side, name, ct, report, untilFace), ct);

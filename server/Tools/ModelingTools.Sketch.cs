@@ -41,7 +41,7 @@ public sealed partial class ModelingTools(KompasServices services)
         SketchAuxPlane.CheckAngleInputs(plane is not null, angle is not null, planeAxis is not null, offsetGiven);
         SketchAuxPlane.CheckOffsetBase(offsetGiven, face is not null, points.Count > 0);
         var (parsed, cleanup) = await EntitiesAsync(entities, entitiesFile, minSegment, ct);
-        var dims = await DimensionsAsync(parsed, dimensions, ct);
+        var dims = await DimensionsAsync(parsed, dimensions, cleanup, ct);
 
         var report = new FeatureLinkReport();
         string id, where;
@@ -73,13 +73,13 @@ public sealed partial class ModelingTools(KompasServices services)
         if (dims.Count > 0)
         {
             var (refs, applied, state) = await Modeler.AddDimensionedEntitiesAsync(id, parsed, dims, ct);
-            return text + EntityRefs(refs) + SketchDimensions.Describe(dims, applied, state) + Anchoring(parsed, dims)
+            return text + EntityRefs(refs, parsed.Count) + SketchDimensions.Describe(dims, applied, state) + Anchoring(parsed, dims)
                    + Tail(cleanup?.Describe());
         }
         try
         {
             var result = await services.Dispatcher.InvokeAsync(() => Modeler.SketchUpdate(id, parsed, SketchUpdateMode.Append, null), ct);
-            return text + EntityRefs(result.Notes) + Tail(cleanup?.Describe());
+            return text + EntityRefs(result.Notes, parsed.Count) + Tail(cleanup?.Describe());
         }
         catch (Exception ex)
         {
@@ -105,10 +105,10 @@ public sealed partial class ModelingTools(KompasServices services)
             _ => throw new ArgumentException($"Неизвестный mode «{mode}». Допустимо: replace, append.", nameof(mode)),
         };
         var (parsed, cleanup) = await EntitiesAsync(entities, entitiesFile, minSegment, ct);
-        var dims = await DimensionsAsync(parsed, dimensions, ct);
+        var dims = await DimensionsAsync(parsed, dimensions, cleanup, ct);
         var result = await services.Dispatcher.InvokeAsync(
             () => Modeler.SketchUpdate(id, parsed, updateMode, dims.Count > 0 ? dims : null), ct);
-        return $"Эскиз {id}: удалено {result.Removed}, добавлено {result.Added}." + EntityRefs(result.Notes)
+        return $"Эскиз {id}: удалено {result.Removed}, добавлено {result.Added}." + EntityRefs(result.Notes, parsed.Count)
                + SketchDimensions.Describe(dims, result.Dimensions, result.ConstraintsState)
                + (dims.Count > 0 ? Anchoring(parsed, dims) : "") + Tail(cleanup?.Describe());
     }
@@ -190,22 +190,26 @@ public sealed partial class ModelingTools(KompasServices services)
         var parsed = SketchEntityInputs.Parse(entities ?? [], file);
         if (minSegment == 0) return (parsed, null);
         var cleanup = ContourCleanup.Apply(parsed, minSegment);
-        return (cleanup.Entities, cleanup);
+        return ([.. cleanup.Entities.Select(cleanup.Renumber)], cleanup);
     }
 
-    /// <summary>Размеры запроса с долгом скруглений; значения (числа и выражения) вычисляются в детали.</summary>
+    /// <summary>Размеры запроса с долгом скруглений; значения (числа и выражения) вычисляются в детали.
+    /// После чистки контура номера примитивов переводятся в очищенный список.</summary>
     private async Task<IReadOnlyList<SketchDimension>> DimensionsAsync(
-        IReadOnlyList<SketchEntity> entities, SketchDimensionInput[]? dimensions, CancellationToken ct)
+        IReadOnlyList<SketchEntity> entities, SketchDimensionInput[]? dimensions, ContourCleanupResult? cleanup, CancellationToken ct)
     {
-        var dims = SketchDimensions.Parse(SketchFillets.WithDimensions(entities, dimensions ?? []), entities);
+        var given = cleanup is null ? dimensions ?? [] : cleanup.Renumber(dimensions ?? []);
+        var dims = SketchDimensions.Parse(SketchFillets.WithDimensions(entities, given), entities);
         return dims.Count == 0 ? dims : SketchDimensions.WithValues(dims, await Modeler.ResolveDimensionValuesAsync(dims, ct));
     }
 
     private static (string Id, string Where) Placed(AuxPlaneSketch sketch, string plane) =>
         (sketch.SketchId, plane + "." + SketchAuxPlane.DescribeNormal(sketch.Frame));
 
-    private static string EntityRefs(IReadOnlyList<string> refs) =>
-        refs.Count == 0 ? "" : $" Примитивы ({refs.Count}): {string.Join("; ", refs)}.";
+    /// <summary>Ссылки на примитивы (первые <paramref name="count"/>) и за ними — заметки недоопределённого эскиза.</summary>
+    private static string EntityRefs(IReadOnlyList<string> refs, int count) =>
+        refs.Count == 0 ? "" : $" Примитивы ({count}): {string.Join("; ", refs.Take(count))}."
+            + (refs.Count > count ? $" {string.Join("; ", refs.Skip(count))}." : "");
 
     private static string Anchoring(IReadOnlyList<SketchEntity> entities, IReadOnlyList<SketchDimension> dims) =>
         SketchDimensions.DescribeAnchoring(

@@ -39,11 +39,15 @@ public static class ContourCleanup
             var merged = new List<SketchEntity>(inner.Entities.Count + construction.Count);
             merged.AddRange(inner.Entities);
             merged.AddRange(construction);
+            // A contour entity keeps the number the inner cleanup gave it; construction entities
+            // number on after the cleaned contour.
+            int contour = 0, built = inner.Entities.Count;
             return inner with
             {
                 Entities = merged,
                 Before = inner.Before + construction.Count,
                 After = inner.After + construction.Count,
+                Numbers = entities.Select(e => e.Construction ? built++ : inner.Numbers[contour++]).ToList(),
             };
         }
 
@@ -67,10 +71,14 @@ public static class ContourCleanup
                 result.Add(pieces[i].Emit());
             }
 
+        int kept = 0;
         return new ContourCleanupResult(
             Entities: result, MinSegment: minSegment, Before: pieces.Count, After: result.Count,
             MaxNodeShift: maxShift, MinLength: MinLength(survivors), MaxGap: MaxGap(pieces, runs, dropped),
-            BoxBefore: box, BoxAfter: ContourGeometry.Box(survivors), Notes: notes);
+            BoxBefore: box, BoxAfter: ContourGeometry.Box(survivors), Notes: notes)
+        {
+            Numbers = dropped.Select(gone => gone ? -1 : kept++).ToList(),
+        };
     }
 
     private static double Clean(List<ContourPiece> pieces, ContourRun run, double minSegment,
@@ -298,6 +306,40 @@ public sealed record ContourCleanupResult(
     /// Only the piece counts are compared.
     /// </summary>
     public bool Changed => After != Before;
+
+    /// <summary>
+    /// Номер в <see cref="Entities"/> каждого примитива вызывающего, по его порядку; −1 — примитив убран чисткой.
+    /// </summary>
+    public IReadOnlyList<int> Numbers { get; init; } = [];
+
+    /// <summary>Номер примитива вызывающего в <see cref="Entities"/>; отказ, если чистка его убрала.
+    /// Номер вне списка остаётся как есть — его отвергнет разбор.</summary>
+    public int Renumber(int entity, string where) =>
+        entity < 0 || entity >= Numbers.Count ? entity
+        : Numbers[entity] >= 0 ? Numbers[entity]
+        : throw new ArgumentException(FormattableString.Invariant(
+            $"{where}: примитив {entity} убран чисткой контура (minSegment={MinSegment:0.###} мм) — сошлитесь на оставшийся примитив или уменьшите minSegment."));
+
+    /// <summary>Размеры с номерами примитивов вызывающего, переведёнными в <see cref="Entities"/>.</summary>
+    public IReadOnlyList<SketchDimensionInput> Renumber(IReadOnlyList<SketchDimensionInput> dimensions)
+    {
+        for (int i = 0; i < dimensions.Count; i++)
+        {
+            // A null entry is left for the parse to refuse.
+            if (dimensions[i] is not { } d) continue;
+            d.Entity = Renumber(d.Entity, $"dimensions[{i}]");
+            if (d.To?.Entity is { } to) d.To.Entity = Renumber(to, $"dimensions[{i}].to");
+        }
+        return dimensions;
+    }
+
+    /// <summary>Скругление — с номерами своих кривых в <see cref="Entities"/>; прочие примитивы как есть.</summary>
+    public SketchEntity Renumber(SketchEntity entity) => entity.FilletOf is not { } f ? entity
+        : entity with { FilletOf = f with
+        {
+            First = Renumber(f.First, $"fillet {f.First}↔{f.Second}"),
+            Second = Renumber(f.Second, $"fillet {f.First}↔{f.Second}"),
+        } };
 
     public string Describe()
     {

@@ -96,6 +96,7 @@ public sealed partial class PartModeler : IDisposable {
 
 			// The rebuild runs once after all deletions, even if every deletion failed.
 			the3d.RebuildDocument();
+			ForgetGone(TreeNodeNames());
 			return new BatchDeleteResult(deleted, lines);
 		}, ct);
 	}
@@ -273,7 +274,34 @@ public sealed partial class PartModeler : IDisposable {
 		}
 		// The tree after the change is read only after the rebuild, so cascaded removals made by
 		// the rebuild are counted; made_helper tells CascadeText to discount one more gone node.
-		return result + CascadeText(before, TreeNodeNames(), name, made_helper);
+		List<string>? after = TreeNodeNames();
+		ForgetGone(after);
+		return result + CascadeText(before, after, name, made_helper);
+	}
+
+	/// <summary>
+	/// Снимает с учёта и освобождает хендлы, чьих объектов нет среди узлов дерева <paramref name="after"/>
+	/// (удалены вместе с узлом или каскадом); сверка по имени объекта. <c>null</c> — дерево не
+	/// прочиталось, хендлы остаются.
+	/// </summary>
+	private void ForgetGone(IReadOnlyList<string>? after) {
+		if (after is null) {
+			return;
+		}
+		HashSet<string> live = after.Select(name => name.Trim()).ToHashSet();
+		foreach (string id in _sketches.Keys.Where(id => !live.Contains(SafeName(_sketches[id].Entity).Trim())).ToList()) {
+			SketchEntry sketch = _sketches[id];
+			ReleaseCom(sketch.Editor);
+			ReleaseCom(sketch.Definition);
+			ReleaseCom(sketch.Entity);
+			ReleaseCom(sketch.OwnedPlane);
+			_sketches.Remove(id);
+		}
+		foreach (string id in _features.Keys.Where(id => !live.Contains(SafeName(_features[id].Entity).Trim())).ToList()) {
+			ReleaseCom(_features[id].Entity);
+			ReleaseCom(_features[id].OwnedEntity);
+			_features.Remove(id);
+		}
 	}
 
 	/// <summary>

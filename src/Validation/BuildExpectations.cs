@@ -39,8 +39,10 @@ public abstract record BuildExpectation
 
 /// <summary>
 /// Выдавливание вдоль именованной оси осталось в пределах ожидаемого роста.
+/// <paramref name="Plane"/> — координата плоскости эскиза по <paramref name="Axis"/>: рост считается от неё,
+/// когда она за пределами прежнего габарита.
 /// </summary>
-public sealed record AxialExtrusion(CoordinateAxis Axis, bool TowardPositive, double? Depth)
+public sealed record AxialExtrusion(CoordinateAxis Axis, bool TowardPositive, double? Depth, double? Plane = null)
     : BuildExpectation
 {
     private const double Tolerance = 0.01;
@@ -72,9 +74,10 @@ public sealed record AxialExtrusion(CoordinateAxis Axis, bool TowardPositive, do
         if (NoBox(before.Box)) return null;
         var (beforeMin, beforeMax) = Along(before.Box!, Axis);
 
-        // Positive values mean the box moved outward on that side along the axis.
-        var grewUpward = max - beforeMax;
-        var grewDownward = beforeMin - min;
+        // Positive values mean the box moved outward on that side along the axis, past both the old
+        // box and the sketch plane: material between an outlying plane and the old box is expected.
+        var grewUpward = max - Math.Max(beforeMax, Plane ?? beforeMax);
+        var grewDownward = Math.Min(beforeMin, Plane ?? beforeMin) - min;
         var towardGrew = TowardPositive ? grewUpward : grewDownward;
         var awayGrew = TowardPositive ? grewDownward : grewUpward;
 

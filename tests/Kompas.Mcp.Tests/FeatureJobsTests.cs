@@ -206,6 +206,18 @@ public sealed class FeatureJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task DeletedNodesTakeTheirHandlesAlong()
+    {
+        var (server, sketch, plate) = await PlateAsync();
+        await using var _server = server;
+        await HoleAsync(server, 0, 0);
+        await server.OkAsync("feature_delete", new { featureIndex = 2 });
+        Assert.Equal($"Живые хендлы сессии: {sketch}, {plate}.", await server.OkAsync("build_handles"));
+        await server.OkAsync("feature_delete", new { id = sketch });
+        Assert.Contains("не найден(а)", await server.FailAsync("rename_feature", new { id = plate, name = "X" }));
+    }
+
+    [Fact]
     public async Task RenameByHandleAndByTreeIndexReadsTheNameBack()
     {
         var (server, sketch, plate) = await PlateAsync();

@@ -72,6 +72,34 @@ public sealed class SketchJobsTests
     }
 
     [Fact]
+    public async Task CleanupKeepsTheCallersNumbersForDimensions()
+    {
+        await using var server = await PartAsync();
+        object[] outline = [Line(0, 0, 30, 0), Line(30, 0, 30.3, 0.2), Line(30.3, 0.2, 30.3, 20), Line(30.3, 20, 0, 20), Line(0, 20, 0, 0)];
+        var id = Sketch(await server.OkAsync("sketch_create", new
+        {
+            plane = "XOY", minSegment = 1, entities = outline, dimensions = new[] { new { entity = 3, kind = "length", value = 50 } },
+        }));
+        Assert.Contains("\"geometry\": \"(30.3; 20) – (-19.7; 20)\"", await server.OkAsync("sketch_describe", new { sketchId = id }));
+        Assert.Contains("dimensions[0]: примитив 1 убран чисткой контура (minSegment=1 мм)", await server.FailAsync("sketch_create", new
+        {
+            plane = "XOY", minSegment = 1, entities = outline, dimensions = new[] { new { entity = 1, kind = "length", value = 5 } },
+        }));
+    }
+
+    [Fact]
+    public async Task UnderDefinedNotesFollowThePrimitivesUncounted()
+    {
+        await using var server = await PartAsync();
+        var created = await server.OkAsync("sketch_create", new
+        {
+            plane = "XOY", dimensions = new[] { new { entity = 0, kind = "length", value = 20 } },
+            entities = new object[] { Line(0, 0, 20, 0), new { type = "arc3points", points = new[] { Point(20, 0), Point(27.1, 2.8581), Point(30.0995, 9.8995) } } },
+        });
+        Assert.Contains("Примитивы (2): line #1; arc3points #2. стык прим.0/прим.1 в (20; 0): излом 0.573°", created);
+    }
+
+    [Fact]
     public async Task SketchDescribeListsPrimitivesBoxContourAndState()
     {
         await using var server = await PartAsync();

@@ -15,12 +15,13 @@ public sealed class ValidationRulesTests
 
     public static TheoryData<BuildExpectation, PartBuildState?, PartBuildState, string?> Expectations => new()
     {
-        // Выдавливание: глубина с нуля, обратная сторона, перелёт, нет базы.
+        // Выдавливание: глубина с нуля, обратная сторона, перелёт, нет базы, от плоскости над телом.
         { new AxialExtrusion(CoordinateAxis.Z, true, 10), State(null, bodies: 0), State(1000, Box(0, 10.05)), "тело выросло вдоль Z на 10.05 мм при запрошенной глубине 10 мм" },
         { new AxialExtrusion(CoordinateAxis.Z, true, 10), State(null, bodies: 0), State(1000, Box(0, 10.005)), null },
         { new AxialExtrusion(CoordinateAxis.Z, true, 5), State(1000, Box(0, 10)), State(1500, Box(-5, 10)), "материал добавился со стороны −Z" },
         { new AxialExtrusion(CoordinateAxis.Z, true, 5), State(1000, Box(0, 20)), State(1500, Box(0, 25.3)), "габарит вырос вдоль +Z на 5.3 мм при запрошенной глубине 5 мм" },
         { new AxialExtrusion(CoordinateAxis.Z, true, 5), null, State(1500, Box(0, 25.3)), null },
+        { new AxialExtrusion(CoordinateAxis.Z, false, 10, 30), State(1000, Box(0, 20)), State(1500, Box(0, 30)), null },
         // Вырез: рост объёма, без изменения, убрал.
         { new VolumeRemoval(), State(100), State(120), "вырез УВЕЛИЧИЛ объём с 100.0 до 120.0 мм³" },
         { new VolumeRemoval(), State(100), State(100), "вырез не убрал материала (объём остался 100.0 мм³)" },
