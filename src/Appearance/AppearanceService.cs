@@ -20,7 +20,6 @@ public sealed class AppearanceService
 {
     // ksUseColorEnum: 0 — свой цвет без наследования, 1 — от владельца, 2 — от источника.
     private const int UseOwn = 0;
-    private const int UseOwner = 1;
     private const int UseSource = 2;
 
     /// <summary>
@@ -154,10 +153,9 @@ public sealed class AppearanceService
                                         {
                                             throw new InvalidOperationException($"Грань [{index}] недоступна как ksEntity.");
                                         }
-                                        // A face reset returns it to its owner's colour, that is,
-                                        // to the body or operation it belongs to.
+                                        // A face takes only 0 and 2, so a reset returns it to its source's look.
                                         done.Add(Apply(new EntitySlot(entity, _session.Kompas),
-                                            $"Грань [{index}]", request, inherit: UseOwner));
+                                            $"Грань [{index}]", request, inherit: UseSource));
                                     }
                                     finally
                                     {
@@ -191,7 +189,7 @@ public sealed class AppearanceService
                                     // written via IColorParam7 rather than GetAdvancedColor on
                                     // ksEntity.
                                     done.Add(WithBody(bodies, index, slot =>
-                                        Apply(slot, $"Тело [{index}]", request, inherit: UseOwner)));
+                                        Apply(slot, $"Тело [{index}]", request, inherit: UseSource)));
                                     position++;
                                 }
                             }

@@ -724,7 +724,8 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
                 InterferenceResult? collisionResult = null;
                 try
                 {
-                    collisionResult = CollisionCheck(top, part1, part2, index1, index2, name1, name2, gap);
+                    collisionResult = CollisionCheck(top, part1, part2, index1, index2, name1, name2, gap,
+                        BodyCount(index1, com), BodyCount(index2, com));
                 }
                 catch (TypeLoadException)
                 {
@@ -796,7 +797,7 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static InterferenceResult? CollisionCheck(IPart7 top, IPart7 part1, IPart7 part2, int index1, int index2,
-        string name1, string name2, double? gap)
+        string name1, string name2, double? gap, int bodies1, int bodies2)
     {
         object? collisionsRaw = null;
         ICollision? collision = null;
@@ -814,8 +815,7 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
             if (collision is null)
                 return null;
 
-            // Each side holds exactly one component, which is why the result reports one body per
-            // side regardless of how many bodies the components hold.
+            // Each side holds exactly one component, and every body of it is taken into the check.
             collision.Objects1 = new object[] { part1 };
             collision.Objects2 = new object[] { part2 };
             collision.Regime = CollisionRegime;
@@ -876,9 +876,9 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
                 Name2 = name2,
                 Interpenetrates = interpenetrates,
                 Touches = touches,
-                BodyPairs = result.CollisionsCount,
-                Bodies1 = 1,
-                Bodies2 = 1,
+                BodyPairs = bodies1 * bodies2,
+                Bodies1 = bodies1,
+                Bodies2 = bodies2,
                 OverlapVolume = overlapVolume,
                 Clearance = intersecting ? null : clearance,
                 ClearancePoint1 = intersecting ? null : clearancePoint1,
@@ -903,6 +903,17 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
             ComHelper.Release(collision);
             ComHelper.Release(collisionsRaw);
         }
+    }
+
+    /// <summary>Число тел компонента (API5 <c>BodyCollection</c>).</summary>
+    private int BodyCount(int componentIndex, List<object> com)
+    {
+        var part = PartLocator.Get(_session, componentIndex);
+        com.Add(part);
+        if (part.BodyCollection() is not ksBodyCollection bodies)
+            return 0;
+        com.Add(bodies);
+        return bodies.GetCount();
     }
 
     private static bool Intersects(IBody7 first, IBody7 second, bool checkTangent)
@@ -940,12 +951,13 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
     {
         var bodies = new List<IBody7>();
 
-        // The component's reference is what tells its faces apart from other components' faces
-        // found at the same assembly point, so without it the check cannot proceed.
-        int ownerRef;
+        // The component's references (its own and those of the parts inside it) are what tell its
+        // faces apart from other components' faces found at the same assembly point, so without
+        // them the check cannot proceed.
+        List<int> ownerRefs;
         try
         {
-            ownerRef = part7.Reference;
+            ownerRefs = References(part7);
         }
         catch (Exception ex)
         {
@@ -971,7 +983,7 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
                 if (!top.TransformPoint(ref x, ref y, ref z, (Part7)part7))
                     continue;
 
-                var face = FindFaceInAssembly(top, x, y, z, ownerRef);
+                var face = FindFaceInAssembly(top, x, y, z, ownerRefs);
                 if (face is null)
                     continue;
                 com.Add(face);
@@ -1184,7 +1196,7 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
         }
     }
 
-    private static IFace? FindFaceInAssembly(IPart7 top, double x, double y, double z, int expectedOwnerRef)
+    private static IFace? FindFaceInAssembly(IPart7 top, double x, double y, double z, List<int> expectedOwnerRefs)
     {
         object? found = null;
         try
@@ -1194,7 +1206,7 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
             // the expected component is returned, and every other candidate is released here.
             if (found is IFace single)
             {
-                if (!OwnedBy(single, expectedOwnerRef))
+                if (!OwnedBy(single, expectedOwnerRefs))
                     return null;
 
                 // Clearing the local keeps the finally block from releasing the face being
@@ -1208,7 +1220,7 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
                 IFace? result = null;
                 foreach (var candidate in candidates)
                 {
-                    if (result is null && candidate is IFace face && OwnedBy(face, expectedOwnerRef))
+                    if (result is null && candidate is IFace face && OwnedBy(face, expectedOwnerRefs))
                     {
                         result = face;
                         continue;
@@ -1226,10 +1238,10 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
         }
     }
 
-    private static bool OwnedBy(IFace face, int expectedOwnerRef)
+    private static bool OwnedBy(IFace face, List<int> expectedOwnerRefs)
     {
-        // An owner reference of zero means no component was requested, so any face is accepted.
-        if (expectedOwnerRef == 0)
+        // No owner references means no component was requested, so any face is accepted.
+        if (expectedOwnerRefs.Count == 0)
             return true;
 
         object? partRaw = null;
@@ -1249,7 +1261,7 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
 
             try
             {
-                return part.Reference == expectedOwnerRef;
+                return expectedOwnerRefs.Contains(part.Reference);
             }
             catch
             {
@@ -1262,10 +1274,10 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
         }
     }
 
-    private static int ComponentReference(IParts7? parts, int? componentIndex)
+    private static List<int> ComponentReference(IParts7? parts, int? componentIndex)
     {
         if (!componentIndex.HasValue)
-            return 0;
+            return [];
 
         if (parts is null)
             throw new InvalidOperationException(
@@ -1280,11 +1292,36 @@ public sealed partial class AssemblyService(KompasSession session, KompasDispatc
             component = parts.Part[componentIndex.Value];
             if (component is not IPart7 part)
                 throw new InvalidOperationException($"Компонент [{componentIndex}] недоступен как IPart7.");
-            return part.Reference;
+            return References(part);
         }
         finally
         {
             ComHelper.Release(component);
+        }
+    }
+
+    /// <summary>
+    /// Reference компонента и деталей внутри него (у подсборки): грань внутри подсборки принадлежит
+    /// её детали, а не самому компоненту.
+    /// </summary>
+    private static List<int> References(IPart7 component)
+    {
+        var references = new List<int> { component.Reference };
+        var inner = ComHelper.SafeObj(() => component.Parts);
+        try
+        {
+            if (inner is IParts7 parts)
+                for (var i = 0; i < parts.Count; i++)
+                {
+                    Part7 part = parts.Part[i];
+                    try { references.AddRange(References(part)); }
+                    finally { ComHelper.Release(part); }
+                }
+            return references;
+        }
+        finally
+        {
+            ComHelper.Release(inner);
         }
     }
 

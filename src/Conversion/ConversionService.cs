@@ -237,9 +237,7 @@ public sealed class ConversionService(KompasSession session, KompasDispatcher di
                     KompasAPI7.IKompasDocument? raw = documents[i];
                     if (raw is null)
                     {
-                        // A null entry ends enumeration early; documents after it are neither
-                        // listed nor released.
-                        break;
+                        continue;
                     }
                     raws.Add(raw);
                     if (raw is { Active: true })

@@ -71,6 +71,8 @@ public sealed class AssembliesJobsTests : IDisposable
         await server.OkAsync("assembly_add_component", new { path = Plate, x = 10, z = -10 });
         Assert.Contains("касание", await server.OkAsync("assembly_check_interference", new { componentIndex1 = 0, componentIndex2 = 1 }));
         Assert.Contains("\"sizeZ\": 70", await server.OkAsync("list_components"));
+        Assert.Contains("\"side1\": \"Плита, грань plane\"", await server.OkAsync("assembly_add_mate",
+            new { mateType = "coincidence", x1 = 30, y1 = 20, z1 = 10, componentIndex1 = 0, componentIndex2 = 1, faceIndex2 = 0 }));
     }
 
     [Fact]
@@ -116,6 +118,19 @@ public sealed class AssembliesJobsTests : IDisposable
         await server.OkAsync("assembly_add_mate", new { mateType = "distance", value = 10, componentIndex1 = 0, datum1 = "xy", componentIndex2 = 1, datum2 = "xy" });
         Assert.Contains("касание (общая граница, общего объёма нет)", await server.OkAsync("assembly_check_interference", new { componentIndex1 = 1, componentIndex2 = 0 }));
         Assert.Contains("Компонент [1] проверяется сам с собой", await server.FailAsync("assembly_check_interference", new { componentIndex1 = 1, componentIndex2 = 1 }));
+    }
+
+    [Fact]
+    public async Task InterferenceCountsEveryBodyOfBothComponents()
+    {
+        await using var server = await AssemblyAsync();
+        await server.OkAsync("document_activate", new { index = 0 });
+        await server.OkAsync("create_primitive", new { kind = "block", x = 200, length = 10, width = 10, height = 10 });
+        await server.OkAsync("document_save");
+        await server.OkAsync("document_activate", new { index = 2 });
+        await server.OkAsync("assembly_add_component", new { path = Plate });
+        Assert.Contains("\"bodyPairs\": 2,\n  \"bodies1\": 2,\n  \"bodies2\": 1",
+            await server.OkAsync("assembly_check_interference", new { componentIndex1 = 2, componentIndex2 = 1 }));
     }
 
     [Fact]
