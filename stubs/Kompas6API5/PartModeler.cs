@@ -240,7 +240,7 @@ public partial interface ksInclineDefinition
     bool SetPlane(object plane);
     double angle { get; set; }
 
-    /// <summary>false — по нормали нейтральной плоскости, true — против.</summary>
+    /// <summary>true — наружу, false — внутрь.</summary>
     bool direction { get; set; }
 }
 

@@ -114,7 +114,7 @@ internal sealed class StandInIncline(StandInPart part)
 
     public double angle { get; set; }
 
-    /// <summary>false — по нормали нейтральной плоскости, true — против.</summary>
+    /// <summary>true — наружу, false — внутрь.</summary>
     public bool direction { get; set; }
 
     public bool SetPlane(object plane)
@@ -126,7 +126,7 @@ internal sealed class StandInIncline(StandInPart part)
 
     public bool SetDraftParam(bool ByNormal, bool Conical, double Angle, bool DraftOutward, bool ButtonHandle)
     {
-        (angle, direction) = (Angle, !DraftOutward);
+        (angle, direction) = (Angle, DraftOutward);
         return true;
     }
 
