@@ -78,8 +78,8 @@ public sealed class SolidEditService
             catch
             {
                 // Откат: несостоявшееся рассечение и его плоскость удаляются из дерева
-                try { split?.Owner?.Delete(); } catch { }
-                try { oplane.Owner?.Delete(); } catch { }
+                try { HoleService.DeleteNode(split?.Owner); } catch { }
+                try { HoleService.DeleteNode(oplane.Owner); } catch { }
                 try { doc3d.RebuildDocument(); } catch { }
                 throw;
             }

@@ -143,10 +143,7 @@ public sealed class FeatureParameterService
                 if (invented.Count > 0)
                 {
                     Rollback(part, document, undo);
-                    var vc = FeatureParameterBinder.RootVariables(part);
-                    try { foreach (var n in invented) vc.RemoveVariable(n); part.RebuildModel(); }
-                    catch { /* лучшее старание: первопричина — имена, которых нет в детали */ }
-                    finally { ComHelper.Release(vc); }
+                    VariableService.SweepBeyond(part, before);
                     throw new InvalidOperationException(
                         $"Связи ({Describe(specs)}) ссылаются на переменные, которых нет в детали: " +
                         $"{string.Join(", ", invented.OrderBy(n => n, StringComparer.Ordinal))}. КОМПАС завёл бы их молча со значением 1 " +

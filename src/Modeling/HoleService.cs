@@ -401,7 +401,7 @@ public sealed class HoleService
     }
 
     /// <summary>Удаляет узел дерева построения, ошибки удаления игнорируются.</summary>
-    private static void DeleteNode(IFeature7? node)
+    internal static void DeleteNode(IFeature7? node)
     {
         try
         {

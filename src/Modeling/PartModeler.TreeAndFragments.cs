@@ -290,16 +290,11 @@ public sealed partial class PartModeler : IDisposable {
 		}
 		HashSet<string> live = after.Select(name => name.Trim()).ToHashSet();
 		foreach (string id in _sketches.Keys.Where(id => !live.Contains(SafeName(_sketches[id].Entity).Trim())).ToList()) {
-			SketchEntry sketch = _sketches[id];
-			ReleaseCom(sketch.Editor);
-			ReleaseCom(sketch.Definition);
-			ReleaseCom(sketch.Entity);
-			ReleaseCom(sketch.OwnedPlane);
+			ReleaseEntry(_sketches[id]);
 			_sketches.Remove(id);
 		}
 		foreach (string id in _features.Keys.Where(id => !live.Contains(SafeName(_features[id].Entity).Trim())).ToList()) {
-			ReleaseCom(_features[id].Entity);
-			ReleaseCom(_features[id].OwnedEntity);
+			ReleaseEntry(_features[id]);
 			_features.Remove(id);
 		}
 	}

@@ -432,17 +432,11 @@ public sealed partial class PartModeler : IDisposable
     {
         foreach (var sketch in _sketches.Values)
         {
-            // Editor, definition, entity and owned plane are released for every entry; ReleaseCom
-            // is used on values that may be null, such as a closed sketch's editor.
-            ReleaseCom(sketch.Editor);
-            ReleaseCom(sketch.Definition);
-            ReleaseCom(sketch.Entity);
-            ReleaseCom(sketch.OwnedPlane);
+            ReleaseEntry(sketch);
         }
         foreach (var feature in _features.Values)
         {
-            ReleaseCom(feature.Entity);
-            ReleaseCom(feature.OwnedEntity);
+            ReleaseEntry(feature);
         }
         _sketches.Clear();
         _features.Clear();
@@ -458,6 +452,22 @@ public sealed partial class PartModeler : IDisposable
 
     /// <summary>Отпустить COM-оболочку.</summary>
     private static void ReleaseCom(object? comObject) => ComHelper.Release(comObject);
+
+    private static void ReleaseEntry(SketchEntry sketch)
+    {
+        // Editor, definition, entity and owned plane are released for every entry; ReleaseCom
+        // is used on values that may be null, such as a closed sketch's editor.
+        ReleaseCom(sketch.Editor);
+        ReleaseCom(sketch.Definition);
+        ReleaseCom(sketch.Entity);
+        ReleaseCom(sketch.OwnedPlane);
+    }
+
+    private static void ReleaseEntry(FeatureEntry feature)
+    {
+        ReleaseCom(feature.Entity);
+        ReleaseCom(feature.OwnedEntity);
+    }
 
     /// <summary>Освободить объекты построения на STA, ожидая не дольше 5 секунд.</summary>
     public void Dispose()

@@ -464,6 +464,12 @@ public sealed class VariableService
         ksPart part, ksDocument3D doc, ksVariableCollection vc, List<UndoStep> undo, HashSet<string> before)
     {
         Rollback(part, doc, vc, undo);
+        SweepBeyond(part, before);
+    }
+
+    /// <summary>Убирает имена, которых не было в <paramref name="before"/>, пока их число убывает.</summary>
+    internal static void SweepBeyond(ksPart part, HashSet<string> before)
+    {
         try
         {
             var left = NamesBeyond(part, before);
