@@ -45,7 +45,7 @@ public sealed partial class PartModeler : IDisposable
         return metrics with { Box = (box.Item1 + dx, box.Item2 + dy, box.Item3 + dx, box.Item4 + dy) };
     }
 
-    /// <summary>Создаёт надпись, переводит её в кривые и возвращает метрики и ссылку на надпись.</summary>
+    /// <summary>Создаёт надпись, переводит её в кривые и возвращает метрики и ссылку на кривые.</summary>
     private (TextMetrics Metrics, int Reference) InsertTextCore(ksDocument2D editor, (double X, double Y) at, SketchEntity e)
     {
         // Null text is treated as empty and rejected the same way.

@@ -151,6 +151,11 @@ public sealed class SketchJobsTests
         await using var server = await PartAsync();
         Assert.Equal("надпись «AB» — глифы X 0.00…14.00, Y 0.00…10.00 (14.00 × 10.00 мм), ширина ячейки 14.00 мм",
             await server.OkAsync("measure_text", new { text = "AB", height = 10 }));
+        Assert.Contains("глифы X -7.00…7.00, Y -5.00…5.00", await server.OkAsync("sketch_create", new
+        {
+            plane = "XOY",
+            entities = new object[] { new { type = "text", points = new[] { new { x = 0, y = 0 } }, text = "AB", height = 10, align = "center", vAlign = "middle" } },
+        }));
         var silhouette = await server.OkAsync("measure_text", new
         {
             entities = new object[] { Rectangle(0, 0, 80, 40), new { type = "circle", centerX = 20, centerY = 20, radius = 5 } },
